@@ -1,0 +1,6 @@
+namespace CncController.ViewModels
+{
+    public sealed partial class MainViewModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CncController.Views;
+
+public partial class SplashWindow : Window
+{
+    public SplashWindow()
+    {
+        InitializeComponent();
+    }
+}
