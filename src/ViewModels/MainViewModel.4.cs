@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using g3;
 using System.IO;
 using System.Runtime.InteropServices;
 

@@ -13,7 +13,6 @@ using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using ClipperD = Clipper2Lib;
 using Clipper2Lib;
-using g3;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 

@@ -1,0 +1,13 @@
+namespace CncController.Models;
+
+/// <summary>Lathe tool kind.</summary>
+public enum LatheToolType { Turning, Boring, Grooving, Threading, Drilling, Parting }
+
+/// <summary>Feed unit of a lathe operation: G95 mm/rev or G94 mm/min.</summary>
+public enum LatheFeedMode { PerRevolution, PerMinute }
+
+/// <summary>Tool nose radius compensation: none, or G41/G42 on the controller.</summary>
+public enum TnrcMode { Off, Left, Right }
+
+/// <summary>How the tool reaches the cut: straight in, or along an angled lead-in.</summary>
+public enum LatheApproachMode { Direct, Angled }
