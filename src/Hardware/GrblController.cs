@@ -107,11 +107,16 @@ public sealed class GrblController : ICncHardware, IDisposable
             _serial.Open();
 
             // DTR 复位: 法拉第电机启动电流尖峰可能导致Arduino誤触发DTR复位
-            _serial.DtrEnable = true;
-            Thread.Sleep(50);
-            _serial.DtrEnable = false;
-            Thread.Sleep(50);
-            _serial.DtrEnable = true;
+            // A port with no modem lines (a Linux pseudo-terminal) refuses DTR; it is then not pulsed.
+            try
+            {
+                _serial.DtrEnable = true;
+                Thread.Sleep(50);
+                _serial.DtrEnable = false;
+                Thread.Sleep(50);
+                _serial.DtrEnable = true;
+            }
+            catch (System.IO.IOException) { }
 
             // 清空缓冲
             _serial.DiscardInBuffer();
