@@ -71,7 +71,7 @@ public sealed class CadCurve : CadEntity
         return false;
     }
 
-    public override (double minX, double minY, double maxX, double maxY) GetBounds()
+    public override (double XMin, double YMin, double XMax, double YMax) GetBounds()
     {
         var pts = GetInterpolatedPoints();
         // An empty curve reports a zero-size box at the origin.

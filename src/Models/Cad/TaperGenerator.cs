@@ -180,7 +180,7 @@ namespace CncController.Models.Cad
                 pts.Add(new CadPoint(centerZ + length, centerY + 0));
             }
 
-            return new CadPolyline(pts, closed: true);
+            return new CadPolyline(pts, isClosed: true);
         }
     }
 }

@@ -173,7 +173,7 @@ namespace CncController.Models.Cad
 
             // The outline is left open: it traces only the outer surface and has no return along
             // the axis.
-            return new CadPolyline(filtered, closed: false);
+            return new CadPolyline(filtered, isClosed: false);
         }
     }
 }
