@@ -158,7 +158,7 @@ namespace CncController.Models.Cad
             // the small end.
             double extra = Math.Max(extraLength, 0.0);
 
-            // Points run centre, up the large face, along the cone, then back to the axis; closed:
+            // Points run centre, up the large face, along the cone, then back to the axis; isClosed:
             // true supplies the final axis segment back to the start.
             var pts = new List<CadPoint>();
             // 從端面中心起點
