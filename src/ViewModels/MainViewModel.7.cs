@@ -86,7 +86,7 @@ namespace CncController.ViewModels
             if (noOutput)
             {
                 LookAheadPlanner.Plan(plannedList, _pinConfig, _pinConfig.RapidFeedRate,
-                    diameterMode: false, startX: PosX, startY: PosY, startZ: PosZ);
+                    exactStop: false, startX: PosX, startY: PosY, startZ: PosZ);
             }
 
             IsRunning = true;
@@ -504,7 +504,7 @@ namespace CncController.ViewModels
             var run = Segments;
             // Lookahead + idő-becslés a futtatandó szegmensekre.
             LookAheadPlanner.Plan(run, _pinConfig, _pinConfig.RapidFeedRate,
-                diameterMode: false, startX: PosX, startY: PosY, startZ: PosZ);
+                exactStop: false, startX: PosX, startY: PosY, startZ: PosZ);
             EstimatedTime = CalcEstimatedTime(run);
             RemainingTime = EstimatedTime;
 
