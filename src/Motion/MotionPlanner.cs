@@ -86,7 +86,6 @@ public sealed class MotionPlanner
     /// <summary>Returns false at program end (M2/M30).</summary>
     private bool PlanInto(GCodeLine line, List<MotionSegment> outp)
     {
-        _line = line;
         var gs = new List<double>();
         var ms = new List<double>();
         if (line.CommandNumber is double cmd)
@@ -255,7 +254,7 @@ public sealed class MotionPlanner
         else if (probe)
         {
             double feed = line.F.HasValue ? _state.FeedRate : 60.0;
-            Move(line, outp, TargetX(), TargetY(), TargetZ(), false, feed, s => s with { IsProbe = true, ProbeNoError = probeNoError });
+            Move(line, outp, Target(0, line), Target(1, line), Target(2, line), false, feed, s => s with { IsProbe = true, ProbeNoError = probeNoError });
         }
         else if (cycle is double cyc)
             PlanCycle(line, outp, cyc, start: true);
@@ -403,23 +402,22 @@ public sealed class MotionPlanner
         return axis == 0 && _isLathe && DiameterMode ? v / 2 : v;
     }
 
-    private double Target(int axis, GCodeLine line)
+    /// <summary>
+    /// Program-coordinate target of an axis. With <paramref name="uncompensated"/> (G41/G42 moves
+    /// in XY) a missing or incremental X/Y starts from the last uncompensated point, not from the
+    /// offset tool position.
+    /// </summary>
+    private double Target(int axis, GCodeLine line, bool uncompensated = false)
     {
+        double from = uncompensated && _compLast != null && axis < 2
+            ? (axis == 0 ? _compLast.Value.X : _compLast.Value.Y)
+            : ProgPos(axis);
         if (!line.Parameters.TryGetValue("XYZ"[axis], out double word))
-            return _compLast != null && axis < 2 && _state.CutterCompSide != 0
-                ? (axis == 0 ? _compLast.Value.X : _compLast.Value.Y)
-                : ProgPos(axis);
+            return from;
         double v = AxisValue(axis, word);
-        if (_state.IsAbsolute) return v;
-        double from = _compLast != null && axis < 2 && _state.CutterCompSide != 0
-            ? (axis == 0 ? _compLast.Value.X : _compLast.Value.Y) : ProgPos(axis);
-        return from + v;
+        return _state.IsAbsolute ? v : from + v;
     }
 
-    private GCodeLine? _line;
-    private double TargetX() => Target(0, _line!);
-    private double TargetY() => Target(1, _line!);
-    private double TargetZ() => Target(2, _line!);
 
     private static bool HasAxisWords(Dictionary<char, double> p) =>
         p.ContainsKey('X') || p.ContainsKey('Y') || p.ContainsKey('Z') || p.ContainsKey('C') || p.ContainsKey('A');
@@ -486,9 +484,9 @@ public sealed class MotionPlanner
 
     private void PlanLinear(GCodeLine line, List<MotionSegment> outp, bool rapid)
     {
-        _line = line;
-        double x = TargetX(), y = TargetY(), z = TargetZ();
         var p = line.Parameters;
+        bool comp = _state.CutterCompSide != 0 && _plane == 17 && (p.ContainsKey('X') || p.ContainsKey('Y'));
+        double x = Target(0, line, comp), y = Target(1, line, comp), z = Target(2, line);
         double feed = Feed(x);
 
         Func<MotionSegment, MotionSegment> rotary = s =>
@@ -510,7 +508,7 @@ public sealed class MotionPlanner
             return s;
         };
 
-        if (_state.CutterCompSide != 0 && _plane == 17 && (p.ContainsKey('X') || p.ContainsKey('Y')))
+        if (comp)
         {
             var (sx, sy) = _compLast ?? (ProgPos(0), ProgPos(1));
             CutterCompensation.OffsetLine(sx, sy, x, y, _state.CutterCompRadius, _state.CutterCompSide,
@@ -537,11 +535,12 @@ public sealed class MotionPlanner
 
     private void PlanArc(GCodeLine line, List<MotionSegment> outp, bool clockwise)
     {
-        _line = line;
         var (ia, ib, inn, ci, cj) = PlaneAxes();
-        double[] s = { _compLast?.X ?? ProgPos(0), _compLast?.Y ?? ProgPos(1), ProgPos(2) };
-        if (_state.CutterCompSide == 0 || _plane != 17) s = new[] { ProgPos(0), ProgPos(1), ProgPos(2) };
-        double[] e = { TargetX(), TargetY(), TargetZ() };
+        bool comp = _state.CutterCompSide != 0 && _plane == 17;
+        double[] s = comp
+            ? new[] { _compLast?.X ?? ProgPos(0), _compLast?.Y ?? ProgPos(1), ProgPos(2) }
+            : new[] { ProgPos(0), ProgPos(1), ProgPos(2) };
+        double[] e = { Target(0, line, comp), Target(1, line, comp), Target(2, line) };
         double sa = s[ia], sb = s[ib], ea = e[ia], eb = e[ib];
         double ca, cb;
         var p = line.Parameters;
@@ -565,11 +564,10 @@ public sealed class MotionPlanner
         }
 
         double feed = Feed(e[0]);
-        double radius;
-        if (_state.CutterCompSide != 0 && _plane == 17)
+        if (comp)
         {
             CutterCompensation.OffsetArc(ca, cb, sa, sb, ea, eb, clockwise, _state.CutterCompRadius, _state.CutterCompSide,
-                out double osa, out double osb, out double oea, out double oeb, out radius);
+                out double osa, out double osb, out double oea, out double oeb, out _);
             if (!_compEntry && (Math.Abs(osa - ProgPos(0)) > 1e-6 || Math.Abs(osb - ProgPos(1)) > 1e-6))
                 Move(line, outp, osa, osb, ProgPos(2), false, feed);
             _compEntry = false;
@@ -611,8 +609,7 @@ public sealed class MotionPlanner
     /// <summary>G32/G33 spindle-synchronised pass, G33.1 rigid tap; K (or F) is the pitch.</summary>
     private void PlanThreadMove(GCodeLine line, List<MotionSegment> outp, double code)
     {
-        _line = line;
-        double x = TargetX(), y = TargetY(), z = TargetZ();
+        double x = Target(0, line), y = Target(1, line), z = Target(2, line);
         double pitch = U(line.K ?? line.F ?? 0);
         double rpm = CurrentRpm(x);
         double feed = rpm > 0 && pitch > 0 ? pitch * rpm : _state.FeedRate;
@@ -629,11 +626,10 @@ public sealed class MotionPlanner
     /// <summary>G28/G30: through the programmed point (if any) to the stored machine position.</summary>
     private void PlanReturn(GCodeLine line, List<MotionSegment> outp, bool g28)
     {
-        _line = line;
         var p = line.Parameters;
         bool any = p.ContainsKey('X') || p.ContainsKey('Y') || p.ContainsKey('Z');
         if (any)
-            Move(line, outp, TargetX(), TargetY(), TargetZ(), true, 0);
+            Move(line, outp, Target(0, line), Target(1, line), Target(2, line), true, 0);
         double hx = g28 ? _state.G28X : _state.G30X;
         double hy = g28 ? _state.G28Y : _state.G30Y;
         double hz = g28 ? _state.G28Z : _state.G30Z;
@@ -651,7 +647,6 @@ public sealed class MotionPlanner
     /// </summary>
     private void PlanCycle(GCodeLine line, List<MotionSegment> outp, double code, bool start)
     {
-        _line = line;
         var p = line.Parameters;
         double curZ = ProgPos(2);
         if (start)
@@ -669,8 +664,8 @@ public sealed class MotionPlanner
 
         double rz = _state.CannedR, bottom = _state.CannedZ;
         double clearZ = _state.RetractMode == 98 ? Math.Max(_state.CannedInitialZ, rz) : rz;
-        double x = p.ContainsKey('X') ? TargetX() : ProgPos(0);
-        double y = p.ContainsKey('Y') ? TargetY() : ProgPos(1);
+        double x = p.ContainsKey('X') ? Target(0, line) : ProgPos(0);
+        double y = p.ContainsKey('Y') ? Target(1, line) : ProgPos(1);
         double feed = Feed(x);
         int c = (int)code;
 

@@ -26,7 +26,7 @@ public class GCodeTests
 
         var lines = GCodeParser.Parse(
             "G21 G90 G54 (start)\nN10 G0 X0 Y0 Z5\nG1 Z-1 F100\nG1 X10\nG2 X20 Y0 I5 J0\nG3 X10 Y0 R5\n" +
-            "G0 Z5\nG41 D1\nG1 X30 Y0\nG1 X30 Y10\nG40\nT2 M6\nM30\nG0 X99\n");
+            "G0 Z5\nG41 D1\nG1 X30 Y0\nG1 X30 Y10\nG1 Z-2\nG40\nT2 M6\nM30\nG0 X99\n");
         Assert.Equal("start", lines[0].Comment);
         Assert.Equal(new List<double> { 90, 54 }, lines[0].ExtraGCodes);
         var segs = planner.PlanProgram(lines);
@@ -53,12 +53,14 @@ public class GCodeTests
         var leg = OfLine(segs, 10);
         Assert.Equal((38.0, 20.0), (leg[0].X, leg[0].Y), new TupleTolerance());
         Assert.Equal((38.0, 30.0), (leg[^1].X, leg[^1].Y), new TupleTolerance());
+        var plunge = Assert.Single(OfLine(segs, 11)); // Z only: the tool stays on the offset path
+        Assert.Equal((38.0, 30.0, -2.0), (plunge.X, plunge.Y, plunge.Z));
 
-        var tc = Assert.Single(OfLine(segs, 12));
+        var tc = Assert.Single(OfLine(segs, 13));
         Assert.True(tc.IsMCommand);
         Assert.Equal((6, 2), (tc.MacroMCode, tc.MacroToolRequested));
         Assert.Equal(2, planner.CurrentTool);
-        Assert.Empty(OfLine(segs, 14)); // after M30
+        Assert.Empty(OfLine(segs, 15)); // after M30
     }
 
     [Fact]
