@@ -95,8 +95,9 @@ public class LptStepGeneratorTests
             rig.Gen.Stop();
             await run.WaitAsync(Timeout);
             Assert.False(rig.Completed);
-            Assert.True(rig.State.X < 8 && rig.State.Y == 0);
+            Assert.True(rig.State.Y < 8);
             Assert.Equal(rig.Master.OutputSteps(0), (long)Math.Round(rig.State.X * 100));
+            Assert.Equal(rig.Master.OutputSteps(1), (long)Math.Round(rig.State.Y * 200));
         }
     }
 
