@@ -53,10 +53,10 @@ public class LptStepGeneratorTests
     {
         using var rig = new Rig();
         Assert.True(rig.Port.IsSimulated);
-        var segs = new List<MotionSegment>
-        {
-            new(1, 0, 0, 3000, false), new(1, 2, 0, 3000, false), new(0.5, 2, -1, 0, true),
-        };
+        // Text → GCodeLine → MotionSegment → look-ahead → steps, as a program run joins them.
+        var planner = new MotionPlanner(new MachineState(), isLathe: false, diameterMode: false);
+        var segs = planner.PlanProgram(Parsing.GCodeParser.Parse("G90 G21\nG1 X1 F3000\nY2\nG0 X0.5 Z-1\nM30"))
+            .Where(s => !s.IsMCommand).ToList();
         LookAheadPlanner.Plan(segs, rig.Cfg, rig.Cfg.RapidFeedRate, false, 0, 0, 0);
 
         await rig.Run(segs.ToArray()).WaitAsync(Timeout);
