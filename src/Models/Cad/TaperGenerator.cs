@@ -158,7 +158,7 @@ namespace CncController.Models.Cad
             // the small end.
             double extra = Math.Max(extraLength, 0.0);
 
-            // Points run centre, up the large face, along the cone, then back to the axis; closed:
+            // Points run centre, up the large face, along the cone, then back to the axis; isClosed:
             // true supplies the final axis segment back to the start.
             var pts = new List<CadPoint>();
             // 從端面中心起點
@@ -180,7 +180,7 @@ namespace CncController.Models.Cad
                 pts.Add(new CadPoint(centerZ + length, centerY + 0));
             }
 
-            return new CadPolyline(pts, closed: true);
+            return new CadPolyline(pts, isClosed: true);
         }
     }
 }
