@@ -11,8 +11,8 @@ namespace CncController.Models.Cam
 {
     /// <summary>
     /// Marási műveletek → G-kód az aktív post-processzor profilon át (fejléc, szerszámcsere,
-    /// orsó, mozgássablonok, lábléc). A 2.5D műveletek itt, a 3D (STL) műveletek a
-    /// GCodeGenerator.Mill3D.cs részben készülnek.
+    /// orsó, mozgássablonok, lábléc). A 2.5D műveletek itt, a 3D (STL) és a 4. tengelyes
+    /// műveletek a GCodeGenerator.Mill3D.cs részben készülnek.
     /// </summary>
     public static partial class GCodeGenerator
     {
@@ -57,7 +57,7 @@ namespace CncController.Models.Cam
                     e.Block(post.Coolant, null);
                 }
                 var c = new Ctx(e, op);
-                e.Rapid(null, null, c.Safe);
+                c.Retract();
                 switch (op)
                 {
                     case ProfileOperation p: Profile(c, p); break;
@@ -69,7 +69,7 @@ namespace CncController.Models.Cam
                     case Mill3DOperation m: Mill3D(c, m); break;
                     case MillRotaryOperation r: Rotary(c, r); break;
                 }
-                e.Rapid(null, null, c.Safe);
+                c.Retract();
                 e.Flush();
             }
             e.Block(post.SpindleOff, null);
@@ -83,11 +83,8 @@ namespace CncController.Models.Cam
         // mesh types; without that part (the WPF-free test build) the call is dropped.
         static partial void Mill3D(Ctx c, Mill3DOperation op);
 
-        private static void Rotary(Ctx c, MillRotaryOperation op)
-        {
-            // The rotary program comes from its own emitter, which needs the WPF mesh types.
-            c.E.Line("(4. tengelyes művelet: a Rotary panel G-kód kimenetével készül)");
-        }
+        // The rotary toolpath (MillRotaryToolpathGenerator) also reads the WPF mesh; same split.
+        static partial void Rotary(Ctx c, MillRotaryOperation op);
 
         // ── Operations ─────────────────────────────────────────────────────
 
@@ -201,7 +198,7 @@ namespace CncController.Models.Cam
                         var path = op.Direction == MillDirection.Mixed && li % 2 == 1
                             ? (passes[i].closed ? Reverse(passes[i].path) : Flip(passes[i].path)) : passes[i].path;
                         var pts = Flat(path, levels[li]);
-                        if (i > 0) c.Link(pts[0], op.LinkMode, op.ArcLinkHeightPercent, first);
+                        if (i > 0) c.Link(pts[0], op.LinkMode, op.ArcLinkHeightPercent, q => InRegion(q, first));
                         c.Cut(pts, passes[i].closed);
                     }
                     c.EndPass();
@@ -257,7 +254,7 @@ namespace CncController.Models.Cam
                     else if (ent is CadCircle ci) at = ci.Center;
                     else if (ent is CadArc ar) at = ar.Center;
                     else continue;
-                    e.Rapid(null, null, c.Safe);
+                    c.Retract();
                     e.Rapid(at.X, at.Y, null);
                     if (op.Tool.Type == ToolType.Tap)
                     {
@@ -504,22 +501,25 @@ namespace CncController.Models.Cam
 
         private static double Dist(PointD a, PointD b) => Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
 
-        /// <summary>Is every sample of the straight link inside the cleared region?</summary>
-        private static bool Cuttable(P3 a, P3 b, PathsD region, PointD? apex = null)
+        /// <summary>Is the point inside the region (even-odd over its paths, the edge counting as inside)?</summary>
+        private static bool InRegion(PointD q, PathsD region)
         {
-            for (int i = 0; i <= 9; i++)
+            int inside = 0;
+            foreach (var p in region)
             {
-                if (i == 9 && apex == null) break;
-                var q = i == 9 ? apex!.Value : new PointD(a.X + (b.X - a.X) * i / 8, a.Y + (b.Y - a.Y) * i / 8);
-                int inside = 0; bool on = false;
-                foreach (var p in region)
-                {
-                    var r = Clipper.PointInPolygon(q, p);
-                    if (r == PointInPolygonResult.IsOn) on = true;
-                    else if (r == PointInPolygonResult.IsInside) inside++;
-                }
-                if (!on && inside % 2 == 0) return false;
+                var r = Clipper.PointInPolygon(q, p);
+                if (r == PointInPolygonResult.IsOn) return true;
+                if (r == PointInPolygonResult.IsInside) inside++;
             }
+            return inside % 2 == 1;
+        }
+
+        /// <summary>Are all samples of the straight link (and the arc apex, if given) cuttable?</summary>
+        private static bool Cuttable(P3 a, P3 b, Func<PointD, bool> ok, PointD? apex = null)
+        {
+            if (apex is PointD ap && !ok(ap)) return false;
+            for (int i = 0; i <= 8; i++)
+                if (!ok(new PointD(a.X + (b.X - a.X) * i / 8, a.Y + (b.Y - a.Y) * i / 8))) return false;
             return true;
         }
 
@@ -529,15 +529,19 @@ namespace CncController.Models.Cam
             public readonly Emitter E;
             public readonly CamOperation Op;
             public readonly List<CadEntity> Entities;
-            public double Top => Op.TopOfStock;
-            public double Safe => Op.TopOfStock + Op.SafeHeight;
+            /// <summary>Stock top: the operation's TopOfStock, or the 3D stock's top.</summary>
+            public readonly double Top;
+            public double Safe => Top + Op.SafeHeight;
 
-            public Ctx(Emitter e, CamOperation op, List<CadEntity>? ents = null)
-            { E = e; Op = op; Entities = ents ?? op.Geometry; }
+            public Ctx(Emitter e, CamOperation op, List<CadEntity>? ents = null, double? top = null)
+            { E = e; Op = op; Entities = ents ?? op.Geometry; Top = top ?? op.TopOfStock; }
 
             public Ctx WithOp(CamOperation op, List<CadEntity> ents) => new(E, op, ents);
 
-            public void Retract() => E.Rapid(null, null, Safe);
+            public Ctx WithTop(double top) => new(E, Op, Entities, top);
+
+            /// <summary>Up to the safe height; never down, when the tool is already higher.</summary>
+            public void Retract() { if (E.Z is not double z || z < Safe - 1e-9) E.Rapid(null, null, Safe); }
 
             /// <summary>
             /// Cuts the points in order (a closed path returns to its first point). Entry: from
@@ -600,7 +604,7 @@ namespace CncController.Models.Cam
             /// Link to the next pass start at the same depth: straight or on an arc when the way
             /// stays in the cleared region, otherwise (or in Retract mode) the next Cut retracts.
             /// </summary>
-            public void Link(P3 to, PocketLinkMode mode, double arcPct, PathsD region)
+            public void Link(P3 to, PocketLinkMode mode, double arcPct, Func<PointD, bool> ok)
             {
                 if (mode == PocketLinkMode.Retract || E.X is not double x || E.Y is not double y || E.Z is not double z
                     || Math.Abs(z - to.Z) > 1e-9 || z >= Safe - 1e-9) { Retract(); return; }
@@ -613,14 +617,14 @@ namespace CncController.Models.Cam
                     // Bulge to the right of travel (counter-clockwise arc) or to the left
                     // (clockwise), whichever keeps the apex in the cleared region.
                     foreach (double sg in new[] { 1.0, -1.0 })
-                        if (Cuttable(from, to, region, new PointD(mx + sg * rx * h, my + sg * ry * h)))
+                        if (Cuttable(from, to, ok, new PointD(mx + sg * rx * h, my + sg * ry * h)))
                         {
                             E.Arc(sg > 0, to.X, to.Y, mx - sg * rx * k - x, my - sg * ry * k - y, Op.Tool.FeedRate);
                             return;
                         }
                     Retract();
                 }
-                else if (Cuttable(from, to, region)) E.Feed(to.X, to.Y, null, Op.Tool.FeedRate);
+                else if (Cuttable(from, to, ok)) E.Feed(to.X, to.Y, null, Op.Tool.FeedRate);
                 else Retract();
             }
         }

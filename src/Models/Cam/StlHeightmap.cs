@@ -21,6 +21,12 @@ namespace CncController.Models.Cam
         /// <summary>Heights, row-major: index r * Nx + c.</summary>
         public float[] Z { get; }
 
+        /// <summary>A grid of given heights (the 3D finishing's waterline mask is traced through this).</summary>
+        internal StlHeightmap(double minX, double minY, double resolution, int nx, int ny, float[] z)
+        {
+            MinX = minX; MinY = minY; Resolution = resolution; Nx = nx; Ny = ny; Z = z;
+        }
+
         public StlHeightmap(StlModel stl, double resolution)
         {
             if (stl == null) throw new ArgumentNullException(nameof(stl));
