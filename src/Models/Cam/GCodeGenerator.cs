@@ -431,7 +431,8 @@ namespace CncController.Models.Cam
                 var n1 = hasPrev ? Normal((i - 1 + n) % n, i) : Normal(i, i + 1);
                 var n2 = hasNext ? Normal(i, (i + 1) % n) : n1;
                 double mx = n1.x + n2.x, my = n1.y + n2.y, dot = n1.x * n2.x + n1.y * n2.y;
-                double k = d / Math.Max(0.25, (1 + dot) / 1.0);
+                // Mitre: d / (1 + cos) along n1 + n2, limited at sharp corners.
+                double k = d / Math.Max(0.25, 1 + dot);
                 if (Math.Abs(mx) + Math.Abs(my) < 1e-12) { mx = n1.x; my = n1.y; k = d; }
                 r.Add(new PointD(p[i].x + mx * k, p[i].y + my * k));
             }
