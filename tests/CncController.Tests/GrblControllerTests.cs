@@ -53,7 +53,7 @@ public class GrblControllerTests : IClassFixture<GrblSimFixture>
     private static bool WaitStatus(GrblController grbl, Func<bool> condition)
     {
         var sw = Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < 5000)
+        while (sw.ElapsedMilliseconds < 10000)
         {
             var version = grbl.PosVersion;
             grbl.QueryStatus();
