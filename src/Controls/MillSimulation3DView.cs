@@ -480,7 +480,7 @@ namespace CncController.Controls
             if (_tool == null) return 0;
             switch (_tool.Type)
             {
-                case ToolType.BallNose:
+                case ToolType.BallEnd:
                     if (dxy > r) return double.PositiveInfinity;
                     double inside = r * r - dxy * dxy;
                     // Ball nose: a sphere of radius r, so at dxy = r the offset is r and at the

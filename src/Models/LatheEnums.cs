@@ -9,5 +9,6 @@ public enum LatheFeedMode { PerRevolution, PerMinute }
 /// <summary>Tool nose radius compensation: none, or G41/G42 on the controller.</summary>
 public enum TnrcMode { Off, Left, Right }
 
-/// <summary>How the tool reaches the cut: straight in, or along an angled lead-in.</summary>
-public enum LatheApproachMode { Direct, Angled }
+/// <summary>How the tool leads in to and out of the contour: along a given angle and length, or
+/// along the contour's own first/last segment.</summary>
+public enum LatheApproachMode { AngleLength, ContourParallel }

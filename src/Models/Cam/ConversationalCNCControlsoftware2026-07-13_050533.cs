@@ -3,18 +3,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
 using Path = System.IO.Path;
-using Point = System.Windows.Point;
-using ClipperD = Clipper2Lib;
-using Clipper2Lib;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 #pragma warning disable CS8618, CS8600, CS8601, CS8602, CS8604
 

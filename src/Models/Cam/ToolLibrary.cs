@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -106,5 +107,48 @@ namespace CncController.Models.Cam
         /// formatting follows the current culture's decimal separator.
         /// </summary>
         public override string ToString() => $"T{Number} {Name} Ø{Diameter}mm";
+    }
+}
+
+namespace CncController.Models.Cam
+{
+    /// <summary>
+    /// CAM szerszámtár: maró- és esztergaszerszámok. Perzisztens
+    /// (%AppData%\CncController\toollibrary.json, a szerszámtábla mellett), singleton.
+    /// </summary>
+    public sealed class ToolLibrary
+    {
+        private static ToolLibrary? _instance;
+
+        public static ToolLibrary Instance => _instance ??= Load();
+
+        private static readonly string FilePath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CncController", "toollibrary.json");
+
+        private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
+
+        public List<ToolDefinition> MillTools { get; set; } = new() { new ToolDefinition() };
+        public List<LatheToolDefinition> LatheTools { get; set; } = new() { new LatheToolDefinition() };
+
+        /// <summary>Lineáris szerszámtár: minden esztergakés a saját offszetjén látszik.</summary>
+        public bool LinearLatheMagazine { get; set; }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOpts));
+        }
+
+        /// <summary>A missing or unreadable file gives the default library.</summary>
+        public static ToolLibrary Load()
+        {
+            try
+            {
+                if (File.Exists(FilePath))
+                    return JsonSerializer.Deserialize<ToolLibrary>(File.ReadAllText(FilePath), JsonOpts) ?? new();
+            }
+            catch { }
+            return new ToolLibrary();
+        }
     }
 }
