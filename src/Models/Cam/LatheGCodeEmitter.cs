@@ -48,6 +48,7 @@ public static class LatheGCodeEmitter
 
         int tool = int.MinValue;
         bool coolantOn = false;
+        double lastX = double.NaN, lastZ = double.NaN;
         foreach (var op in operations)
         {
             var t = op.Tool;
@@ -76,6 +77,9 @@ public static class LatheGCodeEmitter
             bool firstRapid = newTool;
             foreach (var mv in LatheToolpathGenerator.Generate(op))
             {
+                // A move to where the tool already is is dropped.
+                if (!mv.IsThread && mv.X == lastX && mv.Z == lastZ) continue;
+                lastX = mv.X; lastZ = mv.Z;
                 if (mv.IsThread)
                     Line($"G33 X{Num(diameterMode ? 2 * mv.X : mv.X)} Z{Num(mv.Z)} F{Num(mv.ThreadPitch)}");
                 else if (!mv.IsRapid)

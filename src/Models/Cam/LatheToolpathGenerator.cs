@@ -85,7 +85,8 @@ public static class LatheToolpathGenerator
         _ => (0, -1)
     };
 
-    /// <summary>Orientation seen with X mirrored (internal work is computed as external).</summary>
+    /// <summary>Orientation seen with X mirrored (internal work is computed as external, in
+    /// X' = k − X with k beyond the part so that X' stays positive).</summary>
     private static ToolOrientation Mirror(ToolOrientation o) => o switch
     {
         ToolOrientation.P1 => ToolOrientation.P2, ToolOrientation.P2 => ToolOrientation.P1,
@@ -94,13 +95,13 @@ public static class LatheToolpathGenerator
         _ => o
     };
 
-    /// <summary>Contour in increasing Z with X multiplied by <paramref name="s"/>; null if it has
-    /// fewer than two points.</summary>
-    private static List<LathePoint>? Profile(LatheOperation op, double s)
+    /// <summary>Contour in increasing Z with X mapped to k + s·X; null if it has fewer than two
+    /// points.</summary>
+    private static List<LathePoint>? Profile(LatheOperation op, double s = 1, double k = 0)
     {
         var pts = op.Contour?.Points;
         if (pts == null || pts.Count < 2) return null;
-        var p = pts.Select(q => new LathePoint(q.Z, s * q.X)).ToList();
+        var p = pts.Select(q => new LathePoint(q.Z, k + s * q.X)).ToList();
         if (p[0].Z > p[^1].Z) p.Reverse();
         return p;
     }
@@ -113,14 +114,17 @@ public static class LatheToolpathGenerator
         return c.Points.Count > 0 ? c.Points.Max(p => p.X) : 0;
     }
 
-    /// <summary>Stock surface in the working frame: the stock radius outside, the negated
-    /// pre-drilled bore radius inside.</summary>
+    /// <summary>Stock surface: the stock radius outside, the pre-drilled bore radius inside.</summary>
     private static double Stock(LatheOperation op, bool inner) => !inner ? StockRadius(op) : op switch
     {
-        LatheBoringRoughingOperation b => -b.BoreDiameter / 2,
-        LatheBoringFinishingOperation b => -b.BoreDiameter / 2,
+        LatheBoringRoughingOperation b => b.BoreDiameter / 2,
+        LatheBoringFinishingOperation b => b.BoreDiameter / 2,
         _ => 0
     };
+
+    /// <summary>Working frame X' = k + s·X: identity outside, mirrored beyond the part inside.</summary>
+    private static (double s, double k) Frame(LatheOperation op, bool inner)
+        => inner ? (-1, 2 * Math.Max(Stock(op, true), op.Contour?.Points.Max(p => p.X) ?? 0) + 1) : (1, 0);
 
     /// <summary>
     /// Path of the reference point that keeps the nose <paramref name="allow"/> clear of the
@@ -135,7 +139,11 @@ public static class LatheToolpathGenerator
         if (path.Count > 2 && path[0].Z == path[1].Z && path[0].X > path[1].X) path.RemoveAt(0);
         if (path.Count > 2 && path[^1].Z == path[^2].Z && path[^1].X > path[^2].X) path.RemoveAt(path.Count - 1);
         var (vz, vx) = Tip(o);
-        return path.Select(p => new LathePoint(p.Z - allow * vz, p.X - allow * vx)).ToList();
+        var env = new List<LathePoint>();
+        foreach (var p in path)   // the clipped sweep can end on a near-copy of its last point
+            if (env.Count == 0 || env[^1].DistanceTo(new(p.Z - allow * vz, p.X - allow * vx)) > 1e-3)
+                env.Add(new LathePoint(p.Z - allow * vz, p.X - allow * vx));
+        return env;
     }
 
     /// <summary>X of a polyline (increasing Z) at z, held at the ends; the lower X at a vertical step.</summary>
@@ -158,20 +166,20 @@ public static class LatheToolpathGenerator
     private static void Rough(List<LatheMove> m, LatheOperation op, LatheRoughingStrategy strategy,
         double doc, double allow, bool inner)
     {
-        double s = inner ? -1 : 1;
-        var prof = Profile(op, s);
+        var (s, k) = Frame(op, inner);
+        var prof = Profile(op, s, k);
         if (prof == null || doc <= 0) return;
-        void Rapid(double z, double x) => m.Add(new LatheMove(z, s * x));
-        void Cut(double z, double x) => m.Add(new LatheMove(z, s * x, op.EffectiveFeed));
+        void Rapid(double z, double x) => m.Add(new LatheMove(z, s * (x - k)));
+        void Cut(double z, double x) => m.Add(new LatheMove(z, s * (x - k), op.EffectiveFeed));
 
-        double stock = Stock(op, inner);
+        double stock = k + s * Stock(op, inner);
         var env = Envelope(prof, op, stock, allow, inner);
         double zc = op.StockFaceZ + op.SafeZ, xc = stock + op.SafeX;
         double zLo = double.MinValue, zHi = double.MaxValue, xLo = double.MinValue, xHi = double.MaxValue;
         if (op.UseRegion)
         {
             zLo = op.RegionZMin; zHi = op.RegionZMax;
-            xLo = Math.Min(s * op.RegionXMin, s * op.RegionXMax); xHi = Math.Max(s * op.RegionXMin, s * op.RegionXMax);
+            xLo = Math.Min(k + s * op.RegionXMin, k + s * op.RegionXMax); xHi = Math.Max(k + s * op.RegionXMin, k + s * op.RegionXMax);
         }
         double zTo = Math.Max(env[0].Z, zLo), zFrom = Math.Min(zc, zHi);
         double top = Math.Min(stock, xHi), xMin = Math.Max(env.Min(p => p.X), xLo);
@@ -182,10 +190,25 @@ public static class LatheToolpathGenerator
         if (strategy == LatheRoughingStrategy.Offset)
         {
             var band = env.Where(p => p.Z >= zTo - Eps && p.Z <= zFrom + Eps).Reverse().ToList();
-            for (int k = (int)Math.Ceiling((top - xMin) / doc - 1e-9) - 1; k >= 0 && band.Count > 0; k--)
+            for (int i = (int)Math.Ceiling((top - xMin) / doc - 1e-9) - 1; i >= 0 && band.Count > 0; i--)
             {
-                Rapid(zFrom, Math.Min(band[0].X + k * doc, top));
-                foreach (var p in band) Cut(p.Z, Math.Min(p.X + k * doc, top));
+                double px = Math.Min(band[0].X + i * doc, top);
+                LathePoint? air = null;
+                Rapid(zFrom, px);
+                foreach (var p in band)
+                {
+                    // Along the stock surface there is nothing to cut: one rapid covers the run.
+                    double x = Math.Min(p.X + i * doc, top);
+                    if (x >= top - Eps && px >= top - Eps) air = new LathePoint(p.Z, x);
+                    else
+                    {
+                        if (air is LathePoint a) Rapid(a.Z, a.X);
+                        air = null;
+                        Cut(p.Z, x);
+                    }
+                    px = x;
+                }
+                if (air is LathePoint e) Rapid(e.Z, e.X);
                 Rapid(band[^1].Z, xc);
                 Rapid(zc, xc);
             }
@@ -250,14 +273,14 @@ public static class LatheToolpathGenerator
 
     private static void Finish(List<LatheMove> m, LatheOperation op, int springPasses, bool inner)
     {
-        double s = inner ? -1 : 1;
-        var prof = Profile(op, s);
+        var (s, k) = Frame(op, inner);
+        var prof = Profile(op, s, k);
         if (prof == null) return;
         double f = op.EffectiveFeed;
-        void Rapid(double z, double x) => m.Add(new LatheMove(z, s * x));
-        void Cut(double z, double x, double feed) => m.Add(new LatheMove(z, s * x, feed > 0 ? feed : f));
+        void Rapid(double z, double x) => m.Add(new LatheMove(z, s * (x - k)));
+        void Cut(double z, double x, double feed) => m.Add(new LatheMove(z, s * (x - k), feed > 0 ? feed : f));
 
-        double stock = Stock(op, inner);
+        double stock = k + s * Stock(op, inner);
         double zc = op.StockFaceZ + op.SafeZ, xc = stock + op.SafeX;
         var path = UsesTnrc(op) ? prof : Envelope(prof, op, stock, 0, inner);
         path.Reverse();   // from the free end towards the chuck
@@ -415,16 +438,18 @@ public static class LatheToolpathGenerator
     private static List<double> GrooveGrid(List<LathePoint> prof, double w)
     {
         double a = prof[0].Z, b = prof[^1].Z - w;
-        var zs = new List<double>();
-        for (double z = a; z < b; z += 0.1) zs.Add(z);
+        var zs = new List<double> { b };
+        for (int i = 0; a + 0.1 * i < b; i++) zs.Add(a + 0.1 * i);
         foreach (var p in prof) { zs.Add(p.Z); zs.Add(p.Z - w); }
-        zs.Add(b);
-        return zs.Where(z => z >= a - Eps && z <= b + Eps).Distinct().OrderBy(z => z).ToList();
+        var grid = new List<double>();
+        foreach (double z in zs.Where(z => z >= a - Eps && z <= b + Eps).OrderBy(z => z))
+            if (grid.Count == 0 || z - grid[^1] > Eps) grid.Add(z);
+        return grid;
     }
 
     private static void GroovePlunge(List<LatheMove> m, LatheOperation op, double stepOver, double peck, double allow, double lift)
     {
-        var prof = Profile(op, 1);
+        var prof = Profile(op);
         if (prof == null) return;
         double w = BladeWidth(op, prof[^1].Z - prof[0].Z), top = StockRadius(op);
         double zc = op.StockFaceZ + op.SafeZ, xc = top + op.SafeX;
@@ -438,7 +463,7 @@ public static class LatheToolpathGenerator
     /// towards +Z with a rapid return (unidirectional).</summary>
     private static void GrooveLevels(List<LatheMove> m, LatheOperation op, double doc, double allow, double lift, bool zigzag)
     {
-        var prof = Profile(op, 1);
+        var prof = Profile(op);
         if (prof == null || doc <= 0) return;
         double w = BladeWidth(op, prof[^1].Z - prof[0].Z), top = StockRadius(op), f = op.EffectiveFeed;
         double zc = op.StockFaceZ + op.SafeZ, xc = top + op.SafeX;
@@ -471,7 +496,7 @@ public static class LatheToolpathGenerator
     /// wall), repeated for the spring passes.</summary>
     private static void GrooveContour(List<LatheMove> m, LatheOperation op, int springPasses)
     {
-        var prof = Profile(op, 1);
+        var prof = Profile(op);
         if (prof == null) return;
         double w = BladeWidth(op, prof[^1].Z - prof[0].Z), top = StockRadius(op);
         double zc = op.StockFaceZ + op.SafeZ, xc = top + op.SafeX;
@@ -481,6 +506,12 @@ public static class LatheToolpathGenerator
             double xl = BladeFloor(prof, z - 2e-4, w), xr = BladeFloor(prof, z + 2e-4, w);
             path.Add(new LathePoint(z, xl));
             if (Math.Abs(xr - xl) > Eps) path.Add(new LathePoint(z, xr));
+        }
+        // Points in line with their neighbours add nothing to the pass.
+        for (int i = path.Count - 2; i > 0; i--)
+        {
+            var (p, q, r) = (path[i - 1], path[i], path[i + 1]);
+            if (Math.Abs((q.Z - p.Z) * (r.X - p.X) - (q.X - p.X) * (r.Z - p.Z)) < 1e-9) path.RemoveAt(i);
         }
         m.Add(new LatheMove(zc, xc));
         for (int pass = 0; pass <= Math.Max(0, springPasses); pass++)
