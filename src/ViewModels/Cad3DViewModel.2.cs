@@ -3,7 +3,6 @@ using CncController.Localization;
 using CncController.Models.Cad;
 using CncController.Models.Cad3D;
 using CncController.Models.Cad3D.Features;
-using CncController.Models.Viewer;
 using CncController.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -6,12 +6,9 @@ using System.Windows.Threading;
 using CncController.Hardware;
 using CncController.Localization;
 using CncController.Models;
-using CncController.ViewModels.Wizards;
 using System.Windows;
 using Microsoft.Win32;
-using CncController.Models.Mach3MacroPorter;
 using CncController.Models.Cam;
-using CncController.Models.Cam.Slicer;
 using CncController.Services;
 using System.Linq;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using CncController.Properties;
 using CncController.Services;
 
 namespace CncController.ViewModels

@@ -9,10 +9,7 @@ using CncController.Hardware;
 using CncController.Localization;
 using CncController.Models;
 using CncController.Models.Cam;
-using CncController.Models.Cam.Slicer;
-using CncController.Models.Mach3MacroPorter;
 using CncController.Services;
-using CncController.ViewModels.Wizards;
 using Microsoft.Win32;
 
 namespace CncController.ViewModels
