@@ -1,0 +1,284 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using CncController.Models.Cad;
+
+namespace CncController.ViewModels;
+
+/// <summary>
+/// 2D CAD state: the drawing's entities, layers and selection, the active layer and sketch plane,
+/// undo snapshots, and the entity transforms the editing tools share. The canvas redraws when
+/// <see cref="RenderVersion"/> changes.
+/// </summary>
+public sealed partial class CadViewModel : BaseViewModel
+{
+    /// <summary>Undo steps kept; the oldest is dropped beyond this.</summary>
+    private const int MaxUndo = 50;
+
+    private readonly List<(List<CadEntity> Entities, List<LayerDefinition> Layers, string ActiveLayer)> _undo = new();
+    private int _loadDepth;
+    private int _renderVersion;
+    private string _activeLayerName = "0";
+    private Guid _activePlaneId;
+    private bool _isLatheContext;
+    private bool _isDiameterContext;
+
+    public CadViewModel()
+    {
+        // "0" is the DXF default layer, the one new entities start on.
+        Layers.Add(new LayerDefinition("0", "#89B4FA"));
+        Entities.CollectionChanged += OnEntitiesChanged;
+    }
+
+    public ObservableCollection<CadEntity> Entities { get; } = new();
+    public ObservableCollection<LayerDefinition> Layers { get; } = new();
+    /// <summary>Selected entities; whoever changes it calls <see cref="RaiseInvalidate"/>.</summary>
+    public List<CadEntity> Selection { get; } = new();
+
+    /// <summary>Raised on every change the canvas must redraw for.</summary>
+    public int RenderVersion
+    {
+        get => _renderVersion;
+        set => SetProperty(ref _renderVersion, value);
+    }
+
+    /// <summary>Layer that new entities are drawn on.</summary>
+    public string ActiveLayerName
+    {
+        get => _activeLayerName;
+        set => SetProperty(ref _activeLayerName, value);
+    }
+
+    /// <summary>Sketch plane the 2D view draws on; <see cref="Guid.Empty"/> = world XY.</summary>
+    public Guid ActivePlaneId
+    {
+        get => _activePlaneId;
+        set { if (SetProperty(ref _activePlaneId, value)) Invalidate(); }
+    }
+
+    /// <summary>The drawing is a lathe profile (X across, Z along the spindle).</summary>
+    public bool IsLatheContext
+    {
+        get => _isLatheContext;
+        set { if (SetProperty(ref _isLatheContext, value)) Invalidate(); }
+    }
+
+    /// <summary>Lathe X values are shown as diameters.</summary>
+    public bool IsDiameterContext
+    {
+        get => _isDiameterContext;
+        set { if (SetProperty(ref _isDiameterContext, value)) Invalidate(); }
+    }
+
+    private void Invalidate() => RenderVersion++;
+
+    /// <summary>Asks the canvas to redraw (after a change made from outside, e.g. the 3D view).</summary>
+    public void RaiseInvalidate() => Invalidate();
+
+    /// <summary>
+    /// Entities leaving the list leave the selection too. Outside a bulk load every change
+    /// redraws; inside one, <see cref="EndLoadEntities"/> redraws once.
+    /// </summary>
+    private void OnEntitiesChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (e.Action == NotifyCollectionChangedAction.Reset)
+            Selection.RemoveAll(s => !Entities.Contains(s));
+        else if (e.OldItems != null)
+            foreach (CadEntity old in e.OldItems) Selection.Remove(old);
+        if (_loadDepth == 0) Invalidate();
+    }
+
+    /// <summary>Starts a bulk add: no redraw per entity until <see cref="EndLoadEntities"/>.</summary>
+    public void BeginLoadEntities() => _loadDepth++;
+
+    /// <summary>Ends a bulk add and redraws once.</summary>
+    public void EndLoadEntities()
+    {
+        if (_loadDepth > 0) _loadDepth--;
+        if (_loadDepth == 0) Invalidate();
+    }
+
+    public void ClearSelection()
+    {
+        foreach (var e in Selection) e.IsSelected = false;
+        Selection.Clear();
+    }
+
+    /// <summary>True when the layer is shown; an unknown layer counts as shown.</summary>
+    public bool IsLayerVisible(string name) => Layers.FirstOrDefault(l => l.Name == name)?.IsVisible ?? true;
+
+    public bool IsOnActivePlane(CadEntity e) => e.PlaneId == ActivePlaneId;
+
+    /// <summary>Adds the layer unless one of that name exists; returns the layer of that name.</summary>
+    public LayerDefinition AddLayer(string name, string color)
+    {
+        var layer = Layers.FirstOrDefault(l => l.Name == name);
+        if (layer == null) Layers.Add(layer = new LayerDefinition(name, color));
+        return layer;
+    }
+
+    /// <summary>
+    /// Takes over the layers of a project. <paramref name="resetClones"/> true (a project load):
+    /// the given layers replace the list (only the default "0" when the project has none). False
+    /// (an import into the open drawing): layers not yet present are added, the present ones keep
+    /// their settings.
+    /// </summary>
+    public void ApplyLayers(IEnumerable<LayerDefinition> layers, bool resetClones)
+    {
+        var list = layers.ToList();
+        if (resetClones)
+        {
+            Layers.Clear();
+            if (list.Count == 0) Layers.Add(new LayerDefinition("0", "#89B4FA"));
+        }
+        foreach (var l in list)
+            if (!Layers.Any(x => x.Name == l.Name)) Layers.Add(l);
+        Invalidate();
+    }
+
+    /// <summary>Makes the saved layer active again, or the first layer when it no longer exists.</summary>
+    public void RestoreActiveLayer(string? name) =>
+        ActiveLayerName = Layers.Any(l => l.Name == name) ? name! : Layers.FirstOrDefault()?.Name ?? "0";
+
+    // ------------------------------------------------------------------
+    // Undo
+    // ------------------------------------------------------------------
+
+    /// <summary>Saves the entities (full copies, identities kept) and the layers as one undo step.</summary>
+    public void PushUndo()
+    {
+        _undo.Add((Entities.Select(e => e.CloneWithBase()).ToList(), Layers.Select(CopyLayer).ToList(), ActiveLayerName));
+        if (_undo.Count > MaxUndo) _undo.RemoveAt(0);
+    }
+
+    /// <summary>Restores the last saved step; the selection is emptied. Nothing happens with no step saved.</summary>
+    public void Undo()
+    {
+        if (_undo.Count == 0) return;
+        var (entities, layers, active) = _undo[^1];
+        _undo.RemoveAt(_undo.Count - 1);
+        ClearSelection();
+        BeginLoadEntities();
+        Entities.Clear();
+        foreach (var e in entities)
+        {
+            e.IsSelected = false;
+            Entities.Add(e);
+        }
+        Layers.Clear();
+        foreach (var l in layers) Layers.Add(l);
+        ActiveLayerName = active;
+        EndLoadEntities();
+    }
+
+    private static LayerDefinition CopyLayer(LayerDefinition l) =>
+        new(l.Name, l.Color, l.IsDashed) { IsVisible = l.IsVisible, IsLocked = l.IsLocked };
+
+    // ------------------------------------------------------------------
+    // Part contours and transforms (nesting)
+    // ------------------------------------------------------------------
+
+    /// <summary>
+    /// An entity that can stand as a part by itself: a closed contour or an outline text. Single
+    /// line text only rides along inside a contour, and the sheet frames and labels of an earlier
+    /// nesting (layer "Nesting") are not parts.
+    /// </summary>
+    private static bool IsPartCandidate(CadEntity e) =>
+        e.Layer != "Nesting" && (e is CadText t ? t.IsOutlineFont : CadGeometryOps.IsClosed(e));
+
+    /// <summary>The closed contour of a part as a polygon, or null when it has none (text, images).</summary>
+    private static List<CadPoint>? PartFlat(CadEntity e)
+    {
+        if (e is CadText || !CadGeometryOps.IsClosed(e)) return null;
+        var pts = CadBoolean2D.Flatten(e);
+        return pts != null && pts.Count >= 3 ? pts : null;
+    }
+
+    /// <summary>
+    /// Mirrors the entity in place about the line through <paramref name="a"/> and
+    /// <paramref name="b"/>. Text and images keep reading the right way round: they move to the
+    /// mirrored place. An axis-aligned rectangle becomes the box around its mirrored corners
+    /// (exact for axes parallel to X or Y).
+    /// </summary>
+    public static void MirrorEntityAboutLine(CadEntity e, CadPoint a, CadPoint b)
+    {
+        double len = a.DistanceTo(b);
+        if (len < 1e-12) return;
+        double ux = (b.X - a.X) / len, uy = (b.Y - a.Y) / len;
+        double lineAng = Math.Atan2(uy, ux);
+        CadPoint M(CadPoint p)
+        {
+            double t = (p.X - a.X) * ux + (p.Y - a.Y) * uy;
+            return new CadPoint(2 * (a.X + t * ux) - p.X, 2 * (a.Y + t * uy) - p.Y);
+        }
+        switch (e)
+        {
+            case CadLine l: l.Start = M(l.Start); l.End = M(l.End); break;
+            case CadPolyline pl: for (int i = 0; i < pl.Points.Count; i++) pl.Points[i] = M(pl.Points[i]); break;
+            case CadCurve cv: for (int i = 0; i < cv.ControlPoints.Count; i++) cv.ControlPoints[i] = M(cv.ControlPoints[i]); break;
+            case CadCircle c: c.Center = M(c.Center); break;
+            case CadArc arc:
+                // A mirror turns the sweep round: the old end becomes the new start.
+                double s = arc.StartAngle;
+                arc.Center = M(arc.Center);
+                arc.StartAngle = 2 * lineAng - arc.EndAngle;
+                arc.EndAngle = 2 * lineAng - s;
+                break;
+            case CadEllipse el: el.Center = M(el.Center); el.Rotation = 2 * lineAng - el.Rotation; break;
+            case CadRectangle r: SetBox(r, r.GetSnapPoints().Select(M)); break;
+            case CadImage img:
+                // The mirrored second corner starts the same footprint turned half round.
+                img.Position = M(img.WorldCorners()[1]);
+                img.Rotation = 2 * lineAng - img.Rotation + Math.PI;
+                break;
+            case CadPointEntity pe: pe.Position = M(pe.Position); break;
+            default: MoveCentre(e, M); break;
+        }
+    }
+
+    /// <summary>
+    /// Turns the entity in place counter-clockwise about (<paramref name="cx"/>,
+    /// <paramref name="cy"/>) by <paramref name="angle"/> (radians when <paramref name="radians"/>,
+    /// else degrees). Text keeps its direction and moves with its centre; an axis-aligned rectangle
+    /// becomes the box around its turned corners (exact for multiples of 90°).
+    /// </summary>
+    public static void RotateEntityAroundPoint(CadEntity e, double cx, double cy, double angle, bool radians)
+    {
+        double ang = radians ? angle : angle * Math.PI / 180;
+        double c = Math.Cos(ang), s = Math.Sin(ang);
+        CadPoint R(CadPoint p)
+        {
+            double dx = p.X - cx, dy = p.Y - cy;
+            return new CadPoint(cx + dx * c - dy * s, cy + dx * s + dy * c);
+        }
+        switch (e)
+        {
+            case CadLine l: l.Start = R(l.Start); l.End = R(l.End); break;
+            case CadPolyline pl: for (int i = 0; i < pl.Points.Count; i++) pl.Points[i] = R(pl.Points[i]); break;
+            case CadCurve cv: for (int i = 0; i < cv.ControlPoints.Count; i++) cv.ControlPoints[i] = R(cv.ControlPoints[i]); break;
+            case CadCircle ci: ci.Center = R(ci.Center); break;
+            case CadArc arc: arc.Center = R(arc.Center); arc.StartAngle += ang; arc.EndAngle += ang; break;
+            case CadEllipse el: el.Center = R(el.Center); el.Rotation += ang; break;
+            case CadRectangle r: SetBox(r, r.GetSnapPoints().Select(R)); break;
+            case CadImage img: img.Position = R(img.Position); img.Rotation += ang; break;
+            case CadPointEntity pe: pe.Position = R(pe.Position); break;
+            default: MoveCentre(e, R); break;
+        }
+    }
+
+    /// <summary>Sets the rectangle to the box around <paramref name="corners"/>.</summary>
+    private static void SetBox(CadRectangle r, IEnumerable<CadPoint> corners)
+    {
+        var pts = corners.ToList();
+        r.Corner1 = new CadPoint(pts.Min(p => p.X), pts.Min(p => p.Y));
+        r.Corner2 = new CadPoint(pts.Max(p => p.X), pts.Max(p => p.Y));
+    }
+
+    /// <summary>Moves the entity so that its bounds centre goes where <paramref name="map"/> takes it.</summary>
+    private static void MoveCentre(CadEntity e, Func<CadPoint, CadPoint> map)
+    {
+        var b = e.GetBounds();
+        var c = new CadPoint((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2);
+        var to = map(c);
+        e.Move(to.X - c.X, to.Y - c.Y);
+    }
+}
