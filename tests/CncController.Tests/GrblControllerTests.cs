@@ -43,6 +43,9 @@ public class GrblControllerTests : IClassFixture<GrblSimFixture>
 
     private GrblController Connect(List<string>? lines = null)
     {
+        // The stand-in restarts (and sends its banner) when it sees the port opened after a close;
+        // the pause lets it see the previous test's close first.
+        Thread.Sleep(100);
         var grbl = new GrblController();
         if (lines != null) grbl.LineReceived += l => { lock (lines) lines.Add(l); };
         Assert.True(grbl.Connect(_sim.Port, 115200));

@@ -16,6 +16,10 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(ConfigRoot);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigRoot);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(ConfigRoot, recursive: true); } catch { }
+        };
     }
 
     /// <summary>The program's settings folder under the temporary root.</summary>
