@@ -226,7 +226,7 @@ namespace CncController.Motion
             // 2. Visszalépés a backoff távolságig.
             Thread.Sleep(100);
             StatusChanged?.Invoke($"{axis}: visszalépés...");
-            if (!MoveUntilSwitchOrDistance(axis, awaySign, _config.HomeSlowRate, _config.HomeBackoff, mask, targetStateHasBackoff: false, ref posX, ref posY, ref posZ, ct))
+            if (!MoveUntilSwitchOrDistance(axis, awaySign, _config.HomeSlowRate, _config.HomeBackoff, mask, targetState: false, ref posX, ref posY, ref posZ, ct))
             {
                 return AxisHomeResult.Aborted;
             }
@@ -244,7 +244,7 @@ namespace CncController.Motion
             StatusChanged?.Invoke($"{axis}: home él keresése...");
             // This moves away until the switch reads inactive. The position where it releases is
             // the home edge that the caller then sets to zero.
-            if (!MoveUntilSwitchOrDistance(axis, awaySign, _config.HomeSlowRate, _config.HomeBackoff * 2.0, mask, targetStateHasBackoff: false, ref posX, ref posY, ref posZ, ct))
+            if (!MoveUntilSwitchOrDistance(axis, awaySign, _config.HomeSlowRate, _config.HomeBackoff * 2.0, mask, targetState: false, ref posX, ref posY, ref posZ, ct))
             {
                 return AxisHomeResult.Aborted;
             }

@@ -792,7 +792,7 @@ namespace CncController.ViewModels
                 AvailablePorts.Add(port);
         }
 
-        public string DetectStb4100Command { get; private set; } = null!;
+        public ICommand DetectStb4100Command { get; private set; } = null!;
 
         private string _stb4100Status = Loc.Get("Cs_KattintsonAKartyaKereseseGombra");
 
