@@ -614,6 +614,12 @@ public sealed class Stb4100Controller : ICncHardware
             _v = _v < limit ? Math.Min(_v + accel * dt, limit) : hold ? Math.Max(_v - accel * dt, 0.0) : limit;
             // A move never stalls short of its end: it creeps at one accel step when braking reaches 0.
             if (!hold && _v <= 0) _v = Math.Min(accel * dt, Math.Max(cruise, 1e-6));
+            if (_v <= 0)
+            {
+                // Paused and stopped: no frame until ResumeRun.
+                WaitFrame(frameMs);
+                continue;
+            }
             s = len > 0 ? Math.Min(len, s + _v * dt) : len;
             double f = len > 0 ? s / len : 1.0;
 
@@ -632,11 +638,8 @@ public sealed class Stb4100Controller : ICncHardware
                 if (_pos[i] + d[i] != endSteps[i]) atEnd = false;
             }
             d[3] = 0;
-            if (!(hold && _v <= 0))
-            {
-                SendFrame(d);
-                stats?.Add(d);
-            }
+            SendFrame(d);
+            stats?.Add(d);
             if (atEnd) return true;
             WaitFrame(frameMs);
         }
