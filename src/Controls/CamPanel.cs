@@ -13,6 +13,7 @@ using System.Windows.Media;
 using CncController.Models.Cad;
 using CncController.Models.Cam;
 using CncController.ViewModels;
+using Localization = CncController.Localization;
 
 public partial class CamPanel
 {
@@ -110,7 +111,7 @@ public partial class CamPanel
                 // Téglalap a teljes bbox + margó — minden művelet ugyanazt a keretet kapja.
                 var fr = new CadRectangle(
                         new CadPoint(bounds.X - frameMargin, bounds.Y - frameMargin),
-                        new CadPoint(bounds.Width + frameMargin, bounds.Height + frameMargin))
+                        new CadPoint(bounds.Right + frameMargin, bounds.Bottom + frameMargin))
                     { Layer = entities[0].Layer, Depth = requiredDepth };
                 geo.Add(fr);
             }

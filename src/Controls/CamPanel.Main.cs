@@ -1,0 +1,170 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using CncController.Localization;
+using CncController.Models.Cad;
+using CncController.Models.Cam;
+using CncController.ViewModels;
+
+namespace CncController.Controls;
+
+/// <summary>
+/// Mill CAM panel: tool and cutting parameters, operation list, loaded STL tools and the
+/// slices-to-CAM step. The host sets the 2D drawing's <see cref="CadViewModel"/> as the
+/// panel's DataContext; operations take their geometry from its selection.
+/// </summary>
+public partial class CamPanel
+{
+    private readonly MillProject _project = new();
+    private StlModel? _currentStl;
+
+    // Last slicing result: one entry per Z level (the level's mid-height and its contours), the
+    // XY bounds of all contours (a WPF Rect, so Bottom is the largest Y), the layer step and the
+    // top of the slice stack.
+    private List<(double z, List<CadEntity> entities)>? _lastSliceLayers;
+    private Rect _lastSliceBounds;
+    private double _lastSliceStep;
+    private double _lastSliceTopZ;
+
+    public CamPanel()
+    {
+        InitializeComponent();
+        OpList.ItemsSource = _project.Operations;
+    }
+
+    private void AddOperation_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CadViewModel cadVm) return;
+        var geo = cadVm.Selection.ToList();
+        if (geo.Count == 0)
+        {
+            MessageBox.Show(Loc.Get("Ui_JeloljKiElemeketA"), "CAM", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var op = BuildOperationFromUI(geo);
+        _project.Add(op);
+        OpList.SelectedItem = op;
+    }
+
+    /// <summary>
+    /// Rebuilds the selected operation from the panel's values. The CAD selection becomes its
+    /// geometry when there is one, otherwise it keeps its own; the name stays when the type does.
+    /// </summary>
+    private void UpdateOperation_Click(object sender, RoutedEventArgs e)
+    {
+        if (OpList.SelectedItem is not CamOperation old) return;
+        var sel = (DataContext as CadViewModel)?.Selection;
+        var op = BuildOperationFromUI(sel is { Count: > 0 } ? sel.ToList() : old.Geometry);
+        if (op.GetType() == old.GetType()) op.Name = old.Name;
+        _project.Operations[_project.Operations.IndexOf(old)] = op;
+        OpList.SelectedItem = op;
+    }
+
+    private void OpenParams_Click(object sender, RoutedEventArgs e) =>
+        CamParamsDialog.Show(this, ParamsSlot, ParamsHost, Loc.Get("Ui_Muvelet"), AddFromDialog, UpdateFromDialog, OpType);
+
+    private void LoadStl_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog { Title = Loc.Get("Ui_STLBetoltes"), Filter = "STL (*.stl)|*.stl" };
+        if (dlg.ShowDialog() != true) return;
+        try { PublishStl(StlLoader.Load(dlg.FileName)); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, Loc.Get("Ui_STLBetoltes"), MessageBoxButton.OK, MessageBoxImage.Error); }
+    }
+
+    private void StlStats_Click(object sender, RoutedEventArgs e) => ShowStlStats();
+    private void WallThickness_Click(object sender, RoutedEventArgs e) => ShowWallThickness();
+    private void ExportStl_Click(object sender, RoutedEventArgs e) => ExportStl();
+    private void SliceCam_Click(object sender, RoutedEventArgs e) => CreateCamFromSlices(null, false, 0);
+
+    /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove).</summary>
+    private CamOperation BuildOperationFromUI(List<CadEntity> geometry)
+    {
+        var tool = BuildToolFromUI();
+        CamOperation op = OpType.SelectedIndex switch
+        {
+            1 => new PocketOperation { StepOverPercent = ParseStepOverPercent(StepOverPct, StepOverPctUnit, tool.Diameter, 50) },
+            2 => new DrillOperation(),
+            3 => new TextEngravingOperation(),
+            4 => new GrooveOperation(),
+            _ => new ProfileOperation()
+        };
+        op.Name = op.TypeName;
+        op.Tool = tool;
+        op.TotalDepth = Parse(TotalDepth.Text, 3);
+        op.SafeHeight = Parse(SafeHeight.Text, 5);
+        op.Geometry = geometry;
+        op.SnapshotGeometry();
+        return op;
+    }
+
+    private ToolDefinition BuildToolFromUI() => new()
+    {
+        Diameter = Parse(ToolDiameter.Text, 6),
+        SpindleSpeed = Parse(SpindleSpeed.Text, 12000),
+        FeedRate = Parse(FeedRate.Text, 600),
+        PlungeRate = Parse(PlungeRate.Text, 200),
+        DepthPerPass = Parse(DepthPerPass.Text, 2)
+    };
+
+    /// <summary>Number from a text box; "2,5" and "2.5" both read as 2.5, anything else gives the fallback.</summary>
+    private static double Parse(string text, double fallback) =>
+        double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : fallback;
+
+    /// <summary>
+    /// Step-over as a percentage of the tool diameter. The unit box's second item is "mm": then
+    /// the value is converted, e.g. 3 mm with a 6 mm tool gives 50 %.
+    /// </summary>
+    private static double ParseStepOverPercent(TextBox value, ComboBox unit, double toolDiameter, double fallback)
+    {
+        double v = Parse(value.Text, double.NaN);
+        if (double.IsNaN(v) || v <= 0) return fallback;
+        return unit.SelectedIndex == 1 && toolDiameter > 0 ? v / toolDiameter * 100.0 : v;
+    }
+
+    /// <summary>Makes the model the panel's current STL and shows its summary.</summary>
+    private void PublishStl(StlModel stl)
+    {
+        _currentStl = stl;
+        StlInfo.Text = $"{stl.Name}: {stl.Triangles.Count} {Loc.Get("Ui_MeshHaromszog")}, " +
+                       $"{stl.Max.X - stl.Min.X:F1} × {stl.Max.Y - stl.Min.Y:F1} × {stl.Max.Z - stl.Min.Z:F1} mm";
+    }
+
+    private bool RequireStl()
+    {
+        if (_currentStl != null) return true;
+        MessageBox.Show(Loc.Get("Ui_NincsBetoltottSTL"), "STL", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return false;
+    }
+
+    /// <summary>
+    /// Reads the slice cache back from the drawing: every layer whose name holds "Z=&lt;number&gt;"
+    /// (one CAD layer per Z level) is a slice at that height, with its visible entities. The step
+    /// is the smallest gap between levels (twice the height for a single level), and the stack's
+    /// top is half a step above the highest level.
+    /// </summary>
+    private void RebuildSliceCacheFromLayers(CadViewModel cadVm)
+    {
+        var layers = new List<(double z, List<CadEntity> entities)>();
+        foreach (var g in cadVm.Entities.Where(e => e.IsVisible).GroupBy(e => e.Layer))
+        {
+            var m = Regex.Match(g.Key, @"Z\s*=\s*(-?\d+(?:[.,]\d+)?)");
+            if (!m.Success) continue;
+            layers.Add((Parse(m.Groups[1].Value, 0), g.ToList()));
+        }
+        _lastSliceLayers = layers;
+        if (layers.Count == 0) return;
+
+        var zs = layers.Select(l => l.z).Distinct().OrderBy(z => z).ToList();
+        _lastSliceStep = zs.Count > 1 ? zs.Zip(zs.Skip(1), (a, b) => b - a).Min() : Math.Abs(zs[0]) * 2;
+        _lastSliceTopZ = zs[^1] + _lastSliceStep * 0.5;
+
+        var bounds = Rect.Empty;
+        foreach (var e in layers.SelectMany(l => l.entities))
+        {
+            var (x0, y0, x1, y1) = e.GetBounds();
+            bounds.Union(new Rect(new Point(x0, y0), new Point(x1, y1)));
+        }
+        _lastSliceBounds = bounds;
+    }
+}
