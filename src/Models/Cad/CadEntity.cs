@@ -12,7 +12,7 @@ public abstract class CadEntity
     /// <summary>Running number, unique in the process; constraints refer to entities by it.</summary>
     public int Id { get; private set; } = Interlocked.Increment(ref _nextId);
     /// <summary>Stable identity kept across clones made by <see cref="CloneWithBase"/>.</summary>
-    public Guid PersistentId { get; private set; } = Guid.NewGuid();
+    public Guid PersistentId { get; internal set; } = Guid.NewGuid();
 
     /// <summary>Layer name; "0" is the DXF default layer.</summary>
     public string Layer { get; set; } = "0";

@@ -1,0 +1,59 @@
+using CncController.Models;
+using CncController.Models.Cad;
+using CncController.Models.Cam;
+using CncController.ViewModels;
+using Xunit;
+
+namespace CncController.Tests;
+
+public class CncProjectTests
+{
+    /// <summary>Project save → load: every entity kind comes back with its geometry and identity,
+    /// so a saved pocket finds its outline and island again and is not stale.</summary>
+    [Fact]
+    public void SaveLoad_RoundTripsDrawingLayersAndOperations()
+    {
+        var outline = new CadPolyline([new(0, 0), new(40.1, 0), new(40.1, 30), new(0, 30)], isClosed: true) { Layer = "Kontúr", Depth = 3 };
+        var island = new CadCircle(new CadPoint(20, 15), 4.2) { GroupId = Guid.NewGuid() };
+        var drawing = new List<CadEntity>
+        {
+            outline, island,
+            new CadLine(new(1, 2), new(3, 4)), new CadArc(new(5, 5), 2, 0.1, 2.5), new CadRectangle(new(0, 0), new(2, 1)),
+            new CadEllipse(new(1, 1), 3, 2, 0.5), new CadCurve([new(0, 0), new(1, 2), new(3, 1)]) { Subdivisions = 12 },
+            new CadPointEntity(new(7, 8)), new CadText(new(0, 50), "ÁB 12", 5) { IsOutlineFont = true, IsReversed = true },
+            new CadImage(new(-5, -5), 20, 10, 0.3) { IsVisible = false },
+        };
+        var pocket = new PocketOperation { Name = "Zseb", Geometry = [outline], Islands = [island] };
+        pocket.SnapshotGeometry();
+        var layers = new[] { new LayerDefinition("0", "#89B4FA"), new LayerDefinition("Kontúr", "#FAB387", isDashed: true) { IsLocked = true } };
+
+        var proj = CncProject.FromState(drawing, "G0 X0\nM30", false, true, layers, "Kontúr");
+        proj.MillOperations = [MillOpDto.FromOp(pocket)];
+        proj.PostProcessorName = "Mach3";
+        string path = Path.Combine(Path.GetTempPath(), $"cncproj-{Guid.NewGuid():N}.dcncdp");
+        try
+        {
+            proj.Save(path);
+            var back = CncProject.Load(path);
+
+            Assert.Equal("G0 X0\nM30", back.GcodeText);
+            Assert.True(back.IsDiameterMode);
+            Assert.Equal(("Kontúr", "Mach3"), (back.ActiveLayer, back.PostProcessorName));
+            var l = back.Layers.Select(d => d.ToLayer()).Last();
+            Assert.Equal(("Kontúr", "#FAB387", true, true), (l.Name, l.Color, l.IsDashed, l.IsLocked));
+
+            var ents = back.ToEntities();
+            Assert.Equal(drawing.Select(e => (e.GetType(), e.PersistentId, e.Layer, e.IsVisible, e.GroupId, e.Depth, e.IsReversed, e.GetBounds())),
+                         ents.Select(e => (e.GetType(), e.PersistentId, e.Layer, e.IsVisible, e.GroupId, e.Depth, e.IsReversed, e.GetBounds())));
+            Assert.True(((CadPolyline)ents[0]).IsClosed);
+            Assert.Equal(("ÁB 12", true), (((CadText)ents[8]).Text, ((CadText)ents[8]).IsOutlineFont));
+            Assert.Equal(12, ((CadCurve)ents[6]).Subdivisions);
+
+            var op = (PocketOperation)back.MillOperations.Single().ToOp(ents)!;
+            Assert.False(op.IsStale);
+            Assert.Same(ents[0], op.Geometry.Single());
+            Assert.Same(ents[1], op.Islands.Single());
+        }
+        finally { File.Delete(path); }
+    }
+}
