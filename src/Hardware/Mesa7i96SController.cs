@@ -411,7 +411,8 @@ public sealed class Mesa7i96SController : ICncHardware
             double duty = on && cfg.MesaSpindleMaxRpm > 0 ? rpm / cfg.MesaSpindleMaxRpm : 0;
             // 12-bit PWM: carrier = clock · rate / 2^16 / 2^12
             uint rate = (uint)Math.Clamp(cfg.MesaSpindlePwmHz * 65536.0 * 4096.0 / _clockHz, 1, 65535);
-            ok = Write32(Reg(TagPwm, 2), rate) && Write32(Reg(TagPwm, 1), 2u)
+            // mode 3: 12-bit width
+            ok = Write32(Reg(TagPwm, 2), rate) && Write32(Reg(TagPwm, 1), 3u)
                  && Write32(Reg(TagPwm, 0), (uint)Math.Round(duty * 4095) << 16) && Write32(Reg(TagPwm, 4), 1u);
         }
         else if (mode.Equals("StepDir", StringComparison.OrdinalIgnoreCase))
@@ -541,7 +542,9 @@ public sealed class Mesa7i96SController : ICncHardware
                     else if (a.Mode == Mode.Move)
                     {
                         double rem = a.MoveTarget - pos[i];
-                        if (Math.Abs(rem) < 0.5)
+                        // Done only once slow, so that the step the card makes before the zero
+                        // rate arrives stays well under half a step.
+                        if (Math.Abs(rem) < 0.5 && Math.Abs(a.Vel) <= 200)
                         {
                             a.Mode = Mode.Idle; a.Vel = 0;
                             if (a.Done != null) (done ??= new()).Add((a.Done, pos[i]));
@@ -551,7 +554,7 @@ public sealed class Mesa7i96SController : ICncHardware
                         {
                             double v = Math.Min(a.MoveSpeed, Math.Abs(a.Vel) + a.Accel * dt);
                             v = Math.Min(v, Math.Sqrt(2 * a.Accel * Math.Abs(rem)));
-                            v = Math.Min(v, Math.Abs(rem) / dt);
+                            v = Math.Min(v, 0.5 * Math.Abs(rem) / dt);
                             a.Vel = Math.Sign(rem) * v;
                         }
                     }
@@ -682,7 +685,11 @@ public sealed class Mesa7i96SController : ICncHardware
         double? Search(double vel, bool until)
         {
             double start = Steps(axis);
-            lock (_motion) { var a = _axes[axis]; a.Mode = Mode.Jog; a.TargetVel = vel; a.Accel = accel; }
+            lock (_motion)
+            {
+                var a = _axes[axis];
+                a.Mode = Mode.Jog; a.TargetVel = vel; a.Accel = accel > 0 ? accel : double.PositiveInfinity;
+            }
             try
             {
                 while (!Cancelled())
@@ -824,11 +831,13 @@ public sealed class Mesa7i96SController : ICncHardware
             if (r.S < len) vel = d.Select(c => c / len * r.V).ToArray();
             else r.PrevMm = new[] { seg.X, seg.Y, seg.Z };
         }
-        // Path velocity fed forward, plus the following error closed in ~5 ms.
+        // Path velocity fed forward, plus the following error closed in ~5 ms (at most half of it
+        // per cycle, so that slow cycles don't overshoot).
+        double gain = Math.Min(200.0, 0.5 / dt);
         for (int i = 0; i < 3; i++)
         {
             double target = r.StartSteps[i] + (cmd[i] - r.StartMm[i]) * r.Spm[i];
-            rates[i] = vel[i] * r.Spm[i] + (target - pos[i]) * 200.0;
+            rates[i] = vel[i] * r.Spm[i] + (target - pos[i]) * gain;
         }
         if (r.Clock.ElapsedMilliseconds - r.LastReport >= 50)
         {
