@@ -29,7 +29,6 @@ public sealed class Mesa7i96SController : ICncHardware
 
     private Socket? _sock;
     private readonly object _io = new();
-    private string _ip = "";
 
     // IDROM layout, read on Connect
     private double _clockHz = 100e6;
@@ -220,7 +219,6 @@ public sealed class Mesa7i96SController : ICncHardware
             return false;
         }
         _sock = s;
-        _ip = ip;
         _boardName = name;
         _accValid = false;
         _lastEnc = null;
