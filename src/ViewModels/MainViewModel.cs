@@ -911,7 +911,7 @@ namespace CncController.ViewModels
         // Re-entrancy guard for parsing.
         private bool _isParsing;
 
-        private List<(int, int)> _wcsChangePoints = new();
+        private List<(int Line, int Code)> _wcsChangePoints = new();
 
         // Bounded queue so fast-clicked toolpath buttons can't hang the UI on a
         // slow MDI path — the oldest unissued command is dropped to make room.
