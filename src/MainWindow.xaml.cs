@@ -1,0 +1,154 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using CncController.Models;
+using CncController.Models.Cam;
+using CncController.ViewModels;
+
+namespace CncController;
+
+/// <summary>
+/// Main window: hosts <see cref="MainViewModel"/> and sets its hooks — the CAM panels' operations
+/// and the 3D feature model for the project file, the CAM thumbnail, keyboard jog and E-stop
+/// release, the last session loaded on open and saved on close.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly MainViewModel _vm = new();
+    /// <summary>Lathe operations of the loaded project (no lathe CAM panel here), saved back with it.</summary>
+    private readonly LatheProject _latheOps = new();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        DataContext = _vm;
+        MillCam.DataContext = _vm.Cad;
+
+        _vm.ExportMillOps = MillCam.ExportOps;
+        _vm.ImportMillOps = ops => MillCam.ImportOps(ops, _vm.Cad.Entities, merge: false);
+        _vm.ImportMillOpsMerge = ops => MillCam.ImportOps(ops, _vm.Cad.Entities, merge: true);
+        _vm.ExportLatheOps = () => _latheOps.Operations.Select(LatheOpDto.FromOp).ToList();
+        _vm.ImportLatheOps = ops => { _latheOps.Clear(); AddLatheOps(ops); };
+        _vm.ImportLatheOpsMerge = AddLatheOps;
+        _vm.ExportFeatures3D = p => _vm.Cad3D.ExportTo(p);
+        _vm.ImportFeatures3D = (p, dir) => _vm.Cad3D.ImportFrom(p, dir);
+        _vm.CaptureCamThumbnail = CaptureCamThumbnail;
+        // Generated rotary G-code goes into the editor, not to disk.
+        RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
+
+        Loaded += (_, _) => _vm.LoadAutoSession();
+        Closing += (_, _) => _vm.SaveAutoSession();
+        Closed += (_, _) => _vm.Dispose();
+        // A key released outside the window never arrives: the jog stops when focus leaves.
+        Deactivated += (_, _) => { if (_vm.IsJogging) _vm.OnJogKeyUp(0, 0, 0); };
+        PreviewKeyDown += Window_PreviewKeyDown;
+        PreviewKeyUp += Window_PreviewKeyUp;
+    }
+
+    private void AddLatheOps(List<LatheOpDto> ops)
+    {
+        foreach (var d in ops)
+            if (d.ToOp() is { } op) _latheOps.Add(op);
+    }
+
+    /// <summary>The CAM panel as PNG; empty when it has not been laid out (its tab never shown).</summary>
+    private byte[] CaptureCamThumbnail()
+    {
+        if (MillCam.ActualWidth < 1 || MillCam.ActualHeight < 1) return Array.Empty<byte>();
+        var bmp = new RenderTargetBitmap((int)MillCam.ActualWidth, (int)MillCam.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+        bmp.Render(MillCam);
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
+        using var ms = new MemoryStream();
+        enc.Save(ms);
+        return ms.ToArray();
+    }
+
+    // ── Billentyűzet: jog és E-stop feloldás ───────────────────────────────
+
+    /// <summary>
+    /// Jog direction of a key: arrows move X/Y (lathe: Z left/right, X in/out), PgUp/PgDn Z,
+    /// comma/period the A axis. False for other keys.
+    /// </summary>
+    private bool JogKey(Key key, out int x, out int y, out int z, out int a)
+    {
+        x = y = z = a = 0;
+        bool lathe = _vm.IsLatheMode;
+        switch (key)
+        {
+            case Key.Left: if (lathe) z = -1; else x = -1; break;
+            case Key.Right: if (lathe) z = 1; else x = 1; break;
+            case Key.Up: if (lathe) x = -1; else y = 1; break;
+            case Key.Down: if (lathe) x = 1; else y = -1; break;
+            case Key.PageUp when !lathe: z = 1; break;
+            case Key.PageDown when !lathe: z = -1; break;
+            case Key.OemComma when _vm.AAxisVisible: a = -1; break;
+            case Key.OemPeriod when _vm.AAxisVisible: a = 1; break;
+            default: return false;
+        }
+        return true;
+    }
+
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Esc only releases the E-stop; it is engaged with the button.
+        if (e.Key == Key.Escape)
+        {
+            _vm.ReleaseEStopFromKeyboard();
+            e.Handled = true;
+            return;
+        }
+        // Typing (MDI, G-code, DRO, CAM fields) is not jogging.
+        if (Keyboard.FocusedElement is TextBox) return;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (!JogKey(key, out int x, out int y, out int z, out int a)) return;
+        var mods = Keyboard.Modifiers;
+        var mode = (mods & ModifierKeys.Control) != 0 ? JogMode.Step
+                 : (mods & ModifierKeys.Shift) != 0 ? JogMode.Rapid : JogMode.Continuous;
+        e.Handled = true;
+        // One step per press, not per auto-repeat.
+        if (mode == JogMode.Step && e.IsRepeat) return;
+        if (a != 0) _vm.OnJogAKeyDown(a, mode);
+        else _vm.OnJogKeyDown(x, y, z, mode);
+    }
+
+    private void Window_PreviewKeyUp(object sender, KeyEventArgs e)
+    {
+        // Only a running jog is stopped (an arrow released in a text box must not stop a run).
+        if (!_vm.IsJogging) return;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (!JogKey(key, out int x, out int y, out int z, out int a)) return;
+        if (a != 0) _vm.OnJogAKeyUp();
+        else _vm.OnJogKeyUp(x, y, z);
+    }
+
+    // ── MDI és DRO mezők ──────────────────────────────────────────────────
+
+    private void Mdi_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        switch (e.Key)
+        {
+            case Key.Enter: _vm.ExecuteMdi(); break;
+            case Key.Up: _vm.MdiHistoryNavigate(-1); break;
+            case Key.Down: _vm.MdiHistoryNavigate(1); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>Enter writes the typed DRO value (the binding pushes it on focus loss otherwise).</summary>
+    private void Dro_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter) return;
+        ((TextBox)sender).GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        Keyboard.ClearFocus();
+    }
+
+    /// <summary>While a DRO field is edited the position polling leaves its text alone.</summary>
+    private void Dro_GotFocus(object sender, KeyboardFocusChangedEventArgs e) => _vm.DroEditing = true;
+
+    private void Dro_LostFocus(object sender, KeyboardFocusChangedEventArgs e) => _vm.DroEditing = false;
+}
