@@ -33,7 +33,7 @@ public sealed partial class Cad3DViewModel : BaseViewModel
     private bool _refreshing;
     private bool _sculptMode;
     private StlModel? _sculptSource;
-    private SculptBrush? _brush;
+    private SculptBrush _brush;
     private Point3D? _lastStroke;
     private DateTime _lastReliefPublish;
     private bool _thrLeft;
@@ -77,7 +77,7 @@ public sealed partial class Cad3DViewModel : BaseViewModel
     }
 
     /// <summary>Használható-e egyáltalán valamilyen felület-pick (egy módosítő van kiválasztva)?</summary>
-    public bool CanPick => Selected is { Type: FeatureType.EdgeFlange
+    public bool CanPick => Selected is { Node.Type: FeatureType.EdgeFlange
         or FeatureType.Fillet
         or FeatureType.Chamfer
         or FeatureType.Shell
@@ -109,7 +109,7 @@ public sealed partial class Cad3DViewModel : BaseViewModel
     /// <summary>Csak fillet-felső mód módosításra lehet rákapcsolni (értéke él-indexekkel
     /// él + pickelhet a vezérlő-pontok pickelhetők).</summary>
     public bool CanProfilePick
-        => Selected is { Type: FeatureType.Fillet } && Selected.Node.Indices.Count > 0;
+        => Selected is { Node.Type: FeatureType.Fillet } && Selected.Node.Indices.Count > 0;
 
     /// <summary>A megfelelő pick-mód a kijelölt feature + aktív felület-pick alapján.</summary>
     public Brep3DPickMode CurrentPickMode => PlanePickActive || MeasureActive

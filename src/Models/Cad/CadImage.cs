@@ -11,6 +11,12 @@ public sealed class CadImage : CadEntity
     public double Width { get; set; }
     public double Height { get; set; }
     public double Rotation { get; set; }
+    /// <summary>The picture as encoded image file bytes (PNG, JPEG …); null until loaded.</summary>
+    public byte[]? Bitmap { get; set; }
+    /// <summary>0 = invisible … 1 = opaque.</summary>
+    public double Opacity { get; set; } = 1;
+    /// <summary>Locked against picking and moving; the views draw it fainter.</summary>
+    public bool IsLocked { get; set; }
 
     public CadImage(CadPoint position, double width, double height, double rotation = 0)
     { Position = position; Width = width; Height = height; Rotation = rotation; }
@@ -36,7 +42,8 @@ public sealed class CadImage : CadEntity
 
     public override void Move(double dx, double dy) => Position = new CadPoint(Position.X + dx, Position.Y + dy);
 
-    public override CadEntity Clone() => new CadImage(Position, Width, Height, Rotation);
+    public override CadEntity Clone() =>
+        new CadImage(Position, Width, Height, Rotation) { Bitmap = Bitmap, Opacity = Opacity, IsLocked = IsLocked };
 
     public override IEnumerable<CadPoint> GetSnapPoints() => WorldCorners();
 

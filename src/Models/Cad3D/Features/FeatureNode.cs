@@ -27,6 +27,18 @@ public sealed class FeatureNode
     /// <summary>Ids of the 2D entities the feature was made from.</summary>
     public List<Guid> SourceIds { get; set; } = new();
 
+    /// <summary>Ids of the nodes whose solids this feature works on (cut target, modified body).</summary>
+    public List<Guid> Inputs { get; set; } = new();
+
+    /// <summary>Sketch loops (flat u,v pairs in <see cref="Plane"/>); the first is the outline, the rest holes.</summary>
+    public List<double[]> Polylines { get; set; } = new();
+
+    /// <summary>Sketch plane frame of <see cref="Polylines"/> (see SketchPlane.Frame); null = world XY.</summary>
+    public double[]? Plane { get; private set; }
+
+    /// <summary>Stores a copy of the sketch plane frame.</summary>
+    public void SetPlane(double[]? frame) => Plane = (double[]?)frame?.Clone();
+
     public bool IsSuppressed { get; set; }
 
     /// <summary>Kernel error of the last build; null when the feature built.</summary>
