@@ -15,7 +15,7 @@ public sealed class SketchPlaneItem : BaseViewModel
 
     public SketchPlane Plane { get; }
 
-    /// <summary>World XY, XZ or YZ: cannot be renamed or deleted.</summary>
+    /// <summary>World XY, XZ or YZ: cannot be deleted.</summary>
     public bool IsBuiltIn => Plane.IsBuiltIn;
 
     public string Name
@@ -23,7 +23,7 @@ public sealed class SketchPlaneItem : BaseViewModel
         get => Plane.Name;
         set
         {
-            if (IsBuiltIn || string.IsNullOrWhiteSpace(value) || Plane.Name == value) return;
+            if (string.IsNullOrWhiteSpace(value) || Plane.Name == value) return;
             Plane.Name = value;
             OnPropertyChanged();
         }
