@@ -44,6 +44,7 @@ public partial class MainWindow : Window
         Closed += (_, _) => _vm.Dispose();
         // A key released outside the window never arrives: the jog stops when focus leaves.
         Deactivated += (_, _) => { if (_vm.IsJogging) _vm.OnJogKeyUp(0, 0, 0); };
+        Views.HelpHotkey.Attach(this);
         PreviewKeyDown += Window_PreviewKeyDown;
         PreviewKeyUp += Window_PreviewKeyUp;
     }

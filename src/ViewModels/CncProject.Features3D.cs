@@ -1,3 +1,6 @@
+using CncController.Models.Cad3D;
+using CncController.Models.Cad3D.Features;
+
 namespace CncController.ViewModels;
 
 /// <summary>The 3D feature model part of the project (written and read by Cad3DViewModel).</summary>
