@@ -6,7 +6,7 @@ using CncController.Models.Cad;
 namespace CncController.ViewModels;
 
 /// <summary>
-/// The project document (.dcncdp, formerly .cncproj; also the auto-saved last session): the 2D
+/// The project document (.dcncdp or .cncproj; also the auto-saved last session): the 2D
 /// drawing with its layers, the G-code text, the machine mode, the CAM operations of the mode,
 /// the active post-processor, a CAM view thumbnail and the 3D feature model. Stored as JSON.
 /// </summary>
