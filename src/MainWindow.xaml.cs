@@ -126,6 +126,12 @@ public partial class MainWindow : Window
         else _vm.OnJogKeyUp(x, y, z);
     }
 
+    /// <summary>Lathe C jog buttons: the spindle turns (direction in Tag) while the button is held.</summary>
+    private void JogC_Down(object sender, MouseButtonEventArgs e) =>
+        _vm.OnJogCDown(int.Parse((string)((Button)sender).Tag));
+
+    private void JogC_Up(object sender, RoutedEventArgs e) => _vm.OnJogCUp();
+
     // ── MDI és DRO mezők ──────────────────────────────────────────────────
 
     private void Mdi_PreviewKeyDown(object sender, KeyEventArgs e)
