@@ -162,6 +162,20 @@ public class LptStepGeneratorTests
         Assert.False(cfg.HomingActive);
     }
 
+    /// <summary>The E-stop / limit input rule PollInputs rests on: the simulated status register
+    /// reads every pin low (S7 corrected for its hardware inversion), InvertEStop makes a low input
+    /// active, and no pin mapped (-1) never reads active.</summary>
+    [Fact]
+    public void InputPinsReadLowWithS7CorrectedAndInvertFlipsThem()
+    {
+        var port = new LptPort(new PinConfig());
+        Assert.True(port.IsSimulated);
+        Assert.False(port.ReadInputPin(3, invert: false));
+        Assert.False(port.ReadInputPin(7, invert: false));
+        Assert.True(port.ReadInputPin(7, invert: true));
+        Assert.False(port.ReadInputPin(-1, invert: true));
+    }
+
     [Fact]
     public void SpindlePwmDutyFollowsRpmWithinRange()
     {
