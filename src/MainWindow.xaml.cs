@@ -36,7 +36,8 @@ public partial class MainWindow : Window
         _vm.ExportFeatures3D = p => _vm.Cad3D.ExportTo(p);
         _vm.ImportFeatures3D = (p, dir) => _vm.Cad3D.ImportFrom(p, dir);
         _vm.CaptureCamThumbnail = CaptureCamThumbnail;
-        // Generated rotary G-code goes into the editor, not to disk.
+        // Generated mill and rotary G-code goes into the editor, not to disk.
+        MillCam.GCodeGenerated += code => _vm.GcodeText = code;
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
 
         Loaded += (_, _) => _vm.LoadAutoSession();
@@ -54,6 +55,9 @@ public partial class MainWindow : Window
         foreach (var d in ops)
             if (d.ToOp() is { } op) _latheOps.Add(op);
     }
+
+    /// <summary>G-code of the project's enabled lathe operations into the editor (not to disk).</summary>
+    private void LatheGCode_Click(object sender, RoutedEventArgs e) => _vm.GcodeText = _latheOps.GenerateGCode(_vm.IsDiameterMode);
 
     /// <summary>The CAM panel as PNG; empty when it has not been laid out (its tab never shown).</summary>
     private byte[] CaptureCamThumbnail()

@@ -75,7 +75,54 @@ public partial class CamPanel
     private void StlStats_Click(object sender, RoutedEventArgs e) => ShowStlStats();
     private void WallThickness_Click(object sender, RoutedEventArgs e) => ShowWallThickness();
     private void ExportStl_Click(object sender, RoutedEventArgs e) => ExportStl();
-    private void SliceCam_Click(object sender, RoutedEventArgs e) => CreateCamFromSlices(null, false, 0);
+    /// <summary>Slices are read from the drawing's "Z=" layers as they are now (another project may be loaded since).</summary>
+    private void SliceCam_Click(object sender, RoutedEventArgs e)
+    {
+        _lastSliceLayers = null;
+        CreateCamFromSlices(null, false, 0);
+    }
+
+    /// <summary>G-code of the enabled operations, for the host to put into the editor.</summary>
+    public event Action<string>? GCodeGenerated;
+
+    private void GenerateGCode_Click(object sender, RoutedEventArgs e) => GCodeGenerated?.Invoke(_project.GenerateGCode());
+
+    private void RemoveOp_Click(object sender, RoutedEventArgs e)
+    {
+        if (OpList.SelectedItem is CamOperation op) _project.Remove(op);
+    }
+
+    private void MoveOpUp_Click(object sender, RoutedEventArgs e)
+    {
+        if (OpList.SelectedItem is CamOperation op) { _project.MoveUp(op); OpList.SelectedItem = op; }
+    }
+
+    private void MoveOpDown_Click(object sender, RoutedEventArgs e)
+    {
+        if (OpList.SelectedItem is CamOperation op) { _project.MoveDown(op); OpList.SelectedItem = op; }
+    }
+
+    /// <summary>Adds the taper profile chosen in <see cref="Views.TaperDialog"/> to the drawing, on the active layer.</summary>
+    private void Taper_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CadViewModel cadVm) return;
+        var dlg = new Views.TaperDialog { Owner = Window.GetWindow(this) };
+        if (dlg.ShowDialog() != true || dlg.SelectedSpec is not { } spec) return;
+        cadVm.PushUndo();
+        var profile = TaperGenerator.GenerateTaper(spec, dlg.ExtraLength, dlg.CenterZ, dlg.CenterY);
+        profile.Layer = cadVm.ActiveLayerName;
+        cadVm.Entities.Add(profile);
+    }
+
+    /// <summary>Writes the drawing's entities to a DXF file.</summary>
+    private void ExportDxf_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CadViewModel cadVm) return;
+        var dlg = new Microsoft.Win32.SaveFileDialog { Title = Loc.Get("Main_DxfExportTip"), Filter = "DXF (*.dxf)|*.dxf" };
+        if (dlg.ShowDialog() != true) return;
+        try { DxfWriter.Write(dlg.FileName, cadVm.Entities); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, Loc.Get("Main_DxfExportTip"), MessageBoxButton.OK, MessageBoxImage.Error); }
+    }
 
     /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove).</summary>
     private CamOperation BuildOperationFromUI(List<CadEntity> geometry)

@@ -11,6 +11,10 @@ public sealed partial class CadViewModel : BaseViewModel
     // ------------------------------------------------------------------
     // Раскладка на листе
     // ------------------------------------------------------------------
+    private RelayCommand? _nestingCommand;
+    /// <summary>Opens the nesting dialog for the selection (or every visible entity).</summary>
+    public RelayCommand NestingCommand => _nestingCommand ??= new RelayCommand(OpenNesting);
+
     private void OpenNesting()
     {
         var src = Selection.Count > 0 ? Selection.ToList() : Entities.Where(e => e.IsVisible).ToList();
