@@ -38,6 +38,12 @@ public partial class MainWindow : Window
         _vm.CaptureCamThumbnail = CaptureCamThumbnail;
         // Generated rotary G-code goes into the editor, not to disk.
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
+        // The toolpath tab shows the planned segments of the loaded program.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.Segments) && _vm.Segments is { } segs)
+                ToolpathView.LoadSegments(segs, 0, 0);
+        };
 
         Loaded += (_, _) => _vm.LoadAutoSession();
         Closing += (_, _) => _vm.SaveAutoSession();
