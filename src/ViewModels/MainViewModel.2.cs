@@ -242,7 +242,12 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
     public bool IsPaused
     {
         get => _isPaused;
-        set => SetProperty(ref _isPaused, value);
+        set
+        {
+            // Pauses set by the run itself (single step, M1, macro WAIT) start the paused-time
+            // clock too, so resuming through TogglePause subtracts the real pause length.
+            if (SetProperty(ref _isPaused, value) && value) _pauseStartTime = DateTime.UtcNow;
+        }
     }
 
     public bool IsMillCadAvailable => IsMillMode && !IsRunning;

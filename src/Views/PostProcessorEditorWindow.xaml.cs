@@ -7,8 +7,8 @@ namespace CncController.Views;
 
 /// <summary>
 /// Editor of the post-processor profiles (<see cref="PostProcessorManager"/>): new, clone,
-/// delete, edit the fields of the chosen profile, save. The active profile stays active when
-/// renamed.
+/// delete, edit the fields of the chosen profile, make it active, preview it, save. The active
+/// profile stays active when renamed.
 /// </summary>
 public partial class PostProcessorEditorWindow : Window
 {
@@ -52,6 +52,21 @@ public partial class PostProcessorEditorWindow : Window
         if (ProfileCombo.SelectedItem is not PostProcessor p) return;
         SyncActive();
         if (_manager.RemoveProfile(p.Name)) Show(_manager.Active);
+    }
+
+    /// <summary>Makes the chosen profile the active one (saved and announced by SetActive).</summary>
+    private void SetActive_Click(object sender, RoutedEventArgs e)
+    {
+        if (ProfileCombo.SelectedItem is not PostProcessor p) return;
+        SyncActive();
+        if (_manager.SetActive(p.Name)) _active = p;
+    }
+
+    /// <summary>Sample program of the chosen profile, in its own mode (mill or lathe).</summary>
+    private void Preview_Click(object sender, RoutedEventArgs e)
+    {
+        if (ProfileCombo.SelectedItem is PostProcessor p)
+            PreviewBox.Text = PostProcessorManager.BuildPreview(p, p.IsLatheProfile);
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
