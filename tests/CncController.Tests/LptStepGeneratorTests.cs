@@ -102,6 +102,36 @@ public class LptStepGeneratorTests
     }
 
     [Fact]
+    public async Task SingleStepPausesAtEachBlockEndAndMacroMCodeCallsBack()
+    {
+        using var rig = new Rig();
+        var macros = new MacroManager { Macros = { new CncMacro { MCode = 100, Script = "LOG x" }, new CncMacro { MCode = 101, IsEnabled = false } } };
+        var planner = new MotionPlanner(new MachineState(), isLathe: false, diameterMode: false) { MacroManager = macros };
+        var segs = planner.PlanProgram(Parsing.GCodeParser.Parse("G1 X1 F3000\nM100 M101\nG1 X2"));
+        LookAheadPlanner.Plan(segs, rig.Cfg, rig.Cfg.RapidFeedRate, false, 0, 0, 0);
+        var paused = new List<int>();
+        var called = new List<int>();
+        rig.Gen.SingleStepMode = true;
+        rig.Gen.SingleStepPaused = line => { lock (paused) paused.Add(line); };
+        rig.Gen.MacroAction = (m, _) => called.Add(m);
+
+        Task run = rig.Run(segs.ToArray());
+        for (int n = 1; n <= 2; n++)
+        {
+            WaitFor(() => { lock (paused) return paused.Count == n; });
+            Assert.False(run.IsCompleted);
+            rig.Gen.Resume();
+        }
+        await run.WaitAsync(Timeout);
+
+        // Paused after line 1 and line 2 (not after the last); only the enabled macro ran.
+        Assert.Equal(new[] { 1, 2 }, paused);
+        Assert.Equal(new[] { 100 }, called);
+        Assert.True(rig.Completed);
+        Assert.Equal(2.0, rig.State.X);
+    }
+
+    [Fact]
     public void FeedOverrideScalesCommandedFeed()
     {
         using var rig = new Rig();
