@@ -39,6 +39,12 @@ public partial class MainWindow : Window
         // Generated mill and rotary G-code goes into the editor, not to disk.
         MillCam.GCodeGenerated += code => _vm.GcodeText = code;
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
+        // The toolpath tab shows the planned segments of the loaded program.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.Segments) && _vm.Segments is { } segs)
+                ToolpathView.LoadSegments(segs, 0, 0);
+        };
 
         Loaded += (_, _) => _vm.LoadAutoSession();
         Closing += (_, _) => _vm.SaveAutoSession();
