@@ -475,7 +475,10 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         {
             // The expanded state is persisted only on a real change.
             if (SetProperty(ref _jogPanelExpanded, value))
+            {
                 UiState.Instance.JogPanelExpanded = value;
+                UiState.Instance.Save();
+            }
         }
     }
 
