@@ -36,6 +36,8 @@ public partial class MainWindow : Window
         _vm.ExportFeatures3D = p => _vm.Cad3D.ExportTo(p);
         _vm.ImportFeatures3D = (p, dir) => _vm.Cad3D.ImportFrom(p, dir);
         _vm.CaptureCamThumbnail = CaptureCamThumbnail;
+        // The 3D solid goes to the mill CAM panel as its current model.
+        _vm.Cad3D.CamRequested = req => { MillCam.PublishStl(req.Mesh); return true; };
         // Generated rotary G-code goes into the editor, not to disk.
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
 

@@ -123,7 +123,7 @@ public partial class CamPanel
     }
 
     /// <summary>Makes the model the panel's current STL and shows its summary.</summary>
-    private void PublishStl(StlModel stl)
+    internal void PublishStl(StlModel stl)
     {
         _currentStl = stl;
         StlInfo.Text = $"{stl.Name}: {stl.Triangles.Count} {Loc.Get("Ui_MeshHaromszog")}, " +
