@@ -71,6 +71,15 @@ public sealed partial class Cad3DViewModel
         PlaneAtCurveStartCommand = new RelayCommand(() => AddPlaneAtCurveEnd(true), HasOpenSelection);
         RemovePlaneCommand = new RelayCommand(RemoveSelectedPlane, () => SelectedPlaneIsUser);
         RefreshFeatureCommand = new RelayCommand(RefreshFeaturesFromSources, () => Tree.Nodes.Any(n => n.SourceIds.Count > 0));
+        DeleteCommand = new RelayCommand(() => { Tree.Remove(Selected!.Node.Id); AfterEdit(); }, () => Selected != null);
+        ToggleSuppressCommand = new RelayCommand(() =>
+        {
+            var n = Selected!.Node;
+            n.IsSuppressed = !n.IsSuppressed;
+            Tree.InvalidateFrom(n.Id);
+            AfterEdit();
+        }, () => Selected != null);
+        ClearCommand = new RelayCommand(ClearTree, hasTree);
         // Parameter: a SculptBrush or its name.
         SetBrushCommand = new RelayCommand<object>(p => { if (Enum.TryParse(p?.ToString(), out SculptBrush b)) Brush = b; });
 
@@ -78,6 +87,24 @@ public sealed partial class Cad3DViewModel
     }
 
     private bool HasOpenSelection() => _cad.Selection.Any(CadGeometryOps.IsOpen);
+
+    /// <summary>Lists the tree again after a node was removed or changed, and builds when auto-rebuild is on.</summary>
+    private void AfterEdit()
+    {
+        SyncList();
+        if (AutoRebuild) Rebuild(false);
+        else PublishResult();
+    }
+
+    /// <summary>Empties the whole feature tree after asking.</summary>
+    private void ClearTree()
+    {
+        if (System.Windows.MessageBox.Show(Loc.Get("Ui_3DTorlesKerdes"), Loc.Get("Ui_3DTorol"),
+                System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes)
+            return;
+        foreach (var n in Tree.Nodes.ToList()) Tree.Remove(n.Id);
+        AfterEdit();
+    }
 
     public FeatureTree Tree { get; } = new();
 
