@@ -26,6 +26,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = _vm;
         MillCam.DataContext = _vm.Cad;
+        CadView.DataContext = _vm.Cad;
+        CadView.BuildToolbar(CadTools);
 
         _vm.ExportMillOps = MillCam.ExportOps;
         _vm.ImportMillOps = ops => MillCam.ImportOps(ops, _vm.Cad.Entities, merge: false);
