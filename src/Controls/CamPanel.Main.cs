@@ -114,6 +114,25 @@ public partial class CamPanel
         cadVm.Entities.Add(profile);
     }
 
+    private void Gear_Click(object sender, RoutedEventArgs e) =>
+        AddGenerated(new Views.GearProfileDialog { Owner = Window.GetWindow(this) }, d => d.Profile);
+
+    private void VBeltPulley_Click(object sender, RoutedEventArgs e) =>
+        AddGenerated(new Views.VBeltPulleyDialog { Owner = Window.GetWindow(this) }, d => d.Profile);
+
+    private void Handle_Click(object sender, RoutedEventArgs e) =>
+        AddGenerated(new Views.HandleDialog { Owner = Window.GetWindow(this) }, d => d.Profile);
+
+    /// <summary>Adds the profile a generator dialog built on OK to the drawing, on the active layer.</summary>
+    private void AddGenerated<T>(T dlg, Func<T, CadPolyline?> profileOf) where T : Window
+    {
+        if (DataContext is not CadViewModel cadVm) return;
+        if (dlg.ShowDialog() != true || profileOf(dlg) is not { } profile) return;
+        cadVm.PushUndo();
+        profile.Layer = cadVm.ActiveLayerName;
+        cadVm.Entities.Add(profile);
+    }
+
     /// <summary>Writes the drawing's entities to a DXF file.</summary>
     private void ExportDxf_Click(object sender, RoutedEventArgs e)
     {
