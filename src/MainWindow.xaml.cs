@@ -69,6 +69,8 @@ public partial class MainWindow : Window
     /// <summary>G-code of the project's enabled lathe operations into the editor (not to disk).</summary>
     private void LatheGCode_Click(object sender, RoutedEventArgs e) => _vm.GcodeText = _latheOps.GenerateGCode(_vm.IsDiameterMode);
 
+    private void ToolTable_Click(object sender, RoutedEventArgs e) => new Views.ToolTableWindow(_vm) { Owner = this }.ShowDialog();
+
     /// <summary>The CAM panel as PNG; empty when it has not been laid out (its tab never shown).</summary>
     private byte[] CaptureCamThumbnail()
     {

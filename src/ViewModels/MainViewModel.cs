@@ -564,6 +564,20 @@ namespace CncController.ViewModels
 
         /// <summary>Eszközoffszet változásakor hívják — frissíti a magazin nézetet.</summary>
         public void RefreshLatheMagazine() => OnPropertyChanged(nameof(LatheMagazineTools));
+
+        /// <summary>
+        /// After the tool table is edited: the DRO and the lathe magazine show the new offsets, and
+        /// a loaded program that is not running is re-parsed so planning applies them
+        /// (<see cref="ApplyActiveToolOffset"/>).
+        /// </summary>
+        public void ApplyToolTable()
+        {
+            RefreshDro();
+            OnPropertyChanged(nameof(ActiveToolRadius));
+            RefreshLatheMagazine();
+            if (!string.IsNullOrEmpty(GcodeText) && !IsRunning)
+                ParseGcode();
+        }
         public int ActiveCoordSystem
         {
             get => _activeCoordSystem;
