@@ -82,6 +82,10 @@ public sealed partial class Cad3DViewModel
         ClearCommand = new RelayCommand(ClearTree, hasTree);
         // Parameter: a SculptBrush or its name.
         SetBrushCommand = new RelayCommand<object>(p => { if (Enum.TryParse(p?.ToString(), out SculptBrush b)) Brush = b; });
+        NewReliefCommand = new RelayCommand(NewRelief);
+        SculptUndoCommand = new RelayCommand(SculptUndo, () => Relief != null && _sculptUndo.Count > 0);
+        ReliefToCamCommand = new RelayCommand(ReliefToCam, () => Relief != null && CamRequested != null);
+        CloseReliefCommand = new RelayCommand(CloseRelief, () => Relief != null);
 
         InitPlanes();
     }
