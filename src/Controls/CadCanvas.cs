@@ -27,6 +27,7 @@ public sealed class CadCanvas : FrameworkElement
     private static readonly Pen AxisPen = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0x45, 0x47, 0x5A)), 1));
     private static readonly Pen SelectedPen = Frozen(new Pen(Brushes.Orange, 2.5));
     private static readonly Pen PreviewPen = Frozen(new Pen(Brushes.White, 1) { DashStyle = DashStyles.Dash });
+    private static readonly Brush BadgeBrush = Frozen(new SolidColorBrush(Color.FromRgb(0xF9, 0xE2, 0xAF)));
 
     private readonly Dictionary<Tool, RadioButton> _toolButtons = new();
     private readonly Dictionary<(string, bool), Pen> _pens = new();
@@ -70,7 +71,7 @@ public sealed class CadCanvas : FrameworkElement
 
     private void OnEntitiesChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
 
-    /// <summary>Fills <paramref name="host"/> with the tool buttons, delete and undo.</summary>
+    /// <summary>Fills <paramref name="host"/> with the tool buttons, delete, undo and the constraint buttons.</summary>
     public void BuildToolbar(Panel host)
     {
         void AddTool(Tool tool, string key)
@@ -100,6 +101,23 @@ public sealed class CadCanvas : FrameworkElement
         undo.Click += (_, _) => _vm?.Undo();
         host.Children.Add(del);
         host.Children.Add(undo);
+        void AddConstraint(ConstraintType type, string key)
+        {
+            var b = new Button { Content = Loc.Get(key), Margin = new Thickness(2, type == ConstraintType.Horizontal ? 8 : 2, 2, 2) };
+            b.Click += (_, _) => _vm?.AddConstraint(type);
+            host.Children.Add(b);
+        }
+        AddConstraint(ConstraintType.Horizontal, "Ui_VizszintesKenyszer");
+        AddConstraint(ConstraintType.Vertical, "Ui_FuggolegesKenyszer");
+        AddConstraint(ConstraintType.Coincident, "Ui_EgybeesesCoincident");
+        AddConstraint(ConstraintType.Parallel, "Ui_Parhuzamos");
+        AddConstraint(ConstraintType.Perpendicular, "Ui_Meroleges");
+        AddConstraint(ConstraintType.FixedLength, "Ui_RogzitettHossz");
+        AddConstraint(ConstraintType.FixedRadius, "Ui_RogzitettSugar");
+        AddConstraint(ConstraintType.Equal, "Ui_EgyenloHosszSugar");
+        var unconstrain = new Button { Content = Loc.Get("Ui_KenyszerTorles"), Margin = new Thickness(2) };
+        unconstrain.Click += (_, _) => _vm?.RemoveSelectionConstraints();
+        host.Children.Add(unconstrain);
     }
 
     // ------------------------------------------------------------------
@@ -128,6 +146,27 @@ public sealed class CadCanvas : FrameworkElement
             DrawEntity(dc, e, e.IsSelected ? SelectedPen : LayerPen(layer?.Color ?? "#89B4FA", layer?.IsDashed == true));
         }
         if (BuildEntity(withMouse: true) is { } preview) DrawEntity(dc, preview, PreviewPen);
+        DrawConstraintBadges(dc);
+    }
+
+    /// <summary>
+    /// Draws each constraint's label at its display position when its entities are shown; labels
+    /// falling on the same spot are stacked downwards.
+    /// </summary>
+    private void DrawConstraintBadges(DrawingContext dc)
+    {
+        var stacked = new Dictionary<(int, int), int>();
+        double dip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        foreach (var c in _vm!.Constraints)
+        {
+            if (!ConstraintSolver.EntityIds(c).All(id => _vm.Entities.FirstOrDefault(e => e.Id == id) is { } e && IsShown(e))) continue;
+            var p = ToScreen(c.GetDisplayPosition(_vm.Entities));
+            var key = ((int)p.X, (int)p.Y);
+            stacked[key] = stacked.GetValueOrDefault(key) + 1;
+            var text = new FormattedText(c.Label, System.Globalization.CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight, new Typeface("Segoe UI"), 11, BadgeBrush, dip);
+            dc.DrawText(text, new Point(p.X + 4, p.Y + 2 + (stacked[key] - 1) * 13));
+        }
     }
 
     private bool IsShown(CadEntity e) => e.IsVisible && _vm!.IsLayerVisible(e.Layer) && _vm.IsOnActivePlane(e);

@@ -14,7 +14,7 @@ public sealed partial class CadViewModel : BaseViewModel
     /// <summary>Undo steps kept; the oldest is dropped beyond this.</summary>
     private const int MaxUndo = 50;
 
-    private readonly List<(List<CadEntity> Entities, List<LayerDefinition> Layers, string ActiveLayer)> _undo = new();
+    private readonly List<(List<CadEntity> Entities, List<LayerDefinition> Layers, string ActiveLayer, List<CadConstraint> Constraints)> _undo = new();
     private int _loadDepth;
     private int _renderVersion;
     private string _activeLayerName = "0";
@@ -33,6 +33,8 @@ public sealed partial class CadViewModel : BaseViewModel
     public ObservableCollection<LayerDefinition> Layers { get; } = new();
     /// <summary>Selected entities; whoever changes it calls <see cref="RaiseInvalidate"/>.</summary>
     public List<CadEntity> Selection { get; } = new();
+    /// <summary>Geometric constraints of the drawing; dropped when one of their entities is deleted.</summary>
+    public List<CadConstraint> Constraints { get; } = new();
 
     /// <summary>Raised on every change the canvas must redraw for.</summary>
     public int RenderVersion
@@ -84,7 +86,7 @@ public sealed partial class CadViewModel : BaseViewModel
             Selection.RemoveAll(s => !Entities.Contains(s));
         else if (e.OldItems != null)
             foreach (CadEntity old in e.OldItems) Selection.Remove(old);
-        if (_loadDepth == 0) Invalidate();
+        if (_loadDepth == 0) { PruneConstraints(); Invalidate(); }
     }
 
     /// <summary>Starts a bulk add: no redraw per entity until <see cref="EndLoadEntities"/>.</summary>
@@ -94,7 +96,7 @@ public sealed partial class CadViewModel : BaseViewModel
     public void EndLoadEntities()
     {
         if (_loadDepth > 0) _loadDepth--;
-        if (_loadDepth == 0) Invalidate();
+        if (_loadDepth == 0) { PruneConstraints(); Invalidate(); }
     }
 
     public void ClearSelection()
@@ -143,10 +145,10 @@ public sealed partial class CadViewModel : BaseViewModel
     // Undo
     // ------------------------------------------------------------------
 
-    /// <summary>Saves the entities (full copies, identities kept) and the layers as one undo step.</summary>
+    /// <summary>Saves the entities (full copies, identities kept), the layers and the constraints as one undo step.</summary>
     public void PushUndo()
     {
-        _undo.Add((Entities.Select(e => e.CloneWithBase()).ToList(), Layers.Select(CopyLayer).ToList(), ActiveLayerName));
+        _undo.Add((Entities.Select(e => e.CloneWithBase()).ToList(), Layers.Select(CopyLayer).ToList(), ActiveLayerName, Constraints.ToList()));
         if (_undo.Count > MaxUndo) _undo.RemoveAt(0);
     }
 
@@ -154,7 +156,7 @@ public sealed partial class CadViewModel : BaseViewModel
     public void Undo()
     {
         if (_undo.Count == 0) return;
-        var (entities, layers, active) = _undo[^1];
+        var (entities, layers, active, constraints) = _undo[^1];
         _undo.RemoveAt(_undo.Count - 1);
         ClearSelection();
         BeginLoadEntities();
@@ -167,7 +169,77 @@ public sealed partial class CadViewModel : BaseViewModel
         Layers.Clear();
         foreach (var l in layers) Layers.Add(l);
         ActiveLayerName = active;
+        Constraints.Clear();
+        Constraints.AddRange(constraints);
         EndLoadEntities();
+    }
+
+    // ------------------------------------------------------------------
+    // Constraints
+    // ------------------------------------------------------------------
+
+    /// <summary>
+    /// Puts a constraint of <paramref name="type"/> on the selection and solves all constraints.
+    /// Horizontal, vertical and fixed length take each selected line, fixed radius each circle or
+    /// arc (at its present size); parallel, perpendicular, equal and coincident take the two
+    /// selected entities (the first one chosen is the reference; coincident joins their nearest
+    /// end points). A selection that fits nothing adds nothing.
+    /// </summary>
+    public void AddConstraint(ConstraintType type)
+    {
+        var added = new List<CadConstraint>();
+        foreach (var e in Selection)
+        {
+            CadConstraint? c = (type, e) switch
+            {
+                (ConstraintType.Horizontal, CadLine) => new HorizontalConstraint(e.Id),
+                (ConstraintType.Vertical, CadLine) => new VerticalConstraint(e.Id),
+                (ConstraintType.FixedLength, CadLine l) => new FixedLengthConstraint(l.Id, l.Start.DistanceTo(l.End)),
+                (ConstraintType.FixedRadius, CadCircle ci) => new FixedRadiusConstraint(ci.Id, ci.Radius),
+                (ConstraintType.FixedRadius, CadArc a) => new FixedRadiusConstraint(a.Id, a.Radius),
+                _ => null,
+            };
+            if (c != null) added.Add(c);
+        }
+        if (Selection.Count == 2)
+        {
+            var (a, b) = (Selection[0], Selection[1]);
+            CadConstraint? c = (type, a, b) switch
+            {
+                (ConstraintType.Parallel, CadLine, CadLine) => new ParallelConstraint(a.Id, b.Id),
+                (ConstraintType.Perpendicular, CadLine, CadLine) => new PerpendicularConstraint(a.Id, b.Id),
+                (ConstraintType.Equal, CadLine, CadLine) or (ConstraintType.Equal, CadCircle, CadCircle) => new EqualConstraint(a.Id, b.Id),
+                (ConstraintType.Coincident, CadLine or CadArc or CadCircle or CadPointEntity, CadLine or CadArc or CadCircle or CadPointEntity) =>
+                    new[] { (0, 0), (0, 1), (1, 0), (1, 1) }
+                        .Select(p => new CoincidentConstraint(a.Id, p.Item1, b.Id, p.Item2))
+                        .MinBy(k => k.GetError(Entities)),
+                _ => null,
+            };
+            if (c != null) added.Add(c);
+        }
+        if (added.Count == 0) return;
+        PushUndo();
+        Constraints.AddRange(added);
+        ConstraintSolver.Solve(Constraints, Entities);
+        Invalidate();
+    }
+
+    /// <summary>Removes the constraints that touch a selected entity.</summary>
+    public void RemoveSelectionConstraints()
+    {
+        var ids = Selection.Select(e => e.Id).ToHashSet();
+        if (!Constraints.Any(c => ConstraintSolver.EntityIds(c).Any(ids.Contains))) return;
+        PushUndo();
+        Constraints.RemoveAll(c => ConstraintSolver.EntityIds(c).Any(ids.Contains));
+        Invalidate();
+    }
+
+    /// <summary>Drops the constraints that name an entity no longer in the drawing.</summary>
+    private void PruneConstraints()
+    {
+        if (Constraints.Count == 0) return;
+        var ids = Entities.Select(e => e.Id).ToHashSet();
+        Constraints.RemoveAll(c => !ConstraintSolver.EntityIds(c).All(ids.Contains));
     }
 
     private static LayerDefinition CopyLayer(LayerDefinition l) =>
