@@ -80,6 +80,25 @@ public sealed partial class Cad3DViewModel
             AfterEdit();
         }, () => Selected != null);
         ClearCommand = new RelayCommand(ClearTree, hasTree);
+        Func<bool> hasSelection = () => _cad.Selection.Count > 0;
+        // Parameter of the type-choosing commands: a FeatureType name, e.g. "Box", "Union", "Fillet".
+        AddPrimitiveCommand = new RelayCommand<object>(AddPrimitive);
+        ExtrudeSelectionCommand = new RelayCommand(() => ExtrudeSelection(false), hasSelection);
+        ExtrudeCutSelectionCommand = new RelayCommand(() => ExtrudeSelection(true), () => hasTree() && hasSelection());
+        RevolveSelectionCommand = new RelayCommand(() => CurveFeature(FeatureType.Revolve), hasSelection);
+        SweepSelectionCommand = new RelayCommand(() => CurveFeature(FeatureType.Sweep), hasSelection);
+        LoftSelectionCommand = new RelayCommand(() => CurveFeature(FeatureType.Loft), hasSelection);
+        EmbossSelectionCommand = new RelayCommand(() => Emboss(false), hasSelection);
+        EmbossCutSelectionCommand = new RelayCommand(() => Emboss(true), () => hasTree() && hasSelection());
+        CurveFeatureCommand = new RelayCommand<object>(p => { if (TypeOf(p) is { } t) CurveFeature(t); }, _ => hasSelection());
+        SurfaceCommand = new RelayCommand<object>(AddSurface);
+        HoleCommand = new RelayCommand(AddHole, hasTree);
+        BooleanCommand = new RelayCommand<object>(AddBoolean, _ => Tree.Leaves().Count >= 2);
+        ModifierCommand = new RelayCommand<object>(AddModifier, _ => hasTree());
+        BossCommand = new RelayCommand(AddBoss, () => hasTree() && SketchLoops.Count > 0);
+        MoveUpCommand = new RelayCommand(() => MoveSelected(-1), () => Selected != null && Tree.Nodes[0] != Selected.Node);
+        MoveDownCommand = new RelayCommand(() => MoveSelected(1), () => Selected != null && Tree.Nodes[^1] != Selected.Node);
+        ImportCommand = new RelayCommand(Import);
         // Parameter: a SculptBrush or its name.
         SetBrushCommand = new RelayCommand<object>(p => { if (Enum.TryParse(p?.ToString(), out SculptBrush b)) Brush = b; });
 

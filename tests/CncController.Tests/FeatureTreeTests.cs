@@ -58,6 +58,24 @@ public class FeatureTreeTests
     }
 
     [Fact]
+    public void Move_SwapsNeighbours_ButNotPastAnEndOrItsInput()
+    {
+        var tree = new FeatureTree();
+        var box = tree.Add(FeatureType.Box, null, []);
+        var sphere = tree.Add(FeatureType.Sphere, null, []);
+        var fillet = tree.Add(FeatureType.Fillet, sphere.Id, [sphere.Id]);
+
+        Assert.True(tree.Move(sphere.Id, -1));
+        Assert.Equal([sphere, box, fillet], tree.Nodes);
+        Assert.False(tree.Move(sphere.Id, -1));
+        Assert.False(tree.Move(fillet.Id, 1));
+        Assert.True(tree.Move(fillet.Id, -1));
+        Assert.Equal([sphere, fillet, box], tree.Nodes);
+        Assert.False(tree.Move(fillet.Id, -1));
+        Assert.False(tree.Move(sphere.Id, 1));
+    }
+
+    [Fact]
     public void CurvePath_WalksClosedOutlineBackToStart()
     {
         var p = CadCurvePath.FromEntity(new CadRectangle(new CadPoint(0, 0), new CadPoint(4, 2)))!;

@@ -15,6 +15,7 @@ public sealed class FeatureDto
     public List<double[]> Polylines { get; set; } = new();
     public double[]? Plane { get; set; }
     public bool IsSuppressed { get; set; }
+    public string? FilePath { get; set; }
 
     public static FeatureDto From(FeatureNode n) => new()
     {
@@ -22,7 +23,7 @@ public sealed class FeatureDto
         Params = new(n.Params), EdgeValues = new(n.EdgeValues), EdgeProfiles = new(n.EdgeProfiles),
         Indices = new(n.Indices), SourceIds = new(n.SourceIds), Inputs = new(n.Inputs),
         Polylines = n.Polylines.Select(l => (double[])l.Clone()).ToList(), Plane = (double[]?)n.Plane?.Clone(),
-        IsSuppressed = n.IsSuppressed,
+        IsSuppressed = n.IsSuppressed, FilePath = n.FilePath,
     };
 
     public FeatureNode ToNode()
@@ -31,7 +32,7 @@ public sealed class FeatureDto
         {
             Id = Id, Name = Name, Type = Type, Indices = new(Indices ?? []), SourceIds = new(SourceIds ?? []),
             Inputs = new(Inputs ?? []), Polylines = (Polylines ?? []).Select(l => (double[])l.Clone()).ToList(),
-            IsSuppressed = IsSuppressed,
+            IsSuppressed = IsSuppressed, FilePath = FilePath,
         };
         n.SetPlane(Plane);
         foreach (var (k, v) in Params ?? []) n.Params[k] = v;

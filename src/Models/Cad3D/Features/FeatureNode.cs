@@ -41,6 +41,9 @@ public sealed class FeatureNode
 
     public bool IsSuppressed { get; set; }
 
+    /// <summary>The file an <see cref="FeatureType.Import"/> feature loads.</summary>
+    public string? FilePath { get; set; }
+
     /// <summary>Kernel error of the last build; null when the feature built.</summary>
     public string? Error { get; set; }
 

@@ -47,14 +47,41 @@ public sealed partial class FeatureTree
     /// <summary>Default parameters of a new feature (lengths in mm, angles in degrees).</summary>
     private static (string, double)[] Defaults(FeatureType type) => type switch
     {
-        FeatureType.Extrude or FeatureType.ExtrudeCut => [("Z0", 0), ("DX", 0), ("DY", 0), ("DZ", 10)],
-        FeatureType.Hole => [("D", 5), ("Depth", 10)],
+        FeatureType.Extrude or FeatureType.ExtrudeCut => [("Z0", 0), ("DX", 0), ("DY", 0), ("DZ", 10), ("Draft", 0)],
+        FeatureType.Hole => [("D", 5), ("Depth", 10), ("CBoreD", 0), ("CBoreDepth", 0), ("CSinkD", 0), ("CSinkAngle", 90), ("X", 0), ("Y", 0)],
         FeatureType.Fillet => [("R", 1), ("All", 1)],
         FeatureType.Chamfer => [("D", 1), ("All", 1)],
         FeatureType.Shell => [("T", 1)],
         FeatureType.Draft => [("Angle", 3)],
         FeatureType.Rib => [("T", 2)],
         FeatureType.EdgeFlange => [("L", 10), ("T", 1)],
+        FeatureType.Box => [("DX", 20), ("DY", 20), ("DZ", 20)],
+        FeatureType.Cylinder => [("R", 10), ("H", 20)],
+        FeatureType.Sphere => [("R", 10)],
+        FeatureType.Cone => [("R1", 10), ("R2", 0), ("H", 20)],
+        FeatureType.Torus => [("R1", 20), ("R2", 5)],
+        FeatureType.Ellipsoid => [("RX", 20), ("RY", 10), ("RZ", 5)],
+        FeatureType.Pyramid => [("N", 4), ("R", 10), ("R2", 0), ("H", 20)],
+        FeatureType.Plane => [("DX", 20), ("DY", 20), ("T", 0)],
+        FeatureType.Revolve => [("PX", 0), ("PY", 0), ("PZ", 0), ("DX", 0), ("DY", 1), ("DZ", 0), ("Angle", 360)],
+        FeatureType.Loft => [("Step", 10), ("Solid", 1), ("Ruled", 0)],
+        FeatureType.Emboss => [("DZ", 1)],
+        FeatureType.EmbossCut => [("DZ", -1)],
+        FeatureType.ToPoint or FeatureType.ExtrudeSrfToPoint => [("PX", 0), ("PY", 0), ("PZ", 20)],
+        FeatureType.Pipe => [("R", 2), ("RI", 0)],
+        FeatureType.Slab => [("W", 5), ("H", 10)],
+        FeatureType.Translate => [("DX", 10), ("DY", 0), ("DZ", 0)],
+        FeatureType.Rotate => [("PX", 0), ("PY", 0), ("PZ", 0), ("AX", 0), ("AY", 0), ("AZ", 1), ("Angle", 90)],
+        FeatureType.Scale => [("S", 2)],
+        FeatureType.Mirror => [("PX", 0), ("PY", 0), ("PZ", 0), ("NX", 1), ("NY", 0), ("NZ", 0)],
+        FeatureType.LinearPattern => [("N", 3), ("DX", 20), ("DY", 0), ("DZ", 0), ("N2", 1), ("DX2", 0), ("DY2", 20), ("DZ2", 0)],
+        FeatureType.CircularPattern => [("N", 6), ("PX", 0), ("PY", 0), ("PZ", 0), ("AX", 0), ("AY", 0), ("AZ", 1), ("Angle", 360)],
+        FeatureType.PlanarSrf => [("T", 0)],
+        FeatureType.RailRevolve => [("AX", 0), ("AY", 0), ("AZ", 1)],
+        FeatureType.PtGrid => [("Control", 0)],
+        FeatureType.OffsetSrf => [("D", 1)],
+        FeatureType.ExtrudeSrf => [("D", 5), ("Draft", 0)],
+        FeatureType.Thicken => [("T", 1)],
         _ => [],
     };
 
@@ -107,6 +134,22 @@ public sealed partial class FeatureTree
         int at = _nodes.IndexOf(target) + 1;
         _nodes.Insert(at, node);
         MarkDirty(Math.Min(from, at));
+    }
+
+    /// <summary>
+    /// Moves the node one place earlier (<paramref name="step"/> -1) or later (+1) in the history.
+    /// False at either end, for an unknown id, or when the later of the two takes the earlier as
+    /// input (a feature stays after the bodies it works on).
+    /// </summary>
+    public bool Move(Guid id, int step)
+    {
+        int i = IndexOf(id), j = i + step;
+        if (i < 0 || j < 0 || j >= _nodes.Count) return false;
+        int lo = Math.Min(i, j), hi = Math.Max(i, j);
+        if (_nodes[hi].Inputs.Contains(_nodes[lo].Id)) return false;
+        (_nodes[i], _nodes[j]) = (_nodes[j], _nodes[i]);
+        MarkDirty(lo);
+        return true;
     }
 
     /// <summary>Marks the node and everything after it as needing a new build.</summary>
