@@ -100,6 +100,12 @@ public sealed class CadCanvas : FrameworkElement
         undo.Click += (_, _) => _vm?.Undo();
         host.Children.Add(del);
         host.Children.Add(undo);
+        var scale = new Button { Content = Loc.Get("Ui_Skalazas"), Margin = new Thickness(2, 8, 2, 2) };
+        scale.Click += (_, _) => { Focus(); _vm?.ScaleCommand.Execute(null); };
+        var array = new Button { Content = Loc.Get("Ui_GorbeMentiKiosztas"), ToolTip = Loc.Get("Ui_GorbeMentiKiosztasTip"), Margin = new Thickness(2) };
+        array.Click += (_, _) => { Focus(); _vm?.CurveArrayCommand.Execute(null); };
+        host.Children.Add(scale);
+        host.Children.Add(array);
     }
 
     // ------------------------------------------------------------------
@@ -128,6 +134,10 @@ public sealed class CadCanvas : FrameworkElement
             DrawEntity(dc, e, e.IsSelected ? SelectedPen : LayerPen(layer?.Color ?? "#89B4FA", layer?.IsDashed == true));
         }
         if (BuildEntity(withMouse: true) is { } preview) DrawEntity(dc, preview, PreviewPen);
+        foreach (var e in _vm.PreviewEntities) DrawEntity(dc, e, PreviewPen);
+        if (_vm.PickPrompt is { } prompt)
+            dc.DrawText(new FormattedText(prompt, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                new Typeface("Segoe UI"), 13, Brushes.White, VisualTreeHelper.GetDpi(this).PixelsPerDip), new Point(8, 8));
     }
 
     private bool IsShown(CadEntity e) => e.IsVisible && _vm!.IsLayerVisible(e.Layer) && _vm.IsOnActivePlane(e);
@@ -302,7 +312,14 @@ public sealed class CadCanvas : FrameworkElement
         base.OnMouseDown(e);
         Focus();
         var pos = e.GetPosition(this);
-        if (e.ChangedButton is MouseButton.Middle or MouseButton.Right)
+        if (_vm?.PickPrompt != null && e.ChangedButton is MouseButton.Left or MouseButton.Right)
+        {
+            // A command's pick takes the clicks: left picks, right goes on.
+            var w = ToWorld(pos);
+            if (e.ChangedButton == MouseButton.Left) _vm.PickClick(w, Pick(w));
+            else _vm.PickNext();
+        }
+        else if (e.ChangedButton is MouseButton.Middle or MouseButton.Right)
         {
             _panFrom = pos;
             CaptureMouse();
@@ -339,6 +356,7 @@ public sealed class CadCanvas : FrameworkElement
             InvalidateVisual();
         }
         _mouse = ToWorld(pos);
+        _vm?.PickMove(_mouse);
         if (_pending.Count > 0) InvalidateVisual();
     }
 
@@ -357,8 +375,10 @@ public sealed class CadCanvas : FrameworkElement
 
     private void OnKey(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Escape)
+        if (e.Key == Key.Enter && _vm?.PickPrompt != null) { _vm.PickNext(); e.Handled = true; }
+        else if (e.Key == Key.Escape)
         {
+            _vm?.PickCancel();
             _pending.Clear();
             if (_toolButtons.TryGetValue(Tool.Select, out var rb)) rb.IsChecked = true;
             else _tool = Tool.Select;

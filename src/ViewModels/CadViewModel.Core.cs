@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using CncController.Models.Cad;
+using CncController.Views;
 
 namespace CncController.ViewModels;
 
@@ -280,5 +281,181 @@ public sealed partial class CadViewModel : BaseViewModel
         var c = new CadPoint((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2);
         var to = map(c);
         e.Move(to.X - c.X, to.Y - c.Y);
+    }
+
+    /// <summary>
+    /// Scales the entity about (<paramref name="bx"/>, <paramref name="by"/>) by
+    /// <paramref name="fx"/> along X and <paramref name="fy"/> along Y (a negative factor mirrors).
+    /// Returns the entity itself, scaled in place, or where its kind cannot hold the result a new
+    /// entity with its base properties: a circle scaled unevenly becomes an ellipse, an arc or
+    /// ellipse scaled unevenly a polyline. Text and images keep their direction: their size takes
+    /// the Y and X factors and their centre moves to its scaled place.
+    /// </summary>
+    public static CadEntity ScaleEntityAboutPoint(CadEntity e, double bx, double by, double fx, double fy)
+    {
+        CadPoint S(CadPoint p) => new(bx + (p.X - bx) * fx, by + (p.Y - by) * fy);
+        bool even = Math.Abs(Math.Abs(fx) - Math.Abs(fy)) < 1e-12;
+        double f = Math.Abs(fx);
+        // The direction an angle takes under the factors' signs (uniform size only).
+        double A(double t) => Math.Atan2(Math.Sign(fy) * Math.Sin(t), Math.Sign(fx) * Math.Cos(t));
+        switch (e)
+        {
+            case CadLine l: l.Start = S(l.Start); l.End = S(l.End); return e;
+            case CadPolyline pl: for (int i = 0; i < pl.Points.Count; i++) pl.Points[i] = S(pl.Points[i]); return e;
+            case CadCurve cv: for (int i = 0; i < cv.ControlPoints.Count; i++) cv.ControlPoints[i] = S(cv.ControlPoints[i]); return e;
+            case CadPointEntity pe: pe.Position = S(pe.Position); return e;
+            case CadRectangle r: SetBox(r, r.GetSnapPoints().Select(S)); return e;
+            case CadDimension d:
+                d.Start = S(d.Start); d.End = S(d.End);
+                d.Offset *= Math.Sign(fx * fy) * Math.Sqrt(Math.Abs(fx * fy));
+                return e;
+            case CadCircle c when even: c.Center = S(c.Center); c.Radius *= f; return e;
+            case CadCircle c: return WithBase(e, new CadEllipse(S(c.Center), c.Radius * f, c.Radius * Math.Abs(fy)));
+            case CadArc arc when even:
+                // A mirror turns the sweep round: the old end becomes the new start.
+                double s0 = A(arc.StartAngle), s1 = A(arc.EndAngle);
+                arc.Center = S(arc.Center); arc.Radius *= f;
+                (arc.StartAngle, arc.EndAngle) = fx * fy < 0 ? (s1, s0) : (s0, s1);
+                return e;
+            case CadEllipse el when even: el.Center = S(el.Center); el.RadiusX *= f; el.RadiusY *= f; el.Rotation = A(el.Rotation); return e;
+            case CadArc or CadEllipse:
+                return WithBase(e, new CadPolyline(CadBoolean2D.Flatten(e)!.Select(S), e is CadEllipse));
+            case CadText or CadImage:
+                var b = e.GetBounds();
+                var to = S(new CadPoint((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2));
+                if (e is CadText t) t.Height *= Math.Abs(fy);
+                else if (e is CadImage img) { img.Width *= f; img.Height *= Math.Abs(fy); }
+                MoveCentre(e, _ => to);
+                return e;
+            default: MoveCentre(e, S); return e;
+        }
+    }
+
+    /// <summary>
+    /// <paramref name="to"/> with the base properties of <paramref name="from"/> (layer, plane,
+    /// group, Z, depth, direction, visibility) and its <see cref="CadEntity.PersistentId"/>, so
+    /// that it can stand in its place.
+    /// </summary>
+    private static CadEntity WithBase(CadEntity from, CadEntity to)
+    {
+        to.PersistentId = from.PersistentId;
+        to.Layer = from.Layer; to.IsVisible = from.IsVisible; to.IsSelected = from.IsSelected;
+        to.GroupId = from.GroupId; to.PlaneId = from.PlaneId; to.Z = from.Z; to.Depth = from.Depth; to.IsReversed = from.IsReversed;
+        return to;
+    }
+
+    // ------------------------------------------------------------------
+    // Curve array (ArrayCrv)
+    // ------------------------------------------------------------------
+
+    /// <summary>
+    /// Arc lengths along <paramref name="path"/> where the copies sit: <see cref="CurveArrayOptions.Count"/>
+    /// copies spread evenly from StartOffset to the length less EndOffset, or one every Spacing mm
+    /// from StartOffset on. On a closed path used whole the last copy does not fall back onto the
+    /// first.
+    /// </summary>
+    public static List<double> CurveArrayStations(CadCurvePath path, CurveArrayOptions o)
+    {
+        double s0 = o.StartOffset, s1 = path.TotalLength - o.EndOffset;
+        var list = new List<double>();
+        if (s1 < s0) return list;
+        bool closedWhole = path.IsClosed && s1 - s0 >= path.TotalLength - 1e-9;
+        if (o.UseSpacing)
+        {
+            if (o.Spacing <= 0) return list;
+            for (int i = 0; s0 + i * o.Spacing < (closedWhole ? s1 - 1e-9 : s1 + 1e-9); i++) list.Add(s0 + i * o.Spacing);
+        }
+        else
+        {
+            int n = Math.Max(1, o.Count), gaps = closedWhole ? n : n - 1;
+            for (int i = 0; i < n; i++) list.Add(gaps > 0 ? s0 + (s1 - s0) * i / gaps : s0);
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// Point, unit tangent and normal of the array at station <paramref name="s"/>: Reverse walks
+    /// the path from its far end back, and the normal is the tangent's left side (right side with
+    /// FlipNormal).
+    /// </summary>
+    private static (CadPoint P, CadPoint T, CadPoint N) CurveArrayFrame(CadCurvePath path, CurveArrayOptions o, double s)
+    {
+        var (p, t) = path.Evaluate(o.Reverse ? path.TotalLength - s : s);
+        if (o.Reverse) t = new CadPoint(-t.X, -t.Y);
+        return (p, t, o.FlipNormal ? new CadPoint(t.Y, -t.X) : new CadPoint(-t.Y, t.X));
+    }
+
+    /// <summary>
+    /// The copies of <paramref name="motif"/> along <paramref name="path"/>, its point
+    /// <paramref name="basePt"/> on each station shifted NormalOffset along the normal.
+    /// RigidMotif: each copy is the motif mirrored across its base line with FlipNormal, turned by
+    /// ExtraRotationDeg and, with AlignToTangent, to the tangent (rectangles become polylines so
+    /// that they can turn). FlowCharacter: the motif's outlines, turned by ExtraRotationDeg and
+    /// sampled every FlowStep mm, are bent along the path as polylines: a point x along and y
+    /// across the base point lands x further along the path and y out along its normal there.
+    /// Copies keep the motif's layer and plane with their own identity; a grouped motif gives one
+    /// new group per copy.
+    /// </summary>
+    public static List<CadEntity> BuildCurveArray(IReadOnlyList<CadEntity> motif, CadPoint basePt, CadCurvePath path, CurveArrayOptions o)
+    {
+        var result = new List<CadEntity>();
+        double rot = o.ExtraRotationDeg * Math.PI / 180;
+        foreach (double s in CurveArrayStations(path, o))
+        {
+            var (p, t, n) = CurveArrayFrame(path, o, s);
+            var groups = new Dictionary<Guid, Guid>();
+            foreach (var src in motif)
+            {
+                var copies = new List<CadEntity>();
+                if (o.Mode == CurveArrayMode.FlowCharacter) copies.AddRange(FlowCopies(src, basePt, path, o, s, rot));
+                else
+                {
+                    var c = src is CadRectangle r ? new CadPolyline(r.GetSnapPoints(), true) : src.Clone();
+                    c.Move(-basePt.X, -basePt.Y);
+                    if (o.FlipNormal) MirrorEntityAboutLine(c, default, new CadPoint(1, 0));
+                    double ang = rot + (o.AlignToTangent ? Math.Atan2(t.Y, t.X) : 0);
+                    if (ang != 0) RotateEntityAroundPoint(c, 0, 0, ang, true);
+                    c.Move(p.X + n.X * o.NormalOffset, p.Y + n.Y * o.NormalOffset);
+                    copies.Add(c);
+                }
+                foreach (var c in copies)
+                {
+                    WithBase(src, c).IsSelected = false;
+                    c.PersistentId = Guid.NewGuid();
+                    if (src.GroupId is Guid g) c.GroupId = groups.TryGetValue(g, out var ng) ? ng : groups[g] = Guid.NewGuid();
+                    result.Add(c);
+                }
+            }
+        }
+        return result;
+    }
+
+    /// <summary>The motif entity's outlines bent along the path for the copy at station <paramref name="s"/>.</summary>
+    private static IEnumerable<CadEntity> FlowCopies(CadEntity src, CadPoint basePt, CadCurvePath path, CurveArrayOptions o, double s, double rot)
+    {
+        double cr = Math.Cos(rot), sr = Math.Sin(rot);
+        CadPoint Bend(CadPoint q)
+        {
+            double dx = q.X - basePt.X, dy = q.Y - basePt.Y;
+            double y = dx * sr + dy * cr + o.NormalOffset;
+            var (p, _, n) = CurveArrayFrame(path, o, s + dx * cr - dy * sr);
+            return new CadPoint(p.X + n.X * y, p.Y + n.Y * y);
+        }
+        var chains = src is CadText tx ? tx.GetWorldStrokes().Select(c => (c, tx.IsOutlineFont))
+            : CadBoolean2D.Flatten(src) is { } flat ? [(flat, src.IsClosedShape())] : [];
+        foreach (var (chain, closed) in chains)
+        {
+            var pts = closed ? chain.Append(chain[0]).ToList() : chain;
+            var bent = new List<CadPoint> { Bend(pts[0]) };
+            for (int i = 1; i < pts.Count; i++)
+            {
+                CadPoint a = pts[i - 1], b = pts[i];
+                int steps = Math.Max(1, (int)Math.Ceiling(a.DistanceTo(b) / o.FlowStep));
+                for (int k = 1; k <= steps; k++)
+                    bent.Add(Bend(new CadPoint(a.X + (b.X - a.X) * k / steps, a.Y + (b.Y - a.Y) * k / steps)));
+            }
+            if (closed) bent.RemoveAt(bent.Count - 1);
+            yield return new CadPolyline(bent, closed);
+        }
     }
 }

@@ -1,5 +1,7 @@
 using CncController.Models.Cad;
 using CncController.Models.Cam;
+using CncController.ViewModels;
+using CncController.Views;
 using Xunit;
 
 namespace CncController.Tests;
@@ -178,4 +180,35 @@ public class CadTests
         // Collinear points give line moves only.
         Assert.All(ArcFitter.Fit([0, 1, 2, 3, 4], [0, 1, 2, 3, 4]), s => Assert.False(s.IsArc));
     }
+
+    [Fact]
+    public void CurveArrayPlacesRigidCopiesAlongChainedGuideTurnedToTheTangent()
+    {
+        // Second piece drawn backwards: the chain still runs (0,0) → (0,100).
+        var path = CadCurvePath.FromEntities([new CadLine(P(0, 0), P(0, 50)), new CadLine(P(0, 100), P(0, 50))])!;
+        var motif = new CadEntity[] { new CadLine(P(10, 10), P(12, 10)) { Layer = "M" } };
+        var o = new CurveArrayOptions { Count = 3, StartOffset = 10, EndOffset = 10, NormalOffset = 5, AlignToTangent = true, FlowStep = 1 };
+
+        var lines = CadViewModel.BuildCurveArray(motif, P(10, 10), path, o).Cast<CadLine>().ToList();
+        Assert.Equal([P(-5, 10), P(-5, 50), P(-5, 90)], lines.Select(l => Round(l.Start)));
+        Assert.Equal(P(-5, 12), Round(lines[0].End));
+        Assert.All(lines, l => Assert.Equal("M", l.Layer));
+
+        o.Reverse = true;
+        var rev = (CadLine)CadViewModel.BuildCurveArray(motif, P(10, 10), path, o)[0];
+        Assert.Equal((P(5, 90), P(5, 88)), (Round(rev.Start), Round(rev.End)));
+    }
+
+    [Fact]
+    public void ScalingTurnsUnevenCirclesIntoEllipsesAndMirrorsArcs()
+    {
+        var ellipse = Assert.IsType<CadEllipse>(CadViewModel.ScaleEntityAboutPoint(new CadCircle(P(10, 0), 2) { Layer = "K" }, 0, 0, 2, 1));
+        Assert.Equal((P(20, 0), 4.0, 2.0, "K"), (ellipse.Center, ellipse.RadiusX, ellipse.RadiusY, ellipse.Layer));
+
+        // Quarter arc from (1,0) to (0,1), mirrored in X: runs from (0,1) to (-1,0).
+        var arc = (CadArc)CadViewModel.ScaleEntityAboutPoint(new CadArc(P(0, 0), 1, 0, Math.PI / 2), 0, 0, -1, 1);
+        Assert.Equal((P(0, 1), P(-1, 0)), (Round(arc.StartPoint), Round(arc.EndPoint)));
+    }
+
+    private static CadPoint Round(CadPoint p) => new(Math.Round(p.X, 6) + 0.0, Math.Round(p.Y, 6) + 0.0);
 }
