@@ -31,13 +31,15 @@ public partial class CamPanel
     {
         InitializeComponent();
         OpList.ItemsSource = _project.Operations;
+        TapPresetBox.ItemsSource = TapPresets.All.Select(TapPresets.Display).ToList();
     }
 
     private void AddOperation_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is not CadViewModel cadVm) return;
         var geo = cadVm.Selection.ToList();
-        if (geo.Count == 0)
+        if (Is3DOpType) { if (!RequireStl()) return; }
+        else if (geo.Count == 0)
         {
             MessageBox.Show(Loc.Get("Ui_JeloljKiElemeketA"), "CAM", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -54,6 +56,7 @@ public partial class CamPanel
     private void UpdateOperation_Click(object sender, RoutedEventArgs e)
     {
         if (OpList.SelectedItem is not CamOperation old) return;
+        if (Is3DOpType && !RequireStl()) return;
         var sel = (DataContext as CadViewModel)?.Selection;
         var op = BuildOperationFromUI(sel is { Count: > 0 } ? sel.ToList() : old.Geometry);
         if (op.GetType() == old.GetType()) op.Name = old.Name;
@@ -143,7 +146,7 @@ public partial class CamPanel
         catch (Exception ex) { MessageBox.Show(ex.Message, Loc.Get("Main_DxfExportTip"), MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
-    /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove).</summary>
+    /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove, tapping, 3D roughing/finishing).</summary>
     private CamOperation BuildOperationFromUI(List<CadEntity> geometry)
     {
         var tool = BuildToolFromUI();
@@ -153,9 +156,11 @@ public partial class CamPanel
             2 => new DrillOperation(),
             3 => new TextEngravingOperation(),
             4 => new GrooveOperation(),
+            5 => BuildTapOperation(tool),
+            6 or 7 => Build3DOperation(tool, geometry),
             _ => new ProfileOperation()
         };
-        op.Name = op.TypeName;
+        op.Name = OpType.SelectedIndex == 5 ? Loc.Get("Ui_Menetfuras") : op.TypeName;
         op.Tool = tool;
         op.TotalDepth = Parse(TotalDepth.Text, 3);
         op.SafeHeight = Parse(SafeHeight.Text, 5);
