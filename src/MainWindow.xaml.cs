@@ -18,7 +18,7 @@ namespace CncController;
 public partial class MainWindow : Window
 {
     private readonly MainViewModel _vm = new();
-    /// <summary>Lathe operations of the loaded project (no lathe CAM panel here), saved back with it.</summary>
+    /// <summary>Lathe operations of the loaded project, edited in the lathe CAM panel and saved back with it.</summary>
     private readonly LatheProject _latheOps = new();
 
     public MainWindow()
@@ -43,6 +43,9 @@ public partial class MainWindow : Window
         // Generated mill and rotary G-code goes into the editor, not to disk.
         MillCam.GCodeGenerated += code => _vm.GcodeText = code;
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
+        LatheCam.Project = _latheOps;
+        LatheCam.DataContext = _vm.Cad;
+        LatheCam.GenerateClicked += LatheGCode_Click;
         // The toolpath tab shows the planned segments of the loaded program.
         _vm.PropertyChanged += (_, e) =>
         {
