@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CncController.Models;
+using CncController.Models.Cad;
 using CncController.Models.Cam;
 using Xunit;
 
@@ -228,5 +229,21 @@ public class LatheCamTests
         Assert.Equal(("Beszúró", LatheToolType.Grooving, 3.0, ToolOrientation.P4), (t.Name, t.Type, t.Width, t.CamInsertOrientation));
         Assert.Equal(8, back.MillTools[0].Diameter);
         Assert.True(back.LinearLatheMagazine);
+    }
+
+    /// <summary>
+    /// Lathe CAM panel's contour: CAD pieces in any order and direction, below the axis, chain into
+    /// one profile with Z along the drawing's X, the radius from |Y|, from the free end towards the
+    /// chuck; a piece that does not join gives no contour.
+    /// </summary>
+    [Fact]
+    public void CadSelection_BecomesLatheContourFromFreeEnd()
+    {
+        CadEntity shaft = new CadPolyline([new(-30, -10), new(-10, -10)]);
+        CadEntity chamfer = new CadLine(new(0, -15), new(-10, -10));
+        var c = LatheCadContour.FromEntities([shaft, chamfer])!;
+        Assert.False(c.IsClosed);
+        Assert.Equal([new LathePoint(0, 15), new LathePoint(-10, 10), new LathePoint(-30, 10)], c.Points);
+        Assert.Null(LatheCadContour.FromEntities([shaft, new CadLine(new(5, 5), new(6, 6))]));
     }
 }
