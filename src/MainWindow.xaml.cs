@@ -42,6 +42,7 @@ public partial class MainWindow : Window
         _vm.Cad3D.CamRequested = req => { MillCam.PublishStl(req.Mesh); return true; };
         // Generated mill and rotary G-code goes into the editor, not to disk.
         MillCam.GCodeGenerated += code => _vm.GcodeText = code;
+        MillCam.SculptRequested += _vm.Cad3D.SculptMesh;
         RotaryCam.GCodeGenerated += code => _vm.GcodeText = code;
         LatheCam.Project = _latheOps;
         LatheCam.DataContext = _vm.Cad;

@@ -90,6 +90,11 @@ public partial class CamPanel
 
     private void GenerateGCode_Click(object sender, RoutedEventArgs e) => GCodeGenerated?.Invoke(_project.GenerateGCode());
 
+    /// <summary>The loaded STL (null: none) to sculpt as a relief, for the host's 3D workspace.</summary>
+    public event Action<StlModel?>? SculptRequested;
+
+    private void Sculptor_Click(object sender, RoutedEventArgs e) => SculptRequested?.Invoke(_currentStl);
+
     private void RemoveOp_Click(object sender, RoutedEventArgs e)
     {
         if (OpList.SelectedItem is CamOperation op) _project.Remove(op);

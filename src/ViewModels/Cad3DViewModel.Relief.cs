@@ -1,6 +1,7 @@
 using System.Windows.Media.Media3D;
 using CncController.Localization;
 using CncController.Models.Cad3D;
+using CncController.Models.Cam;
 using CncController.Models.Cad3D.Sculpt;
 
 namespace CncController.ViewModels;
@@ -33,7 +34,22 @@ public sealed partial class Cad3DViewModel
             w = bs.Max(b => b.XMax) - ox;
             h = bs.Max(b => b.YMax) - oy;
         }
-        Relief = new ReliefModel(ox, oy, w, h, ReliefCell, Tree.ResultBounds()?[5] ?? 0);
+        StartRelief(new ReliefModel(ox, oy, w, h, ReliefCell, Tree.ResultBounds()?[5] ?? 0));
+    }
+
+    /// <summary>
+    /// Sculptor from the CAM panel: a relief made from the loaded STL, or an empty 100×100 mm one
+    /// at the origin when none is loaded. Sculpt mode is switched on.
+    /// </summary>
+    public void SculptMesh(StlModel? mesh)
+    {
+        StartRelief(mesh != null ? ReliefModel.FromMesh(mesh) : new ReliefModel(0, 0, 100, 100, ReliefCell, 0));
+        if (mesh == null) Status = Loc.Get("Ui_SculptNincs");
+    }
+
+    private void StartRelief(ReliefModel relief)
+    {
+        Relief = relief;
         OnPropertyChanged(nameof(Relief));
         _sculptUndo.Clear();
         _lastStroke = null;
