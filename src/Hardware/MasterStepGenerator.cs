@@ -163,8 +163,6 @@ public sealed class MasterStepGenerator : IDisposable
         Volatile.Write(ref _spindleStepsPerTick, perTick);
     }
 
-    internal double SpindleStepsPerTick => Volatile.Read(ref _spindleStepsPerTick);
-
     private void BuildPinMap()
     {
         PinConfig c = _port.Config;

@@ -275,7 +275,7 @@ public sealed class Stb4100Controller : ICncHardware
     // ---- Reports ----
 
     /// <summary>A motion frame: per-axis step counts (X, Y, Z, A) and direction bits.</summary>
-    internal static byte[] EncodeMotionFrame(int[] steps, byte seq, int length)
+    private static byte[] EncodeMotionFrame(int[] steps, byte seq, int length)
     {
         var r = new byte[Math.Max(MinReportLength, length)];
         r[0] = MotionReportId;

@@ -4,7 +4,7 @@ using CncController.Parsing;
 namespace CncController.Motion;
 
 /// <summary>
-/// G-code sorok → MotionSegment lista. Keeps the modal state in the MachineState it was built on
+/// G-code lines → MotionSegment list. Keeps the modal state in the MachineState it was built on
 /// (position in machine coordinates, distance mode, feed, spindle, coolant, work and G92 offsets,
 /// tool offsets, cutter compensation, canned cycle), so a caller can plan a prefix and read the
 /// state back. Arcs are linearised into IsArc segments; spindle, coolant, dwell, stops, tool

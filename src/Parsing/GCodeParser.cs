@@ -4,7 +4,7 @@ using CncController.Models;
 namespace CncController.Parsing;
 
 /// <summary>
-/// G-code szöveg → GCodeLine. One GCodeLine per text line (blank and comment lines included), so
+/// G-code text → GCodeLine: one GCodeLine per text line (blank and comment lines included), so
 /// a line's LineNumber is its 1-based place in the editor.
 /// Understood: comments in ( ) and after ';', block delete '/', N words (dropped), '%' lines,
 /// G/M words (the first is the command, the rest go to ExtraGCodes/ExtraMCodes), address words

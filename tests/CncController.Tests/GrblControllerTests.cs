@@ -52,7 +52,7 @@ public class GrblControllerTests : IClassFixture<GrblSimFixture>
         return grbl;
     }
 
-    /// <summary>Polls with '?' (as PollGrblStatus does) until the condition holds, at most 5 s.</summary>
+    /// <summary>Polls with '?' (as PollGrblStatus does) until the condition holds, at most 10 s.</summary>
     private static bool WaitStatus(GrblController grbl, Func<bool> condition)
     {
         var sw = Stopwatch.StartNew();

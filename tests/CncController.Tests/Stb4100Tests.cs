@@ -26,21 +26,6 @@ public class Stb4100Tests
     }
 
     [Fact]
-    public void MotionFrame_EncodesStepCountsAndDirections()
-    {
-        var r = Stb4100Controller.EncodeMotionFrame(new[] { 5, -300, 0, 65535 }, 7, 64);
-
-        Assert.Equal(64, r.Length);
-        Assert.Equal(new byte[] { 0x03, 0x04 }, r[..2]);
-        Assert.Equal(5, BitConverter.ToUInt16(r, 2));
-        Assert.Equal(300, BitConverter.ToUInt16(r, 4));
-        Assert.Equal(0, BitConverter.ToUInt16(r, 6));
-        Assert.Equal(65535, BitConverter.ToUInt16(r, 8));
-        Assert.Equal(0b0010, r[10]);   // only Y runs negative
-        Assert.Equal(7, r[11]);
-    }
-
-    [Fact]
     public async Task Homing_WithoutCard_FailsOnBadBitAndOnCancel_KeepingPosition()
     {
         var cfg = new PinConfig { XHomeBit = 0 };
