@@ -7,7 +7,7 @@ using CncController.Models.Cam;
 namespace CncController.Controls;
 
 /// <summary>
-/// Háló-segédfüggvények az STL modellekhez: statisztika, falvastagság-mérés, bináris STL mentés.
+/// Mesh functions for STL models: statistics, wall thickness measurement, binary STL saving.
 /// </summary>
 public static class CadMeshKernel
 {
@@ -72,8 +72,8 @@ public static class CadMeshKernel
     }
 
     /// <summary>
-    /// Falvastagság: legfeljebb <paramref name="maxSamples"/> háromszög középpontjából a befelé
-    /// mutató normális mentén sugarat indít, és a legközelebbi túloldali találat távolságát méri.
+    /// Wall thickness: casts a ray from the centroid of at most <paramref name="maxSamples"/>
+    /// triangles along the inward normal and measures the distance to the nearest hit opposite.
     /// Returns the minimum, the average and the number of rays that hit.
     /// </summary>
     public static (double min, double avg, int samples) WallThickness(StlModel stl, int maxSamples)

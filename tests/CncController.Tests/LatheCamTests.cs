@@ -215,20 +215,26 @@ public class LatheCamTests
     }
 
     [Fact]
-    public void ToolLibrary_SavesAndReloads()
+    public void ToolLibrary_ReadsItsFileAndFallsBackToDefaults()
     {
-        var lib = ToolLibrary.Load();
-        lib.LatheTools.Add(new LatheToolDefinition { Number = 7, Name = "Beszúró", Type = LatheToolType.Grooving, Width = 3, InsertOrientation = ToolOrientation.P4 });
-        lib.MillTools[0].Diameter = 8;
-        lib.LinearLatheMagazine = true;
-        lib.Save();
+        var file = Path.Combine(TestEnvironment.AppFolder, "toollibrary.json");
+        Directory.CreateDirectory(TestEnvironment.AppFolder);
+        File.WriteAllText(file, """
+            { "LinearLatheMagazine": true,
+              "LatheTools": [ { "Number": 7, "Name": "Beszúró", "Type": 2, "Width": 3, "InsertOrientation": 4 } ] }
+            """);
+        try
+        {
+            var lib = ToolLibrary.Load();
+            var t = lib.LatheTools.Single();
+            Assert.Equal((7, LatheToolType.Grooving, 3.0, ToolOrientation.P4), (t.Number, t.Type, t.Width, t.CamInsertOrientation));
+            Assert.True(lib.LinearLatheMagazine);
+            Assert.Single(lib.MillTools);
 
-        Assert.True(File.Exists(Path.Combine(TestEnvironment.AppFolder, "toollibrary.json")));
-        var back = ToolLibrary.Load();
-        var t = back.LatheTools.Single(x => x.Number == 7);
-        Assert.Equal(("Beszúró", LatheToolType.Grooving, 3.0, ToolOrientation.P4), (t.Name, t.Type, t.Width, t.CamInsertOrientation));
-        Assert.Equal(8, back.MillTools[0].Diameter);
-        Assert.True(back.LinearLatheMagazine);
+            File.WriteAllText(file, "{ damaged");
+            Assert.Equal(1, ToolLibrary.Load().LatheTools.Single().Number);
+        }
+        finally { File.Delete(file); }
     }
 
     /// <summary>

@@ -10,15 +10,15 @@ using CncController.Models.Cad;
 namespace CncController.Models.Cam
 {
     /// <summary>
-    /// Marási műveletek → G-kód az aktív post-processzor profilon át (fejléc, szerszámcsere,
-    /// orsó, mozgássablonok, lábléc). A 2.5D műveletek itt, a 3D (STL) és a 4. tengelyes
-    /// műveletek a GCodeGenerator.Mill3D.cs részben készülnek.
+    /// Mill operations → G-code through the active post-processor profile (header, tool change,
+    /// spindle, move templates, footer). The 2.5D operations are here; the 3D (STL) and 4th-axis
+    /// operations are in GCodeGenerator.Mill3D.cs.
     /// </summary>
     public static partial class GCodeGenerator
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        /// <summary>A pont a pályán, a saját Z-jével.</summary>
+        /// <summary>A point of the path with its own Z.</summary>
         private readonly record struct P3(double X, double Y, double Z);
 
         /// <summary>Generates the whole program as text.</summary>

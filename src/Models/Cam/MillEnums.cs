@@ -1,74 +1,74 @@
 namespace CncController.Models.Cam
 {
-    /// <summary>Profilozás oldala a kontúrhoz képest.</summary>
+    /// <summary>Side of the profile relative to the contour.</summary>
     public enum ProfileSide
     {
-        /// <summary>Szerszámtengely a vonalon.</summary>
+        /// <summary>Tool centre on the line.</summary>
         On,
-        /// <summary>Kívülről: a szerszám a zárt kontúron kívül halad.</summary>
+        /// <summary>Outside: the tool runs outside the closed contour.</summary>
         Outside,
-        /// <summary>Belülről: a szerszám a zárt kontúron belül halad.</summary>
+        /// <summary>Inside: the tool runs inside the closed contour.</summary>
         Inside
     }
 
-    /// <summary>Szélesített profil (CutWidth) oldallépéseinek iránya.</summary>
+    /// <summary>Direction of the side steps of a widened profile (CutWidth).</summary>
     public enum ProfileWidenDirection
     {
-        /// <summary>Kívül kifelé, belül befelé, vonalon mindkét irányba.</summary>
+        /// <summary>Outwards outside, inwards inside, both ways on the line.</summary>
         Auto,
         Outward,
         Inward,
         Both
     }
 
-    /// <summary>Zsebelési stratégia.</summary>
+    /// <summary>Pocketing strategy.</summary>
     public enum PocketStrategy
     {
-        /// <summary>Párhuzamos sorok LineAngle szögben, oda-vissza.</summary>
+        /// <summary>Parallel lines at LineAngle, back and forth.</summary>
         Zigzag,
-        /// <summary>Befelé haladó eltolt kontúrok.</summary>
+        /// <summary>Offset contours stepping inwards.</summary>
         Concentric
     }
 
-    /// <summary>Átállás a szomszédos fogások között azonos Z-n.</summary>
+    /// <summary>Link between neighbouring passes at the same Z.</summary>
     public enum PocketLinkMode
     {
-        /// <summary>Egyenesen, mélységben.</summary>
+        /// <summary>Straight, at depth.</summary>
         Straight,
-        /// <summary>Íven, mélységben (ívmagasság az átállás hosszának %-ában).</summary>
+        /// <summary>On an arc, at depth (arc height in % of the link length).</summary>
         Arc,
-        /// <summary>Mindig kiemel biztonsági magasságra.</summary>
+        /// <summary>Always retracts to the safe height.</summary>
         Retract
     }
 
-    /// <summary>Belépés (fogásvétel) módja.</summary>
+    /// <summary>How the tool enters the cut.</summary>
     public enum PlungeStrategy
     {
-        /// <summary>Függőleges lesüllyedés.</summary>
+        /// <summary>Vertical plunge.</summary>
         Vertical,
-        /// <summary>Pályakövető rámpa RampAngleDeg szögben.</summary>
+        /// <summary>Ramp along the path at RampAngleDeg.</summary>
         Ramp
     }
 
-    /// <summary>Marási irány.</summary>
+    /// <summary>Milling direction.</summary>
     public enum MillDirection
     {
         Climb,
         Conventional,
-        /// <summary>Vegyes: fogásonként oda-vissza.</summary>
+        /// <summary>Mixed: back and forth pass by pass.</summary>
         Mixed
     }
 
-    /// <summary>Sorrend több kontúr és több fogás esetén.</summary>
+    /// <summary>Order of several contours and several depth passes.</summary>
     public enum CutOrder
     {
-        /// <summary>Egy kontúr teljes mélységig, aztán a következő.</summary>
+        /// <summary>One contour to full depth, then the next.</summary>
         DepthFirst,
-        /// <summary>Egy fogás minden kontúron, aztán a következő szint.</summary>
+        /// <summary>One pass on every contour, then the next level.</summary>
         LevelFirst
     }
 
-    /// <summary>Horony szélesítésének oldala a vonalhoz képest (menetirány szerint).</summary>
+    /// <summary>Side to which a groove is widened from the line (in the direction of travel).</summary>
     public enum GrooveWidenSide
     {
         Both,
@@ -76,36 +76,36 @@ namespace CncController.Models.Cam
         Right
     }
 
-    /// <summary>3D műveletek nyersanyag-forrása.</summary>
+    /// <summary>Stock source of the 3D operations.</summary>
     public enum Mill3DStockSource
     {
-        /// <summary>Az STL befoglaló doboza.</summary>
+        /// <summary>The bounding box of the STL.</summary>
         Auto,
-        /// <summary>Kézzel megadott X/Y/Z tartomány.</summary>
+        /// <summary>X/Y/Z ranges entered by hand.</summary>
         Manual,
-        /// <summary>Zárt vonallánc (StockBoundary) és magasság.</summary>
+        /// <summary>A closed polyline (StockBoundary) and a height.</summary>
         Polyline
     }
 
-    /// <summary>3D pásztázás iránya.</summary>
+    /// <summary>Direction of the 3D raster lines.</summary>
     public enum Mill3DScanDirection
     {
         X,
         Y
     }
 
-    /// <summary>3D simítási stratégia.</summary>
+    /// <summary>3D finishing strategy.</summary>
     public enum Mill3DFinishStrategy
     {
-        /// <summary>Párhuzamos pásztázás.</summary>
+        /// <summary>Parallel raster lines.</summary>
         Parallel,
-        /// <summary>Z-szintes (vízvonal) kontúrok.</summary>
+        /// <summary>Contours at Z levels (waterline).</summary>
         Waterline,
-        /// <summary>Meredek részeken Z-szintes, laposabbakon párhuzamos.</summary>
+        /// <summary>Waterline on steep parts, parallel on flatter ones.</summary>
         Combined
     }
 
-    /// <summary>Forgótengely iránya a munkadarab koordinátáiban.</summary>
+    /// <summary>Direction of the rotary axis in workpiece coordinates.</summary>
     public enum RotaryAxis
     {
         AxisX,
@@ -113,14 +113,14 @@ namespace CncController.Models.Cam
         AxisZ
     }
 
-    /// <summary>4. tengelyes stratégia.</summary>
+    /// <summary>4th-axis strategy.</summary>
     public enum RotaryStrategy
     {
-        /// <summary>Osztott: rögzített szögállásokban 3 tengelyes marás.</summary>
+        /// <summary>Indexed: 3-axis milling at fixed angles.</summary>
         Indexed,
-        /// <summary>Palástra csavart pásztázás.</summary>
+        /// <summary>Raster lines wrapped around the cylinder.</summary>
         Wrap,
-        /// <summary>Egyidejű 4 tengelyes mozgás.</summary>
+        /// <summary>Simultaneous 4-axis motion.</summary>
         Simultaneous
     }
 }

@@ -3,9 +3,9 @@ using System;
 namespace CncController.Models.Cam
 {
     /// <summary>
-    /// Felülnézeti magasságtérkép egy STL-ből: szabályos XY-rács, minden mintapontban a legfelső
-    /// felület Z-je. Az (r, c) mintapont helye (MinX + c·Resolution, MinY + r·Resolution);
-    /// ahol nincs geometria, ott a Z értéke <see cref="Empty"/>.
+    /// Top-view heightmap of an STL: a regular XY grid holding the Z of the topmost surface at each
+    /// sample. Sample (r, c) lies at (MinX + c·Resolution, MinY + r·Resolution); where there is no
+    /// geometry its Z is <see cref="Empty"/>.
     /// </summary>
     public sealed class StlHeightmap
     {
@@ -29,7 +29,6 @@ namespace CncController.Models.Cam
 
         public StlHeightmap(StlModel stl, double resolution)
         {
-            if (stl == null) throw new ArgumentNullException(nameof(stl));
             stl.RecomputeBounds();
             Resolution = resolution > 0 ? resolution : 0.5;
             MinX = stl.Min.X; MinY = stl.Min.Y;

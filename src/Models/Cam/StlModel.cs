@@ -3,29 +3,29 @@ using System.Windows.Media.Media3D;
 
 namespace CncController.Models.Cam
 {
-    /// <summary>Háromszöghálós modell (STL): háromszögek, befoglaló doboz, opcionális textúra.</summary>
+    /// <summary>Triangle mesh model (STL): triangles, bounding box, optional texture.</summary>
     public sealed class StlModel
     {
-        /// <summary>Egy háromszög három csúccsal és a fájlban megadott normálissal.</summary>
+        /// <summary>A triangle with its three vertices and the normal given in the file.</summary>
         public readonly record struct Triangle(Point3D V0, Point3D V1, Point3D V2, Vector3D Normal);
 
         public string? Name { get; set; }
 
         public List<Triangle> Triangles { get; } = new();
 
-        /// <summary>Befoglaló doboz alsó sarka; <see cref="RecomputeBounds"/> frissíti.</summary>
+        /// <summary>Lower corner of the bounding box; updated by <see cref="RecomputeBounds"/>.</summary>
         public Point3D Min { get; private set; }
 
-        /// <summary>Befoglaló doboz felső sarka; <see cref="RecomputeBounds"/> frissíti.</summary>
+        /// <summary>Upper corner of the bounding box; updated by <see cref="RecomputeBounds"/>.</summary>
         public Point3D Max { get; private set; }
 
-        /// <summary>Textúra képe (kódolt képfájl bájtjai), ha van.</summary>
+        /// <summary>Texture image (bytes of an encoded image file), if any.</summary>
         public byte[]? TextureImage { get; set; }
 
-        /// <summary>A textúra XY-téglalapja a modell koordinátáiban.</summary>
+        /// <summary>XY rectangle of the texture in model coordinates.</summary>
         public System.Windows.Rect TextureRect { get; set; }
 
-        /// <summary>A textúra elhelyezési mátrixa.</summary>
+        /// <summary>Placement matrix of the texture.</summary>
         public Matrix3D TextureMatrix { get; set; } = Matrix3D.Identity;
 
         /// <summary>Adds a triangle; the bounds are not updated until <see cref="RecomputeBounds"/>.</summary>

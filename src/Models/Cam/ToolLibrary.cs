@@ -113,8 +113,8 @@ namespace CncController.Models.Cam
 namespace CncController.Models.Cam
 {
     /// <summary>
-    /// CAM szerszámtár: maró- és esztergaszerszámok. Perzisztens
-    /// (%AppData%\CncController\toollibrary.json, a szerszámtábla mellett), singleton.
+    /// CAM tool library: mill and lathe tools, read from
+    /// %AppData%\CncController\toollibrary.json beside the tool table; one instance.
     /// </summary>
     public sealed class ToolLibrary
     {
@@ -125,19 +125,11 @@ namespace CncController.Models.Cam
         private static readonly string FilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CncController", "toollibrary.json");
 
-        private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
-
         public List<ToolDefinition> MillTools { get; set; } = new() { new ToolDefinition() };
         public List<LatheToolDefinition> LatheTools { get; set; } = new() { new LatheToolDefinition() };
 
-        /// <summary>Lineáris szerszámtár: minden esztergakés a saját offszetjén látszik.</summary>
+        /// <summary>Linear (gang) lathe tooling: every lathe tool is shown at its own offset.</summary>
         public bool LinearLatheMagazine { get; set; }
-
-        public void Save()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOpts));
-        }
 
         /// <summary>A missing or unreadable file gives the default library.</summary>
         public static ToolLibrary Load()
@@ -145,7 +137,7 @@ namespace CncController.Models.Cam
             try
             {
                 if (File.Exists(FilePath))
-                    return JsonSerializer.Deserialize<ToolLibrary>(File.ReadAllText(FilePath), JsonOpts) ?? new();
+                    return JsonSerializer.Deserialize<ToolLibrary>(File.ReadAllText(FilePath)) ?? new();
             }
             catch { }
             return new ToolLibrary();
