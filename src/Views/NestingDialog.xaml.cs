@@ -5,8 +5,8 @@ using System.Windows.Controls;
 namespace CncController.Views;
 
 /// <summary>
-/// Nesting beállítások: tábla mérete, hézag, szerszámátmérő, szegély, forgatás/tükrözés, több
-/// tábla, és alkatrészenként a darabszám (a vásznon #n címkével jelölt sorrendben).
+/// Nesting settings: sheet size, clearance, tool diameter, border gap, rotation/mirroring, several
+/// sheets, and the number of copies of each part (in the order of the #n labels on the canvas).
 /// </summary>
 public partial class NestingDialog : Window
 {

@@ -6,21 +6,16 @@ namespace CncController.Tests;
 public class LocTests
 {
     [Fact]
-    public void GetUsesCurrentLanguageThenOtherTableThenKey()
+    public void GetUsesHungarianThenEnglishThenKey()
     {
         try
         {
-            Loc.Language = "hu";
             Assert.Equal("Magyar", Loc.Get("Main_LangHu"));
-            Loc.Language = "en";
-            Assert.Equal(Strings.En["Main_LangHu"], Loc.Get("Main_LangHu"));
-            Assert.Equal("(custom)", Loc.Get("Cs_Egyeni"));
-
-            Strings.Hu["Test_OnlyHu"] = "csak magyar";
-            Assert.Equal("csak magyar", Loc.Get("Test_OnlyHu"));
+            Strings.En["Test_OnlyEn"] = "english only";
+            Assert.Equal("english only", Loc.Get("Test_OnlyEn"));
             Assert.Equal("No_Such_Key", Loc.Get("No_Such_Key"));
         }
-        finally { Loc.Language = "hu"; Strings.Hu.Remove("Test_OnlyHu"); }
+        finally { Strings.En.Remove("Test_OnlyEn"); }
     }
 
     [Fact]
