@@ -75,6 +75,9 @@ public partial class MainWindow : Window
 
     private void ToolTable_Click(object sender, RoutedEventArgs e) => new Views.ToolTableWindow(_vm) { Owner = this }.ShowDialog();
 
+    /// <summary>Language of the texts looked up from now on (Loc): "hu" or "en".</summary>
+    private void Language_Click(object sender, RoutedEventArgs e) => Localization.Loc.Language = (string)((MenuItem)sender).Tag;
+
     /// <summary>The CAM panel as PNG; empty when it has not been laid out (its tab never shown).</summary>
     private byte[] CaptureCamThumbnail()
     {

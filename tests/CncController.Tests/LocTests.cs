@@ -6,16 +6,21 @@ namespace CncController.Tests;
 public class LocTests
 {
     [Fact]
-    public void GetUsesHungarianThenEnglishThenKey()
+    public void GetUsesCurrentLanguageThenOtherTableThenKey()
     {
         try
         {
+            Loc.Language = "hu";
             Assert.Equal("Magyar", Loc.Get("Main_LangHu"));
-            Strings.En["Test_OnlyEn"] = "english only";
-            Assert.Equal("english only", Loc.Get("Test_OnlyEn"));
+            Loc.Language = "en";
+            Assert.Equal(Strings.En["Main_LangHu"], Loc.Get("Main_LangHu"));
+            Assert.Equal("(custom)", Loc.Get("Cs_Egyeni"));
+
+            Strings.Hu["Test_OnlyHu"] = "csak magyar";
+            Assert.Equal("csak magyar", Loc.Get("Test_OnlyHu"));
             Assert.Equal("No_Such_Key", Loc.Get("No_Such_Key"));
         }
-        finally { Strings.En.Remove("Test_OnlyEn"); }
+        finally { Loc.Language = "hu"; Strings.Hu.Remove("Test_OnlyHu"); }
     }
 
     [Fact]
