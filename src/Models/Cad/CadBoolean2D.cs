@@ -1,6 +1,6 @@
 namespace CncController.Models.Cad;
 
-/// <summary>Polygon helpers for area work on 2D CAD entities.</summary>
+/// <summary>Outlines of 2D CAD entities as point chains for area work.</summary>
 public static class CadBoolean2D
 {
     /// <summary>Longest chord used when curves are turned into polylines (mm).</summary>
