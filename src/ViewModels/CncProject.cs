@@ -14,7 +14,6 @@ public sealed partial class CncProject
 {
     private static readonly JsonSerializerOptions _json = new() { WriteIndented = true };
 
-    public int Version { get; set; } = 1;
     public bool IsLatheMode { get; set; }
     public bool IsDiameterMode { get; set; }
     public string GcodeText { get; set; } = string.Empty;
