@@ -56,12 +56,27 @@ public partial class LatheCamPanel : UserControl
     private LatheContour? SelectionContour() =>
         DataContext is CadViewModel cad ? LatheCadContour.FromEntities(cad.Selection) : null;
 
-    /// <summary>New operation of the chosen kind with the first library tool and the selected CAD profile.</summary>
+    /// <summary>The library tool type that suits an operation kind.</summary>
+    private static LatheToolType ToolTypeFor(LatheOperation op) => op switch
+    {
+        LatheThreadingOperation => LatheToolType.Threading,
+        LatheGroovingOperation or LatheGrooveZigzagOperation or LatheGrooveUnidirectionalOperation
+            or LatheGroovePlungeOperation or LatheGrooveContourFinishOperation => LatheToolType.Grooving,
+        LatheDrillingOperation => LatheToolType.Drilling,
+        LatheBoringRoughingOperation or LatheBoringFinishingOperation => LatheToolType.Boring,
+        _ => LatheToolType.Turning,
+    };
+
+    /// <summary>
+    /// New operation of the chosen kind with the first library tool of its type (else the first
+    /// library tool) and the selected CAD profile; the tool list of its editor changes the tool.
+    /// </summary>
     private void Add_Click(object sender, RoutedEventArgs e)
     {
         var op = Kinds[Math.Max(OpKindCombo.SelectedIndex, 0)]();
         op.Name = op.TypeName;
-        op.Tool = ToolLibrary.Instance.LatheTools.FirstOrDefault() ?? op.Tool;
+        var tools = ToolLibrary.Instance.LatheTools;
+        op.Tool = tools.FirstOrDefault(t => t.Type == ToolTypeFor(op)) ?? tools.FirstOrDefault() ?? op.Tool;
         op.Contour = SelectionContour();
         _project.Add(op);
         OpList.SelectedItem = op;

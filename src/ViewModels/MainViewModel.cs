@@ -565,6 +565,13 @@ namespace CncController.ViewModels
         /// <summary>Eszközoffszet változásakor hívják — frissíti a magazin nézetet.</summary>
         public void RefreshLatheMagazine() => OnPropertyChanged(nameof(LatheMagazineTools));
 
+        /// <summary>Linear (gang) lathe tooling on or off (<see cref="CncController.Models.Cam.ToolLibrary.LinearLatheMagazine"/>); the magazine view follows.</summary>
+        public bool LinearLatheMagazine
+        {
+            get => CncController.Models.Cam.ToolLibrary.Instance.LinearLatheMagazine;
+            set { CncController.Models.Cam.ToolLibrary.Instance.LinearLatheMagazine = value; RefreshLatheMagazine(); }
+        }
+
         /// <summary>
         /// After the tool table is edited: the DRO and the lathe magazine show the new offsets, and
         /// a loaded program that is not running is re-parsed so planning applies them
