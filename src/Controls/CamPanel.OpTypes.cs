@@ -120,6 +120,32 @@ public partial class CamPanel
     }
 
     /// <summary>
+    /// Slices the current STL into Z levels (<see cref="StlSlicer"/>) and adds the section contours
+    /// to the drawing, on one "Z=…" layer per level (what "Szeletek → CAM" reads) or on the active layer.
+    /// </summary>
+    private void SliceToCad_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CadViewModel cadVm || !RequireStl()) return;
+        var stl = _currentStl!;
+        string title = Loc.Get("Ui_MeshSzeleteles");
+        var dlg = new Views.NumberInputDialog(title, Loc.Get("Ui_MeshRetegVastagsag"), 1)
+            .WithOption(Loc.Get("Ui_MeshRetegenkentLayer"), true)
+            .WithDescription(Loc.Format("Ui_MeshSzeletelesLeiras", stl.Max.Z - stl.Min.Z));
+        dlg.Owner = Window.GetWindow(this);
+        if (dlg.ShowDialog() != true || dlg.Value1 <= 0) return;
+        var triangles = stl.Triangles.Select(t => new[] { (t.V0.X, t.V0.Y, t.V0.Z), (t.V1.X, t.V1.Y, t.V1.Z), (t.V2.X, t.V2.Y, t.V2.Z) }).ToList();
+        var levels = StlSlicer.Slice(triangles, dlg.Value1, dlg.OptionChecked ? null : cadVm.ActiveLayerName);
+        cadVm.PushUndo();
+        foreach (var pl in levels.SelectMany(l => l.Contours))
+        {
+            cadVm.AddLayer(pl.Layer, "#F9E2AF");
+            cadVm.Entities.Add(pl);
+        }
+        MessageBox.Show(Loc.Format("Ui_MeshSzeletelesKesz", levels.Count, levels.Sum(l => l.Contours.Count)), title,
+            MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    /// <summary>
     /// One closed loop as CAD entities: a closed polyline when <see cref="ArcFitter"/> finds no
     /// arc in it, otherwise its arcs and lines. The fit uses the fitter's widest tolerance
     /// (0.1 mm), as the silhouette comes from a 0.5 mm grid.
