@@ -235,7 +235,9 @@ namespace CncController.Models
                 op.RefreshStaleness(ents);
                 if (op is PocketOperation k)
                 {
-                    var byId = ents.ToDictionary(e => e.PersistentId);
+                    // A project imported twice holds its ids twice: the last copy, the one just
+                    // imported, wins, as in RefreshStaleness.
+                    var byId = ents.GroupBy(e => e.PersistentId).ToDictionary(g => g.Key, g => g.Last());
                     k.Islands = IslandIds.Where(byId.ContainsKey).Select(id => byId[id]).ToList();
                 }
             }

@@ -56,4 +56,31 @@ public class CncProjectTests
         }
         finally { File.Delete(path); }
     }
+
+    /// <summary>Importing the same project twice: the merged drawing holds each id twice, yet
+    /// each copy of the operation resolves to the entities imported with it.</summary>
+    [Fact]
+    public void ImportTwice_EachOperationKeepsItsOwnGeometry()
+    {
+        var outline = new CadPolyline([new(0, 0), new(40, 0), new(40, 30), new(0, 30)], isClosed: true);
+        var island = new CadCircle(new CadPoint(20, 15), 4);
+        var pocket = new PocketOperation { Geometry = [outline], Islands = [island] };
+        pocket.SnapshotGeometry();
+        var proj = CncProject.FromState([outline, island], null, false, false, [], null);
+        proj.MillOperations = [MillOpDto.FromOp(pocket)];
+
+        var drawing = new List<CadEntity>();
+        var ops = new List<(List<CadEntity> Ents, PocketOperation Op)>();
+        for (int i = 0; i < 2; i++)
+        {
+            var ents = proj.ToEntities();
+            drawing.AddRange(ents);
+            ops.Add((ents, (PocketOperation)proj.MillOperations.Single().ToOp(drawing)!));
+        }
+        foreach (var (ents, op) in ops)
+        {
+            Assert.Same(ents[0], op.Geometry.Single());
+            Assert.Same(ents[1], op.Islands.Single());
+        }
+    }
 }
