@@ -107,6 +107,8 @@ public sealed partial class Cad3DViewModel
         CloseReliefCommand = new RelayCommand(CloseRelief, () => Relief != null);
 
         InitPlanes();
+        // Edits in the CAD tab reach the 3D overlay, and the features built from its outlines.
+        _cad.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CadViewModel.RenderVersion)) RefreshCadOverlay(); };
     }
 
     private bool HasOpenSelection() => _cad.Selection.Any(CadGeometryOps.IsOpen);
