@@ -43,12 +43,19 @@ public sealed partial class Cad3DViewModel
     /// </summary>
     public void SculptMesh(StlModel? mesh)
     {
-        StartRelief(mesh != null ? ReliefModel.FromMesh(mesh) : new ReliefModel(0, 0, 100, 100, ReliefCell, 0));
+        var relief = mesh != null ? ReliefModel.FromMesh(mesh) : new ReliefModel(0, 0, 100, 100, ReliefCell, 0);
+        ReliefMaxZ = relief.CoverMaxZ(ReliefMaxZ);
+        StartRelief(relief, mesh);
         if (mesh == null) Status = Loc.Get("Ui_SculptNincs");
     }
 
-    private void StartRelief(ReliefModel relief)
+    /// <summary>
+    /// Makes <paramref name="relief"/> the one sculpted; <paramref name="source"/> is the mesh it
+    /// was made from, shown again when the relief is closed.
+    /// </summary>
+    private void StartRelief(ReliefModel relief, StlModel? source = null)
     {
+        _sculptSource = source;
         Relief = relief;
         OnPropertyChanged(nameof(Relief));
         _sculptUndo.Clear();

@@ -1,7 +1,29 @@
-// Stand-in for the test build only: the real StlModel (src/Models/Cam/StlModel.cs) holds WPF
-// Media3D points, which this net10.0 project cannot load. CamOperations.cs names StlModel only as
-// the type of the 3D and rotary operations' Stl property, so an empty class lets the mill
-// operations link here; the 3D parts that read the mesh stay out of this project.
-namespace CncController.Models.Cam;
+// Stand-in for the test build only: the WPF types that StlModel (src/Models/Cam/StlModel.cs) and
+// ReliefModel (src/Models/Cad3D/Sculpt/ReliefModel.cs) use, which this net10.0 project cannot
+// load. Only the members those two files call are here.
+namespace System.Windows
+{
+    public struct Rect { }
+}
 
-public sealed class StlModel { }
+namespace System.Windows.Media.Media3D
+{
+    public struct Point3D(double x, double y, double z)
+    {
+        public double X = x, Y = y, Z = z;
+        public static Point3D operator +(Point3D p, Vector3D v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
+    }
+
+    public struct Vector3D(double x, double y, double z)
+    {
+        public double X = x, Y = y, Z = z;
+        public readonly double LengthSquared => X * X + Y * Y + Z * Z;
+        public void Normalize() { double l = Math.Sqrt(LengthSquared); X /= l; Y /= l; Z /= l; }
+        public static Vector3D operator *(Vector3D v, double s) => new(v.X * s, v.Y * s, v.Z * s);
+    }
+
+    public struct Matrix3D
+    {
+        public static Matrix3D Identity => default;
+    }
+}

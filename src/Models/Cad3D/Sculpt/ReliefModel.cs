@@ -49,6 +49,12 @@ public sealed class ReliefModel
 
     public void MarkOriginal() => Original = (double[])H.Clone();
 
+    /// <summary>
+    /// <paramref name="maxZ"/> raised to the highest node, so the Max Z of a relief made from a
+    /// mesh covers the mesh and an add stroke never lowers it.
+    /// </summary>
+    public double CoverMaxZ(double maxZ) => Math.Max(maxZ, H.Max());
+
     /// <summary>Max-Z rasterization of the mesh's triangles onto the grid.</summary>
     public static ReliefModel FromMesh(StlModel mesh, int maxCells = 600)
     {
