@@ -597,7 +597,7 @@ public sealed class Mesa7i96SController : ICncHardware
     public void JogStop()
     {
         lock (_motion)
-            for (int i = 0; i < SpindleChannel; i++)
+            for (int i = 0; i < _stepGens; i++)
                 if (_axes[i].Mode == Mode.Jog) { _axes[i].Mode = Mode.Idle; _axes[i].Vel = _axes[i].TargetVel = 0; }
     }
 

@@ -124,14 +124,16 @@ public class MesaControllerTests : IClassFixture<MesaSimFixture>
     public void JogRunsUntilStoppedAndMoveStopEndsARun()
     {
         using var mesa = Ready();
-        double start = mesa.ReadPosition(1)!.Value;
+        double start = mesa.ReadPosition(1)!.Value, start4 = mesa.ReadPosition(4)!.Value;
         Assert.True(mesa.JogStart(1, -3000, 1e8));
-        Assert.True(WaitFor(() => mesa.ReadPosition(1) < start - 100));
+        Assert.True(mesa.JogStart(4, 3000, 1e8));      // the settings' test jog may use the spindle StepGen
+        Assert.True(WaitFor(() => mesa.ReadPosition(1) < start - 100 && mesa.ReadPosition(4) > start4 + 100));
         mesa.JogStop();
         Thread.Sleep(50);
-        double stopped = mesa.ReadPosition(1)!.Value;
+        double stopped = mesa.ReadPosition(1)!.Value, stopped4 = mesa.ReadPosition(4)!.Value;
         Thread.Sleep(50);
         Assert.Equal(stopped, mesa.ReadPosition(1)!.Value);
+        Assert.Equal(stopped4, mesa.ReadPosition(4)!.Value);
 
         bool? result = null;
         mesa.RunCompleted = ok => result = ok;
