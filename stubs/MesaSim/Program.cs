@@ -82,10 +82,11 @@ internal static class Program
         }
     }
 
-    /// <summary>Moves the stepgens on to now; motion ends where the watchdog bit.</summary>
+    /// <summary>Moves the stepgens on to now; motion ends where the watchdog bit and stays stopped
+    /// until the watchdog is re-armed.</summary>
     private static void Advance()
     {
-        double now = _clock.Elapsed.TotalSeconds, end = now;
+        double now = _clock.Elapsed.TotalSeconds, end = _bitten ? _last : now;
         uint timer = _regs.GetValueOrDefault(WdBase);
         if (timer > 0 && !_bitten && now > _lastPet + timer / Clock) { end = _lastPet + timer / Clock; _bitten = true; }
         if (end > _last)
