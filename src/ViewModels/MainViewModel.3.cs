@@ -150,13 +150,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             _grbl.LineReceived += line =>
                 _dispatcher.BeginInvoke(new Action(() => Log("GRBL< " + line)));
 
-            _grbl.StateChanged += state =>
-                _dispatcher.BeginInvoke(new Action(() =>
-                {
-                    StatusText = $"GRBL: {state}";
-                    if (state == GrblController.GrblState.Alarm)
-                        Log("⚠ GRBL ALARM: " + _grbl.LastError);
-                }));
+            _grbl.StateChanged += OnGrblStateChanged;
 
             _grbl.CoordReceived += (cs, x, y, z) =>
                 _dispatcher.BeginInvoke(new Action(() =>
@@ -387,6 +381,15 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
     }
 
     #endregion
+
+    /// <summary>Shows the GRBL state in the status line and logs an alarm (read thread → UI).</summary>
+    private void OnGrblStateChanged(GrblController.GrblState state) =>
+        _dispatcher.BeginInvoke(new Action(() =>
+        {
+            StatusText = $"GRBL: {state}";
+            if (state == GrblController.GrblState.Alarm)
+                Log("⚠ GRBL ALARM: " + _grbl.LastError);
+        }));
 
     #region Polling
 

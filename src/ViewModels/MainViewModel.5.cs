@@ -307,6 +307,8 @@ namespace CncController.ViewModels
                     };
                 }
 
+                _grbl.StateChanged ??= OnGrblStateChanged;
+
                 if (_grbl.CoordReceived == null)
                 {
                     _grbl.CoordReceived = (cs, x, y, z) =>
