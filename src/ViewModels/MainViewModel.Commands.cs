@@ -253,6 +253,7 @@ public sealed partial class MainViewModel
         // found. A corrupt or empty archive throws before any copy.
         try
         {
+            Directory.CreateDirectory(tempDir);     // an empty package extracts no folder
             System.IO.Compression.ZipFile.ExtractToDirectory(dlg.FileName, tempDir);
             // Ellenőrzés: legyen legalább 1 fájl a kicsomagolt mappában
             var files = Directory.GetFiles(tempDir, "*", SearchOption.AllDirectories);
