@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using CncController.Models;
 using CncController.Models.Cad;
 using CncController.Models.Cam;
+using CncController.Parsing;
 using Xunit;
 
 namespace CncController.Tests;
@@ -251,5 +252,15 @@ public class LatheCamTests
         Assert.False(c.IsClosed);
         Assert.Equal([new LathePoint(0, 15), new LathePoint(-10, 10), new LathePoint(-30, 10)], c.Points);
         Assert.Null(LatheCadContour.FromEntities([shaft, new CadLine(new(5, 5), new(6, 6))]));
+    }
+
+    [Fact]
+    public void GeneratedProgramParsesWithClosingMark()
+    {
+        var project = new LatheProject();
+        project.Add(new LatheFacingOperation { Tool = Tool(1), FromDiameter = 24, TotalDepth = 0.5 });
+        string code = project.GenerateGCode(true);
+        Assert.Equal("%", code.TrimEnd().Split('\n')[^1].Trim());
+        GCodeParser.Parse(code);
     }
 }

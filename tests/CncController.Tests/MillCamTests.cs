@@ -3,6 +3,7 @@ using System.Text.Json;
 using CncController.Models;
 using CncController.Models.Cad;
 using CncController.Models.Cam;
+using CncController.Parsing;
 using Xunit;
 
 namespace CncController.Tests;
@@ -182,5 +183,13 @@ public class MillCamTests
         string path = Path.Combine(TestEnvironment.ConfigRoot, "mill.nc");
         long lines = project.GenerateGCodeToFile(path);
         Assert.Equal(g.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length, lines);
+    }
+
+    [Fact]
+    public void RotaryOperationProgramParses()
+    {
+        var op = new MillRotaryOperation { Tool = Tool6 };
+        op.Name = op.TypeName;
+        GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
     }
 }

@@ -21,7 +21,7 @@ public static class LatheGCodeEmitter
         int n = 1;
         var now = DateTime.Now;
 
-        void Line(string s) => sb.AppendLine($"N{n++} {s}");
+        void Line(string s) => sb.AppendLine(s.StartsWith('%') ? s : $"N{n++} {s}");
         string Num(double v) => v.ToString(fmt, CultureInfo.InvariantCulture);
         string Int(double v) => Math.Round(v).ToString(CultureInfo.InvariantCulture);
         void Block(string t, Func<string, string> subst)
