@@ -192,4 +192,22 @@ public class MillCamTests
         op.Name = op.TypeName;
         GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
     }
+
+    [Fact]
+    public void RArcFormatWritesRadiusWithoutIJ()
+    {
+        var profiles = PostProcessorManager.BuiltinDefaults();
+        profiles[0].ArcFormat = "R";
+        profiles[0].ArcMoveCW = profiles[0].ArcMoveCCW = "";
+        PostProcessorManager.Current = new PostProcessorManager { Profiles = profiles };
+        try
+        {
+            var op = new PocketOperation { Strategy = PocketStrategy.Zigzag, LinkMode = PocketLinkMode.Arc, Tool = Tool6, Geometry = { Square(0, 0, 30) } };
+            var arcs = GCodeGenerator.Generate(new CamOperation[] { op }, false).Split('\n').Where(l => l.StartsWith("G2 ") || l.StartsWith("G3 ")).ToList();
+            Assert.NotEmpty(arcs);
+            Assert.All(arcs, l => Assert.Matches(@" R-?\d", l));
+            Assert.All(arcs, l => Assert.DoesNotMatch(@" [IJ]-?\d", l));
+        }
+        finally { PostProcessorManager.Current = null; }
+    }
 }

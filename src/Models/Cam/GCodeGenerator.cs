@@ -676,9 +676,17 @@ namespace CncController.Models.Cam
             public void Feed(double? x, double? y, double? z, double f) =>
                 Move(Tpl(_post.LinearMove, "G1 X{X} Y{Y} Z{Z} F{F}"), x, y, z, f, null, null);
 
-            public void Arc(bool ccw, double x, double y, double i, double j, double f) =>
-                Move(ccw ? Tpl(_post.ArcMoveCCW, "G3 X{X} Y{Y} I{I} J{J} F{F}") : Tpl(_post.ArcMoveCW, "G2 X{X} Y{Y} I{I} J{J} F{F}"),
-                     x, y, null, f, i, j);
+            /// <summary>
+            /// An arc through the profile's template; an empty template takes the built-in line of
+            /// the arc format (I/J centre offsets or an R radius, negative beyond a half circle).
+            /// </summary>
+            public void Arc(bool ccw, double x, double y, double i, double j, double f)
+            {
+                string c = _post.ArcFormat == "R" ? "R{R}" : "I{I} J{J}";
+                double r = Math.Sqrt(i * i + j * j) * ((x - X!.Value) * j - (y - Y!.Value) * i > 0 != ccw ? -1 : 1);
+                Move(ccw ? Tpl(_post.ArcMoveCCW, $"G3 X{{X}} Y{{Y}} {c} F{{F}}") : Tpl(_post.ArcMoveCW, $"G2 X{{X}} Y{{Y}} {c} F{{F}}"),
+                     x, y, null, f, i, j, r);
+            }
 
             private static string Tpl(string t, string fallback) => string.IsNullOrWhiteSpace(t) ? fallback : t;
 
@@ -686,7 +694,7 @@ namespace CncController.Models.Cam
             /// Fills the template; an axis word whose value does not change (or is not given) is
             /// left out, and a move that changes nothing writes no line.
             /// </summary>
-            private void Move(string tpl, double? x, double? y, double? z, double? f, double? i, double? j)
+            private void Move(string tpl, double? x, double? y, double? z, double? f, double? i, double? j, double? r = null)
             {
                 string? W(double? v, double? last) => v is double d && (last is not double l || N(d) != N(l)) ? N(d) : null;
                 string? sx = W(x, X), sy = W(y, Y), sz = W(z, Z);
@@ -695,7 +703,7 @@ namespace CncController.Models.Cam
                 var vals = new Dictionary<string, string?>
                 {
                     ["{X}"] = sx, ["{Y}"] = sy, ["{Z}"] = sz, ["{F}"] = f is double ff ? N(ff) : null,
-                    ["{I}"] = i is double ii ? N(ii) : null, ["{J}"] = j is double jj ? N(jj) : null, ["{K}"] = null,
+                    ["{I}"] = i is double ii ? N(ii) : null, ["{J}"] = j is double jj ? N(jj) : null, ["{K}"] = null, ["{R}"] = r is double rr ? N(rr) : null,
                 };
                 if (arc) { vals["{X}"] = N(x!.Value); vals["{Y}"] = N(y!.Value); }
                 var words = new List<string>();
