@@ -151,7 +151,7 @@ public partial class CamPanel
         catch (Exception ex) { MessageBox.Show(ex.Message, Loc.Get("Main_DxfExportTip"), MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
-    /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove, tapping, 3D roughing/finishing).</summary>
+    /// <summary>Operation of the type chosen in OpType (profile, pocket, drill, engraving, groove, tapping, 3D roughing/finishing, V-carve).</summary>
     private CamOperation BuildOperationFromUI(List<CadEntity> geometry)
     {
         var tool = BuildToolFromUI();
@@ -159,11 +159,12 @@ public partial class CamPanel
         {
             1 => new PocketOperation { StepOverPercent = ParseStepOverPercent(StepOverPct, StepOverPctUnit, tool.Diameter, 50) },
             2 => new DrillOperation(),
-            3 => new TextEngravingOperation(),
+            3 => new TextEngravingOperation { EngravingDepth = Parse(TotalDepth.Text, 0.5) },
             4 => new GrooveOperation(),
             5 => BuildTapOperation(tool),
             6 or 7 => Build3DOperation(tool, geometry),
-            _ => new ProfileOperation()
+            8 => BuildVCarveOperation(tool),
+            _ => new ProfileOperation { Side = (ProfileSide)ProfileSideBox.SelectedIndex }
         };
         op.Name = OpType.SelectedIndex == 5 ? Loc.Get("Ui_Menetfuras") : op.TypeName;
         op.Tool = tool;
@@ -176,6 +177,7 @@ public partial class CamPanel
 
     private ToolDefinition BuildToolFromUI() => new()
     {
+        Number = (int)Parse(ToolNumber.Text, 1),
         Diameter = Parse(ToolDiameter.Text, 6),
         SpindleSpeed = Parse(SpindleSpeed.Text, 12000),
         FeedRate = Parse(FeedRate.Text, 600),

@@ -9,8 +9,8 @@ using CncController.ViewModels;
 namespace CncController.Controls;
 
 /// <summary>
-/// Tapping (with the tap preset catalogue and its drawing), 3D roughing/finishing from the
-/// current STL, and the STL top silhouette as CAD contours.
+/// Tapping (with the tap preset catalogue and its drawing), V-carve, 3D roughing/finishing from
+/// the current STL, and the STL top silhouette as CAD contours.
 /// </summary>
 public partial class CamPanel
 {
@@ -47,6 +47,19 @@ public partial class CamPanel
         tool.IsRightHandThread = preset?.RightHand ?? true;
         tool.ThreadStandard = preset?.Name ?? "";
         return new DrillOperation { TapPeckDepth = Parse(TapPeck.Text, 0) };
+    }
+
+    /// <summary>V-carve (OpType 8) with a V bit of the given angle, no deeper than the depth box.</summary>
+    private VCarveOperation BuildVCarveOperation(ToolDefinition tool)
+    {
+        tool.Type = ToolType.VBit;
+        tool.VBitAngle = Parse(VBitAngle.Text, 90);
+        return new VCarveOperation
+        {
+            MaxDepth = Parse(TotalDepth.Text, 3),
+            RoughingDepth = Parse(VRoughDepth.Text, 0),
+            RoughingPasses = (int)Parse(VRoughPasses.Text, 1)
+        };
     }
 
     /// <summary>

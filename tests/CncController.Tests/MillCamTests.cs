@@ -186,6 +186,17 @@ public class MillCamTests
     }
 
     [Fact]
+    public void SecondToolGetsToolChangeAndSpindleSpeed()
+    {
+        var a = new ProfileOperation { Tool = Tool6, Geometry = { Square(0, 0, 20) } };
+        var b = new DrillOperation { Tool = new() { Number = 2, Diameter = 3, SpindleSpeed = 8000 }, Geometry = { new CadPointEntity(new CadPoint(5, 5)) } };
+        string g = GCodeGenerator.Generate(new CamOperation[] { a, b }, false);
+        string second = g[g.IndexOf("(Fúrás")..];
+        Assert.Contains("T2 M6", second);
+        Assert.Contains("S8000 M3", second);
+    }
+
+    [Fact]
     public void RotaryOperationProgramParses()
     {
         var op = new MillRotaryOperation { Tool = Tool6 };
