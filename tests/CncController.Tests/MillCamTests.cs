@@ -3,6 +3,7 @@ using System.Text.Json;
 using CncController.Models;
 using CncController.Models.Cad;
 using CncController.Models.Cam;
+using CncController.Parsing;
 using Xunit;
 
 namespace CncController.Tests;
@@ -182,5 +183,42 @@ public class MillCamTests
         string path = Path.Combine(TestEnvironment.ConfigRoot, "mill.nc");
         long lines = project.GenerateGCodeToFile(path);
         Assert.Equal(g.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length, lines);
+    }
+
+    [Fact]
+    public void SecondToolGetsToolChangeAndSpindleSpeed()
+    {
+        var a = new ProfileOperation { Tool = Tool6, Geometry = { Square(0, 0, 20) } };
+        var b = new DrillOperation { Tool = new() { Number = 2, Diameter = 3, SpindleSpeed = 8000 }, Geometry = { new CadPointEntity(new CadPoint(5, 5)) } };
+        string g = GCodeGenerator.Generate(new CamOperation[] { a, b }, false);
+        string second = g[g.IndexOf("(Fúrás")..];
+        Assert.Contains("T2 M6", second);
+        Assert.Contains("S8000 M3", second);
+    }
+
+    [Fact]
+    public void RotaryOperationProgramParses()
+    {
+        var op = new MillRotaryOperation { Tool = Tool6 };
+        op.Name = op.TypeName;
+        GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
+    }
+
+    [Fact]
+    public void RArcFormatWritesRadiusWithoutIJ()
+    {
+        var profiles = PostProcessorManager.BuiltinDefaults();
+        profiles[0].ArcFormat = "R";
+        profiles[0].ArcMoveCW = profiles[0].ArcMoveCCW = "";
+        PostProcessorManager.Current = new PostProcessorManager { Profiles = profiles };
+        try
+        {
+            var op = new PocketOperation { Strategy = PocketStrategy.Zigzag, LinkMode = PocketLinkMode.Arc, Tool = Tool6, Geometry = { Square(0, 0, 30) } };
+            var arcs = GCodeGenerator.Generate(new CamOperation[] { op }, false).Split('\n').Where(l => l.StartsWith("G2 ") || l.StartsWith("G3 ")).ToList();
+            Assert.NotEmpty(arcs);
+            Assert.All(arcs, l => Assert.Matches(@" R-?\d", l));
+            Assert.All(arcs, l => Assert.DoesNotMatch(@" [IJ]-?\d", l));
+        }
+        finally { PostProcessorManager.Current = null; }
     }
 }
