@@ -644,7 +644,7 @@ public sealed class Mesa7i96SController : ICncHardware
     {
         lock (_motion)
         {
-            for (int i = 0; i < SpindleChannel; i++)
+            for (int i = 0; i < _stepGens; i++)
             {
                 var a = _axes[i];
                 a.Mode = Mode.Idle; a.Vel = a.TargetVel = 0; a.Done = null;
@@ -652,7 +652,7 @@ public sealed class Mesa7i96SController : ICncHardware
         }
         EndRun(false);
         if (IsConnected && _stepGens > 0)
-            Write32(Reg(TagStepGen, 0), new uint[Math.Min(_stepGens, SpindleChannel)]);
+            Write32(Reg(TagStepGen, 0), new uint[_stepGens]);
     }
 
     /// <summary>Position of a stepgen in steps; null without an answer.</summary>

@@ -134,6 +134,13 @@ public class MesaControllerTests : IClassFixture<MesaSimFixture>
         Thread.Sleep(50);
         Assert.Equal(stopped, mesa.ReadPosition(1)!.Value);
         Assert.Equal(stopped4, mesa.ReadPosition(4)!.Value);
+        Assert.True(mesa.MoveSteps(4, 1e6, 3000, 1e6, 1e8, null));     // and so may its test move
+        Assert.True(WaitFor(() => mesa.ReadPosition(4) > stopped4 + 100));
+        mesa.MoveStop();
+        Thread.Sleep(50);
+        stopped4 = mesa.ReadPosition(4)!.Value;
+        Thread.Sleep(50);
+        Assert.Equal(stopped4, mesa.ReadPosition(4)!.Value);
 
         bool? result = null;
         mesa.RunCompleted = ok => result = ok;
