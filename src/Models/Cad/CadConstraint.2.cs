@@ -114,9 +114,10 @@ namespace CncController.Models.Cad
         {
             if (Find(entities, LineA) is CadLine a && Find(entities, LineB) is CadLine b)
             {
-                // Only line B moves. It keeps its midpoint and its length and takes A's direction,
-                // so B may flip end to end when it pointed against A.
+                // Only line B moves. It keeps its midpoint, its length and its sense, and takes
+                // A's direction (reversed when B pointed against A).
                 var (adx, ady) = Normalize(a.End.X - a.Start.X, a.End.Y - a.Start.Y);
+                if (adx * (b.End.X - b.Start.X) + ady * (b.End.Y - b.Start.Y) < 0) { adx = -adx; ady = -ady; }
                 // Rotate B to be parallel to A
                 double bLen = b.Start.DistanceTo(b.End);
                 var mid = new CadPoint((b.Start.X + b.End.X) / 2, (b.Start.Y + b.End.Y) / 2);
@@ -173,9 +174,10 @@ namespace CncController.Models.Cad
                 double adx = a.End.X - a.Start.X, ady = a.End.Y - a.Start.Y;
                 double la = Math.Sqrt(adx * adx + ady * ady);
                 if (la < 1e-9) return;
-                // This rotates A's unit direction by +90°, so line B always ends up pointing to
-                // the left of A, whatever its former orientation.
+                // A's unit direction turned by +90°, reversed when B pointed to the right of A,
+                // so B keeps its sense.
                 double nx = -ady / la, ny = adx / la; // normal to A
+                if (nx * (b.End.X - b.Start.X) + ny * (b.End.Y - b.Start.Y) < 0) { nx = -nx; ny = -ny; }
                 double bLen = b.Start.DistanceTo(b.End);
                 var mid = new CadPoint((b.Start.X + b.End.X) / 2, (b.Start.Y + b.End.Y) / 2);
                 double half = bLen / 2;
