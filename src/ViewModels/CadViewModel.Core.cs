@@ -267,6 +267,108 @@ public sealed partial class CadViewModel : BaseViewModel
     }
 
     /// <summary>
+    /// Splits the nesting source into parts: each group is one part, each closed contour owns the
+    /// contours and texts inside it.
+    /// </summary>
+    internal List<NestPart> BuildNestParts(List<CadEntity> src)
+    {
+        var parts = new List<NestPart>();
+        HashSet<CadEntity> used = new HashSet<CadEntity>();
+        foreach (var part in src.Where(e => e.GroupId != null).GroupBy(e => e.GroupId))
+        {
+            var np = new NestPart();
+            np.Items.AddRange(part);
+            foreach (var e in part) used.Add(e);
+            parts.Add(np);
+        }
+        var cands = src.Where(e => !used.Contains(e) && IsPartCandidate(e)).ToList();
+        // A contour that cannot be flattened falls back to its bounding rectangle for the
+        // containment tests.
+        var polys = cands.ToDictionary(e => e, e => PartFlat(e) ?? BoundsPoly(e));
+        var owner = new List<CadEntity>();
+        // Candidates are visited from largest to smallest area. This lets outer contours become
+        // owners before the shapes nested inside them.
+        foreach (var e in cands.OrderByDescending(e => Math.Abs(CadText.Area(polys[e]))))
+        {
+            // An entity joins the first owner whose contour contains all four of its bounds
+            // corners and its centre. Otherwise it becomes a part of its own.
+            var par = owner.FirstOrDefault(o => InsidePoly(polys[o], e));
+            if (par == null)
+            {
+                owner.Add(e);
+                var np = new NestPart();
+                np.Items.Add(e);
+                parts.Add(np);
+            }
+            else parts.First(p2 => p2.Items[0] == par).Items.Add(e);
+            used.Add(e);
+        }
+        // A text is attached to a part only when its bounds centre lies inside an owner contour.
+        // Texts outside every contour are never nested.
+        foreach (var e in src.Where(e => e is CadText && !used.Contains(e)))
+        {
+            var par = owner.FirstOrDefault(o => PointInPoly(polys[o], new CadPoint((e.GetBounds().XMin + e.GetBounds().XMax) / 2,
+                (e.GetBounds().YMin + e.GetBounds().YMax) / 2)));
+            if (par != null) parts.First(p2 => p2.Items[0] == par).Items.Add(e);
+        }
+        foreach (var np in parts)
+        {
+            var ub = UnionBounds(np.Items);
+            np.Cx = (ub.XMin + ub.XMax) / 2;
+            np.Cy = (ub.YMin + ub.YMax) / 2;
+            // Parts that contain text are kept in orientation 0 and unmirrored.
+            np.HasText = np.Items.Any(e => e is CadText);
+        }
+        return parts;
+    }
+
+    /// <summary>Запасной контур детали — её ограничивающий прямоугольник.</summary>
+    private static List<CadPoint> BoundsPoly(CadEntity e)
+    {
+        var b = e.GetBounds();
+        return new List<CadPoint>
+        {
+            new(b.XMin, b.YMin), new(b.XMax, b.YMin), new(b.XMax, b.YMax), new(b.XMin, b.YMax)
+        };
+    }
+
+    private static bool InsidePoly(List<CadPoint> poly, CadEntity e)
+    {
+        var b = e.GetBounds();
+        var pts = new CadPoint[] {
+            new(b.XMin, b.YMin), new(b.XMax, b.YMin), new(b.XMax, b.YMax), new(b.XMin, b.YMax),
+            new((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2) };
+        return pts.All(p => PointInPoly(poly, p));
+    }
+
+    private static bool PointInPoly(List<CadPoint> poly, CadPoint p)
+    {
+        bool inside = false;
+        // This is an even-odd ray crossing test. A point exactly on an edge may be reported either
+        // way.
+        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+        {
+            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y) &&
+                p.X < (poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X) inside = !inside;
+        }
+        return inside;
+    }
+
+    private static (double XMin, double YMin, double XMax, double YMax) UnionBounds(IEnumerable<CadEntity> items)
+    {
+        // With no items the result is inverted, with min = MaxValue and max = MinValue. Callers
+        // here always pass at least one item.
+        double xmin = double.MaxValue, ymin = double.MaxValue, xmax = double.MinValue, ymax = double.MinValue;
+        foreach (var e in items)
+        {
+            var b = e.GetBounds();
+            xmin = Math.Min(xmin, b.XMin); ymin = Math.Min(ymin, b.YMin);
+            xmax = Math.Max(xmax, b.XMax); ymax = Math.Max(ymax, b.YMax);
+        }
+        return (xmin, ymin, xmax, ymax);
+    }
+
+    /// <summary>
     /// Mirrors the entity in place about the line through <paramref name="a"/> and
     /// <paramref name="b"/>. Text and images keep reading the right way round: they move to the
     /// mirrored place. An axis-aligned rectangle becomes the box around its mirrored corners

@@ -102,4 +102,14 @@ public class CadNestingTests
         var b = rect.GetBounds();
         Assert.Equal((5, -5, 15, 15), (Math.Round(b.XMin, 9), Math.Round(b.YMin, 9), Math.Round(b.XMax, 9), Math.Round(b.YMax, 9)));
     }
+
+    [Fact]
+    public void ATriangleWithAHoleIsOnePartHoldingItsHole()
+    {
+        // The Ø10 hole flattens to many more points than the triangle around it.
+        var triangle = new CadPolyline([P(0, 0), P(100, 0), P(50, 80)], isClosed: true);
+        var hole = new CadCircle(P(50, 25), 5);
+        var part = Assert.Single(new CadViewModel().BuildNestParts([hole, triangle]));
+        Assert.Equal([triangle, hole], part.Items);
+    }
 }

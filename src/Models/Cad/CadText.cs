@@ -92,7 +92,7 @@ public sealed class CadText : CadEntity
     }
 
     /// <summary>Shoelace area, positive for counter-clockwise.</summary>
-    private static double Area(List<CadPoint> p)
+    internal static double Area(List<CadPoint> p)
     {
         double s = 0;
         for (int i = 0; i < p.Count; i++)
