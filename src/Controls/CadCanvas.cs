@@ -277,7 +277,8 @@ public sealed class CadCanvas : FrameworkElement
             case Tool.Text:
                 var dlg = new Views.TextInputDialog { Owner = Window.GetWindow(this) };
                 if (dlg.ShowDialog() == true && dlg.EnteredText.Length > 0)
-                    AddEntity(new CadText(p, dlg.EnteredText, dlg.TextHeight) { IsOutlineFont = dlg.IsOutlineFont });
+                    AddEntity(new CadText(p, dlg.EnteredText, dlg.TextHeight)
+                    { IsOutlineFont = dlg.IsOutlineFont, LetterSpacing = dlg.LetterSpacing, ArcRadius = dlg.ArcRadius });
                 return;
             case Tool.Polyline:
                 // The first click of the double click has placed the last point.

@@ -116,7 +116,9 @@ public sealed partial class CncProject
                 case CadPolyline p: d.Points = p.Points.ToList(); d.IsClosed = p.IsClosed; break;
                 case CadCurve cu: d.Points = cu.ControlPoints.ToList(); d.IsClosed = cu.IsClosed; d.Subdivisions = cu.Subdivisions; break;
                 case CadPointEntity pt: d.Points = [pt.Position]; break;
-                case CadText t: d.Points = [t.Position]; d.Text = t.Text; d.Height = t.Height; d.IsClosed = t.IsOutlineFont; break;
+                case CadText t:
+                    d.Points = [t.Position]; d.Text = t.Text; d.Height = t.Height; d.IsClosed = t.IsOutlineFont;
+                    d.Width = t.LetterSpacing; d.Radius = t.ArcRadius; break;
                 case CadImage im: d.Points = [im.Position]; d.Width = im.Width; d.Height = im.Height; d.Rotation = im.Rotation; break;
             }
             return d;
@@ -135,7 +137,7 @@ public sealed partial class CncProject
                 "Polyline" => new CadPolyline(Points, IsClosed),
                 "Curve" => new CadCurve(Points, IsClosed) { Subdivisions = Subdivisions },
                 "PointEntity" => new CadPointEntity(P(0)),
-                "Text" => new CadText(P(0), Text ?? string.Empty, Height) { IsOutlineFont = IsClosed },
+                "Text" => new CadText(P(0), Text ?? string.Empty, Height) { IsOutlineFont = IsClosed, LetterSpacing = Width, ArcRadius = Radius },
                 "Image" => new CadImage(P(0), Width, Height, Rotation),
                 _ => null,
             };

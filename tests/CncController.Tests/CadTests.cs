@@ -98,6 +98,22 @@ public class CadTests
     }
 
     [Fact]
+    public void LetterSpacingWidensTextAndAnArcRadiusPutsTheLettersOnThatCircle()
+    {
+        // Height 6: one font unit is 1 mm, a letter 4 wide with a gap of 2.
+        var spaced = new CadText(P(0, 0), "LL", 6) { LetterSpacing = 5 };
+        Assert.Equal(4 + 2 + 5 + 4, spaced.GetBounds().XMax, 9);
+
+        // The foot of an L ("0,6 0,0 4,0") lies on the baseline: on an R50 arc through the
+        // position, 50 from the centre below it, and the fourth letter has bent down.
+        var arc = new CadText(P(0, 0), "LLLL", 6) { ArcRadius = 50 };
+        var strokes = arc.GetWorldStrokes();
+        Assert.All(strokes.SelectMany(s => s.Skip(1)), p => Assert.Equal(50, p.DistanceTo(P(0, -50)), 9));
+        Assert.Equal(56, strokes[0][0].DistanceTo(P(0, -50)), 9);
+        Assert.True(strokes[3][^1].Y < -4);
+    }
+
+    [Fact]
     public void EachConstraintPullsItsEntitiesIntoPlace()
     {
         var la = new CadLine(P(0, 0), P(10, 2));

@@ -43,6 +43,13 @@ public sealed class CadText : CadEntity
     public double Height { get; set; }
     /// <summary>Outline font: strokes become closed loops (see the class summary).</summary>
     public bool IsOutlineFont { get; set; }
+    /// <summary>Extra space between letters in mm, added to the font's own gap.</summary>
+    public double LetterSpacing { get; set; }
+    /// <summary>
+    /// Non-zero: the baseline runs along a circle of this radius through <see cref="Position"/>;
+    /// positive bends it over the centre below, negative round the centre above.
+    /// </summary>
+    public double ArcRadius { get; set; }
 
     public CadText(CadPoint position, string text, double height)
     { Position = position; Text = text; Height = height; }
@@ -62,9 +69,9 @@ public sealed class CadText : CadEntity
             if (!_glyphs.TryGetValue(char.ToUpperInvariant(plain[i]), out var glyph)) continue;
             foreach (var stroke in glyph.Split('|'))
             {
-                var pts = stroke.Split(' ').Select(s => s.Split(',')).Select(xy => new CadPoint(
-                    Position.X + (i * 6 + double.Parse(xy[0], CultureInfo.InvariantCulture)) * u,
-                    Position.Y + double.Parse(xy[1], CultureInfo.InvariantCulture) * u)).ToList();
+                var pts = stroke.Split(' ').Select(s => s.Split(',')).Select(xy => Place(
+                    (i * 6 + double.Parse(xy[0], CultureInfo.InvariantCulture)) * u + i * LetterSpacing,
+                    double.Parse(xy[1], CultureInfo.InvariantCulture) * u)).ToList();
                 if (!IsOutlineFont) { result.Add(pts); continue; }
                 double w = u * 0.4;
                 if (pts[0].DistanceTo(pts[^1]) < 1e-9)
@@ -89,6 +96,17 @@ public sealed class CadText : CadEntity
             }
         }
         return result;
+    }
+
+    /// <summary>
+    /// The drawing point of (<paramref name="x"/> along, <paramref name="y"/> above) the baseline;
+    /// on an arc x is the length along it and y the distance outwards.
+    /// </summary>
+    private CadPoint Place(double x, double y)
+    {
+        if (ArcRadius == 0) return new CadPoint(Position.X + x, Position.Y + y);
+        double a = x / ArcRadius, r = ArcRadius + y;
+        return new CadPoint(Position.X + r * Math.Sin(a), Position.Y - ArcRadius + r * Math.Cos(a));
     }
 
     /// <summary>Shoelace area, positive for counter-clockwise.</summary>
@@ -140,7 +158,8 @@ public sealed class CadText : CadEntity
 
     public override void Move(double dx, double dy) => Position = new CadPoint(Position.X + dx, Position.Y + dy);
 
-    public override CadEntity Clone() => new CadText(Position, Text, Height) { IsOutlineFont = IsOutlineFont };
+    public override CadEntity Clone() => new CadText(Position, Text, Height)
+        { IsOutlineFont = IsOutlineFont, LetterSpacing = LetterSpacing, ArcRadius = ArcRadius };
 
     public override IEnumerable<CadPoint> GetSnapPoints() => [Position];
 
