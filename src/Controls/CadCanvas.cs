@@ -2,6 +2,8 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using CncController.Localization;
@@ -71,7 +73,10 @@ public sealed class CadCanvas : FrameworkElement
 
     private void OnEntitiesChanged(object? sender, NotifyCollectionChangedEventArgs e) => InvalidateVisual();
 
-    /// <summary>Fills <paramref name="host"/> with the tool buttons, delete, undo and the constraint buttons.</summary>
+    /// <summary>
+    /// Fills <paramref name="host"/> with the tool buttons, delete, undo, the constraint buttons and
+    /// the layer panel.
+    /// </summary>
     public void BuildToolbar(Panel host)
     {
         void AddTool(Tool tool, string key)
@@ -124,6 +129,48 @@ public sealed class CadCanvas : FrameworkElement
         array.Click += (_, _) => { Focus(); _vm?.CurveArrayCommand.Execute(null); };
         host.Children.Add(scale);
         host.Children.Add(array);
+        if (_vm != null) BuildLayerPanel(host, _vm);
+    }
+
+    /// <summary>
+    /// The layers, each with its visibility box; a click on one makes it the active layer. Below
+    /// them a name box with add, and delete for the active layer.
+    /// </summary>
+    private static void BuildLayerPanel(Panel host, CadViewModel vm)
+    {
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var shown = new FrameworkElementFactory(typeof(CheckBox));
+        shown.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(LayerDefinition.IsVisible)));
+        var name = new FrameworkElementFactory(typeof(TextBlock));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(LayerDefinition.Name)));
+        row.AppendChild(shown);
+        row.AppendChild(name);
+        var list = new ListBox
+        {
+            ItemsSource = vm.Layers, SelectedValuePath = nameof(LayerDefinition.Name), MaxHeight = 160,
+            ItemTemplate = new DataTemplate { VisualTree = row },
+        };
+        // One way only: a list emptied for a moment (undo, project load) must not clear the active layer.
+        list.SetBinding(Selector.SelectedValueProperty, new Binding(nameof(CadViewModel.ActiveLayerName)) { Source = vm, Mode = BindingMode.OneWay });
+        list.SelectionChanged += (_, _) => { if (list.SelectedItem is LayerDefinition l) vm.ActiveLayerName = l.Name; };
+        vm.Layers.CollectionChanged += (_, _) => list.SetCurrentValue(Selector.SelectedValueProperty, vm.ActiveLayerName);
+        var newName = new TextBox { Text = Loc.Get("Ui_UjReteg"), Margin = new Thickness(2) };
+        var add = new Button { Content = Loc.Get("Ui_RetegHozzaadas"), Margin = new Thickness(2) };
+        add.Click += (_, _) => { if (newName.Text.Trim() is { Length: > 0 } n) vm.AddLayer(n, "#A6E3A1"); };
+        var del = new Button { Content = Loc.Get("Ui_RetegTorles"), Margin = new Thickness(2) };
+        del.Click += (_, _) =>
+        {
+            string active = vm.ActiveLayerName;
+            if (active == "0") return;
+            int count = vm.Entities.Count(e => e.Layer == active);
+            var answer = count == 0 ? MessageBoxResult.Yes : MessageBox.Show(Loc.Format("Ui_RetegTorlesKerdes", active, count),
+                Loc.Get("Ui_RetegTorles"), MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (answer != MessageBoxResult.Cancel) vm.DeleteLayer(active, answer == MessageBoxResult.Yes);
+        };
+        var panel = new StackPanel();
+        foreach (var c in new UIElement[] { list, newName, add, del }) panel.Children.Add(c);
+        host.Children.Add(new GroupBox { Header = Loc.Get("Ui_Retegek"), Content = panel, Margin = new Thickness(2, 8, 2, 2) });
     }
 
     // ------------------------------------------------------------------

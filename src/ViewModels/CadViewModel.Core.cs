@@ -25,6 +25,11 @@ public sealed partial class CadViewModel : BaseViewModel
 
     public CadViewModel()
     {
+        // A layer shown or hidden (or otherwise changed) redraws the drawing.
+        Layers.CollectionChanged += (_, e) =>
+        {
+            foreach (LayerDefinition l in e.NewItems ?? Array.Empty<LayerDefinition>()) l.PropertyChanged += (_, _) => Invalidate();
+        };
         // "0" is the DXF default layer, the one new entities start on.
         Layers.Add(new LayerDefinition("0", "#89B4FA"));
         Entities.CollectionChanged += OnEntitiesChanged;
@@ -117,6 +122,24 @@ public sealed partial class CadViewModel : BaseViewModel
         var layer = Layers.FirstOrDefault(l => l.Name == name);
         if (layer == null) Layers.Add(layer = new LayerDefinition(name, color));
         return layer;
+    }
+
+    /// <summary>
+    /// Deletes a layer other than the default "0" as one undo step: its entities go with it when
+    /// <paramref name="deleteEntities"/> is true, else they move to "0". An active layer deleted
+    /// hands over to "0".
+    /// </summary>
+    public void DeleteLayer(string name, bool deleteEntities)
+    {
+        if (name == "0" || Layers.FirstOrDefault(l => l.Name == name) is not { } layer) return;
+        PushUndo();
+        AddLayer("0", "#89B4FA");
+        if (ActiveLayerName == name) ActiveLayerName = "0";
+        BeginLoadEntities();
+        foreach (var e in Entities.Where(e => e.Layer == name).ToList())
+            if (deleteEntities) Entities.Remove(e); else e.Layer = "0";
+        EndLoadEntities();
+        Layers.Remove(layer);
     }
 
     /// <summary>
