@@ -25,6 +25,11 @@ public sealed partial class CadViewModel : BaseViewModel
 
     public CadViewModel()
     {
+        // A layer shown or hidden (or otherwise changed) redraws the drawing.
+        Layers.CollectionChanged += (_, e) =>
+        {
+            foreach (LayerDefinition l in e.NewItems ?? Array.Empty<LayerDefinition>()) l.PropertyChanged += (_, _) => Invalidate();
+        };
         // "0" is the DXF default layer, the one new entities start on.
         Layers.Add(new LayerDefinition("0", "#89B4FA"));
         Entities.CollectionChanged += OnEntitiesChanged;
@@ -117,6 +122,24 @@ public sealed partial class CadViewModel : BaseViewModel
         var layer = Layers.FirstOrDefault(l => l.Name == name);
         if (layer == null) Layers.Add(layer = new LayerDefinition(name, color));
         return layer;
+    }
+
+    /// <summary>
+    /// Deletes a layer other than the default "0" as one undo step: its entities go with it when
+    /// <paramref name="deleteEntities"/> is true, else they move to "0". An active layer deleted
+    /// hands over to "0".
+    /// </summary>
+    public void DeleteLayer(string name, bool deleteEntities)
+    {
+        if (name == "0" || Layers.FirstOrDefault(l => l.Name == name) is not { } layer) return;
+        PushUndo();
+        AddLayer("0", "#89B4FA");
+        if (ActiveLayerName == name) ActiveLayerName = "0";
+        BeginLoadEntities();
+        foreach (var e in Entities.Where(e => e.Layer == name).ToList())
+            if (deleteEntities) Entities.Remove(e); else e.Layer = "0";
+        EndLoadEntities();
+        Layers.Remove(layer);
     }
 
     /// <summary>
@@ -264,6 +287,108 @@ public sealed partial class CadViewModel : BaseViewModel
         if (e is CadText || !CadGeometryOps.IsClosed(e)) return null;
         var pts = CadBoolean2D.Flatten(e);
         return pts != null && pts.Count >= 3 ? pts : null;
+    }
+
+    /// <summary>
+    /// Splits the nesting source into parts: each group is one part, each closed contour owns the
+    /// contours and texts inside it.
+    /// </summary>
+    internal List<NestPart> BuildNestParts(List<CadEntity> src)
+    {
+        var parts = new List<NestPart>();
+        HashSet<CadEntity> used = new HashSet<CadEntity>();
+        foreach (var part in src.Where(e => e.GroupId != null).GroupBy(e => e.GroupId))
+        {
+            var np = new NestPart();
+            np.Items.AddRange(part);
+            foreach (var e in part) used.Add(e);
+            parts.Add(np);
+        }
+        var cands = src.Where(e => !used.Contains(e) && IsPartCandidate(e)).ToList();
+        // A contour that cannot be flattened falls back to its bounding rectangle for the
+        // containment tests.
+        var polys = cands.ToDictionary(e => e, e => PartFlat(e) ?? BoundsPoly(e));
+        var owner = new List<CadEntity>();
+        // Candidates are visited from largest to smallest area. This lets outer contours become
+        // owners before the shapes nested inside them.
+        foreach (var e in cands.OrderByDescending(e => Math.Abs(CadText.Area(polys[e]))))
+        {
+            // An entity joins the first owner whose contour contains all four of its bounds
+            // corners and its centre. Otherwise it becomes a part of its own.
+            var par = owner.FirstOrDefault(o => InsidePoly(polys[o], e));
+            if (par == null)
+            {
+                owner.Add(e);
+                var np = new NestPart();
+                np.Items.Add(e);
+                parts.Add(np);
+            }
+            else parts.First(p2 => p2.Items[0] == par).Items.Add(e);
+            used.Add(e);
+        }
+        // A text is attached to a part only when its bounds centre lies inside an owner contour.
+        // Texts outside every contour are never nested.
+        foreach (var e in src.Where(e => e is CadText && !used.Contains(e)))
+        {
+            var par = owner.FirstOrDefault(o => PointInPoly(polys[o], new CadPoint((e.GetBounds().XMin + e.GetBounds().XMax) / 2,
+                (e.GetBounds().YMin + e.GetBounds().YMax) / 2)));
+            if (par != null) parts.First(p2 => p2.Items[0] == par).Items.Add(e);
+        }
+        foreach (var np in parts)
+        {
+            var ub = UnionBounds(np.Items);
+            np.Cx = (ub.XMin + ub.XMax) / 2;
+            np.Cy = (ub.YMin + ub.YMax) / 2;
+            // Parts that contain text are kept in orientation 0 and unmirrored.
+            np.HasText = np.Items.Any(e => e is CadText);
+        }
+        return parts;
+    }
+
+    /// <summary>Запасной контур детали — её ограничивающий прямоугольник.</summary>
+    private static List<CadPoint> BoundsPoly(CadEntity e)
+    {
+        var b = e.GetBounds();
+        return new List<CadPoint>
+        {
+            new(b.XMin, b.YMin), new(b.XMax, b.YMin), new(b.XMax, b.YMax), new(b.XMin, b.YMax)
+        };
+    }
+
+    private static bool InsidePoly(List<CadPoint> poly, CadEntity e)
+    {
+        var b = e.GetBounds();
+        var pts = new CadPoint[] {
+            new(b.XMin, b.YMin), new(b.XMax, b.YMin), new(b.XMax, b.YMax), new(b.XMin, b.YMax),
+            new((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2) };
+        return pts.All(p => PointInPoly(poly, p));
+    }
+
+    private static bool PointInPoly(List<CadPoint> poly, CadPoint p)
+    {
+        bool inside = false;
+        // This is an even-odd ray crossing test. A point exactly on an edge may be reported either
+        // way.
+        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+        {
+            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y) &&
+                p.X < (poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X) inside = !inside;
+        }
+        return inside;
+    }
+
+    private static (double XMin, double YMin, double XMax, double YMax) UnionBounds(IEnumerable<CadEntity> items)
+    {
+        // With no items the result is inverted, with min = MaxValue and max = MinValue. Callers
+        // here always pass at least one item.
+        double xmin = double.MaxValue, ymin = double.MaxValue, xmax = double.MinValue, ymax = double.MinValue;
+        foreach (var e in items)
+        {
+            var b = e.GetBounds();
+            xmin = Math.Min(xmin, b.XMin); ymin = Math.Min(ymin, b.YMin);
+            xmax = Math.Max(xmax, b.XMax); ymax = Math.Max(ymax, b.YMax);
+        }
+        return (xmin, ymin, xmax, ymax);
     }
 
     /// <summary>
