@@ -40,6 +40,9 @@ public partial class MainWindow : Window
         _vm.CaptureCamThumbnail = CaptureCamThumbnail;
         // The 3D solid goes to the mill CAM panel as its current model.
         _vm.Cad3D.CamRequested = req => { MillCam.PublishStl(req.Mesh); return true; };
+        // A 3D hole's operations are made with the mill CAM panel's tool and go into its list.
+        _vm.Cad3D.CamTool = MillCam.BuildToolFromUI;
+        _vm.Cad3D.CamOpsRequested = MillCam.AddOperations;
         // Generated mill and rotary G-code goes into the editor, not to disk.
         MillCam.GCodeGenerated += code => _vm.GcodeText = code;
         MillCam.SculptRequested += _vm.Cad3D.SculptMesh;

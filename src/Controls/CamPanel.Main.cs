@@ -49,6 +49,13 @@ public partial class CamPanel
         OpList.SelectedItem = op;
     }
 
+    /// <summary>Adds operations made elsewhere (from a 3D hole) to the list and selects the last.</summary>
+    internal void AddOperations(IReadOnlyList<CamOperation> ops)
+    {
+        foreach (var op in ops) _project.Add(op);
+        OpList.SelectedItem = ops[^1];
+    }
+
     /// <summary>
     /// Rebuilds the selected operation from the panel's values. The CAD selection becomes its
     /// geometry when there is one, otherwise it keeps its own; the name stays when the type does.
@@ -174,7 +181,7 @@ public partial class CamPanel
         return op;
     }
 
-    private ToolDefinition BuildToolFromUI() => new()
+    internal ToolDefinition BuildToolFromUI() => new()
     {
         Diameter = Parse(ToolDiameter.Text, 6),
         SpindleSpeed = Parse(SpindleSpeed.Text, 12000),

@@ -605,6 +605,33 @@ namespace CncController.ViewModels
             }
         }
 
+        /// <summary>The mill CAM panel's current tool, and the callback that adds operations to the panel (set by the host).</summary>
+        public Func<ToolDefinition>? CamTool { get; set; }
+        public Action<IReadOnlyList<CamOperation>>? CamOpsRequested { get; set; }
+
+        // A kijelölt furatból 2.5D műveletek a maró CAM-nek; a kivágott körök a rajzba kerülnek.
+        private void HoleToCam()
+        {
+            var hole = Selected!.Node;
+            var bounds = Tree.ResultBounds();
+            var ops = HoleCam.Build(hole, CamTool!(), bounds == null ? 0 : (hole.Plane?[2] ?? 0) - bounds[2]);
+            if (ops == null)
+            {
+                Status = Loc.Get("Ui_3DFuratCamNemFuggoleges");
+                return;
+            }
+
+            _cad.PushUndo();
+            foreach (var e in ops.SelectMany(o => o.Geometry))
+            {
+                _cad.Entities.Add(e);
+            }
+
+            _cad.RaiseInvalidate();
+            CamOpsRequested!(ops);
+            Status = Loc.Get("Ui_3DCamKesz");
+        }
+
         // ===================== Projekt ki/be =====================
 
         public void ExportTo(CncProject proj)

@@ -93,6 +93,7 @@ public sealed partial class Cad3DViewModel
         CurveFeatureCommand = new RelayCommand<object>(p => { if (TypeOf(p) is { } t) CurveFeature(t); }, _ => hasSelection());
         SurfaceCommand = new RelayCommand<object>(AddSurface);
         HoleCommand = new RelayCommand(AddHole, hasTree);
+        HoleToCamCommand = new RelayCommand(HoleToCam, () => SelectedIsHole && CamTool != null && CamOpsRequested != null);
         BooleanCommand = new RelayCommand<object>(AddBoolean, _ => Tree.Leaves().Count >= 2);
         ModifierCommand = new RelayCommand<object>(AddModifier, _ => hasTree());
         BossCommand = new RelayCommand(AddBoss, () => hasTree() && SketchLoops.Count > 0);

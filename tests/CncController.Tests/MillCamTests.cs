@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using CncController.Models;
 using CncController.Models.Cad;
+using CncController.Models.Cad3D.Features;
 using CncController.Models.Cam;
 using Xunit;
 
@@ -182,5 +183,24 @@ public class MillCamTests
         string path = Path.Combine(TestEnvironment.ConfigRoot, "mill.nc");
         long lines = project.GenerateGCodeToFile(path);
         Assert.Equal(g.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length, lines);
+    }
+
+    [Fact]
+    public void HoleGivesDrillOrPocketPlusCounterboreOnZFacesOnly()
+    {
+        var tree = new FeatureTree();
+        var hole = tree.Add(FeatureType.Hole, null, []);
+        hole.SetPlane([10, 20, 5, 0, 0, 1, 1, 0, 0]);
+        hole.Params["X"] = 3; hole.Params["Y"] = 4; hole.Params["D"] = 8; hole.Params["CBoreD"] = 14; hole.Params["CBoreDepth"] = 2;
+
+        var ops = HoleCam.Build(hole, Tool6, 0)!;
+        Assert.Equal(["Zseb", "Zseb"], ops.Select(o => o.TypeName));
+        Assert.Equal([(13.0, 24.0, 4.0, 10.0, 5.0), (13.0, 24.0, 7.0, 2.0, 5.0)],
+            ops.Select(o => o.Geometry[0] is CadCircle c ? (c.Center.X, c.Center.Y, c.Radius, o.TotalDepth, o.TopOfStock) : default));
+
+        hole.Params["D"] = 6;
+        Assert.IsType<DrillOperation>(HoleCam.Build(hole, Tool6, 0)![0]);
+        hole.SetPlane([0, 0, 0, 1, 0, 0, 0, 1, 0]);
+        Assert.Null(HoleCam.Build(hole, Tool6, 0));
     }
 }
