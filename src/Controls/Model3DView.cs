@@ -15,9 +15,10 @@ namespace CncController.Controls;
 /// The 3D modeller's viewport: shows the built (or imported) mesh, the relief, the sketch
 /// plane's loops, the CAD overlay and the 3D curves of its <see cref="Cad3DViewModel"/> (the
 /// DataContext). Left drag orbits, right/middle drag pans, the wheel zooms; in sculpt mode the
-/// left drag sends the mouse ray to <see cref="Cad3DViewModel.SculptAt"/>.
+/// left drag sends the mouse ray to <see cref="Cad3DViewModel.SculptAt"/>. The sketch tools, the
+/// pull and the picks of CAD entities and 3D curves are in Model3DView.Input.cs.
 /// </summary>
-public class Model3DView : Border
+public partial class Model3DView : Border
 {
     private readonly Viewport3D _viewport = new() { ClipToBounds = true, IsHitTestVisible = false };
     private readonly PerspectiveCamera _camera = new() { FieldOfView = 45, NearPlaneDistance = 0.1, FarPlaneDistance = 1e6 };
@@ -26,6 +27,9 @@ public class Model3DView : Border
     private readonly ModelVisual3D _sketchVisual = new();
     private readonly ModelVisual3D _overlayVisual = new();
     private readonly ModelVisual3D _curvesVisual = new();
+    private readonly ModelVisual3D _previewVisual = new();
+    /// <summary>World polylines of the CAD overlay and of the 3D curves, by their index in the view model.</summary>
+    private readonly List<Point3D[]> _overlayLines = new(), _curveLines = new();
     private Cad3DViewModel? _vm;
     private bool _hasMesh;
     private Point3D _target;
@@ -48,7 +52,12 @@ public class Model3DView : Border
         _viewport.Children.Add(_sketchVisual);
         _viewport.Children.Add(_overlayVisual);
         _viewport.Children.Add(_curvesVisual);
-        Child = _viewport;
+        _viewport.Children.Add(_previewVisual);
+        var canvas = new Canvas { IsHitTestVisible = false };
+        canvas.Children.Add(_boxRect);
+        Child = new Grid { Children = { _viewport, canvas } };
+        Focusable = true;
+        AddHandler(KeyDownEvent, new KeyEventHandler(OnKey), handledEventsToo: true);
         SyncCamera();
         DataContextChanged += (_, e) => Attach(e.NewValue as Cad3DViewModel);
     }
@@ -63,6 +72,7 @@ public class Model3DView : Border
             _vm.SketchChanged -= OnSketch;
             _vm.CadOverlayChanged -= OnCadOverlay;
             _vm.Curves3DChanged -= OnCurves;
+            _vm.SketchToolChanged -= OnSketchTool;
         }
         _vm = vm;
         if (vm == null) return;
@@ -72,6 +82,7 @@ public class Model3DView : Border
         vm.SketchChanged += OnSketch;
         vm.CadOverlayChanged += OnCadOverlay;
         vm.Curves3DChanged += OnCurves;
+        vm.SketchToolChanged += OnSketchTool;
         // What was published before the view existed.
         OnMesh(vm.Tree.ResultMesh(out _));
         if (vm.SculptMode && vm.Relief != null) OnRelief(vm.Relief.ToMesh("Relief"));
@@ -101,7 +112,7 @@ public class Model3DView : Border
 
     private void OnSketch(double[]? frame, IReadOnlyList<double[]> loops)
     {
-        var f = frame ?? [0, 0, 0, 0, 0, 1, 1, 0, 0];
+        var f = frame ?? WorldFrame;
         var lines = new List<Point3D[]>();
         foreach (var uv in loops) lines.Add(PlanePoints(f, uv, true));
         _sketchVisual.Content = LinesModel(lines, Colors.OrangeRed);
@@ -109,22 +120,31 @@ public class Model3DView : Border
 
     private void OnCadOverlay(IReadOnlyList<CadOverlayItem> items)
     {
-        var lines = new List<Point3D[]>();
+        _overlayLines.Clear();
         foreach (var it in items)
-            if (it.Frame.Length >= 9) lines.Add(PlanePoints(it.Frame, it.Points, it.Closed));
-        _overlayVisual.Content = LinesModel(lines, Colors.SteelBlue);
+            _overlayLines.Add(it.Frame.Length >= 9 ? PlanePoints(it.Frame, it.Points, it.Closed) : []);
+        _overlayVisual.Content = TwoColourLines(_overlayLines, i => items[i].Selected, Colors.SteelBlue);
     }
 
     private void OnCurves(IReadOnlyList<double[]> curves)
     {
-        var lines = new List<Point3D[]>();
+        _curveLines.Clear();
         foreach (var c in curves)
         {
             var pts = new Point3D[c.Length / 3];
             for (int i = 0; i < pts.Length; i++) pts[i] = new Point3D(c[3 * i], c[3 * i + 1], c[3 * i + 2]);
-            lines.Add(pts);
+            _curveLines.Add(pts);
         }
-        _curvesVisual.Content = LinesModel(lines, Colors.DarkGreen);
+        _curvesVisual.Content = TwoColourLines(_curveLines, i => _vm?.SelectedCurves3D.Contains(i) == true, Colors.DarkGreen);
+    }
+
+    /// <summary>The lines in <paramref name="color"/>, the selected ones in orange.</summary>
+    private Model3DGroup TwoColourLines(List<Point3D[]> lines, Func<int, bool> selected, Color color)
+    {
+        var group = new Model3DGroup();
+        foreach (var (sel, c) in new[] { (false, color), (true, Colors.DarkOrange) })
+            if (LinesModel(lines.Where((_, i) => selected(i) == sel).ToList(), c) is { } m) group.Children.Add(m);
+        return group;
     }
 
     /// <summary>Flat u,v pairs on a frame [origin, normal, x axis] (y = n × x) as world points.</summary>
@@ -220,23 +240,43 @@ public class Model3DView : Border
         _camera.UpDirection = new Vector3D(0, 0, 1);
     }
 
+    /// <summary>The camera's forward, right and up unit vectors.</summary>
+    private (Vector3D Fwd, Vector3D Right, Vector3D Up) Basis()
+    {
+        var fwd = Forward;
+        var right = Vector3D.CrossProduct(fwd, new Vector3D(0, 0, 1));
+        right.Normalize();
+        return (fwd, right, Vector3D.CrossProduct(right, fwd));
+    }
+
     /// <summary>The ray from the camera through the pixel <paramref name="p"/> (FieldOfView is horizontal).</summary>
     private (Point3D Origin, Vector3D Dir) Ray(Point p)
     {
         double w = Math.Max(ActualWidth, 1), hgt = Math.Max(ActualHeight, 1);
         double t = Math.Tan(_camera.FieldOfView * Math.PI / 360);
-        var fwd = Forward;
-        var right = Vector3D.CrossProduct(fwd, new Vector3D(0, 0, 1));
-        right.Normalize();
-        var up = Vector3D.CrossProduct(right, fwd);
+        var (fwd, right, up) = Basis();
         double nx = (2 * p.X / w - 1) * t, ny = (1 - 2 * p.Y / hgt) * t * hgt / w;
         return (_camera.Position, fwd + right * nx + up * ny);
+    }
+
+    /// <summary>The pixel a world point shows at (the inverse of <see cref="Ray"/>); null behind the camera.</summary>
+    private Point? Screen(Point3D world)
+    {
+        double w = Math.Max(ActualWidth, 1), hgt = Math.Max(ActualHeight, 1);
+        double t = Math.Tan(_camera.FieldOfView * Math.PI / 360);
+        var (fwd, right, up) = Basis();
+        var v = world - _camera.Position;
+        double z = Vector3D.DotProduct(v, fwd);
+        if (z < _camera.NearPlaneDistance) return null;
+        double nx = Vector3D.DotProduct(v, right) / z, ny = Vector3D.DotProduct(v, up) / z;
+        return new Point((nx / t + 1) * w / 2, (1 - ny / (t * hgt / w)) * hgt / 2);
     }
 
     protected override void OnMouseDown(MouseButtonEventArgs e)
     {
         base.OnMouseDown(e);
-        _last = e.GetPosition(this);
+        _last = _press = e.GetPosition(this);
+        Focus();
         if (e.ChangedButton == MouseButton.Left)
         {
             if (_vm is { SculptMode: true })
@@ -245,7 +285,14 @@ public class Model3DView : Border
                 var (o, d) = Ray(_last);
                 _vm.SculptAt(o, d);
             }
-            else _orbit = true;
+            else if (!ToolDown(e.ClickCount)) _orbit = true;
+        }
+        // The right button ends a polyline being drawn (closed; Shift: open).
+        else if (e.ChangedButton == MouseButton.Right && _poly.Count > 0)
+        {
+            FinishPolyline(!Held(ModifierKeys.Shift));
+            e.Handled = true;
+            return;
         }
         else if (e.ChangedButton is MouseButton.Right or MouseButton.Middle) _pan = true;
         else return;
@@ -274,20 +321,22 @@ public class Model3DView : Border
         else if (_pan)
         {
             double px = 2 * _distance * Math.Tan(_camera.FieldOfView * Math.PI / 360) / Math.Max(ActualWidth, 1);
-            var fwd = Forward;
-            var right = Vector3D.CrossProduct(fwd, new Vector3D(0, 0, 1));
-            right.Normalize();
-            var up = Vector3D.CrossProduct(right, fwd);
+            var (_, right, up) = Basis();
             _target += (-right * dx + up * dy) * px;
             SyncCamera();
         }
+        else if (_tool || _poly.Count > 0) ToolMove(p);
     }
 
     protected override void OnMouseUp(MouseButtonEventArgs e)
     {
         base.OnMouseUp(e);
         if (_sculpt && e.ChangedButton == MouseButton.Left) _vm?.EndSculptStroke();
-        if (e.ChangedButton == MouseButton.Left) _orbit = _sculpt = false;
+        if (e.ChangedButton == MouseButton.Left)
+        {
+            ToolUp(e.GetPosition(this));
+            _orbit = _sculpt = false;
+        }
         else _pan = false;
         if (!_orbit && !_pan && !_sculpt) ReleaseMouseCapture();
     }
@@ -297,6 +346,7 @@ public class Model3DView : Border
         base.OnLostMouseCapture(e);
         if (_sculpt) _vm?.EndSculptStroke();
         _orbit = _pan = _sculpt = false;
+        EndDrag();
     }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)

@@ -119,7 +119,7 @@ namespace CncController.ViewModels
             SketchChanged?.Invoke(WorkPlane, SketchLoops);
         }
 
-        private static bool PointInLoop(double[] l, double x, double y)
+        internal static bool PointInLoop(double[] l, double x, double y)
         {
             bool inside = false;
             int n = l.Length / 2;

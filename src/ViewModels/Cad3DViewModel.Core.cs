@@ -159,7 +159,7 @@ public sealed partial class Cad3DViewModel
     public List<CadOverlayItem> CadOverlay { get; } = new();
 
     /// <summary>Signed area of a loop of flat x,y pairs (positive = counter-clockwise).</summary>
-    private static double Area(double[] l)
+    internal static double Area(double[] l)
     {
         int n = l.Length / 2;
         double a = 0;
