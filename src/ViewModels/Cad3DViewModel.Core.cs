@@ -93,6 +93,7 @@ public sealed partial class Cad3DViewModel
         CurveFeatureCommand = new RelayCommand<object>(p => { if (TypeOf(p) is { } t) CurveFeature(t); }, _ => hasSelection());
         SurfaceCommand = new RelayCommand<object>(AddSurface);
         HoleCommand = new RelayCommand(AddHole, hasTree);
+        HoleToCamCommand = new RelayCommand(HoleToCam, () => SelectedIsHole && CamTool != null && CamOpsRequested != null);
         BooleanCommand = new RelayCommand<object>(AddBoolean, _ => Tree.Leaves().Count >= 2);
         ModifierCommand = new RelayCommand<object>(AddModifier, _ => hasTree());
         BossCommand = new RelayCommand(AddBoss, () => hasTree() && SketchLoops.Count > 0);
@@ -160,7 +161,7 @@ public sealed partial class Cad3DViewModel
     public List<CadOverlayItem> CadOverlay { get; } = new();
 
     /// <summary>Signed area of a loop of flat x,y pairs (positive = counter-clockwise).</summary>
-    private static double Area(double[] l)
+    internal static double Area(double[] l)
     {
         int n = l.Length / 2;
         double a = 0;
