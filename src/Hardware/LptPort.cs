@@ -40,6 +40,7 @@ public sealed class LptPort : IDisposable
 
     /// <summary>Shadow registers: data1, control1, data2, control2.</summary>
     private readonly byte[] _shadow = new byte[4];
+    private int _registerWrites;
 
     public LptPort(PinConfig config)
     {
@@ -95,6 +96,9 @@ public sealed class LptPort : IDisposable
 
     /// <summary>Incremented by ApplyConfig so the master generator rebuilds its pin map.</summary>
     internal int ConfigVersion { get; private set; }
+
+    /// <summary>Incremented by each whole-register write, so the master generator outputs its DIR bits again.</summary>
+    internal int RegisterWrites => Volatile.Read(ref _registerWrites);
 
     /// <summary>Takes a (possibly changed) configuration and drives spindle and coolant off.</summary>
     public void ApplyConfig(PinConfig config)
@@ -174,6 +178,7 @@ public sealed class LptPort : IDisposable
         {
             _shadow[register] = value;
             Out(register, value);
+            _registerWrites++;
         }
     }
 

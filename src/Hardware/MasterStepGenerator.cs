@@ -76,7 +76,8 @@ public sealed class MasterStepGenerator : IDisposable
 
     internal static double TickRate(PinConfig config)
     {
-        double hz = DemoMode.ClampStepFrequency(config.MaxStepFrequency);
+        // 0 or less means the ceiling (99.5 kHz, as in the settings), held under the demo ceiling.
+        double hz = DemoMode.ClampStepFrequency(config.MaxStepFrequency > 0 ? config.MaxStepFrequency : 99500.0);
         if (config.PulseWidthUs > 0) hz = Math.Min(hz, 1e6 / (2.0 * config.PulseWidthUs));
         return hz > 1.0 ? hz : 1.0;
     }
@@ -204,7 +205,7 @@ public sealed class MasterStepGenerator : IDisposable
     {
         long freq = Stopwatch.Frequency;
         long stallTicks = freq / 1000;
-        int version = int.MinValue;
+        int version = int.MinValue, writes = int.MinValue;
         int lastDir = -1;
         long period = 1, pulseTicks = 0, setupTicks = 0;
         long next = Stopwatch.GetTimestamp();
@@ -223,6 +224,12 @@ public sealed class MasterStepGenerator : IDisposable
                 pulseTicks = c.PulseWidthTicks;
                 setupTicks = c.DirSetupTicks;
                 for (int r = 0; r < 4; r++) _port.WriteBits(r, _stepMask[r], _stepIdle[r]);
+                lastDir = -1;
+            }
+            if (writes != _port.RegisterWrites)
+            {
+                // A whole register was written (e.g. all outputs off): the DIR bits are output again.
+                writes = _port.RegisterWrites;
                 lastDir = -1;
             }
             if (_flushRequested)

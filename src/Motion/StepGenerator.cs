@@ -44,6 +44,7 @@ public sealed class StepGenerator
     private readonly object _jogLock = new();
     private MotionSegment _jogTarget;
     private volatile bool _inSync;
+    private volatile Thread? _runThread;
 
     private double _pubX, _pubY, _pubZ, _pubA, _pubC, _pubFeed;
     private int _posVersion, _pubSegment, _pubTotal;
@@ -126,11 +127,15 @@ public sealed class StepGenerator
 
     public void Resume() => _pauseRequested = false;
 
-    /// <summary>Stops at once: queued steps are dropped and Execute returns.</summary>
+    /// <summary>Stops at once: queued steps are dropped and Execute returns. Called from another
+    /// thread it waits (at most 1 s) for the run to end, so the published position is that of the
+    /// steps output.</summary>
     public void Stop()
     {
         _stopped = true;
         _pauseRequested = false;
+        Thread? run = _runThread;
+        if (run != null && run != Thread.CurrentThread) SpinWait.SpinUntil(() => _runThread == null, 1000);
     }
 
     /// <summary>Continuous jog: replaces the target of the running jog move.</summary>
@@ -147,6 +152,7 @@ public sealed class StepGenerator
     public void Execute(IList<MotionSegment> segments, CancellationToken ct)
     {
         _ct = ct;
+        _runThread = Thread.CurrentThread;
         Volatile.Write(ref _pubTotal, segments.Count);
         SyncFromState();
         bool ok = true;
@@ -169,6 +175,7 @@ public sealed class StepGenerator
         Drain();
         _v = 0;
         Publish(new[] { _state.X, _state.Y, _state.Z, _state.A });
+        _runThread = null;
         JobCompleted?.Invoke(ok && !_stopped && !ct.IsCancellationRequested);
     }
 
@@ -484,23 +491,33 @@ public sealed class StepGenerator
         return true;
     }
 
-    private bool Dwell(double seconds)
+    /// <summary>Waits (G4, spindle spin-up) while watching the E-stop and limit inputs; false when
+    /// stopped meanwhile.</summary>
+    public bool Dwell(double seconds)
     {
         Drain();
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed.TotalSeconds < seconds)
         {
-            if (_stopped || _ct.IsCancellationRequested) return false;
+            if (Halted()) return false;
             Thread.Sleep(Math.Clamp((int)((seconds - sw.Elapsed.TotalSeconds) * 1000), 1, 10));
         }
         return true;
     }
 
-    /// <summary>Waits while paused; false when stopped meanwhile.</summary>
-    private bool WaitWhilePaused()
+    /// <summary>Waits while paused (M0/M1, single step, macro WAIT) while watching the E-stop and
+    /// limit inputs; false when stopped meanwhile.</summary>
+    public bool WaitWhilePaused()
     {
-        while (_pauseRequested && !_stopped && !_ct.IsCancellationRequested) Thread.Sleep(5);
-        return !_stopped && !_ct.IsCancellationRequested;
+        while (_pauseRequested && !Halted()) Thread.Sleep(5);
+        return !Halted();
+    }
+
+    /// <summary>True when the run has to end: stopped, cancelled, or a safety input tripped (which stops it).</summary>
+    private bool Halted()
+    {
+        if (!_stopped && SafetyInputTripped()) _stopped = true;
+        return _stopped || _ct.IsCancellationRequested;
     }
 
     /// <summary>Waits until the master has output every queued frame.</summary>

@@ -257,9 +257,9 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                             ? Loc.Format("Cs_OrsoFelfutasMS", new object[] { cw ? 3 : 4, waitSec })
                             : Loc.Format("Cs_OrsoLefutasM5S", new object[] { waitSec });
                     });
-                    // This blocks the generator thread until the spindle reports ready. A failure
-                    // is swallowed, so motion carries on without the wait.
-                    try { WaitForSpindleReady(CancellationToken.None); } catch { }
+                    // This blocks the generator thread until the spindle reports ready; the
+                    // generator watches the E-stop and limit inputs meanwhile.
+                    _stepGenerator.Dwell(waitSec);
                 }
             }
 
@@ -384,9 +384,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     CommandManager.InvalidateRequerySuggested();
                 });
 
-                // FIGYELEM: generator thread, NEM UI thread — Thread.Sleep OK
-                while (_stepGenerator.IsPaused && !_stepGenerator.IsStopped)
-                    Thread.Sleep(10);
+                // FIGYELEM: generator thread, NEM UI thread — the generator watches the safety inputs.
+                _stepGenerator.WaitWhilePaused();
             };
 
             ctx.MessageAction = (msg) => _dispatcher.BeginInvoke(() => StatusText = msg);

@@ -527,10 +527,9 @@ namespace CncController.ViewModels
                             IsPaused = true;
                             CommandManager.InvalidateRequerySuggested();
                         }));
-                        // Blocks the run thread until Start resumes or Stop ends the job, checking
-                        // every 10 ms.
-                        while (_stepGenerator.IsPaused && !_stepGenerator.IsStopped)
-                            Thread.Sleep(10);
+                        // Blocks the run thread until Start resumes, Stop ends the job or a safety
+                        // input trips.
+                        _stepGenerator.WaitWhilePaused();
                     };
 
                     ctx.MessageAction = msg => _dispatcher.BeginInvoke(new Action(() => StatusText = msg));

@@ -102,6 +102,55 @@ public class LptStepGeneratorTests
     }
 
     [Fact]
+    public async Task EStopInputDuringDwellEndsTheRun()
+    {
+        var cfg = Config();
+        cfg.EStopEnabled = true;
+        cfg.EStopStatusBit = 10;
+        using var rig = new Rig(cfg);
+        var segs = new MotionPlanner(new MachineState(), isLathe: false, diameterMode: false)
+            .PlanProgram(Parsing.GCodeParser.Parse("G4 P5\nG1 X1 F3000"));
+        Task run = rig.Run(segs.ToArray());
+        Thread.Sleep(100);
+        rig.Port.WriteControl(0x01);
+        await run.WaitAsync(TimeSpan.FromSeconds(1));
+        Assert.False(rig.Completed);
+        Assert.True(rig.Gen.EStopTriggered);
+        Assert.Equal(0, rig.Master.OutputSteps(0));
+    }
+
+    [Fact]
+    public async Task DirBitsAreOutputAgainAfterAZeroWrite()
+    {
+        var cfg = Config();
+        cfg.X.DirPin = 11;
+        using var rig = new Rig(cfg);
+        await rig.Run(new MotionSegment(0.5, 0, 0, 1200, false)).WaitAsync(Timeout);
+        rig.Port.Write(0);
+        rig.Port.WriteControl(0);
+        await rig.Run(new MotionSegment(1, 0, 0, 1200, false)).WaitAsync(Timeout);
+        Assert.Equal(100, rig.Master.OutputSteps(0));
+        Assert.True(rig.Port.ReadInputPin(11, invert: false));
+    }
+
+    [Fact]
+    public void PositionAfterStopIsThatOfTheStepsOutput()
+    {
+        using var rig = new Rig();
+        Task run = rig.Run(new MotionSegment(60, 0, 0, 6000, false));
+        WaitFor(() => rig.Gen.PubX > 5);
+        rig.Gen.Stop();
+        Assert.Equal(rig.Master.OutputSteps(0), (long)Math.Round(rig.Gen.PubX * 100));
+        Assert.True(rig.Gen.PubX < 60);
+    }
+
+    [Fact]
+    public void StepRateZeroMeansTheDemoCeiling()
+    {
+        Assert.Equal(DemoMode.MaxStepFrequencyHz, MasterStepGenerator.TickRate(new PinConfig { MaxStepFrequency = 0 }));
+    }
+
+    [Fact]
     public async Task SingleStepPausesAtEachBlockEndAndMacroMCodeCallsBack()
     {
         using var rig = new Rig();
