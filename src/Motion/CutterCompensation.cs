@@ -97,10 +97,10 @@ public static class CutterCompensation
         // on the same circle.
         double currentRadius = Math.Sqrt(dx * dx + dy * dy);
 
-        // A left-side cut (G41) on a clockwise arc shrinks the radius, as does a right-side cut on
-        // a counterclockwise arc. The two other pairings grow it. For radius 10, tool 2, clockwise
-        // and side -1, the new radius is 8.
-        double signFromSide = (side == -1) == clockwise ? -1.0 : 1.0;
+        // Left of a clockwise arc is outside, so a left-side cut (G41) on a clockwise arc grows the
+        // radius, as does a right-side cut on a counterclockwise arc. The two other pairings shrink
+        // it. For radius 10, tool 2, clockwise and side -1, the new radius is 12.
+        double signFromSide = (side == -1) == clockwise ? 1.0 : -1.0;
         offRadius = currentRadius + signFromSide * radius;
         // Keeps the radius positive when the tool is larger than a concave arc, rather than
         // inverting the arc.

@@ -64,6 +64,17 @@ public class GCodeTests
     }
 
     [Fact]
+    public void G41OnACounterClockwiseArcCutsInside()
+    {
+        var tools = new ToolTable();
+        tools.Entries.Add(new ToolTableEntry { Number = 1, Radius = 1 });
+        var planner = new MotionPlanner(new MachineState(), false, false) { ToolTable = tools };
+        var arc = OfLine(planner.PlanProgram(GCodeParser.Parse("G0 X10 Y0\nG41 D1\nG3 X-10 Y0 I-10 J0 F100")), 3);
+        Assert.True(arc.Count > 4);
+        Assert.All(arc, s => Assert.Equal(9, Math.Sqrt(s.X * s.X + s.Y * s.Y), 6));
+    }
+
+    [Fact]
     public void LatheDiameterModeThreadingCycleAndG8()
     {
         var state = new MachineState();

@@ -67,11 +67,11 @@ public class MotionMathTests
 
         CutterCompensation.OffsetArc(0, 0, 10, 0, 0, -10, clockwise: true, 2, -1,
             out sx, out sy, out ex, out ey, out var r);
-        Assert.Equal(8, r, 9);
-        Assert.Equal((8.0, 0.0), (sx, sy));
-        Assert.Equal(-8, ey, 9);
+        Assert.Equal(12, r, 9);
+        Assert.Equal((12.0, 0.0), (sx, sy));
+        Assert.Equal(-12, ey, 9);
 
-        CutterCompensation.OffsetArc(0, 0, 1, 0, 0, 1, clockwise: false, 5, +1,
+        CutterCompensation.OffsetArc(0, 0, 1, 0, 0, 1, clockwise: false, 5, -1,
             out _, out _, out _, out _, out r);
         Assert.Equal(0.001, r, 9);
     }
