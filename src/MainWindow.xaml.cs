@@ -47,11 +47,13 @@ public partial class MainWindow : Window
         LatheCam.Project = _latheOps;
         LatheCam.DataContext = _vm.Cad;
         LatheCam.GenerateClicked += LatheGCode_Click;
-        // The toolpath tab shows the planned segments of the loaded program.
+        // The toolpath tab shows the planned segments of the loaded program; a large file is
+        // streamed from disk (StreamedGcodeFilePath).
         _vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MainViewModel.Segments) && _vm.Segments is { } segs)
-                ToolpathView.LoadSegments(segs, 0, 0);
+            if (e.PropertyName != nameof(MainViewModel.Segments) || _vm.Segments is not { } segs) return;
+            if (_vm.StreamedGcodeFilePath is { } file) ToolpathView.LoadSegmentsFromFile(file, 0, 0);
+            else ToolpathView.LoadSegments(segs, 0, 0);
         };
 
         Loaded += (_, _) => _vm.LoadAutoSession();

@@ -632,6 +632,10 @@ namespace CncController.ViewModels
                 Log(planner.DiameterMode ? "G7: Átmérő mód" : "G8: Rádiusz mód");
             }
 
+            // A program loaded from a file with more segments than the toolpath view holds goes to
+            // the view streamed from that file.
+            StreamedGcodeFilePath = segments.Count > Controls.MillSimulation3DView.StreamingSegmentTarget
+                                    && programText == _currentGcodeFileText ? _currentGcodeFilePath : null;
             Segments = segments;
             TotalSegments = segments.Count;
             CurrentSegment = 0;

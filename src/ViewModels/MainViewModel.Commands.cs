@@ -317,8 +317,9 @@ public sealed partial class MainViewModel
     {
         try
         {
-            GcodeText = System.IO.File.ReadAllText(path);
+            _currentGcodeFileText = System.IO.File.ReadAllText(path);
             _currentGcodeFilePath = path;
+            GcodeText = _currentGcodeFileText;
             LoadedFileName = System.IO.Path.GetFileName(path);
             // Program könyvtár a subroutine-hivatkozásokhoz.
             CncController.Parsing.SubroutineExpander.ProgramDirectory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path));

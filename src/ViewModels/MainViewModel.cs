@@ -940,6 +940,8 @@ namespace CncController.ViewModels
 
         // ===== PROJECT FILE =====
         private string? _currentGcodeFilePath;
+        /// <summary>Text of the G-code file loaded last, so a parse knows its program came from that file.</summary>
+        private string? _currentGcodeFileText;
         private string? _currentProjectPath;
 
         // ===== LOG MESSAGES =====

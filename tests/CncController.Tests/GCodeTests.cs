@@ -75,6 +75,16 @@ public class GCodeTests
     }
 
     [Fact]
+    public void StreamedLoaderReadsCompactWords()
+    {
+        string path = Path.Combine(TestEnvironment.ConfigRoot, "compact.nc");
+        File.WriteAllText(path, "G1X10Y3.5Z-7.5F900\n");
+        var seg = Assert.Single(Models.Cam.StreamedToolpathLoader.Parse(path, 100, out int total, out _));
+        Assert.Equal(1, total);
+        Assert.Equal((10.0, 3.5, -7.5, 900.0, false), (seg.X, seg.Y, seg.Z, seg.FeedRate, seg.IsRapid));
+    }
+
+    [Fact]
     public void LatheDiameterModeThreadingCycleAndG8()
     {
         var state = new MachineState();

@@ -61,16 +61,16 @@ namespace CncController.Models.Cam
                 bool isG0;
                 if (raw.Length > gi + 1 && raw[gi + 1] == '0')
                 {
-                    // This rejects words like G00 or G01 and G0 followed by a letter, so only a
-                    // bare G0 or G1 is accepted.
-                    if (raw.Length == gi + 2 || !char.IsLetterOrDigit(raw[gi + 2]))
+                    // This rejects words like G00 or G01, so only a bare G0 or G1 is accepted,
+                    // also when a letter follows at once (G0X10).
+                    if (raw.Length == gi + 2 || !char.IsDigit(raw[gi + 2]))
                         isG0 = true;
                     else
                         continue;
                 }
                 else if (raw.Length > gi + 1 && raw[gi + 1] == '1')
                 {
-                    if (raw.Length == gi + 2 || !char.IsLetterOrDigit(raw[gi + 2]))
+                    if (raw.Length == gi + 2 || !char.IsDigit(raw[gi + 2]))
                         isG0 = false;
                     else
                         continue;
