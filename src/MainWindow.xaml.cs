@@ -75,6 +75,13 @@ public partial class MainWindow : Window
     /// <summary>G-code of the project's enabled lathe operations into the editor (not to disk).</summary>
     private void LatheGCode_Click(object sender, RoutedEventArgs e) => _vm.GcodeText = _latheOps.GenerateGCode(_vm.IsDiameterMode);
 
+    // Toolpath tab: the simulation cuts the stock and draws the path while it plays; Stop starts it over.
+    private void SimPlay_Click(object sender, RoutedEventArgs e) => ToolpathView.Play();
+
+    private void SimPause_Click(object sender, RoutedEventArgs e) => ToolpathView.Pause();
+
+    private void SimStop_Click(object sender, RoutedEventArgs e) => ToolpathView.Stop();
+
     private void ToolTable_Click(object sender, RoutedEventArgs e) => new Views.ToolTableWindow(_vm) { Owner = this }.ShowDialog();
 
     /// <summary>Language of the texts looked up from now on (Loc): "hu" or "en".</summary>
