@@ -384,7 +384,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     CommandManager.InvalidateRequerySuggested();
                 });
 
-                // FIGYELEM: generator thread, NEM UI thread — the generator watches the safety inputs.
+                // Generator thread, not the UI thread: the generator waits here, watching the safety inputs.
                 _stepGenerator.WaitWhilePaused();
             };
 
