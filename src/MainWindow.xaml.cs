@@ -50,11 +50,13 @@ public partial class MainWindow : Window
         LatheCam.Project = _latheOps;
         LatheCam.DataContext = _vm.Cad;
         LatheCam.GenerateClicked += LatheGCode_Click;
-        // The toolpath tab shows the planned segments of the loaded program.
+        // The toolpath tab shows the planned segments of the loaded program; a large file is
+        // streamed from disk (StreamedGcodeFilePath).
         _vm.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MainViewModel.Segments) && _vm.Segments is { } segs)
-                ToolpathView.LoadSegments(segs, 0, 0);
+            if (e.PropertyName != nameof(MainViewModel.Segments) || _vm.Segments is not { } segs) return;
+            if (_vm.StreamedGcodeFilePath is { } file) ToolpathView.LoadSegmentsFromFile(file, 0, 0);
+            else ToolpathView.LoadSegments(segs, 0, 0);
         };
 
         Loaded += (_, _) => _vm.LoadAutoSession();
@@ -75,6 +77,13 @@ public partial class MainWindow : Window
 
     /// <summary>G-code of the project's enabled lathe operations into the editor (not to disk).</summary>
     private void LatheGCode_Click(object sender, RoutedEventArgs e) => _vm.GcodeText = _latheOps.GenerateGCode(_vm.IsDiameterMode);
+
+    // Toolpath tab: the simulation cuts the stock and draws the path while it plays; Stop starts it over.
+    private void SimPlay_Click(object sender, RoutedEventArgs e) => ToolpathView.Play();
+
+    private void SimPause_Click(object sender, RoutedEventArgs e) => ToolpathView.Pause();
+
+    private void SimStop_Click(object sender, RoutedEventArgs e) => ToolpathView.Stop();
 
     private void ToolTable_Click(object sender, RoutedEventArgs e) => new Views.ToolTableWindow(_vm) { Owner = this }.ShowDialog();
 
