@@ -520,7 +520,7 @@ public sealed partial class CadViewModel : BaseViewModel
             case CadText or CadImage:
                 var b = e.GetBounds();
                 var to = S(new CadPoint((b.XMin + b.XMax) / 2, (b.YMin + b.YMax) / 2));
-                if (e is CadText t) t.Height *= Math.Abs(fy);
+                if (e is CadText t) { t.Height *= Math.Abs(fy); t.LetterSpacing *= Math.Abs(fy); t.ArcRadius *= Math.Abs(fy); }
                 else if (e is CadImage img) { img.Width *= f; img.Height *= Math.Abs(fy); }
                 MoveCentre(e, _ => to);
                 return e;
