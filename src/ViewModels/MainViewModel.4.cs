@@ -432,32 +432,6 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         }
     }
 
-    /// <summary>Blokkol, amíg az orsó felfutási ideje le nem telik (vagy a token megszakítja).</summary>
-    private void WaitForSpindleReady(CancellationToken ct = default)
-    {
-        while (true)
-        {
-            double remaining = SpindleWaitRemainingSec();
-            if (remaining <= 0) return;
-            // Each wait is clamped to 10..200 ms, so cancellation is noticed within about 200 ms.
-            // Example: 1.35 s left gives a 200 ms wait; 0.004 s left gives a 10 ms wait.
-            int waitMs = (int)Math.Min(200.0, Math.Max(10.0, remaining * 1000.0));
-            if (ct.CanBeCanceled)
-            {
-                // WaitOne returns true only when the token is cancelled, so a cancel ends the wait
-                // with OperationCanceledException rather than returning as if the spindle were
-                // ready.
-                if (ct.WaitHandle.WaitOne(waitMs)) ct.ThrowIfCancellationRequested();
-            }
-            else
-            {
-                // A token that can never be cancelled has no usable wait handle, so this branch
-                // sleeps instead and can only end when the time runs out.
-                Thread.Sleep(waitMs);
-            }
-        }
-    }
-
     private void StartEncoder()
     {
         if (_pinConfig.SpindleEncoderBit < 0) return;

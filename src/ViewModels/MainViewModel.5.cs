@@ -226,9 +226,9 @@ namespace CncController.ViewModels
                 {
                     if (_masterGenerator != null)
                         _masterGenerator.SuppressNoGcRotation = true;
-                    // Motion waits for the spindle to be ready, and that wait can be cancelled
-                    // through the same token as the jog.
-                    WaitForSpindleReady(ct);
+                    // Motion waits for the spindle to be ready; the generator watches Stop and the
+                    // safety inputs meanwhile.
+                    gen.Dwell(SpindleWaitRemainingSec());
                     gen.Execute(segments, ct);
                 }
                 catch

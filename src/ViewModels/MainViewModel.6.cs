@@ -364,9 +364,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 ctx.PosX = tx; ctx.PosY = ty; ctx.PosZ = tz;
             };
 
-            // The dwell blocks the calling thread. For example, 1.5 s sleeps for 1500 ms, and the
-            // fraction is truncated to whole milliseconds.
-            ctx.DwellAction = (sec) => Thread.Sleep((int)(sec * 1000));
+            // The dwell blocks the calling thread; the generator watches Stop and the safety inputs meanwhile.
+            ctx.DwellAction = (sec) => _stepGenerator.Dwell(sec);
             // Macro spindle and coolant commands go through the same callbacks as the G-code ones,
             // including the spin-up wait.
             ctx.SpindleAction = (on, cw, rpm) => _stepGenerator.SpindleAction?.Invoke(on, cw, (int)rpm);
@@ -472,8 +471,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         {
             try
             {
-                // Várakozás az orsó felfutására a mozgás megkezdése előtt.
-                WaitForSpindleReady(ct);
+                // Várakozás az orsó felfutására a mozgás megkezdése előtt (E-stop és végállás figyelve).
+                _stepGenerator.Dwell(SpindleWaitRemainingSec());
                 _stepGenerator.Execute(runSegments, ct);
             }
             catch (Exception ex)

@@ -519,9 +519,8 @@ namespace CncController.ViewModels
             {
                 try
                 {
-                    // A cancel while waiting for the spindle to come up is handled by the same
-                    // catch as any execution error.
-                    WaitForSpindleReady(runCt);
+                    // The generator waits for the spindle to come up, watching Stop and the safety inputs.
+                    _stepGenerator.Dwell(SpindleWaitRemainingSec());
                     _stepGenerator.Execute(run, runCt);
                 }
                 catch (Exception ex)

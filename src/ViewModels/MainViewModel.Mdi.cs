@@ -513,7 +513,7 @@ namespace CncController.ViewModels
                         ctx.PosZ = tz;
                     };
 
-                    ctx.DwellAction = sec => Thread.Sleep((int)(sec * 1000d));
+                    ctx.DwellAction = sec => _stepGenerator.Dwell(sec);
 
                     ctx.SpindleAction = (on, cw, rpm) => _stepGenerator.SpindleAction?.Invoke(on, cw, (int)rpm);
 
@@ -594,7 +594,7 @@ namespace CncController.ViewModels
                     {
                         // Motion waits until the spindle is ready; exceptions here are only
                         // logged, so JobCompleted is the path that clears IsRunning.
-                        WaitForSpindleReady(ct);
+                        _stepGenerator.Dwell(SpindleWaitRemainingSec());
                         _stepGenerator.Execute(segments, ct);
                     }
                     catch (Exception ex)
