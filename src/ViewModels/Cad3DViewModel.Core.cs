@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using System.Windows.Threading;
 using CncController.Localization;
 using CncController.Models.Cad;
 using CncController.Models.Cad3D;
@@ -35,6 +36,7 @@ public sealed partial class Cad3DViewModel
     private double _reliefCell = 0.5;
     private double _reliefWidth = 100;
     private double _reliefHeight = 100;
+    private bool _overlayQueued;
 
     /// <summary>Signature of each feature's source outlines when last seen, by feature id.</summary>
     private readonly Dictionary<Guid, int> _sourceSig = new();
@@ -108,8 +110,15 @@ public sealed partial class Cad3DViewModel
         CloseReliefCommand = new RelayCommand(CloseRelief, () => Relief != null);
 
         InitPlanes();
-        // Edits in the CAD tab reach the 3D overlay, and the features built from its outlines.
-        _cad.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CadViewModel.RenderVersion)) RefreshCadOverlay(); };
+        // Edits in the CAD tab reach the 3D overlay, and the features built from its outlines:
+        // once per burst of changes (a bulk add bumps RenderVersion per entity), when the UI is idle.
+        var ui = Dispatcher.CurrentDispatcher;
+        _cad.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(CadViewModel.RenderVersion) || _overlayQueued) return;
+            _overlayQueued = true;
+            ui.InvokeAsync(() => { _overlayQueued = false; RefreshCadOverlay(); }, DispatcherPriority.Background);
+        };
     }
 
     private bool HasOpenSelection() => _cad.Selection.Any(CadGeometryOps.IsOpen);
