@@ -44,7 +44,7 @@ namespace CncController.Models.Cam
             int activeTool = int.MinValue;
             foreach (var op in ops)
             {
-                e.Line($"({op.TypeName}: {op.Name})");
+                e.Line($"({op.TypeName}: {op.Name.Replace('(', '[').Replace(')', ']')})");
                 var tool = op.Tool;
                 if (tool.Number != activeTool)
                 {
