@@ -20,7 +20,7 @@ namespace CncController.Controls;
 /// </summary>
 public sealed class CadCanvas : FrameworkElement
 {
-    private enum Tool { Select, Point, Line, Polyline, Rectangle, Circle, Arc, Text }
+    private enum Tool { Select, Point, Line, Polyline, Rectangle, Circle, Arc, Curve, Text }
 
     /// <summary>Pick distance in screen pixels.</summary>
     private const double PickPixels = 5;
@@ -99,6 +99,7 @@ public sealed class CadCanvas : FrameworkElement
         AddTool(Tool.Rectangle, "Ui_Teglalap");
         AddTool(Tool.Circle, "Ui_Kor");
         AddTool(Tool.Arc, "Ui_Iv");
+        AddTool(Tool.Curve, "Ui_GorbeDuplaKattBefejez");
         AddTool(Tool.Text, "Ui_Szoveg");
         var del = new Button { Content = Loc.Get("Ui_TorlesDel"), Margin = new Thickness(2, 8, 2, 2) };
         del.Click += (_, _) => DeleteSelection();
@@ -285,7 +286,8 @@ public sealed class CadCanvas : FrameworkElement
 
     /// <summary>
     /// The entity the clicked points (and, for the preview, the cursor) make; null while too few
-    /// points are given. Arc: centre, start (sets the radius), end, counter-clockwise.
+    /// points are given. Arc: centre, start (sets the radius), end, counter-clockwise. Curve: the
+    /// points it passes through.
     /// </summary>
     private CadEntity? BuildEntity(bool withMouse)
     {
@@ -300,6 +302,7 @@ public sealed class CadCanvas : FrameworkElement
             Tool.Arc when p.Count == 2 => new CadLine(p[0], p[1]),
             Tool.Arc when p.Count >= 3 => new CadArc(p[0], p[0].DistanceTo(p[1]), Ang(p[1]), Ang(p[2])),
             Tool.Polyline when p.Count >= 2 => new CadPolyline(p),
+            Tool.Curve when p.Count >= 2 => new CadCurve(p),
             _ => null,
         };
     }
@@ -327,11 +330,11 @@ public sealed class CadCanvas : FrameworkElement
                     AddEntity(new CadText(p, dlg.EnteredText, dlg.TextHeight)
                     { IsOutlineFont = dlg.IsOutlineFont, LetterSpacing = dlg.LetterSpacing, ArcRadius = dlg.ArcRadius });
                 return;
-            case Tool.Polyline:
+            case Tool.Polyline or Tool.Curve:
                 // The first click of the double click has placed the last point.
                 if (clickCount >= 2)
                 {
-                    if (_pending.Count >= 2) AddEntity(new CadPolyline(_pending));
+                    if (BuildEntity(withMouse: false) is { } chain) AddEntity(chain);
                     _pending.Clear();
                 }
                 else _pending.Add(p);
