@@ -67,9 +67,81 @@ public partial class CamPanel
         var sel = (DataContext as CadViewModel)?.Selection;
         var op = BuildOperationFromUI(sel is { Count: > 0 } ? sel.ToList() : old.Geometry);
         if (op.GetType() == old.GetType()) op.Name = old.Name;
+        op.IsEnabled = old.IsEnabled;
         _project.Operations[_project.Operations.IndexOf(old)] = op;
         OpList.SelectedItem = op;
     }
+
+    /// <summary>
+    /// Shows the selected operation in the panel (the inverse of <see cref="BuildOperationFromUI"/>),
+    /// so that "Frissítés" starts from its own values. The STL and the CAD selection are left as they are.
+    /// </summary>
+    private void OpList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (OpList.SelectedItem is not CamOperation op) return;
+        var t = op.Tool;
+        OpType.SelectedIndex = op switch
+        {
+            PocketOperation => 1,
+            DrillOperation => t.Type == ToolType.Tap ? 5 : 2,
+            TextEngravingOperation => 3,
+            GrooveOperation => 4,
+            Mill3DRoughingOperation => 6,
+            Mill3DFinishingOperation => 7,
+            VCarveOperation => 8,
+            _ => 0
+        };
+        // The preset fills pitch, diameter and depth itself, so it goes first and the operation's values after it.
+        if (OpType.SelectedIndex == 5) TapPresetBox.SelectedIndex = TapPresets.All.ToList().FindIndex(p => p.Name == t.ThreadStandard);
+        Show(ToolNumber, t.Number); Show(ToolDiameter, t.Diameter); Show(SpindleSpeed, t.SpindleSpeed);
+        Show(FeedRate, t.FeedRate); Show(PlungeRate, t.PlungeRate); Show(DepthPerPass, t.DepthPerPass);
+        Show(TotalDepth, op.TotalDepth); Show(SafeHeight, op.SafeHeight);
+        DirectionBox.SelectedIndex = (int)op.Direction;
+        PlungeBox.SelectedIndex = (int)op.Plunge;
+        Show(RampAngle, op.RampAngleDeg);
+        StepOverPctUnit.SelectedIndex = 0;
+        switch (op)
+        {
+            case ProfileOperation p:
+                ProfileSideBox.SelectedIndex = (int)p.Side;
+                Show(CutWidth, p.CutWidth); WidenDirBox.SelectedIndex = (int)p.WidenDirection;
+                TabsEnabled.IsChecked = p.TabsEnabled; TabsManual.IsChecked = p.TabsManual;
+                Show(TabCount, p.TabCount); Show(TabLength, p.TabLength); Show(TabHeight, p.TabHeight); Show(TabAngle, p.TabAngleDeg);
+                break;
+            case PocketOperation p:
+                Show(StepOverPct, p.StepOverPercent); Show(LineAngle, p.LineAngle);
+                if (!p.ClimbMilling) DirectionBox.SelectedIndex = (int)MillDirection.Conventional;
+                break;
+            case DrillOperation d:
+                Show(PeckDepth, d.PeckDepth); Show(Dwell, d.Dwell); Show(TapPitch, t.ThreadPitch); Show(TapPeck, d.TapPeckDepth);
+                break;
+            case GrooveOperation g:
+                Show(GrooveWidth, g.GrooveWidth);
+                break;
+            case VCarveOperation v:
+                Show(TotalDepth, v.MaxDepth); Show(VBitAngle, t.VBitAngle); Show(VRoughDepth, v.RoughingDepth); Show(VRoughPasses, v.RoughingPasses);
+                break;
+            case Mill3DOperation m:
+                Show(RasterRes, m.RasterResolution); Show(StepOverPct, m.StepOverPercent);
+                ScanDirBox.SelectedIndex = (int)m.ScanDirection; StockSourceBox.SelectedIndex = (int)m.StockSource;
+                Show(StockMinX, m.StockMinX); Show(StockMaxX, m.StockMaxX); Show(StockMinY, m.StockMinY); Show(StockMaxY, m.StockMaxY);
+                Show(StockTopZ, m.StockTopZ); Show(StockBottomZ, m.StockTopZ - m.StockHeight);
+                BoundarySideBox.SelectedIndex = m.BoundarySide switch { ProfileSide.Inside => 1, ProfileSide.Outside => 2, _ => 0 };
+                if (m is Mill3DRoughingOperation r)
+                {
+                    Show(RoughStepDown, r.StepDown); Show(RoughAllowance, r.FinishAllowance);
+                    LinkModeBox.SelectedIndex = (int)r.LinkMode; Show(ArcLinkPct, r.ArcLinkHeightPercent);
+                }
+                else if (m is Mill3DFinishingOperation f)
+                {
+                    FinishStrategyBox.SelectedIndex = (int)f.Strategy; Show(SteepAngle, f.SteepAngleDeg);
+                    Show(WaterlineStep, f.WaterlineStepDown); Show(FinishAllowance, f.FinishAllowance);
+                }
+                break;
+        }
+    }
+
+    private static void Show(TextBox box, double value) => box.Text = value.ToString(CultureInfo.InvariantCulture);
 
     private void OpenParams_Click(object sender, RoutedEventArgs e) =>
         CamParamsDialog.Show(this, ParamsSlot, ParamsHost, Loc.Get("Ui_Muvelet"), AddFromDialog, UpdateFromDialog, OpType);
@@ -164,15 +236,37 @@ public partial class CamPanel
         var tool = BuildToolFromUI();
         CamOperation op = OpType.SelectedIndex switch
         {
-            1 => new PocketOperation { StepOverPercent = ParseStepOverPercent(StepOverPct, StepOverPctUnit, tool.Diameter, 50) },
-            2 => new DrillOperation(),
+            1 => new PocketOperation
+            {
+                StepOverPercent = ParseStepOverPercent(StepOverPct, StepOverPctUnit, tool.Diameter, 50),
+                LineAngle = Parse(LineAngle.Text, 0),
+                // The pocket's own climb switch follows the direction box: conventional turns it off.
+                ClimbMilling = DirectionBox.SelectedIndex != (int)MillDirection.Conventional
+            },
+            2 => new DrillOperation { PeckDepth = Parse(PeckDepth.Text, 3), Dwell = Parse(Dwell.Text, 0) },
             3 => new TextEngravingOperation { EngravingDepth = Parse(TotalDepth.Text, 0.5) },
-            4 => new GrooveOperation(),
+            4 => new GrooveOperation { GrooveWidth = Parse(GrooveWidth.Text, 6) },
             5 => BuildTapOperation(tool),
             6 or 7 => Build3DOperation(tool, geometry),
             8 => BuildVCarveOperation(tool),
-            _ => new ProfileOperation { Side = (ProfileSide)ProfileSideBox.SelectedIndex }
+            _ => new ProfileOperation
+            {
+                Side = (ProfileSide)ProfileSideBox.SelectedIndex,
+                CutWidth = Parse(CutWidth.Text, 0),
+                WidenDirection = (ProfileWidenDirection)WidenDirBox.SelectedIndex,
+                TabsEnabled = TabsEnabled.IsChecked == true,
+                TabCount = (int)Parse(TabCount.Text, 4),
+                TabLength = Parse(TabLength.Text, 6),
+                TabHeight = Parse(TabHeight.Text, 2),
+                TabAngleDeg = Parse(TabAngle.Text, 45),
+                TabsManual = TabsManual.IsChecked == true,
+                // Manual tabs sit at the selected point entities, projected onto the contour.
+                TabManualPoints = geometry.OfType<CadPointEntity>().Select(p => p.Position).ToList()
+            }
         };
+        op.Direction = (MillDirection)DirectionBox.SelectedIndex;
+        op.Plunge = (PlungeStrategy)PlungeBox.SelectedIndex;
+        op.RampAngleDeg = Parse(RampAngle.Text, 10);
         op.Name = OpType.SelectedIndex == 5 ? Loc.Get("Ui_Menetfuras") : op.TypeName;
         op.Tool = tool;
         op.TotalDepth = Parse(TotalDepth.Text, 3);
