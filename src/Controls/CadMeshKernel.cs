@@ -9,7 +9,7 @@ namespace CncController.Controls;
 /// <summary>
 /// Mesh functions for STL models: statistics, wall thickness measurement, binary STL saving.
 /// </summary>
-public static class CadMeshKernel
+public static partial class CadMeshKernel
 {
     /// <summary>Mesh statistics as shown by the CAM panel.</summary>
     public readonly record struct MeshStats(int Vertices, int Triangles, double Volume, double Area,
@@ -22,21 +22,16 @@ public static class CadMeshKernel
     public static MeshStats Stats(StlModel stl)
     {
         stl.RecomputeBounds();
-        var ids = new Dictionary<(long, long, long), int>();
-        int Id(Point3D p)
-        {
-            // Vertices closer than 1e-5 mm weld into one.
-            var k = ((long)Math.Round(p.X * 1e5), (long)Math.Round(p.Y * 1e5), (long)Math.Round(p.Z * 1e5));
-            if (!ids.TryGetValue(k, out int i)) ids[k] = i = ids.Count;
-            return i;
-        }
+        var verts = new List<Point3D>();
+        var idx = Weld(stl, verts);
 
         double area = 0, vol = 0;
         // Directed edge counts; an edge is a boundary when its reverse is missing.
         var edges = new Dictionary<(int, int), int>();
-        foreach (var t in stl.Triangles)
+        for (int ti = 0; ti < stl.Triangles.Count; ti++)
         {
-            int a = Id(t.V0), b = Id(t.V1), c = Id(t.V2);
+            var t = stl.Triangles[ti];
+            int a = idx[3 * ti], b = idx[3 * ti + 1], c = idx[3 * ti + 2];
             var cr = Vector3D.CrossProduct(t.V1 - t.V0, t.V2 - t.V0);
             area += 0.5 * cr.Length;
             vol += Vector3D.DotProduct((Vector3D)t.V0, Vector3D.CrossProduct((Vector3D)t.V1, (Vector3D)t.V2)) / 6.0;
@@ -68,7 +63,7 @@ public static class CadMeshKernel
             }
         }
 
-        return new MeshStats(ids.Count, stl.Triangles.Count, Math.Abs(vol), area, loops == 0, loops, stl.Min, stl.Max);
+        return new MeshStats(verts.Count, stl.Triangles.Count, Math.Abs(vol), area, loops == 0, loops, stl.Min, stl.Max);
     }
 
     /// <summary>

@@ -155,6 +155,38 @@ public partial class CamPanel
     }
 
     private void StlStats_Click(object sender, RoutedEventArgs e) => ShowStlStats();
+
+    /// <summary>
+    /// Smooths the current STL with the passes and strength from <see cref="StlSmoothDialog"/>
+    /// (<see cref="CadMeshKernel.Smooth"/>, off the UI thread); the result becomes the current STL.
+    /// </summary>
+    private async void SmoothStl_Click(object sender, RoutedEventArgs e)
+    {
+        string title = Loc.Get("Cs_MeshSimitas");
+        if (_currentStl is not { } stl)
+        {
+            MessageBox.Show(Loc.Get("Cs_NincsBetoltottSTLAmitSimitani"), title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var dlg = new StlSmoothDialog { Owner = Window.GetWindow(this) };
+        if (dlg.ShowDialog() != true) return;
+        StlInfo.Text = Loc.Format("Cs_MeshSimitasFolyamatbanIteracio", dlg.Passes);
+        StlModel smooth;
+        try { smooth = await Task.Run(() => CadMeshKernel.Smooth(stl, dlg.Passes, dlg.Lambda)); }
+        catch (Exception ex)
+        {
+            PublishStl(stl);
+            MessageBox.Show(Loc.Format("Cs_NemSikerultAMeshSimitasan", ex.Message), Loc.Get("Cs_MeshSimitasHiba"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        if (smooth.Triangles.Count == 0)
+        {
+            PublishStl(stl);
+            MessageBox.Show(Loc.Get("Cs_AMeshSimitasNemSikerult"), title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        PublishStl(smooth, Loc.Format("Cs_SimitvaHaromszog", stl.Name ?? "", dlg.Passes, smooth.Triangles.Count));
+    }
     private void WallThickness_Click(object sender, RoutedEventArgs e) => ShowWallThickness();
     private void ExportStl_Click(object sender, RoutedEventArgs e) => ExportStl();
     /// <summary>Slices are read from the drawing's "Z=" layers as they are now (another project may be loaded since).</summary>
@@ -301,11 +333,11 @@ public partial class CamPanel
         return unit.SelectedIndex == 1 && toolDiameter > 0 ? v / toolDiameter * 100.0 : v;
     }
 
-    /// <summary>Makes the model the panel's current STL and shows its summary.</summary>
-    internal void PublishStl(StlModel stl)
+    /// <summary>Makes the model the panel's current STL and shows its summary (<paramref name="head"/> in place of name and triangle count).</summary>
+    internal void PublishStl(StlModel stl, string? head = null)
     {
         _currentStl = stl;
-        StlInfo.Text = $"{stl.Name}: {stl.Triangles.Count} {Loc.Get("Ui_MeshHaromszog")}, " +
+        StlInfo.Text = (head ?? $"{stl.Name}: {stl.Triangles.Count} {Loc.Get("Ui_MeshHaromszog")}, ") +
                        $"{stl.Max.X - stl.Min.X:F1} × {stl.Max.Y - stl.Min.Y:F1} × {stl.Max.Z - stl.Min.Z:F1} mm";
     }
 
