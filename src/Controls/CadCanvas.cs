@@ -15,8 +15,8 @@ namespace CncController.Controls;
 /// <summary>
 /// The 2D CAD view of the <see cref="CadViewModel"/> in its DataContext: draws the visible
 /// entities of the visible layers on the active sketch plane (Y up), pans with the middle or right
-/// button, zooms at the cursor with the wheel, selects by click and draws new entities with the
-/// tool chosen on the toolbar that <see cref="BuildToolbar"/> fills.
+/// button, zooms at the cursor with the wheel, selects by click, drags the grips of the selection
+/// and draws new entities with the tool chosen on the toolbar that <see cref="BuildToolbar"/> fills.
 /// </summary>
 public sealed class CadCanvas : FrameworkElement
 {
@@ -39,6 +39,8 @@ public sealed class CadCanvas : FrameworkElement
     private Tool _tool;
     private double _scale = 2, _offX = double.NaN, _offY;
     private Point? _panFrom;
+    /// <summary>The grip being dragged with the left button.</summary>
+    private (CadEntity Entity, int Index)? _grip;
     private CadPoint _mouse;
 
     public CadCanvas()
@@ -204,6 +206,9 @@ public sealed class CadCanvas : FrameworkElement
         if (_vm.PickPrompt is { } prompt)
             dc.DrawText(new FormattedText(prompt, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                 new Typeface("Segoe UI"), 13, Brushes.White, VisualTreeHelper.GetDpi(this).PixelsPerDip), new Point(8, 8));
+        if (_tool == Tool.Select)
+            foreach (var g in _vm.Selection.Where(IsShown).SelectMany(e => e.GetGrips()).Select(ToScreen))
+                dc.DrawRectangle(Brushes.White, null, new Rect(g.X - 3, g.Y - 3, 6, 6));
         DrawConstraintBadges(dc);
     }
 
@@ -371,6 +376,18 @@ public sealed class CadCanvas : FrameworkElement
         return best;
     }
 
+    /// <summary>The grip of a shown selected entity within the pick distance of screen point <paramref name="pos"/>.</summary>
+    private (CadEntity, int)? PickGrip(Point pos)
+    {
+        foreach (var e in _vm!.Selection.Where(IsShown))
+        {
+            var grips = e.GetGrips();
+            for (int i = 0; i < grips.Count; i++)
+                if ((ToScreen(grips[i]) - pos).Length <= PickPixels) return (e, i);
+        }
+        return null;
+    }
+
     private void SelectClick(CadPoint p)
     {
         var vm = _vm!;
@@ -416,7 +433,10 @@ public sealed class CadCanvas : FrameworkElement
         }
         else if (e.ChangedButton == MouseButton.Left && _vm != null)
         {
-            if (_tool == Tool.Select) SelectClick(ToWorld(pos));
+            // A grip of the selection under the cursor starts a drag, as one undo step.
+            _grip = _tool == Tool.Select ? PickGrip(pos) : null;
+            if (_grip != null) { _vm.PushUndo(); CaptureMouse(); }
+            else if (_tool == Tool.Select) SelectClick(ToWorld(pos));
             else ToolClick(ToWorld(pos), e.ClickCount);
             InvalidateVisual();
         }
@@ -429,6 +449,12 @@ public sealed class CadCanvas : FrameworkElement
         if (_panFrom != null && e.ChangedButton is MouseButton.Middle or MouseButton.Right)
         {
             _panFrom = null;
+            ReleaseMouseCapture();
+            e.Handled = true;
+        }
+        else if (_grip != null && e.ChangedButton == MouseButton.Left)
+        {
+            _grip = null;
             ReleaseMouseCapture();
             e.Handled = true;
         }
@@ -447,6 +473,11 @@ public sealed class CadCanvas : FrameworkElement
         }
         _mouse = ToWorld(pos);
         _vm?.PickMove(_mouse);
+        if (_grip is { } g && e.LeftButton == MouseButtonState.Pressed)
+        {
+            g.Entity.MoveGrip(g.Index, _mouse);
+            _vm!.RaiseInvalidate();
+        }
         if (_pending.Count > 0) InvalidateVisual();
     }
 
