@@ -629,6 +629,33 @@ public sealed class GrblController : ICncHardware, IDisposable
     public void SpindleOverridePlus10() => SendRealtime(0x9A);
     /// <summary>主轴速度率 -10% (0x9B)</summary>
     public void SpindleOverrideMinus10() => SendRealtime(0x9B);
+    /// <summary>主轴速度率 +1% (0x9C)</summary>
+    public void SpindleOverridePlus1() => SendRealtime(0x9C);
+    /// <summary>主轴速度率 -1% (0x9D)</summary>
+    public void SpindleOverrideMinus1() => SendRealtime(0x9D);
+
+    /// <summary>Steps the feed override from its tracked value (last Ov: report or what was sent) to <paramref name="pct"/>.</summary>
+    public void StepFeedOverride(int pct) =>
+        StepOverride(ref _feedOv, pct, FeedOverridePlus10, FeedOverrideMinus10, FeedOverridePlus1, FeedOverrideMinus1);
+    /// <summary>Steps the spindle override from its tracked value to <paramref name="pct"/>.</summary>
+    public void StepSpindleOverride(int pct) =>
+        StepOverride(ref _spindleOv, pct, SpindleOverridePlus10, SpindleOverrideMinus10, SpindleOverridePlus1, SpindleOverrideMinus1);
+
+    /// <summary>Sets the rapid override to the nearest of GRBL's levels 100/50/25 %.</summary>
+    public void SetRapidOverride(int pct)
+    {
+        if (pct > 75) RapidOverride100(); else if (pct > 37) RapidOverride50(); else RapidOverride25();
+    }
+
+    /// <summary>Sends the ±10 bytes, then the ±1 bytes, and tracks what was sent until the next Ov: report.</summary>
+    private void StepOverride(ref int ov, int pct, Action plus10, Action minus10, Action plus1, Action minus1)
+    {
+        if (!_connected) return;
+        for (; pct - ov >= 10; ov += 10) plus10();
+        for (; ov - pct >= 10; ov -= 10) minus10();
+        for (; ov < pct; ov++) plus1();
+        for (; ov > pct; ov--) minus1();
+    }
 
     /// <summary>主轴停止/启动切换 0x9E (toggle)</summary>
     public void SpindleStopToggle() => SendRealtime(0x9E);

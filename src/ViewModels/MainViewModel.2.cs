@@ -546,7 +546,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         set
         {
             // Feed override is clamped to 10..200 before the comparison, so an out-of-range input
-            // is stored as the limit and still forwarded to the step generator and the jog unit.
+            // is stored as the limit and still forwarded to the step generator, the jog unit and GRBL.
             value = Math.Clamp(value, 10, 200);
             if (SetProperty(ref _feedOverride, value))
             {
@@ -556,6 +556,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     _stepGenerator.FeedOverridePct = value;
                 if (_mesaJog != null)
                     _mesaJog.RunFeedOverridePct = value;
+                _grbl?.StepFeedOverride(value);
             }
         }
     }
@@ -578,6 +579,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                     _stepGenerator.RapidOverridePct = value;
                 if (_mesaJog != null)
                     _mesaJog.RunRapidOverridePct = value;
+                _grbl?.SetRapidOverride(value);
             }
         }
     }
@@ -608,6 +610,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             {
                 OnPropertyChanged(nameof(SpindleOverrideDisplay));
                 ApplySpindleOverride();
+                _grbl?.StepSpindleOverride(value);
             }
         }
     }
