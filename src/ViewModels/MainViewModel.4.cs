@@ -349,6 +349,21 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
         ctx.StopMacroAfterWait = !automatic;
     }
 
+    /// <summary>PROBE: feed move toward the target on the step generator that stops where the probe
+    /// input (<see cref="PinConfig.ProbeBit"/>) trips; <paramref name="state"/> is the generator's state.</summary>
+    private void AttachProbeAction(MacroContext ctx, MachineState state)
+    {
+        ctx.ProbeAction = (x, y, z, f) =>
+        {
+            state.ProbeTripped = false;
+            _stepGenerator.ExecuteSingleSegment(new MotionSegment(x ?? ctx.PosX, y ?? ctx.PosY, z ?? ctx.PosZ, f, false)
+                { MaxSpeed = f / 60.0, EntrySpeed = 0, ExitSpeed = 0, IsProbe = true });
+            ctx.PosX = state.X; ctx.PosY = state.Y; ctx.PosZ = state.Z;
+            ctx.ProbeX = state.ProbeX; ctx.ProbeY = state.ProbeY; ctx.ProbeZ = state.ProbeZ;
+            return state.ProbeTripped;
+        };
+    }
+
     /// <summary>CALL alprogram: a fájlt betölti, megtervezi, és a szegmenseket a makró mozgásain keresztül futtatja le.</summary>
     private void AttachGCodeFileAction(MacroContext ctx)
     {

@@ -395,6 +395,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             ApplyToolChangeMode(ctx, mCode);
 
             AttachGCodeFileAction(ctx);
+            AttachProbeAction(ctx, runState);
 
             var interpreter = new MacroInterpreter(ctx);
             // The macro runs synchronously on the calling thread, so the program holds still until

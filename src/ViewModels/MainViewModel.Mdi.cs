@@ -547,6 +547,7 @@ namespace CncController.ViewModels
 
                     ApplyToolChangeMode(ctx, mCode);
                     AttachGCodeFileAction(ctx);
+                    AttachProbeAction(ctx, runState);
 
                     var interpreter = new MacroInterpreter(ctx);
                     interpreter.Execute(macro.Script);
