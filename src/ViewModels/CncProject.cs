@@ -23,6 +23,8 @@ public sealed partial class CncProject
     public string? ActiveLayer { get; set; }
     public List<LatheOpDto> LatheOperations { get; set; } = new();
     public List<MillOpDto> MillOperations { get; set; } = new();
+    /// <summary>The rotary CAM panel's operation (without its STL); null = none.</summary>
+    public MillOpDto? RotaryOperation { get; set; }
     public string PostProcessorName { get; set; } = string.Empty;
     /// <summary>CAM view snapshot, PNG bytes in base64; null = none.</summary>
     public string? ThumbnailPng { get; set; }

@@ -717,6 +717,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
     public Func<List<LatheOpDto>>? ExportLatheOps { get; set; }
     public Action<List<LatheOpDto>>? ImportLatheOps { get; set; }
     public Action<List<LatheOpDto>>? ImportLatheOpsMerge { get; set; }
+    public Func<MillOpDto?>? ExportRotaryOp { get; set; }
+    public Action<MillOpDto>? ImportRotaryOp { get; set; }
     public Func<byte[]>? CaptureCamThumbnail { get; set; }
 
     public event Action? ActivePostProcessorChanged;

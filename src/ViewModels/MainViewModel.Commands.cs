@@ -453,6 +453,7 @@ public sealed partial class MainViewModel
                 project.LatheOperations = ExportLatheOps.Invoke();
             else if (!IsLatheMode && ExportMillOps != null)
                 project.MillOperations = ExportMillOps.Invoke();
+            if (!IsLatheMode) project.RotaryOperation = ExportRotaryOp?.Invoke();
             // Aktív post-processor nevének mentése — load-nál visszaállítjuk.
             project.PostProcessorName = Models.PostProcessorManager.Current?.ActiveName ?? string.Empty;
             // 3D feature-ök mentése a projektbe
@@ -497,6 +498,7 @@ public sealed partial class MainViewModel
                 project.LatheOperations = ExportLatheOps.Invoke();
             else if (!IsLatheMode && ExportMillOps != null)
                 project.MillOperations = ExportMillOps.Invoke();
+            if (!IsLatheMode) project.RotaryOperation = ExportRotaryOp?.Invoke();
             project.PostProcessorName = Models.PostProcessorManager.Current?.ActiveName ?? string.Empty;
             // Unlike an explicit save, auto-session errors are silent at every level, and no
             // thumbnail is captured.
@@ -537,6 +539,7 @@ public sealed partial class MainViewModel
             Cad.RestoreActiveLayer(proj.ActiveLayer);
             if (proj.LatheOperations.Count > 0) ImportLatheOps?.Invoke(proj.LatheOperations);
             if (proj.MillOperations.Count > 0) ImportMillOps?.Invoke(proj.MillOperations);
+            if (proj.RotaryOperation != null) ImportRotaryOp?.Invoke(proj.RotaryOperation);
             // Auto-session passes no directory, while project load passes the project folder,
             // presumably for resolving relative 3D feature files.
             ImportFeatures3D?.Invoke(proj, null);
@@ -593,6 +596,8 @@ public sealed partial class MainViewModel
                 ImportLatheOps?.Invoke(proj.LatheOperations);
             if (proj.MillOperations.Count > 0)
                 ImportMillOps?.Invoke(proj.MillOperations);
+            if (proj.RotaryOperation != null)
+                ImportRotaryOp?.Invoke(proj.RotaryOperation);
 
             // 3D feature-ök visszaállítása
             ImportFeatures3D?.Invoke(proj, System.IO.Path.GetDirectoryName(dlg.FileName));

@@ -83,4 +83,22 @@ public class CncProjectTests
             Assert.Same(ents[1], op.Islands.Single());
         }
     }
+
+    /// <summary>The rotary CAM setup saved with a project comes back from the file.</summary>
+    [Fact]
+    public void SaveLoad_RoundTripsRotaryOperation()
+    {
+        var ro = new MillRotaryOperation { Axis = RotaryAxis.AxisY, Strategy = RotaryStrategy.Wrap, AxisCenterA = 1.5, StockRadius = 22, AngularStepDeg = 3, Sides = 6, Tool = new ToolDefinition { Number = 4 } };
+        var proj = CncProject.FromState([], null, false, false, [], null);
+        proj.RotaryOperation = MillOpDto.FromOp(ro);
+        string path = Path.Combine(Path.GetTempPath(), $"cncproj-{Guid.NewGuid():N}.dcncdp");
+        try
+        {
+            proj.Save(path);
+            var back = (MillRotaryOperation)CncProject.Load(path).RotaryOperation!.ToOp()!;
+            Assert.Equal((RotaryAxis.AxisY, RotaryStrategy.Wrap, 1.5, 22.0, 3.0, 6, 4),
+                         (back.Axis, back.Strategy, back.AxisCenterA, back.StockRadius, back.AngularStepDeg, back.Sides, back.Tool.Number));
+        }
+        finally { File.Delete(path); }
+    }
 }
