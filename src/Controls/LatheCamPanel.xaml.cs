@@ -12,8 +12,8 @@ namespace CncController.Controls;
 /// <summary>
 /// Lathe CAM panel over a <see cref="LatheProject"/>: the operation list (enabled, order), adding
 /// each operation kind, a generic editor of the selected operation's settings, its tool from the
-/// lathe tool library and its contour from the CAD selection (DataContext: the
-/// <see cref="CadViewModel"/>). Generating is left to the host through <see cref="GenerateClicked"/>.
+/// lathe tool library with a material's cutting data, and its contour from the CAD selection
+/// (DataContext: the <see cref="CadViewModel"/>). Generating is left to the host through <see cref="GenerateClicked"/>.
 /// </summary>
 public partial class LatheCamPanel : UserControl
 {
@@ -78,8 +78,30 @@ public partial class LatheCamPanel : UserControl
         var tools = ToolLibrary.Instance.LatheTools;
         op.Tool = tools.FirstOrDefault(t => t.Type == ToolTypeFor(op)) ?? tools.FirstOrDefault() ?? op.Tool;
         op.Contour = SelectionContour();
+        ApplyMaterial(op);
         _project.Add(op);
         OpList.SelectedItem = op;
+    }
+
+    /// <summary>A picked material sets the selected operation's cutting data; new operations get it too.</summary>
+    private void Material_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (Selected is { } op) ApplyMaterial(op);
+    }
+
+    /// <summary>
+    /// The picked material's cutting data for the operation's stock diameter go into its own copy
+    /// of its tool: the RPM and the surface speed (CSS), the feed per rev and per minute.
+    /// </summary>
+    private void ApplyMaterial(LatheOperation op)
+    {
+        if (MaterialBox.SelectedItem is not MaterialDefinition m) return;
+        double d = 2 * LatheToolpathGenerator.StockRadius(op);
+        var t = op.Tool = op.Tool.Clone();
+        t.SpindleSpeed = m.CalcLatheRpm(d);
+        t.SurfaceSpeed = m.LatheCuttingSpeed;
+        t.FeedRate = m.LatheFeedPerRev;
+        t.FeedRateMmMin = m.CalcLatheFeed(d);
     }
 
     private void Remove_Click(object sender, RoutedEventArgs e)
@@ -137,7 +159,7 @@ public partial class LatheCamPanel : UserControl
             tools.Items.Add(item);
             if (ReferenceEquals(t, op.Tool) || (tools.SelectedItem == null && t.Number == op.Tool.Number)) tools.SelectedItem = item;
         }
-        tools.SelectionChanged += (_, _) => { if (tools.SelectedItem is ComboBoxItem { Tag: LatheToolDefinition t }) op.Tool = t; };
+        tools.SelectionChanged += (_, _) => { if (tools.SelectedItem is ComboBoxItem { Tag: LatheToolDefinition t }) { op.Tool = t; ApplyMaterial(op); } };
         ParamsPanel.Children.Add(Row(Loc.Get("Ui_Szerszam"), tools));
         AddEditors(op);
 

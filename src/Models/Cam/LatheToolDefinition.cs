@@ -55,6 +55,9 @@ public sealed class LatheToolDefinition
     public double MinSurfaceSpeed { get; set; }
     public double MaxSurfaceSpeed { get; set; }
 
+    /// <summary>Copy of the tool; every member is a value or a string, so nothing is shared.</summary>
+    public LatheToolDefinition Clone() => (LatheToolDefinition)MemberwiseClone();
+
     /// <summary>Orientation the CAM uses: the insert's when set, else the holder's.</summary>
     [JsonIgnore]
     public ToolOrientation CamInsertOrientation => InsertOrientation ?? Orientation;

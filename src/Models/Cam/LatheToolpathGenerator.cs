@@ -106,7 +106,7 @@ public static class LatheToolpathGenerator
         return p;
     }
 
-    private static double StockRadius(LatheOperation op)
+    internal static double StockRadius(LatheOperation op)
     {
         var c = op.Contour;
         if (c == null) return 0;
