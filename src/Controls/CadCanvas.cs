@@ -199,7 +199,7 @@ public sealed class CadCanvas : FrameworkElement
         {
             if (!IsShown(e)) continue;
             var layer = _vm.Layers.FirstOrDefault(l => l.Name == e.Layer);
-            DrawEntity(dc, e, e.IsSelected ? SelectedPen : LayerPen(layer?.Color ?? "#89B4FA", layer?.IsDashed == true));
+            DrawEntity(dc, e, _vm.Selection.Contains(e) ? SelectedPen : LayerPen(layer?.Color ?? "#89B4FA", layer?.IsDashed == true));
         }
         if (BuildEntity(withMouse: true) is { } preview) DrawEntity(dc, preview, PreviewPen);
         foreach (var e in _vm.PreviewEntities) DrawEntity(dc, e, PreviewPen);
