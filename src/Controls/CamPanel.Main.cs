@@ -99,27 +99,33 @@ public partial class CamPanel
         DirectionBox.SelectedIndex = (int)op.Direction;
         PlungeBox.SelectedIndex = (int)op.Plunge;
         Show(RampAngle, op.RampAngleDeg);
+        RetractBetweenPasses.IsChecked = op.RetractBetweenPasses;
         StepOverPctUnit.SelectedIndex = 0;
         switch (op)
         {
             case ProfileOperation p:
                 ProfileSideBox.SelectedIndex = (int)p.Side;
+                Show(ProfileAllowance, p.FinishAllowance); OrderBox.SelectedIndex = (int)p.Order;
                 Show(CutWidth, p.CutWidth); WidenDirBox.SelectedIndex = (int)p.WidenDirection;
+                Show(WidthSteps, p.WidthSteps); Show(WidthStepover, p.WidthStepover);
                 TabsEnabled.IsChecked = p.TabsEnabled; TabsManual.IsChecked = p.TabsManual;
                 Show(TabCount, p.TabCount); Show(TabLength, p.TabLength); Show(TabHeight, p.TabHeight); Show(TabAngle, p.TabAngleDeg);
                 break;
             case PocketOperation p:
                 Show(StepOverPct, p.StepOverPercent); Show(LineAngle, p.LineAngle);
+                PocketStrategyBox.SelectedIndex = (int)p.Strategy; Show(PocketAllowance, p.FinishAllowance);
+                PocketLinkBox.SelectedIndex = (int)p.LinkMode; Show(PocketArcPct, p.ArcLinkHeightPercent);
+                FinishContour.IsChecked = p.FinishContour;
                 if (!p.ClimbMilling) DirectionBox.SelectedIndex = (int)MillDirection.Conventional;
                 break;
             case DrillOperation d:
                 Show(PeckDepth, d.PeckDepth); Show(Dwell, d.Dwell); Show(TapPitch, t.ThreadPitch); Show(TapPeck, d.TapPeckDepth);
                 break;
             case GrooveOperation g:
-                Show(GrooveWidth, g.GrooveWidth);
+                Show(GrooveWidth, g.GrooveWidth); GrooveSideBox.SelectedIndex = (int)g.WidenSide;
                 break;
             case VCarveOperation v:
-                Show(TotalDepth, v.MaxDepth); Show(VBitAngle, t.VBitAngle); Show(VRoughDepth, v.RoughingDepth); Show(VRoughPasses, v.RoughingPasses);
+                Show(TotalDepth, v.MaxDepth); Show(VBitAngle, t.VBitAngle); VAutoDepth.IsChecked = v.AutoDepth; Show(VRoughDepth, v.RoughingDepth); Show(VRoughPasses, v.RoughingPasses);
                 break;
             case Mill3DOperation m:
                 Show(RasterRes, m.RasterResolution); Show(StepOverPct, m.StepOverPercent);
@@ -272,19 +278,28 @@ public partial class CamPanel
             {
                 StepOverPercent = ParseStepOverPercent(StepOverPct, StepOverPctUnit, tool.Diameter, 50),
                 LineAngle = Parse(LineAngle.Text, 0),
+                Strategy = (PocketStrategy)PocketStrategyBox.SelectedIndex,
+                FinishAllowance = Parse(PocketAllowance.Text, 0),
+                LinkMode = (PocketLinkMode)PocketLinkBox.SelectedIndex,
+                ArcLinkHeightPercent = Parse(PocketArcPct.Text, 25),
+                FinishContour = FinishContour.IsChecked == true,
                 // The pocket's own climb switch follows the direction box: conventional turns it off.
                 ClimbMilling = DirectionBox.SelectedIndex != (int)MillDirection.Conventional
             },
             2 => new DrillOperation { PeckDepth = Parse(PeckDepth.Text, 3), Dwell = Parse(Dwell.Text, 0) },
             3 => new TextEngravingOperation { EngravingDepth = Parse(TotalDepth.Text, 0.5) },
-            4 => new GrooveOperation { GrooveWidth = Parse(GrooveWidth.Text, 6) },
+            4 => new GrooveOperation { GrooveWidth = Parse(GrooveWidth.Text, 6), WidenSide = (GrooveWidenSide)GrooveSideBox.SelectedIndex },
             5 => BuildTapOperation(tool),
             6 or 7 => Build3DOperation(tool, geometry),
             8 => BuildVCarveOperation(tool),
             _ => new ProfileOperation
             {
                 Side = (ProfileSide)ProfileSideBox.SelectedIndex,
+                FinishAllowance = Parse(ProfileAllowance.Text, 0),
+                Order = (CutOrder)OrderBox.SelectedIndex,
                 CutWidth = Parse(CutWidth.Text, 0),
+                WidthSteps = (int)Parse(WidthSteps.Text, 1),
+                WidthStepover = Parse(WidthStepover.Text, 0),
                 WidenDirection = (ProfileWidenDirection)WidenDirBox.SelectedIndex,
                 TabsEnabled = TabsEnabled.IsChecked == true,
                 TabCount = (int)Parse(TabCount.Text, 4),
@@ -299,6 +314,7 @@ public partial class CamPanel
         op.Direction = (MillDirection)DirectionBox.SelectedIndex;
         op.Plunge = (PlungeStrategy)PlungeBox.SelectedIndex;
         op.RampAngleDeg = Parse(RampAngle.Text, 10);
+        op.RetractBetweenPasses = RetractBetweenPasses.IsChecked == true;
         op.Name = OpType.SelectedIndex == 5 ? Loc.Get("Ui_Menetfuras") : op.TypeName;
         op.Tool = tool;
         op.TotalDepth = Parse(TotalDepth.Text, 3);

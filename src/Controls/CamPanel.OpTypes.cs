@@ -57,6 +57,7 @@ public partial class CamPanel
         return new VCarveOperation
         {
             MaxDepth = Parse(TotalDepth.Text, 3),
+            AutoDepth = VAutoDepth.IsChecked == true,
             RoughingDepth = Parse(VRoughDepth.Text, 0),
             RoughingPasses = (int)Parse(VRoughPasses.Text, 1)
         };
