@@ -85,6 +85,13 @@ public partial class MainWindow : Window
 
     private void SimStop_Click(object sender, RoutedEventArgs e) => ToolpathView.Stop();
 
+    /// <summary>The simulation's cell size, the items in the order of <see cref="Controls.MillSimulation3DView.SimResolution"/>; the view re-grids the stock at once.</summary>
+    private void SimResolution_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        // The first item is selected while the window loads, before the view exists; it is the view's own default.
+        if (ToolpathView != null) ToolpathView.Resolution = (Controls.MillSimulation3DView.SimResolution)((ComboBox)sender).SelectedIndex;
+    }
+
     private void ToolTable_Click(object sender, RoutedEventArgs e) => new Views.ToolTableWindow(_vm) { Owner = this }.ShowDialog();
 
     /// <summary>Language of the texts looked up from now on (Loc): "hu" or "en".</summary>
