@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.IO;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using CncController.Models.Cad3D;
 using CncController.Models.Cam;
@@ -25,6 +27,7 @@ public partial class Model3DView : Border
     private readonly ModelVisual3D _meshVisual = new();
     private readonly ModelVisual3D _reliefVisual = new();
     private readonly ModelVisual3D _sketchVisual = new();
+    private readonly ModelVisual3D _pinnedVisual = new();
     private readonly ModelVisual3D _overlayVisual = new();
     private readonly ModelVisual3D _curvesVisual = new();
     private readonly ModelVisual3D _previewVisual = new();
@@ -32,6 +35,10 @@ public partial class Model3DView : Border
     private readonly List<Point3D[]> _overlayLines = new(), _curveLines = new();
     private Cad3DViewModel? _vm;
     private bool _hasMesh;
+    /// <summary>The last mesh and relief shown, drawn again when the texture is switched.</summary>
+    private StlModel? _mesh, _relief;
+    /// <summary>The last texture decoded, kept while the sculpted relief is published again and again.</summary>
+    private (byte[] Bytes, BitmapFrame Image)? _texture;
     private Point3D _target;
     private double _yaw = -Math.PI / 3, _pitch = -0.6, _distance = 200, _lineWidth = 0.3;
     private Point _last;
@@ -50,6 +57,7 @@ public partial class Model3DView : Border
         _viewport.Children.Add(_meshVisual);
         _viewport.Children.Add(_reliefVisual);
         _viewport.Children.Add(_sketchVisual);
+        _viewport.Children.Add(_pinnedVisual);
         _viewport.Children.Add(_overlayVisual);
         _viewport.Children.Add(_curvesVisual);
         _viewport.Children.Add(_previewVisual);
@@ -70,6 +78,8 @@ public partial class Model3DView : Border
             _vm.ReliefMeshChanged -= OnRelief;
             _vm.SculptModeChanged -= OnSculptMode;
             _vm.SketchChanged -= OnSketch;
+            _vm.PinnedChanged -= OnPinned;
+            _vm.ShowTextureChanged -= OnShowTexture;
             _vm.CadOverlayChanged -= OnCadOverlay;
             _vm.Curves3DChanged -= OnCurves;
             _vm.SketchToolChanged -= OnSketchTool;
@@ -80,6 +90,8 @@ public partial class Model3DView : Border
         vm.ReliefMeshChanged += OnRelief;
         vm.SculptModeChanged += OnSculptMode;
         vm.SketchChanged += OnSketch;
+        vm.PinnedChanged += OnPinned;
+        vm.ShowTextureChanged += OnShowTexture;
         vm.CadOverlayChanged += OnCadOverlay;
         vm.Curves3DChanged += OnCurves;
         vm.SketchToolChanged += OnSketchTool;
@@ -93,6 +105,7 @@ public partial class Model3DView : Border
 
     private void OnMesh(StlModel? mesh)
     {
+        _mesh = mesh;
         _meshVisual.Content = ToModel(mesh, Color.FromRgb(170, 180, 200));
         if (mesh != null && mesh.Triangles.Count > 0 && !_hasMesh) Fit(mesh);
         _hasMesh = mesh != null && mesh.Triangles.Count > 0;
@@ -100,6 +113,7 @@ public partial class Model3DView : Border
 
     private void OnRelief(StlModel mesh)
     {
+        _relief = mesh;
         _reliefVisual.Content = ToModel(mesh, Color.FromRgb(210, 190, 150));
         if (!_hasMesh && mesh.Triangles.Count > 0) { Fit(mesh); _hasMesh = true; }
     }
@@ -110,12 +124,27 @@ public partial class Model3DView : Border
         if (!on) _reliefVisual.Content = null;
     }
 
+    private void OnShowTexture(bool on)
+    {
+        OnMesh(_mesh);
+        if (_reliefVisual.Content != null && _relief != null) OnRelief(_relief);
+    }
+
     private void OnSketch(double[]? frame, IReadOnlyList<double[]> loops)
     {
         var f = frame ?? WorldFrame;
         var lines = new List<Point3D[]>();
         foreach (var uv in loops) lines.Add(PlanePoints(f, uv, true));
         _sketchVisual.Content = LinesModel(lines, Colors.OrangeRed);
+    }
+
+    /// <summary>The sketch's open paths (and any other pinned curves), each on its own plane.</summary>
+    private void OnPinned(IReadOnlyList<PinnedSketch> pinned)
+    {
+        var lines = new List<Point3D[]>();
+        foreach (var p in pinned)
+            foreach (var uv in p.Loops) lines.Add(PlanePoints(p.Frame, uv, !p.Open));
+        _pinnedVisual.Content = LinesModel(lines, Colors.OrangeRed);
     }
 
     private void OnCadOverlay(IReadOnlyList<CadOverlayItem> items)
@@ -164,7 +193,12 @@ public partial class Model3DView : Border
         return pts;
     }
 
-    private static GeometryModel3D? ToModel(StlModel? mesh, Color color)
+    /// <summary>
+    /// The mesh in <paramref name="color"/>, or with its texture while the view model shows
+    /// textures: the image lies on <see cref="StlModel.TextureRect"/> seen from above, after
+    /// <see cref="StlModel.TextureMatrix"/>.
+    /// </summary>
+    private GeometryModel3D? ToModel(StlModel? mesh, Color color)
     {
         if (mesh == null || mesh.Triangles.Count == 0) return null;
         int tc = mesh.Triangles.Count;
@@ -182,8 +216,16 @@ public partial class Model3DView : Border
             idx.Add(b); idx.Add(b + 1); idx.Add(b + 2);
         }
         var geom = new MeshGeometry3D { Positions = positions, Normals = normals, TriangleIndices = idx };
+        Brush brush = new SolidColorBrush(color);
+        if (_vm?.ShowTexture == true && mesh.TextureImage is { } bytes && mesh.TextureRect is { Width: > 0, Height: > 0 } r)
+        {
+            foreach (var p in positions.Select(mesh.TextureMatrix.Transform))
+                geom.TextureCoordinates.Add(new Point((p.X - r.X) / r.Width, (r.Bottom - p.Y) / r.Height));
+            if (_texture?.Bytes != bytes) _texture = (bytes, BitmapFrame.Create(new MemoryStream(bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad));
+            brush = new ImageBrush(_texture.Value.Image) { ViewportUnits = BrushMappingMode.Absolute };
+        }
         geom.Freeze();
-        var mat = new DiffuseMaterial(new SolidColorBrush(color));
+        var mat = new DiffuseMaterial(brush);
         return new GeometryModel3D(geom, mat) { BackMaterial = mat };
     }
 
