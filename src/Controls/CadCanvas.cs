@@ -396,8 +396,8 @@ public sealed class CadCanvas : FrameworkElement
         if (!add) vm.ClearSelection();
         if (hit != null)
         {
-            if (add && hit.IsSelected) { hit.IsSelected = false; vm.Selection.Remove(hit); }
-            else if (!hit.IsSelected) { hit.IsSelected = true; vm.Selection.Add(hit); }
+            if (add && vm.Selection.Contains(hit)) { hit.IsSelected = false; vm.Selection.Remove(hit); }
+            else if (!vm.Selection.Contains(hit)) { hit.IsSelected = true; vm.Selection.Add(hit); }
         }
         vm.RaiseInvalidate();
     }
@@ -433,8 +433,8 @@ public sealed class CadCanvas : FrameworkElement
         }
         else if (e.ChangedButton == MouseButton.Left && _vm != null)
         {
-            // A grip of the selection under the cursor starts a drag, as one undo step.
-            _grip = _tool == Tool.Select ? PickGrip(pos) : null;
+            // A grip of the selection under the cursor starts a drag, as one undo step; Ctrl/Shift clicks toggle the selection.
+            _grip = _tool == Tool.Select && (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) == 0 ? PickGrip(pos) : null;
             if (_grip != null) { _vm.PushUndo(); CaptureMouse(); }
             else if (_tool == Tool.Select) SelectClick(ToWorld(pos));
             else ToolClick(ToWorld(pos), e.ClickCount);
