@@ -651,10 +651,12 @@ public sealed class GrblController : ICncHardware, IDisposable
     private void StepOverride(ref int ov, int pct, Action plus10, Action minus10, Action plus1, Action minus1)
     {
         if (!_connected) return;
-        for (; pct - ov >= 10; ov += 10) plus10();
-        for (; ov - pct >= 10; ov -= 10) minus10();
-        for (; ov < pct; ov++) plus1();
-        for (; ov > pct; ov--) minus1();
+        int cur = ov; // the read thread may rewrite ov from an Ov: report meanwhile
+        for (; pct - cur >= 10; cur += 10) plus10();
+        for (; cur - pct >= 10; cur -= 10) minus10();
+        for (; cur < pct; cur++) plus1();
+        for (; cur > pct; cur--) minus1();
+        ov = pct;
     }
 
     /// <summary>主轴停止/启动切换 0x9E (toggle)</summary>
