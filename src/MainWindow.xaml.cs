@@ -35,8 +35,10 @@ public partial class MainWindow : Window
         _vm.ExportLatheOps = () => _latheOps.Operations.Select(LatheOpDto.FromOp).ToList();
         _vm.ImportLatheOps = ops => { _latheOps.Clear(); AddLatheOps(ops); };
         _vm.ImportLatheOpsMerge = AddLatheOps;
-        _vm.ExportRotaryOp = () => RotaryCam.BuildOperationForProject() is { } ro ? MillOpDto.FromOp(ro) : null;
-        _vm.ImportRotaryOp = d => RotaryCam.LoadOperation((MillRotaryOperation)d.ToOp()!);
+        // The STL is not saved, so a loaded rotary setup is saved again as loaded until an STL is imported.
+        MillOpDto? rotaryLoaded = null;
+        _vm.ExportRotaryOp = () => RotaryCam.BuildOperationForProject() is { } ro ? MillOpDto.FromOp(ro) : rotaryLoaded;
+        _vm.ImportRotaryOp = d => RotaryCam.LoadOperation((MillRotaryOperation)(rotaryLoaded = d).ToOp()!);
         _vm.ExportFeatures3D = p => _vm.Cad3D.ExportTo(p);
         _vm.ImportFeatures3D = (p, dir) => _vm.Cad3D.ImportFrom(p, dir);
         _vm.CaptureCamThumbnail = CaptureCamThumbnail;

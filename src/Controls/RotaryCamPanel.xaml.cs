@@ -42,7 +42,7 @@ namespace CncController.Controls
             InitializeComponent();
             _sim = SimView; // alapértelmezetten a beágyazott 3D
             // The tool list is filled on Loaded rather than in the constructor. Each load clears
-            // and refills it, resetting the selection to the first tool.
+            // and refills it, keeping the selected index.
             Loaded += (_, _) => RefreshToolSelector();
             // Setting the index here raises AxisCombo_Changed once InitializeComponent has wired
             // the handler, so _autoAxis ends up true.
@@ -72,10 +72,11 @@ namespace CncController.Controls
 
         private void RefreshToolSelector()
         {
+            int keep = ToolCombo.SelectedIndex;
             ToolCombo.Items.Clear();
             foreach (var t in ToolLibrary.Instance.MillTools)
                 ToolCombo.Items.Add($"{t.Name} (Ø{t.Diameter.ToString("0.##", CultureInfo.InvariantCulture)})");
-            if (ToolCombo.Items.Count > 0) ToolCombo.SelectedIndex = 0;
+            if (ToolCombo.Items.Count > 0) ToolCombo.SelectedIndex = Math.Clamp(keep, 0, ToolCombo.Items.Count - 1);
         }
 
         // ═════════════════════════════════════════════════════════════════════
@@ -255,6 +256,7 @@ namespace CncController.Controls
             SidesBox.Text        = op.Sides.ToString(inv);
 
             // Szerszámválasztó: számozott szerszám keresése a szerszámtárban
+            if (ToolCombo.Items.Count == 0) RefreshToolSelector();
             for (int i = 0; i < ToolLibrary.Instance.MillTools.Count; i++)
                 if (ToolLibrary.Instance.MillTools[i].Number == op.Tool.Number)
                 {
