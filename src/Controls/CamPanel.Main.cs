@@ -121,6 +121,9 @@ public partial class CamPanel
             case DrillOperation d:
                 Show(PeckDepth, d.PeckDepth); Show(Dwell, d.Dwell); Show(TapPitch, t.ThreadPitch); Show(TapPeck, d.TapPeckDepth);
                 break;
+            case TextEngravingOperation te:
+                Show(TotalDepth, te.EngravingDepth);
+                break;
             case GrooveOperation g:
                 Show(GrooveWidth, g.GrooveWidth); GrooveSideBox.SelectedIndex = (int)g.WidenSide;
                 break;
