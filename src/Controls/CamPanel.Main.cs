@@ -100,7 +100,7 @@ public partial class CamPanel
         PlungeBox.SelectedIndex = (int)op.Plunge;
         Show(RampAngle, op.RampAngleDeg);
         RetractBetweenPasses.IsChecked = op.RetractBetweenPasses;
-        StepOverPctUnit.SelectedIndex = 0;
+        if (op is PocketOperation or Mill3DOperation) StepOverPctUnit.SelectedIndex = 0;
         switch (op)
         {
             case ProfileOperation p:
