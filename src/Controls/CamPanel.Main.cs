@@ -100,7 +100,7 @@ public partial class CamPanel
         PlungeBox.SelectedIndex = (int)op.Plunge;
         Show(RampAngle, op.RampAngleDeg);
         RetractBetweenPasses.IsChecked = op.RetractBetweenPasses;
-        StepOverPctUnit.SelectedIndex = 0;
+        if (op is PocketOperation or Mill3DOperation) StepOverPctUnit.SelectedIndex = 0;
         switch (op)
         {
             case ProfileOperation p:
@@ -120,6 +120,9 @@ public partial class CamPanel
                 break;
             case DrillOperation d:
                 Show(PeckDepth, d.PeckDepth); Show(Dwell, d.Dwell); Show(TapPitch, t.ThreadPitch); Show(TapPeck, d.TapPeckDepth);
+                break;
+            case TextEngravingOperation te:
+                Show(TotalDepth, te.EngravingDepth);
                 break;
             case GrooveOperation g:
                 Show(GrooveWidth, g.GrooveWidth); GrooveSideBox.SelectedIndex = (int)g.WidenSide;
