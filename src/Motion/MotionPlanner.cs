@@ -171,6 +171,7 @@ public sealed class MotionPlanner
                 case 73: case 74: case 81: case 82: case 83: case 84: case 85: case 86: case 87: case 88: case 89:
                     cycle = g;
                     break;
+                case 84.2: cycle = 74; break;   // left-hand rigid tap, as G74
                 case 76: threadCycle = _isLathe; break;
                 case 80: _state.CannedCycleCode = 0; break;
                 case 90: _state.IsAbsolute = true; break;
@@ -642,7 +643,7 @@ public sealed class MotionPlanner
 
     /// <summary>
     /// Canned cycles along Z: G81 drill, G82 drill+dwell, G83 peck, G73 chip-break peck,
-    /// G84/G74 tap (right/left hand), G85/G89 bore with feed out, G86/G88 bore with rapid out.
+    /// G84/G74 (G84.2) tap (right/left hand), G85/G89 bore with feed out, G86/G88 bore with rapid out.
     /// R and Z are absolute, or in G91 relative to the start height and to R.
     /// </summary>
     private void PlanCycle(GCodeLine line, List<MotionSegment> outp, double code, bool start)

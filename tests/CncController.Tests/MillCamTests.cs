@@ -4,6 +4,7 @@ using CncController.Models;
 using CncController.Models.Cad;
 using CncController.Models.Cad3D.Features;
 using CncController.Models.Cam;
+using CncController.Motion;
 using CncController.Parsing;
 using Xunit;
 
@@ -19,7 +20,7 @@ public class MillCamTests
     private static ToolDefinition Tool6 => new() { Number = 1, Diameter = 6, DepthPerPass = 2, FeedRate = 600, PlungeRate = 200 };
 
     /// <summary>Feed moves (G1) with modal coordinates resolved.</summary>
-    private static List<(double X, double Y, double Z)> Feeds(string gcode)
+    internal static List<(double X, double Y, double Z)> Feeds(string gcode)
     {
         var r = new List<(double, double, double)>();
         double x = 0, y = 0, z = 0; string mode = "";
@@ -111,6 +112,22 @@ public class MillCamTests
         // Between pecks the drill comes out to the R plane (1 mm above the stock).
         int rapidsOut = g.Split('\n').Count(l => l.StartsWith("G0") && l.Contains("Z1.000"));
         Assert.True(rapidsOut >= 4);
+    }
+
+    /// <summary>The CAM panel's tap from a preset: the generated rigid-tap cycle (G84, or G84.2 for
+    /// a left-hand tap) plans as a spindle-synchronised tap at the preset's pitch and hand.</summary>
+    [Fact]
+    public void TapPresetGivesRigidTapAtItsPitchAndHand()
+    {
+        var preset = TapPresets.All.First(p => p.Name == "M6");
+        foreach (bool right in new[] { true, false })
+        {
+            var tool = new ToolDefinition { Type = ToolType.Tap, ThreadPitch = preset.PitchMm, IsRightHandThread = right, SpindleSpeed = 500 };
+            var op = new DrillOperation { Tool = tool, TotalDepth = 9, Geometry = { new CadPointEntity(new CadPoint(5, 7)) } };
+            var lines = GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
+            var tap = Assert.Single(new MotionPlanner(new MachineState(), false, false).PlanProgram(lines), s => s.IsTapping);
+            Assert.Equal((5.0, 7.0, -9.0, preset.PitchMm, !right), (tap.X, tap.Y, tap.Z, tap.ThreadPitch, tap.TapLeftHand));
+        }
     }
 
     [Fact]
