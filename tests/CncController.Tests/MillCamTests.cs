@@ -222,6 +222,39 @@ public class MillCamTests
         GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
     }
 
+    /// <summary>Rotary CAM panel: the indexed toolpath around a 10 mm square bar (from Ø18 stock),
+    /// emitted and planned, turns A through every 5° step and at each comes down to the bar and no
+    /// further (within the polar map's sampling): to its face at 0°, 90°, 180° and 270°.</summary>
+    [Fact]
+    public void RotaryIndexedCutsASquareBarDownToItsFaces()
+    {
+        var stl = new StlModel();
+        var c = new (double Y, double Z)[] { (-5, -5), (5, -5), (5, 5), (-5, 5) };
+        for (int i = 0; i < 4; i++)
+        {
+            var (a, b) = (c[i], c[(i + 1) % 4]);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, a.Y, a.Z), new(20, b.Y, b.Z), default);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, b.Y, b.Z), new(0, b.Y, b.Z), default);
+        }
+        stl.RecomputeBounds();
+        var op = new MillRotaryOperation { Stl = stl, StockRadius = 9, Tool = Tool6 };
+        string g = RotaryGCodeEmitter.Emit(op, MillRotaryToolpathGenerator.Generate(op));
+
+        var low = new SortedDictionary<double, double>();
+        double at = 0;
+        foreach (var s in new MotionPlanner(new MachineState(), false, false).PlanProgram(GCodeParser.Parse(g)))
+        {
+            if (s.IsAAxisMove) at = s.ATarget;
+            if (!s.IsRapid && !s.IsMCommand) low[at] = Math.Min(low.GetValueOrDefault(at, double.MaxValue), s.Z);
+        }
+        Assert.Equal(Enumerable.Range(0, 72).Select(i => i * 5.0), low.Keys);
+        foreach (var (a, z) in low)
+        {
+            double off = Math.Min(a % 90, 90 - a % 90) * Math.PI / 180;   // the bar's top at Y0 is 5 / cos(off)
+            Assert.True(z >= 5 / Math.Cos(off) - 0.05 && z <= (a % 90 == 0 ? 5.05 : 9), $"A{a}: Z{z}");
+        }
+    }
+
     [Fact]
     public void RArcFormatWritesRadiusWithoutIJ()
     {
