@@ -69,6 +69,21 @@ public class LptStepGeneratorTests
         Assert.Equal(-400, rig.Master.OutputSteps(2));
     }
 
+    /// <summary>A-axis jog step: the jog segment keeps X/Y/Z and turns A alone by its steps per degree.</summary>
+    [Fact]
+    public async Task AJogStepTurnsOnlyTheAAxis()
+    {
+        var cfg = Config();
+        cfg.AAxisEnabled = true;
+        cfg.A = new AxisPinConfig { StepPin = 6, DirPin = 7, StepsPerMm = 10, MaxFeedRate = 3600, Accel = 360 };
+        using var rig = new Rig(cfg);
+        await rig.Run(new MotionSegment(0, 0, 0, cfg.JogFeedRate, false) { IsAAxisMove = true, ATarget = -15, AAxisFeedDegPerMin = 3600 }).WaitAsync(Timeout);
+
+        Assert.True(rig.Completed);
+        Assert.Equal(-15, rig.State.A);
+        Assert.Equal((0, 0, 0, -150), (rig.Master.OutputSteps(0), rig.Master.OutputSteps(1), rig.Master.OutputSteps(2), rig.Master.OutputSteps(3)));
+    }
+
     [Fact]
     public async Task PauseHoldsAndResumeFinishes_StopEndsEarlyAtOutputPosition()
     {
