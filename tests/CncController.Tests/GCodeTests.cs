@@ -63,6 +63,22 @@ public class GCodeTests
         Assert.Empty(OfLine(segs, 15)); // after M30
     }
 
+    /// <summary>Work offsets set from a program or MDI line: G10 L2 gives the offset, G10 L20 makes
+    /// the current position read the value, G92 shifts the program and G92.1 drops the shift.</summary>
+    [Fact]
+    public void G10AndG92SetWhereTheProgramZeroLies()
+    {
+        var state = new MachineState();
+        var segs = new MotionPlanner(state, false, false).PlanProgram(GCodeParser.Parse(
+            "G10 L2 P2 X10 Y20\nG55 G0 X1 Y1\nG10 L20 P2 X0\nG0 X5\nG92 Y0\nG0 Y3\nG92.1\nG0 Y3"));
+
+        Assert.Equal((11.0, 21.0), (OfLine(segs, 2)[0].X, OfLine(segs, 2)[0].Y));
+        Assert.Equal((11.0, 20.0), (state.WorkOffsets[1, 0], state.WorkOffsets[1, 1]));
+        Assert.Equal(16, OfLine(segs, 4)[0].X);
+        Assert.Equal(24, OfLine(segs, 6)[0].Y);
+        Assert.Equal(23, OfLine(segs, 8)[0].Y);
+    }
+
     [Fact]
     public void G41OnACounterClockwiseArcCutsInside()
     {
