@@ -138,10 +138,13 @@ public class GCodeTests
     }
 
     [Fact]
-    public void UnknownWordMissingSubprogramAndSoftLimit()
+    public void UnknownWordBlockDeleteMissingSubprogramAndSoftLimit()
     {
         Assert.Null(GCodeParser.ParseLine("G1 X10 &", 1));
         Assert.Null(GCodeParser.ParseLine("HELLO", 1));
+        // Block delete: a "/" line keeps its words and is marked, so the run can leave it out.
+        var skip = GCodeParser.ParseLine(" /G0 X2", 1)!;
+        Assert.Equal((true, 2.0), (skip.IsBlockDelete, skip.Parameters['X']));
         var ex = Assert.Throws<FormatException>(() => GCodeParser.Parse("G0 X0\nG1 X"));
         Assert.StartsWith("2.", ex.Message);
 
