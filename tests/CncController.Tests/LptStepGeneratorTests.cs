@@ -256,6 +256,31 @@ public class LptStepGeneratorTests
         Assert.False(cfg.HomingActive);
     }
 
+    /// <summary>Home all: Z goes first; a switch still active after backing off five backoff lengths
+    /// (wrong polarity) stops the whole sequence before X or Y moves.</summary>
+    [Fact]
+    public async Task HomeAllStopsWhenTheZSwitchStaysActiveAfterBackingOff()
+    {
+        var cfg = Config();
+        (cfg.XHomeBit, cfg.ZHomeBit, cfg.InvertHome) = (3, 3, true);
+        (cfg.HomeBackoff, cfg.HomeSlowRate, cfg.ZHomeDir) = (0.5, 1200, true);
+        using var rig = new Rig(cfg);
+        var homing = new HomingSequence(rig.Port, rig.Master, cfg);
+        var status = new List<string>();
+        homing.StatusChanged += status.Add;
+
+        double px = 1, py = 2, pz = 3;
+        bool ok = true;
+        await Task.Run(() => ok = homing.Run(ref px, ref py, ref pz, CancellationToken.None)).WaitAsync(Timeout);
+
+        Assert.False(ok);
+        Assert.Equal((1.0, 2.0, 0.5), (px, py, pz));
+        Assert.Equal((0, 0, -1000), (rig.Master.OutputSteps(0), rig.Master.OutputSteps(1), rig.Master.OutputSteps(2)));
+        Assert.DoesNotContain("Home X...", status);
+        Assert.Contains(status, s => s.StartsWith("⚠ Home Z:"));
+        Assert.False(cfg.HomingActive);
+    }
+
     /// <summary>The E-stop / limit input rule PollInputs rests on: the simulated status register
     /// reads every pin low (S7 corrected for its hardware inversion), InvertEStop makes a low input
     /// active, and no pin mapped (-1) never reads active.</summary>
