@@ -69,6 +69,21 @@ public class LptStepGeneratorTests
         Assert.Equal(-400, rig.Master.OutputSteps(2));
     }
 
+    /// <summary>A-axis jog step: the jog segment keeps X/Y/Z and turns A alone by its steps per degree.</summary>
+    [Fact]
+    public async Task AJogStepTurnsOnlyTheAAxis()
+    {
+        var cfg = Config();
+        cfg.AAxisEnabled = true;
+        cfg.A = new AxisPinConfig { StepPin = 6, DirPin = 7, StepsPerMm = 10, MaxFeedRate = 3600, Accel = 360 };
+        using var rig = new Rig(cfg);
+        await rig.Run(new MotionSegment(0, 0, 0, cfg.JogFeedRate, false) { IsAAxisMove = true, ATarget = -15, AAxisFeedDegPerMin = 3600 }).WaitAsync(Timeout);
+
+        Assert.True(rig.Completed);
+        Assert.Equal(-15, rig.State.A);
+        Assert.Equal((0, 0, 0, -150), (rig.Master.OutputSteps(0), rig.Master.OutputSteps(1), rig.Master.OutputSteps(2), rig.Master.OutputSteps(3)));
+    }
+
     [Fact]
     public async Task PauseHoldsAndResumeFinishes_StopEndsEarlyAtOutputPosition()
     {
@@ -238,6 +253,31 @@ public class LptStepGeneratorTests
         Assert.Equal(new[] { -1.0, -0.5, -1.5, 0.0 }, xs);
         Assert.Contains("⚠ Home X: kapcsoló nem található — kihagyva", status);
         Assert.Equal(-150, rig.Master.OutputSteps(0));
+        Assert.False(cfg.HomingActive);
+    }
+
+    /// <summary>Home all: Z goes first; a switch still active after backing off five backoff lengths
+    /// (wrong polarity) stops the whole sequence before X or Y moves.</summary>
+    [Fact]
+    public async Task HomeAllStopsWhenTheZSwitchStaysActiveAfterBackingOff()
+    {
+        var cfg = Config();
+        (cfg.XHomeBit, cfg.ZHomeBit, cfg.InvertHome) = (3, 3, true);
+        (cfg.HomeBackoff, cfg.HomeSlowRate, cfg.ZHomeDir) = (0.5, 1200, true);
+        using var rig = new Rig(cfg);
+        var homing = new HomingSequence(rig.Port, rig.Master, cfg);
+        var status = new List<string>();
+        homing.StatusChanged += status.Add;
+
+        double px = 1, py = 2, pz = 3;
+        bool ok = true;
+        await Task.Run(() => ok = homing.Run(ref px, ref py, ref pz, CancellationToken.None)).WaitAsync(Timeout);
+
+        Assert.False(ok);
+        Assert.Equal((1.0, 2.0, 0.5), (px, py, pz));
+        Assert.Equal((0, 0, -1000), (rig.Master.OutputSteps(0), rig.Master.OutputSteps(1), rig.Master.OutputSteps(2)));
+        Assert.DoesNotContain("Home X...", status);
+        Assert.Contains(status, s => s.StartsWith("⚠ Home Z:"));
         Assert.False(cfg.HomingActive);
     }
 

@@ -4,6 +4,7 @@ using CncController.Models;
 using CncController.Models.Cad;
 using CncController.Models.Cad3D.Features;
 using CncController.Models.Cam;
+using CncController.Motion;
 using CncController.Parsing;
 using Xunit;
 
@@ -19,7 +20,7 @@ public class MillCamTests
     private static ToolDefinition Tool6 => new() { Number = 1, Diameter = 6, DepthPerPass = 2, FeedRate = 600, PlungeRate = 200 };
 
     /// <summary>Feed moves (G1) with modal coordinates resolved.</summary>
-    private static List<(double X, double Y, double Z)> Feeds(string gcode)
+    internal static List<(double X, double Y, double Z)> Feeds(string gcode)
     {
         var r = new List<(double, double, double)>();
         double x = 0, y = 0, z = 0; string mode = "";
@@ -113,6 +114,22 @@ public class MillCamTests
         Assert.True(rapidsOut >= 4);
     }
 
+    /// <summary>The CAM panel's tap from a preset: the generated rigid-tap cycle (G84, or G84.2 for
+    /// a left-hand tap) plans as a spindle-synchronised tap at the preset's pitch and hand.</summary>
+    [Fact]
+    public void TapPresetGivesRigidTapAtItsPitchAndHand()
+    {
+        var preset = TapPresets.All.First(p => p.Name == "M6");
+        foreach (bool right in new[] { true, false })
+        {
+            var tool = new ToolDefinition { Type = ToolType.Tap, ThreadPitch = preset.PitchMm, IsRightHandThread = right, SpindleSpeed = 500 };
+            var op = new DrillOperation { Tool = tool, TotalDepth = 9, Geometry = { new CadPointEntity(new CadPoint(5, 7)) } };
+            var lines = GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
+            var tap = Assert.Single(new MotionPlanner(new MachineState(), false, false).PlanProgram(lines), s => s.IsTapping);
+            Assert.Equal((5.0, 7.0, -9.0, preset.PitchMm, !right), (tap.X, tap.Y, tap.Z, tap.ThreadPitch, tap.TapLeftHand));
+        }
+    }
+
     [Fact]
     public void VCarveDepthFollowsTheVAngle()
     {
@@ -203,6 +220,39 @@ public class MillCamTests
         var op = new MillRotaryOperation { Tool = Tool6 };
         op.Name = op.TypeName;
         GCodeParser.Parse(GCodeGenerator.Generate(new CamOperation[] { op }, false));
+    }
+
+    /// <summary>Rotary CAM panel: the indexed toolpath around a 10 mm square bar (from Ø18 stock),
+    /// emitted and planned, turns A through every 5° step and at each comes down to the bar and no
+    /// further (within the polar map's sampling): to its face at 0°, 90°, 180° and 270°.</summary>
+    [Fact]
+    public void RotaryIndexedCutsASquareBarDownToItsFaces()
+    {
+        var stl = new StlModel();
+        var c = new (double Y, double Z)[] { (-5, -5), (5, -5), (5, 5), (-5, 5) };
+        for (int i = 0; i < 4; i++)
+        {
+            var (a, b) = (c[i], c[(i + 1) % 4]);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, a.Y, a.Z), new(20, b.Y, b.Z), default);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, b.Y, b.Z), new(0, b.Y, b.Z), default);
+        }
+        stl.RecomputeBounds();
+        var op = new MillRotaryOperation { Stl = stl, StockRadius = 9, Tool = Tool6 };
+        string g = RotaryGCodeEmitter.Emit(op, MillRotaryToolpathGenerator.Generate(op));
+
+        var low = new SortedDictionary<double, double>();
+        double at = 0;
+        foreach (var s in new MotionPlanner(new MachineState(), false, false).PlanProgram(GCodeParser.Parse(g)))
+        {
+            if (s.IsAAxisMove) at = s.ATarget;
+            if (!s.IsRapid && !s.IsMCommand) low[at] = Math.Min(low.GetValueOrDefault(at, double.MaxValue), s.Z);
+        }
+        Assert.Equal(Enumerable.Range(0, 72).Select(i => i * 5.0), low.Keys);
+        foreach (var (a, z) in low)
+        {
+            double off = Math.Min(a % 90, 90 - a % 90) * Math.PI / 180;   // the bar's top at Y0 is 5 / cos(off)
+            Assert.True(z >= 5 / Math.Cos(off) - 0.05 && z <= (a % 90 == 0 ? 5.05 : 9), $"A{a}: Z{z}");
+        }
     }
 
     [Fact]
