@@ -68,7 +68,7 @@ public class StlSlicerTests
     public void TopSilhouetteOfAStepIsItsFootprint()
     {
         var loop = Assert.Single(StlContourExtractor.ExtractTopSilhouette(Step()));
-        Assert.Equal((-0.25, 20.25), (loop.Min(p => p.X), loop.Max(p => p.X)));
-        Assert.Equal((-0.25, 10.25), (loop.Min(p => p.Y), loop.Max(p => p.Y)));
+        Assert.Equal((0.0, 20.0), (loop.Min(p => p.X), loop.Max(p => p.X)));
+        Assert.Equal((0.0, 10.0), (loop.Min(p => p.Y), loop.Max(p => p.Y)));
     }
 }

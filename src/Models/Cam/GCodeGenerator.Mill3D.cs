@@ -173,7 +173,7 @@ namespace CncController.Models.Cam
 
             public double At(double x, double y)
             {
-                int c = (int)Math.Round((x - _hm.MinX) / _hm.Resolution), r = (int)Math.Round((y - _hm.MinY) / _hm.Resolution);
+                int c = (int)Math.Round((x - _hm.MinX) / _hm.Resolution - 0.5), r = (int)Math.Round((y - _hm.MinY) / _hm.Resolution - 0.5);
                 return AtCell(r, c);
             }
 
@@ -202,7 +202,7 @@ namespace CncController.Models.Cam
             /// <summary>Surface slope (rise over run) at a point; a wall beside empty cells counts as vertical.</summary>
             public double Slope(double x, double y)
             {
-                int c = (int)Math.Round((x - _hm.MinX) / _hm.Resolution), r = (int)Math.Round((y - _hm.MinY) / _hm.Resolution);
+                int c = (int)Math.Round((x - _hm.MinX) / _hm.Resolution - 0.5), r = (int)Math.Round((y - _hm.MinY) / _hm.Resolution - 0.5);
                 float Z(int rr, int cc) => _hm.Z[Math.Clamp(rr, 0, _hm.Ny - 1) * _hm.Nx + Math.Clamp(cc, 0, _hm.Nx - 1)];
                 float z0 = Z(r, c), zl = Z(r, c - 1), zr = Z(r, c + 1), zd = Z(r - 1, c), zu = Z(r + 1, c);
                 if (z0 <= _hm.Empty) return 0;

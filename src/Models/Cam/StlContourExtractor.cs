@@ -112,10 +112,10 @@ namespace CncController.Models.Cam
             // 4. Convert padded corners back to model XY: subtract the 1-cell padding offset.
             (double x, double y) CornerXY(int pc, int pr)
             {
-                // A cell is centred on its sample, so padded corner 1 lies half a cell before MinX;
-                // e.g. with MinX = 10 and resolution 0.5, corner 3 gives 10.75.
-                double x = hm.MinX - 0.5 * hm.Resolution + (pc - 1) * hm.Resolution;
-                double y = hm.MinY - 0.5 * hm.Resolution + (pr - 1) * hm.Resolution;
+                // The half-cell terms cancel, so padded corner 1 maps to MinX; e.g. with MinX = 10
+                // and resolution 0.5, corner 3 gives 11.0.
+                double x = hm.MinX - 0.5 * hm.Resolution + (pc - 1) * hm.Resolution + 0.5 * hm.Resolution;
+                double y = hm.MinY - 0.5 * hm.Resolution + (pr - 1) * hm.Resolution + 0.5 * hm.Resolution;
                 return (x, y);
             }
 

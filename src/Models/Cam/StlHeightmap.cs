@@ -4,8 +4,8 @@ namespace CncController.Models.Cam
 {
     /// <summary>
     /// Top-view heightmap of an STL: a regular XY grid holding the Z of the topmost surface at each
-    /// sample. Sample (r, c) lies at (MinX + c·Resolution, MinY + r·Resolution); where there is no
-    /// geometry its Z is <see cref="Empty"/>.
+    /// sample. Cell (r, c) spans MinX + c·Resolution … + Resolution (likewise in Y) and is sampled at
+    /// its centre; where there is no geometry its Z is <see cref="Empty"/>.
     /// </summary>
     public sealed class StlHeightmap
     {
@@ -32,8 +32,8 @@ namespace CncController.Models.Cam
             stl.RecomputeBounds();
             Resolution = resolution > 0 ? resolution : 0.5;
             MinX = stl.Min.X; MinY = stl.Min.Y;
-            Nx = Math.Max(1, (int)Math.Floor((stl.Max.X - MinX) / Resolution) + 1);
-            Ny = Math.Max(1, (int)Math.Floor((stl.Max.Y - MinY) / Resolution) + 1);
+            Nx = Math.Max(1, (int)Math.Ceiling((stl.Max.X - MinX) / Resolution - 1e-9));
+            Ny = Math.Max(1, (int)Math.Ceiling((stl.Max.Y - MinY) / Resolution - 1e-9));
             Z = new float[Nx * Ny];
             Array.Fill(Z, Empty);
 
@@ -43,14 +43,14 @@ namespace CncController.Models.Cam
                 // Twice the signed XY area; vertical triangles add nothing seen from above.
                 double den = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
                 if (Math.Abs(den) < 1e-12) continue;
-                int c0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.X, Math.Min(b.X, c.X)) - MinX) / Resolution - 1e-9));
-                int c1 = Math.Min(Nx - 1, (int)Math.Floor((Math.Max(a.X, Math.Max(b.X, c.X)) - MinX) / Resolution + 1e-9));
-                int r0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.Y, Math.Min(b.Y, c.Y)) - MinY) / Resolution - 1e-9));
-                int r1 = Math.Min(Ny - 1, (int)Math.Floor((Math.Max(a.Y, Math.Max(b.Y, c.Y)) - MinY) / Resolution + 1e-9));
+                int c0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.X, Math.Min(b.X, c.X)) - MinX) / Resolution - 0.5 - 1e-9));
+                int c1 = Math.Min(Nx - 1, (int)Math.Floor((Math.Max(a.X, Math.Max(b.X, c.X)) - MinX) / Resolution - 0.5 + 1e-9));
+                int r0 = Math.Max(0, (int)Math.Ceiling((Math.Min(a.Y, Math.Min(b.Y, c.Y)) - MinY) / Resolution - 0.5 - 1e-9));
+                int r1 = Math.Min(Ny - 1, (int)Math.Floor((Math.Max(a.Y, Math.Max(b.Y, c.Y)) - MinY) / Resolution - 0.5 + 1e-9));
                 for (int r = r0; r <= r1; r++)
                     for (int col = c0; col <= c1; col++)
                     {
-                        double px = MinX + col * Resolution, py = MinY + r * Resolution;
+                        double px = MinX + (col + 0.5) * Resolution, py = MinY + (r + 0.5) * Resolution;
                         double u = ((b.Y - c.Y) * (px - c.X) + (c.X - b.X) * (py - c.Y)) / den;
                         double v = ((c.Y - a.Y) * (px - c.X) + (a.X - c.X) * (py - c.Y)) / den;
                         double w = 1 - u - v;
