@@ -284,6 +284,7 @@ namespace CncController.ViewModels
             IsDiameterMode = _pinConfig.DiameterMode;
             OnPropertyChanged("CAxisVisible");
             OnPropertyChanged("AAxisVisible");
+            OnPropertyChanged("HasSecondPort");
             // Switching between mill and lathe clears the program, because it would be planned for
             // the other machine type.
             if (IsLatheMode != wasLathe)
