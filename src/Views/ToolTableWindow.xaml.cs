@@ -21,6 +21,8 @@ public partial class ToolTableWindow : Window
         InitializeComponent();
         _vm = vm;
         Title = Loc.Get("Ui_SzerszamTablaToolOffset");
+        // The active tool's row is highlighted.
+        foreach (var t in ToolTable.Instance.Entries) t.IsActiveTool = t.Number == vm.ActiveToolNumber;
         ToolGrid.ItemsSource = ToolTable.Instance.Entries;
         Closed += (_, _) =>
         {
