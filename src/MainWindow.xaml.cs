@@ -54,13 +54,15 @@ public partial class MainWindow : Window
         LatheCam.Project = _latheOps;
         LatheCam.DataContext = _vm.Cad;
         LatheCam.GenerateClicked += LatheGCode_Click;
-        // The toolpath tab shows the planned segments of the loaded program; a large file is
-        // streamed from disk (StreamedGcodeFilePath).
+        // The toolpath tab shows the planned segments of the loaded program, cut with the active
+        // T number's mill tool (none: the view's default cutter); a large file is streamed from
+        // disk (StreamedGcodeFilePath).
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(MainViewModel.Segments) || _vm.Segments is not { } segs) return;
-            if (_vm.StreamedGcodeFilePath is { } file) ToolpathView.LoadSegmentsFromFile(file, 0, 0);
-            else ToolpathView.LoadSegments(segs, 0, 0);
+            var tool = _vm.ActiveToolDef;
+            if (_vm.StreamedGcodeFilePath is { } file) ToolpathView.LoadSegmentsFromFile(file, tool?.Diameter ?? 0, 0, tool);
+            else ToolpathView.LoadSegments(segs, tool?.Diameter ?? 0, 0, tool);
         };
 
         Loaded += (_, _) => _vm.LoadAutoSession();
