@@ -31,6 +31,7 @@ public partial class CamPanel
     {
         InitializeComponent();
         OpList.ItemsSource = _project.Operations;
+        _project.Operations.CollectionChanged += (_, _) => ShowRefreshStale();
         TapPresetBox.ItemsSource = TapPresets.All.Select(TapPresets.Display).ToList();
     }
 

@@ -1,5 +1,8 @@
+using System.Windows;
+using CncController.Localization;
 using CncController.Models;
 using CncController.Models.Cad;
+using CncController.ViewModels;
 
 namespace CncController.Controls;
 
@@ -19,5 +22,25 @@ public partial class CamPanel
         var ents = drawing.ToList();
         foreach (var d in ops)
             if (d.ToOp(ents) is { } op) _project.Add(op);
+    }
+
+    /// <summary>Shows "Elavultak frissítése" while any operation is stale (its drawing changed since).</summary>
+    private void ShowRefreshStale() =>
+        RefreshStaleButton.Visibility = _project.Operations.Any(o => o.IsStale) ? Visibility.Visible : Visibility.Collapsed;
+
+    /// <summary>
+    /// Re-links every stale operation to the drawing's current entities by PersistentId and
+    /// takes them as its new reference; operations none of whose entities remain stay stale.
+    /// </summary>
+    private void RefreshStale_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CadViewModel cadVm) return;
+        var stale = _project.Operations.Where(o => o.IsStale).ToList();
+        var missing = stale.Where(o => !o.ReattachGeometry(cadVm.Entities)).Select(o => o.Name).ToList();
+        OpList.Items.Refresh();
+        ShowRefreshStale();
+        var msg = Loc.Format("Ui_ElavultFrissitve", stale.Count - missing.Count, stale.Count);
+        if (missing.Count > 0) msg += "\n" + Loc.Format("Ui_ElavultGeometriaHianyzik", string.Join(", ", missing));
+        MessageBox.Show(msg, "CAM", MessageBoxButton.OK, missing.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
     }
 }

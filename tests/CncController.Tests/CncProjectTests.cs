@@ -84,6 +84,26 @@ public class CncProjectTests
         }
     }
 
+    /// <summary>An outline changed after its operation was made: the project loads the operation
+    /// stale, and re-linking it to the drawing takes the changed outline as its reference.</summary>
+    [Fact]
+    public void ChangedDrawing_LoadsStale_ReattachRelinks()
+    {
+        var outline = new CadCircle(new CadPoint(0, 0), 10);
+        var profile = new ProfileOperation { Geometry = [outline] };
+        profile.SnapshotGeometry();
+        outline.Radius = 12;
+        var proj = CncProject.FromState([outline], null, false, false, [], null);
+        proj.MillOperations = [MillOpDto.FromOp(profile)];
+
+        var ents = proj.ToEntities();
+        var op = proj.MillOperations.Single().ToOp(ents)!;
+        Assert.True(op.IsStale);
+        Assert.True(op.ReattachGeometry(ents));
+        Assert.False(op.IsStale);
+        Assert.Same(ents[0], op.Geometry.Single());
+    }
+
     /// <summary>The rotary CAM setup saved with a project comes back from the file.</summary>
     [Fact]
     public void SaveLoad_RoundTripsRotaryOperation()
