@@ -86,12 +86,13 @@ public partial class LatheCamPanel : UserControl
     /// <summary>A picked material sets the selected operation's cutting data; new operations get it too.</summary>
     private void Material_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (Selected is { } op) ApplyMaterial(op);
+        if (Selected is { } op) { ApplyMaterial(op); ShowParams(op); }
     }
 
     /// <summary>
     /// The picked material's cutting data for the operation's stock diameter go into its own copy
-    /// of its tool: the RPM and the surface speed (CSS), the feed per rev and per minute.
+    /// of its tool: the RPM and the surface speed (CSS), the feed per rev and per minute; a
+    /// roughing operation also takes the material's roughing depth of cut.
     /// </summary>
     private void ApplyMaterial(LatheOperation op)
     {
@@ -102,6 +103,8 @@ public partial class LatheCamPanel : UserControl
         t.SurfaceSpeed = m.LatheCuttingSpeed;
         t.FeedRate = m.LatheFeedPerRev;
         t.FeedRateMmMin = m.CalcLatheFeed(d);
+        if (op is LatheRoughingOperation r) r.DepthOfCut = m.LatheRoughingDoc;
+        else if (op is LatheBoringRoughingOperation b) b.DepthOfCut = m.LatheRoughingDoc;
     }
 
     private void Remove_Click(object sender, RoutedEventArgs e)
