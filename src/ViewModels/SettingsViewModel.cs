@@ -277,6 +277,7 @@ namespace CncController.ViewModels
             {
                 _editing.PulseWidthUs = value;
                 OnPropertyChanged(nameof(PulseWidthUs));
+                OnPropertyChanged(nameof(MaxAchievableStepFreq));
                 OnPropertyChanged(nameof(PulseWidthFreqWarning));
                 OnPropertyChanged(nameof(HasPulseWidthFreqWarning));
             }
@@ -730,6 +731,8 @@ namespace CncController.ViewModels
         public bool InvertHome { get => _editing.InvertHome; set { _editing.InvertHome = value; OnPropertyChanged(nameof(InvertHome)); } }
         public bool InvertLimits { get => _editing.InvertLimits; set { _editing.InvertLimits = value; OnPropertyChanged(nameof(InvertLimits)); } }
         public bool InvertEStop { get => _editing.InvertEStop; set { _editing.InvertEStop = value; OnPropertyChanged(nameof(InvertEStop)); } }
+        public int ProbeBit { get => _editing.ProbeBit; set { _editing.ProbeBit = value; OnPropertyChanged(nameof(ProbeBit)); } }
+        public bool InvertProbe { get => _editing.InvertProbe; set { _editing.InvertProbe = value; OnPropertyChanged(nameof(InvertProbe)); } }
         public bool EStopEnabled { get => _editing.EStopEnabled; set { _editing.EStopEnabled = value; OnPropertyChanged(nameof(EStopEnabled)); } }
         public bool LimitsEnabled { get => _editing.LimitsEnabled; set { _editing.LimitsEnabled = value; OnPropertyChanged(nameof(LimitsEnabled)); } }
         public bool XHomeDir { get => _editing.XHomeDir; set { _editing.XHomeDir = value; OnPropertyChanged(nameof(XHomeDir)); } }
@@ -2143,6 +2146,8 @@ namespace CncController.ViewModels
             _original.InvertHome = _editing.InvertHome;
             _original.InvertLimits = _editing.InvertLimits;
             _original.InvertEStop = _editing.InvertEStop;
+            _original.ProbeBit = _editing.ProbeBit;
+            _original.InvertProbe = _editing.InvertProbe;
 
             // Safety toggles
             _original.EStopEnabled = _editing.EStopEnabled;
