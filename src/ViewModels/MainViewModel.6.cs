@@ -15,6 +15,9 @@ namespace CncController.ViewModels;
 
 public sealed partial class MainViewModel : BaseViewModel, IDisposable
 {
+    /// <summary>Context of the macro last started by a run or MDI line; StopAll cancels it.</summary>
+    private MacroContext? _runningMacro;
+
     private void StartRun()
     {
         // ── Folytatás: ha szüneteltetve vagyunk, csak visszaindítás ──
@@ -397,6 +400,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             AttachGCodeFileAction(ctx);
             AttachProbeAction(ctx, runState);
 
+            _runningMacro = ctx;
             var interpreter = new MacroInterpreter(ctx);
             // The macro runs synchronously on the calling thread, so the program holds still until
             // the script returns.
@@ -635,6 +639,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             // applies.
             try
             {
+                _runningMacro = ctx;
                 new MacroInterpreter(ctx).Execute(macro.Script);
             }
             catch (Exception ex)

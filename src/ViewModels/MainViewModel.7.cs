@@ -781,6 +781,8 @@ namespace CncController.ViewModels
             ClearMdiQueue();
             _spindleOn = false;
             OnPropertyChanged(nameof(SpindleOn));
+            // Cancelled first, so a macro WAIT or move that returns on the stop ends its macro.
+            _runningMacro?.Cancelled = true;
             _stepGenerator?.Stop();
             _cts?.Cancel();
             _stb4100?.StopRun();

@@ -24,6 +24,9 @@ namespace CncController.ViewModels
         // Aktív futás közben a beírt sor FIFO-ba áll (legfeljebb MdiQueueCapacity sor);
         // a sor-pumpa akkor küldi tovább, amikor a gép újra szabad.
 
+        /// <summary>G92 offsets set by MDI lines, carried into the next MDI line's planning state.</summary>
+        private (double X, double Y, double Z) _mdiG92;
+
         public void ExecuteMdi()
         {
             string line = MdiText?.Trim();
@@ -144,7 +147,10 @@ namespace CncController.ViewModels
                     StepsPerMmY = _pinConfig.Y.StepsPerMm,
                     StepsPerMmZ = _pinConfig.Z.StepsPerMm,
                     PathTolerance = _pinConfig.PathTolerance,
-                    CoordSystem = _activeCoordSystem
+                    CoordSystem = _activeCoordSystem,
+                    G92OffsetX = _mdiG92.X,
+                    G92OffsetY = _mdiG92.Y,
+                    G92OffsetZ = _mdiG92.Z
                 };
                 // The planner may raise these events off the UI thread, so the view-model updates
                 // are marshalled through the dispatcher.
@@ -161,6 +167,14 @@ namespace CncController.ViewModels
                         // Axis index 0/1/2 maps to X/Y/Z; any other index is logged as Z.
                         char axisName = axis == 0 ? 'X' : axis == 1 ? 'Y' : 'Z';
                         Log($"G10 L2: G{cs} {axisName} offset = {val:F3}");
+                    }));
+                };
+                planState.G92OffsetChanged += (x, y, z) =>
+                {
+                    _dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        _mdiG92 = (x, y, z);
+                        Log($"G92: X={x:F3} Y={y:F3} Z={z:F3}");
                     }));
                 };
                 ApplyRefPositions(planState);
@@ -549,6 +563,7 @@ namespace CncController.ViewModels
                     AttachGCodeFileAction(ctx);
                     AttachProbeAction(ctx, runState);
 
+                    _runningMacro = ctx;
                     var interpreter = new MacroInterpreter(ctx);
                     interpreter.Execute(macro.Script);
 

@@ -52,4 +52,15 @@ public class MacroInterpreterTests
             "SET #d = #z * 2\nIF #d == 9\n LOG no\nELSE\n MOVE Z#d F120 ; down\n MOVE X1\nENDIF\nLOG d=#d");
         Assert.Equal(new[] { "MOVE   8 120", "MOVE 1   300", "d=8" }, calls);
     }
+
+    [Fact]
+    public void StopDuringMacroEndsIt()
+    {
+        var calls = new List<string>();
+        var ctx = new MacroContext();
+        // Stop (StopAll) sets Cancelled while the macro's move runs.
+        ctx.MoveAction = (x, y, z, f) => { calls.Add($"MOVE {x}"); ctx.Cancelled = true; };
+        new MacroInterpreter(ctx).Execute("MOVE X1\nMOVE X2");
+        Assert.Equal(new[] { "MOVE 1" }, calls);
+    }
 }
