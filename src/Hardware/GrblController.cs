@@ -629,9 +629,9 @@ public sealed class GrblController : ICncHardware, IDisposable
     public void SpindleOverridePlus10() => SendRealtime(0x9A);
     /// <summary>主轴速度率 -10% (0x9B)</summary>
     public void SpindleOverrideMinus10() => SendRealtime(0x9B);
-    /// <summary>主轴速度率 +1% (0x9C)</summary>
+    /// <summary>Spindle speed override +1% (0x9C).</summary>
     public void SpindleOverridePlus1() => SendRealtime(0x9C);
-    /// <summary>主轴速度率 -1% (0x9D)</summary>
+    /// <summary>Spindle speed override -1% (0x9D).</summary>
     public void SpindleOverrideMinus1() => SendRealtime(0x9D);
 
     /// <summary>Steps the feed override from its tracked value (last Ov: report or what was sent) to <paramref name="pct"/>.</summary>

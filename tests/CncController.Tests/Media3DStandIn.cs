@@ -1,6 +1,6 @@
-// Stand-in for the test build only: the WPF types that StlModel (src/Models/Cam/StlModel.cs) and
-// ReliefModel (src/Models/Cad3D/Sculpt/ReliefModel.cs) use, which this net10.0 project cannot
-// load. Only the members those two files call are here.
+// Stand-in for the test build only: the WPF types that the linked mesh files (StlModel,
+// ReliefModel, CadMeshKernel.Smooth, MillRotaryToolpathGenerator) use, which this net10.0 project
+// cannot load. Only the members those files call are here.
 namespace System.Windows
 {
     public struct Rect { }
