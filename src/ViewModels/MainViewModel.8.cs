@@ -110,7 +110,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
 
             // Keep the stored value locally; nothing is sent to the
             // controller at startup.
-            _activeCoordSystem = state.ActiveCoord is >= 53 and <= 58
+            // Through the setter, so the G53-G58 buttons and the label show the restored system.
+            ActiveCoordSystem = state.ActiveCoord is >= 53 and <= 58
                 ? state.ActiveCoord
                 : 54;
             // Homing flags are restored only as a complete X/Y/Z set; any other length leaves the
