@@ -153,39 +153,39 @@ namespace CncController.Models.Cam
         {
             private readonly StlHeightmap _hm;
             private readonly double _allowance;
-            private readonly List<(int dr, int dc, double drop)> _disc = new();
+            private readonly ToolDefinition _tool;
+            private readonly List<(int dr, int dc)> _disc = new();
 
             public ToolSurface(StlHeightmap hm, ToolDefinition tool, double allowance)
             {
-                _hm = hm; _allowance = allowance;
-                double r = tool.Radius, res = hm.Resolution, tanHalf = Math.Tan(tool.VBitHalfAngleRad);
-                int m = (int)Math.Ceiling(r / res);
+                _hm = hm; _allowance = allowance; _tool = tool;
+                double r = tool.Radius, res = hm.Resolution;
+                // Cells that can lie under the tool wherever in the nearest cell its centre stands.
+                int m = (int)Math.Ceiling(r / res) + 1;
                 for (int dr = -m; dr <= m; dr++)
                     for (int dc = -m; dc <= m; dc++)
-                    {
-                        double d = res * Math.Sqrt(dr * dr + dc * dc);
-                        if (d > r + 1e-9) continue;
-                        double drop = tool.Type == ToolType.BallEnd ? r - Math.Sqrt(Math.Max(0, r * r - d * d))
-                                    : tool.Type == ToolType.VBit && tanHalf > 1e-9 ? d / tanHalf : 0;
-                        _disc.Add((dr, dc, drop));
-                    }
+                        if (res * Math.Sqrt(dr * dr + dc * dc) <= r + res) _disc.Add((dr, dc));
             }
 
+            /// <summary>At a point, measured from the cells' centres (a raster point may lie between them).</summary>
             public double At(double x, double y)
-            {
-                int c = (int)Math.Round((x - _hm.MinX) / _hm.Resolution - 0.5), r = (int)Math.Round((y - _hm.MinY) / _hm.Resolution - 0.5);
-                return AtCell(r, c);
-            }
+                => AtCell((y - _hm.MinY) / _hm.Resolution - 0.5, (x - _hm.MinX) / _hm.Resolution - 0.5);
 
-            private double AtCell(int r, int c)
+            /// <summary>At a point given in cell units: cell (r, c)'s centre is (r, c).</summary>
+            private double AtCell(double fr, double fc)
             {
-                double best = double.NegativeInfinity;
-                foreach (var (dr, dc, drop) in _disc)
+                double best = double.NegativeInfinity, rad = _tool.Radius, tanHalf = Math.Tan(_tool.VBitHalfAngleRad);
+                int r = (int)Math.Round(fr), c = (int)Math.Round(fc);
+                foreach (var (dr, dc) in _disc)
                 {
                     int rr = r + dr, cc = c + dc;
                     if (rr < 0 || cc < 0 || rr >= _hm.Ny || cc >= _hm.Nx) continue;
+                    double d = _hm.Resolution * Math.Sqrt((rr - fr) * (rr - fr) + (cc - fc) * (cc - fc));
                     float z = _hm.Z[rr * _hm.Nx + cc];
-                    if (z > _hm.Empty && z - drop > best) best = z - drop;
+                    if (d > rad + 1e-9 || z <= _hm.Empty) continue;
+                    double drop = _tool.Type == ToolType.BallEnd ? rad - Math.Sqrt(Math.Max(0, rad * rad - d * d))
+                                : _tool.Type == ToolType.VBit && tanHalf > 1e-9 ? d / tanHalf : 0;
+                    if (z - drop > best) best = z - drop;
                 }
                 return best + _allowance;
             }
