@@ -92,9 +92,10 @@ public partial class LatheCamPanel : UserControl
     /// <summary>
     /// The picked material's cutting data for the operation's stock diameter go into its own copy
     /// of its tool: the RPM and the surface speed (CSS), the feed per rev and per minute; a
-    /// roughing operation also takes the material's roughing depth of cut.
+    /// roughing operation also takes the material's roughing depth of cut, unless
+    /// <paramref name="depth"/> is false (a tool change keeps the depth shown in the editor).
     /// </summary>
-    private void ApplyMaterial(LatheOperation op)
+    private void ApplyMaterial(LatheOperation op, bool depth = true)
     {
         if (MaterialBox.SelectedItem is not MaterialDefinition m) return;
         double d = 2 * LatheToolpathGenerator.StockRadius(op);
@@ -103,6 +104,7 @@ public partial class LatheCamPanel : UserControl
         t.SurfaceSpeed = m.LatheCuttingSpeed;
         t.FeedRate = m.LatheFeedPerRev;
         t.FeedRateMmMin = m.CalcLatheFeed(d);
+        if (!depth) return;
         if (op is LatheRoughingOperation r) r.DepthOfCut = m.LatheRoughingDoc;
         else if (op is LatheBoringRoughingOperation b) b.DepthOfCut = m.LatheRoughingDoc;
     }
@@ -162,7 +164,7 @@ public partial class LatheCamPanel : UserControl
             tools.Items.Add(item);
             if (ReferenceEquals(t, op.Tool) || (tools.SelectedItem == null && t.Number == op.Tool.Number)) tools.SelectedItem = item;
         }
-        tools.SelectionChanged += (_, _) => { if (tools.SelectedItem is ComboBoxItem { Tag: LatheToolDefinition t }) { op.Tool = t; ApplyMaterial(op); } };
+        tools.SelectionChanged += (_, _) => { if (tools.SelectedItem is ComboBoxItem { Tag: LatheToolDefinition t }) { op.Tool = t; ApplyMaterial(op, depth: false); } };
         ParamsPanel.Children.Add(Row(Loc.Get("Ui_Szerszam"), tools));
         AddEditors(op);
 
