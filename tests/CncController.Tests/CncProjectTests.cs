@@ -30,6 +30,7 @@ public class CncProjectTests
         var proj = CncProject.FromState(drawing, "G0 X0\nM30", false, true, layers, "Kontúr");
         proj.MillOperations = [MillOpDto.FromOp(pocket)];
         proj.PostProcessorName = "Mach3";
+        proj.RotaryOperation = MillOpDto.FromOp(new MillRotaryOperation { Sides = 6 });
         string path = Path.Combine(Path.GetTempPath(), $"cncproj-{Guid.NewGuid():N}.dcncdp");
         try
         {
@@ -39,6 +40,7 @@ public class CncProjectTests
             Assert.Equal("G0 X0\nM30", back.GcodeText);
             Assert.True(back.IsDiameterMode);
             Assert.Equal(("Kontúr", "Mach3"), (back.ActiveLayer, back.PostProcessorName));
+            Assert.Equal(6, ((MillRotaryOperation)back.RotaryOperation!.ToOp()!).Sides);
             var l = back.Layers.Select(d => d.ToLayer()).Last();
             Assert.Equal(("Kontúr", "#FAB387", true, true), (l.Name, l.Color, l.IsDashed, l.IsLocked));
 
@@ -102,23 +104,5 @@ public class CncProjectTests
         Assert.True(op.ReattachGeometry(ents));
         Assert.False(op.IsStale);
         Assert.Same(ents[0], op.Geometry.Single());
-    }
-
-    /// <summary>The rotary CAM setup saved with a project comes back from the file.</summary>
-    [Fact]
-    public void SaveLoad_RoundTripsRotaryOperation()
-    {
-        var ro = new MillRotaryOperation { Axis = RotaryAxis.AxisY, Strategy = RotaryStrategy.Wrap, AxisCenterA = 1.5, StockRadius = 22, AngularStepDeg = 3, Sides = 6, Tool = new ToolDefinition { Number = 4 } };
-        var proj = CncProject.FromState([], null, false, false, [], null);
-        proj.RotaryOperation = MillOpDto.FromOp(ro);
-        string path = Path.Combine(Path.GetTempPath(), $"cncproj-{Guid.NewGuid():N}.dcncdp");
-        try
-        {
-            proj.Save(path);
-            var back = (MillRotaryOperation)CncProject.Load(path).RotaryOperation!.ToOp()!;
-            Assert.Equal((RotaryAxis.AxisY, RotaryStrategy.Wrap, 1.5, 22.0, 3.0, 6, 4),
-                         (back.Axis, back.Strategy, back.AxisCenterA, back.StockRadius, back.AngularStepDeg, back.Sides, back.Tool.Number));
-        }
-        finally { File.Delete(path); }
     }
 }

@@ -120,6 +120,9 @@ public class LatheCamTests
         Assert.Contains(moves, m => m.Section.Contains("Homlok") && m.G == "1" && Math.Abs(m.Z) < 1e-3 && m.X == 0);
         Assert.Equal(new[] { -4.0, -8, -10 }, moves.Where(m => m.Section.Contains("Fúrás") && m.G == "1").Select(m => m.Z));
         Assert.Equal(5, Regex.Matches(code, @"T0(\d)0\1").Count);
+        // The editor loads it: a bare closing % line.
+        Assert.Equal("%", code.TrimEnd().Split('\n')[^1].Trim());
+        GCodeParser.Parse(code);
     }
 
     [Fact]
@@ -252,15 +255,5 @@ public class LatheCamTests
         Assert.False(c.IsClosed);
         Assert.Equal([new LathePoint(0, 15), new LathePoint(-10, 10), new LathePoint(-30, 10)], c.Points);
         Assert.Null(LatheCadContour.FromEntities([shaft, new CadLine(new(5, 5), new(6, 6))]));
-    }
-
-    [Fact]
-    public void GeneratedProgramParsesWithClosingMark()
-    {
-        var project = new LatheProject();
-        project.Add(new LatheFacingOperation { Tool = Tool(1), FromDiameter = 24, TotalDepth = 0.5 });
-        string code = project.GenerateGCode(true);
-        Assert.Equal("%", code.TrimEnd().Split('\n')[^1].Trim());
-        GCodeParser.Parse(code);
     }
 }

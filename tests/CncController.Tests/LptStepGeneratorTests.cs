@@ -108,6 +108,8 @@ public class LptStepGeneratorTests
             Task run = rig.Run(new MotionSegment(8, 0, 0, 1200, false), new MotionSegment(8, 8, 0, 1200, false));
             WaitFor(() => rig.Gen.PubX > 1);
             rig.Gen.Stop();
+            // Stop returns once the run has ended: the published position is that of the steps output.
+            Assert.Equal(rig.Master.OutputSteps(0), (long)Math.Round(rig.Gen.PubX * 100));
             await run.WaitAsync(Timeout);
             Assert.False(rig.Completed);
             Assert.True(rig.State.Y < 8);
@@ -128,7 +130,7 @@ public class LptStepGeneratorTests
         Task run = rig.Run(segs.ToArray());
         Thread.Sleep(100);
         rig.Port.WriteControl(0x01);
-        await run.WaitAsync(TimeSpan.FromSeconds(1));
+        await run.WaitAsync(TimeSpan.FromSeconds(3));   // well inside the 5 s dwell
         Assert.False(rig.Completed);
         Assert.True(rig.Gen.EStopTriggered);
         Assert.Equal(0, rig.Master.OutputSteps(0));
@@ -146,17 +148,6 @@ public class LptStepGeneratorTests
         await rig.Run(new MotionSegment(1, 0, 0, 1200, false)).WaitAsync(Timeout);
         Assert.Equal(100, rig.Master.OutputSteps(0));
         Assert.True(rig.Port.ReadInputPin(11, invert: false));
-    }
-
-    [Fact]
-    public void PositionAfterStopIsThatOfTheStepsOutput()
-    {
-        using var rig = new Rig();
-        Task run = rig.Run(new MotionSegment(60, 0, 0, 6000, false));
-        WaitFor(() => rig.Gen.PubX > 5);
-        rig.Gen.Stop();
-        Assert.Equal(rig.Master.OutputSteps(0), (long)Math.Round(rig.Gen.PubX * 100));
-        Assert.True(rig.Gen.PubX < 60);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ public class MesaControllerTests : IClassFixture<MesaSimFixture>
         Assert.True(mesa.JogStart(4, 3000, 1e8));      // the settings' test jog may use the spindle StepGen
         Assert.True(WaitFor(() => mesa.ReadPosition(1) < start - 100 && mesa.ReadPosition(4) > start4 + 100));
         mesa.JogStop();
-        Thread.Sleep(50);
+        Thread.Sleep(300);      // room for the servo thread's zero-rate write on a loaded machine
         double stopped = mesa.ReadPosition(1)!.Value, stopped4 = mesa.ReadPosition(4)!.Value;
         Thread.Sleep(50);
         Assert.Equal(stopped, mesa.ReadPosition(1)!.Value);
@@ -137,7 +137,7 @@ public class MesaControllerTests : IClassFixture<MesaSimFixture>
         Assert.True(mesa.MoveSteps(4, 1e6, 3000, 1e6, 1e8, null));     // and so may its test move
         Assert.True(WaitFor(() => mesa.ReadPosition(4) > stopped4 + 100));
         mesa.MoveStop();
-        Thread.Sleep(50);
+        Thread.Sleep(300);
         stopped4 = mesa.ReadPosition(4)!.Value;
         Thread.Sleep(50);
         Assert.Equal(stopped4, mesa.ReadPosition(4)!.Value);
