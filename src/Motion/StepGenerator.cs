@@ -239,15 +239,15 @@ public sealed class StepGenerator
         if (seg.IsTapping)
         {
             // Rigid tap: in synchronised with the spindle, spindle reversed, out to TapStartZ,
-            // spindle direction restored.
+            // spindle direction restored (not after a stop, which leaves the spindle off).
             if (!RunMotion(seg, true)) return false;
             bool cw = _state.SpindleCW;
             SpindleAction?.Invoke(true, !cw, _state.SpindleSpeed);
             var back = seg;
             back.Z = seg.TapStartZ;
-            bool ok = RunMotion(back, true);
+            if (!RunMotion(back, true)) return false;
             SpindleAction?.Invoke(true, cw, _state.SpindleSpeed);
-            return ok;
+            return true;
         }
         return RunMotion(seg, stopAtEnd);
     }

@@ -118,6 +118,22 @@ public class LptStepGeneratorTests
         }
     }
 
+    /// <summary>Stop on a rigid tap's way out: the spindle is not switched back on after the stop.</summary>
+    [Fact]
+    public async Task StopDuringTapRetractDoesNotRestartTheSpindle()
+    {
+        using var rig = new Rig();
+        rig.State.SpindleSpeed = 600;
+        var calls = new List<bool>();
+        rig.Gen.SpindleAction = (on, cw, rpm) => { lock (calls) calls.Add(cw); };
+        Task run = rig.Run(new MotionSegment(0, 0, -5, 600, false) { IsTapping = true, ThreadPitch = 1, TapStartZ = 0 });
+        WaitFor(() => { lock (calls) return calls.Count == 1; });
+        rig.Gen.Stop();
+        await run.WaitAsync(Timeout);
+        Assert.False(rig.Completed);
+        Assert.Equal([false], calls);
+    }
+
     [Fact]
     public async Task EStopInputDuringDwellEndsTheRun()
     {
