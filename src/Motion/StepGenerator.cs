@@ -492,14 +492,15 @@ public sealed class StepGenerator
     }
 
     /// <summary>Waits (G4, spindle spin-up) while watching the E-stop and limit inputs; false when
-    /// stopped meanwhile.</summary>
-    public bool Dwell(double seconds)
+    /// stopped or <paramref name="ct"/> is cancelled meanwhile (the spin-up before a run passes the
+    /// run's token).</summary>
+    public bool Dwell(double seconds, CancellationToken ct = default)
     {
         Drain();
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed.TotalSeconds < seconds)
         {
-            if (Halted()) return false;
+            if (Halted() || ct.IsCancellationRequested) return false;
             Thread.Sleep(Math.Clamp((int)((seconds - sw.Elapsed.TotalSeconds) * 1000), 1, 10));
         }
         return true;

@@ -226,9 +226,9 @@ namespace CncController.ViewModels
                 {
                     if (_masterGenerator != null)
                         _masterGenerator.SuppressNoGcRotation = true;
-                    // Motion waits for the spindle to be ready; the generator watches Stop and the
-                    // safety inputs meanwhile.
-                    gen.Dwell(SpindleWaitRemainingSec());
+                    // Motion waits for the spindle to be ready; the wait ends on the jog's token, Stop or
+                    // a safety input.
+                    gen.Dwell(SpindleWaitRemainingSec(), ct);
                     gen.Execute(segments, ct);
                 }
                 catch

@@ -477,7 +477,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             try
             {
                 // Várakozás az orsó felfutására a mozgás megkezdése előtt (E-stop és végállás figyelve).
-                _stepGenerator.Dwell(SpindleWaitRemainingSec());
+                _stepGenerator.Dwell(SpindleWaitRemainingSec(), ct);
                 _stepGenerator.Execute(runSegments, ct);
             }
             catch (Exception ex)

@@ -520,7 +520,7 @@ namespace CncController.ViewModels
                 try
                 {
                     // The generator waits for the spindle to come up, watching Stop and the safety inputs.
-                    _stepGenerator.Dwell(SpindleWaitRemainingSec());
+                    _stepGenerator.Dwell(SpindleWaitRemainingSec(), runCt);
                     _stepGenerator.Execute(run, runCt);
                 }
                 catch (Exception ex)

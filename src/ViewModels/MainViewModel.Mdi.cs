@@ -610,7 +610,7 @@ namespace CncController.ViewModels
                     {
                         // Motion waits until the spindle is ready; exceptions here are only
                         // logged, so JobCompleted is the path that clears IsRunning.
-                        _stepGenerator.Dwell(SpindleWaitRemainingSec());
+                        _stepGenerator.Dwell(SpindleWaitRemainingSec(), ct);
                         _stepGenerator.Execute(segments, ct);
                     }
                     catch (Exception ex)
