@@ -302,11 +302,9 @@ public sealed partial class Cad3DViewModel
                     if (_sourceSig.Remove(node.Id)) Status = Loc.Get("Ui_3DFrissitNincs");
                     continue;
                 }
-                var sig = new HashCode();
-                foreach (var o in items)
-                    foreach (var v in o!.Points) sig.Add(Math.Round(v, 6));
-                int s = sig.ToHashCode();
-                if (_sourceSig.TryGetValue(node.Id, out var old) && old != s)
+                int s = Signature(items.Select(o => o!.Points));
+                // Not seen yet (just pulled, or loaded): the feature's own loops are the baseline.
+                if (_sourceSig.GetValueOrDefault(node.Id, Signature(node.Polylines)) != s)
                 {
                     // The first source is the outline, the others its holes (as OnCadEntityPulled orders them).
                     node.Polylines = items.Select(o => (double[])o!.Points.Clone()).ToList();
@@ -325,6 +323,14 @@ public sealed partial class Cad3DViewModel
         {
             _refreshing = false;
         }
+    }
+
+    private static int Signature(IEnumerable<double[]> loops)
+    {
+        var sig = new HashCode();
+        foreach (var loop in loops)
+            foreach (var v in loop) sig.Add(Math.Round(v, 6));
+        return sig.ToHashCode();
     }
 
     /// <summary>Sends the result's mesh (halved when half-section is on) and B-rep overlay to the views.</summary>
