@@ -260,7 +260,6 @@ public class MillCamTests
     {
         var profiles = PostProcessorManager.BuiltinDefaults();
         profiles[0].ArcFormat = "R";
-        profiles[0].ArcMoveCW = profiles[0].ArcMoveCCW = "";
         PostProcessorManager.Current = new PostProcessorManager { Profiles = profiles };
         try
         {

@@ -44,7 +44,7 @@ namespace CncController.Models.Cam
             int activeTool = int.MinValue;
             foreach (var op in ops)
             {
-                e.Line($"({op.TypeName}: {op.Name.Replace('(', '[').Replace(')', ']')})");
+                e.Line("(" + $"{op.TypeName}: {op.Name}".Replace('(', '[').Replace(')', ']') + ")");
                 var tool = op.Tool;
                 if (tool.Number != activeTool)
                 {
@@ -679,13 +679,17 @@ namespace CncController.Models.Cam
             /// <summary>
             /// An arc through the profile's template; an empty template takes the built-in line of
             /// the arc format (I/J centre offsets or an R radius, negative beyond a half circle).
+            /// In the R format the template's centre words give way to the R word.
             /// </summary>
             public void Arc(bool ccw, double x, double y, double i, double j, double f)
             {
                 string c = _post.ArcFormat == "R" ? "R{R}" : "I{I} J{J}";
                 double r = Math.Sqrt(i * i + j * j) * ((x - X!.Value) * j - (y - Y!.Value) * i > 0 != ccw ? -1 : 1);
-                Move(ccw ? Tpl(_post.ArcMoveCCW, $"G3 X{{X}} Y{{Y}} {c} F{{F}}") : Tpl(_post.ArcMoveCW, $"G2 X{{X}} Y{{Y}} {c} F{{F}}"),
-                     x, y, null, f, i, j, r);
+                string tpl = ccw ? Tpl(_post.ArcMoveCCW, $"G3 X{{X}} Y{{Y}} {c} F{{F}}") : Tpl(_post.ArcMoveCW, $"G2 X{{X}} Y{{Y}} {c} F{{F}}");
+                if (_post.ArcFormat == "R" && !tpl.Contains("{R}"))
+                    tpl = string.Join(' ', tpl.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                        .Where(t => !t.Contains("{J}") && !t.Contains("{K}")).Select(t => t.Contains("{I}") ? "R{R}" : t));
+                Move(tpl, x, y, null, f, i, j, r);
             }
 
             private static string Tpl(string t, string fallback) => string.IsNullOrWhiteSpace(t) ? fallback : t;
