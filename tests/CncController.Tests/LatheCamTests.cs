@@ -85,7 +85,7 @@ public class LatheCamTests
     public void Project_CutsStayOutsideTheContourAndTheFinishReachesIt()
     {
         var project = new LatheProject();
-        project.Add(new LatheFacingOperation { Tool = Tool(1), FromDiameter = 24, TotalDepth = 0.5, DepthPerPass = 0.5, StockFaceZ = 0.5 });
+        project.Add(new LatheFacingOperation { Name = "Homlok (1)", Tool = Tool(1), FromDiameter = 24, TotalDepth = 0.5, DepthPerPass = 0.5, StockFaceZ = 0.5 });
         project.Add(new LatheRoughingOperation { Tool = Tool(1), Contour = Shaft(), DepthOfCut = 1.5, FinishAllowance = 0.3, WithFinish = false });
         project.Add(new LatheFinishingOperation { Tool = Tool(2), Contour = Shaft() });
         project.Add(new LatheThreadingOperation { Tool = Tool(3), MajorDiameter = 12, StartZ = -2, EndZ = -14 });
@@ -120,7 +120,8 @@ public class LatheCamTests
         Assert.Contains(moves, m => m.Section.Contains("Homlok") && m.G == "1" && Math.Abs(m.Z) < 1e-3 && m.X == 0);
         Assert.Equal(new[] { -4.0, -8, -10 }, moves.Where(m => m.Section.Contains("Fúrás") && m.G == "1").Select(m => m.Z));
         Assert.Equal(5, Regex.Matches(code, @"T0(\d)0\1").Count);
-        // The editor loads it: a bare closing % line.
+        // The editor loads it: a bare closing % line, the name's brackets as [ ].
+        Assert.Contains("Homlok [1])", code);
         Assert.Equal("%", code.TrimEnd().Split('\n')[^1].Trim());
         GCodeParser.Parse(code);
     }
@@ -236,7 +237,12 @@ public class LatheCamTests
             Assert.Single(lib.MillTools);
 
             File.WriteAllText(file, "{ damaged");
-            Assert.Equal(1, ToolLibrary.Load().LatheTools.Single().Number);
+            // The default library: a lathe tool of each type an operation picks, each at its own number.
+            var defaults = ToolLibrary.Load().LatheTools;
+            Assert.Equal([LatheToolType.Turning, LatheToolType.Threading, LatheToolType.Grooving, LatheToolType.Drilling, LatheToolType.Boring],
+                         defaults.Select(d => d.Type));
+            Assert.Equal([1, 2, 3, 4, 5], defaults.Select(d => d.Number));
+            Assert.True(defaults[2].Width > 0);
         }
         finally { File.Delete(file); }
     }

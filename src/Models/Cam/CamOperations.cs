@@ -292,7 +292,7 @@ namespace CncController.Models.Cam
     public sealed class MillRotaryOperation : CamOperation
     {
         public StlModel? Stl { get; set; }
-        public override string TypeName => "4. tengely - Rotary";
+        public override string TypeName => "4. tengely (Rotary)";
         public RotaryAxis Axis { get; set; }
         public RotaryStrategy Strategy { get; set; }
         public double AxisCenterA { get; set; }

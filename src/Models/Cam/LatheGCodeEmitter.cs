@@ -52,7 +52,7 @@ public static class LatheGCodeEmitter
         foreach (var op in operations)
         {
             var t = op.Tool;
-            Line($"({op.TypeName}: {op.Name})");
+            Line("(" + $"{op.TypeName}: {op.Name}".Replace('(', '[').Replace(')', ']') + ")");
             bool newTool = t.Number != tool;
             if (newTool)
             {

@@ -43,7 +43,7 @@ namespace CncController.Models.Cam
             DateTime now = DateTime.Now;
 
             // ── Header ────────────────────────────────────────────────────────
-            Line($"({op.TypeName}: {op.Name})");
+            Line("(" + $"{op.TypeName}: {op.Name}".Replace('(', '[').Replace(')', ']') + ")");
             Line($"(Generated {now:yyyy-MM-dd HH:mm:ss} - Rotary {op.Strategy.ToString().ToUpperInvariant()})");
             Line("G21 G90 G94");
             if (op.Tool != null)

@@ -126,7 +126,15 @@ namespace CncController.Models.Cam
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CncController", "toollibrary.json");
 
         public List<ToolDefinition> MillTools { get; set; } = new() { new ToolDefinition() };
-        public List<LatheToolDefinition> LatheTools { get; set; } = new() { new LatheToolDefinition() };
+        /// <summary>By default one lathe tool of each type a lathe operation picks, each at its own number.</summary>
+        public List<LatheToolDefinition> LatheTools { get; set; } = new()
+        {
+            new LatheToolDefinition(),
+            new LatheToolDefinition { Number = 2, Name = "Menetkés", Type = LatheToolType.Threading, NoseRadius = 0.1, NoseAngle = 60 },
+            new LatheToolDefinition { Number = 3, Name = "Beszúrókés", Type = LatheToolType.Grooving, NoseRadius = 0.2, NoseAngle = 90, Width = 3 },
+            new LatheToolDefinition { Number = 4, Name = "Fúró", Type = LatheToolType.Drilling },
+            new LatheToolDefinition { Number = 5, Name = "Furatkés", Type = LatheToolType.Boring, Orientation = ToolOrientation.P4 },
+        };
 
         /// <summary>Linear (gang) lathe tooling: every lathe tool is shown at its own offset.</summary>
         public bool LinearLatheMagazine { get; set; }
