@@ -144,11 +144,10 @@ public sealed class GrblController : ICncHardware, IDisposable
             {
                 // 尝试发送soft reset触发banner
                 _serial.DiscardInBuffer();
-                // Fallback used when the DTR pulse produced no greeting. The input is cleared
-                // again after 1.5 s, so the 3 s wait that follows looks for a later greeting.
+                // Fallback used when the DTR pulse produced no greeting. Input received during the
+                // 1.5 s pause is kept, so the 3 s wait that follows still sees the greeting.
                 _serial.Write(new byte[] { 0x18 }, 0, 1); // Ctrl-X soft reset
                 Thread.Sleep(1500);
-                _serial.DiscardInBuffer();
 
                 sw.Restart();
                 while (sw.ElapsedMilliseconds < 3000)
@@ -248,6 +247,7 @@ public sealed class GrblController : ICncHardware, IDisposable
                     if (oldState != GrblState.Alarm)
                         StateChanged?.Invoke(_state);
                     _lastError = line;
+                    _errorReceived = true;
                     Interlocked.Increment(ref _okCount);
                 }
                 // $# 坐标系偏移响应 "[G54:0.000,0.000,0.000]"
@@ -268,12 +268,14 @@ public sealed class GrblController : ICncHardware, IDisposable
                     if (oldState != GrblState.Alarm)
                         StateChanged?.Invoke(_state);
                     _lastError = "GRBL reset detected";
+                    _errorReceived = true;
                     // Unblock SendLine waiting for 'ok' after GRBL reboot
                     Interlocked.Increment(ref _okCount);
                 }
             }
             catch (TimeoutException) { }
             catch (InvalidOperationException) { _connected = false; break; }
+            catch (System.IO.IOException) { _connected = false; break; }
             catch (Exception) { if (_connected) Thread.Sleep(10); }
         }
     }
@@ -475,8 +477,8 @@ public sealed class GrblController : ICncHardware, IDisposable
             Thread.Sleep(5);
         }
 
-        // A false result only reflects error:N. An ALARM line or a reboot banner ends the wait
-        // without setting the flag, so true is returned.
+        // error:N, an ALARM line and a reboot banner all set the flag, so each gives a false
+        // result.
         return !_errorReceived;
     }
 

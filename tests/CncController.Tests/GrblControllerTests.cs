@@ -172,6 +172,19 @@ public class GrblControllerTests : IClassFixture<GrblSimFixture>
         Assert.True(grbl.SendLine("G10 L2 P2 X0 Y0 Z0"));
     }
 
+    /// <summary>A board that does not restart when its port is opened (here the port is already
+    /// held open) sends no greeting; Connect soft-resets it and takes the greeting that follows.</summary>
+    [Fact]
+    public void ConnectSoftResetsABoardThatSendsNoGreetingOnOpen()
+    {
+        Thread.Sleep(100);
+        using var holder = new FileStream(_sim.Port, FileMode.Open, FileAccess.ReadWrite);
+        Thread.Sleep(600);   // the greeting for the holder's open has been sent
+        using var grbl = new GrblController();
+        Assert.True(grbl.Connect(_sim.Port, 115200));
+        Assert.True(WaitStatus(grbl, () => grbl.State == State.Alarm));
+    }
+
     [Fact]
     public void ConnectToMissingPortFailsAndSendsNothing()
     {
