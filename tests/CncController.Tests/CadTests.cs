@@ -46,6 +46,12 @@ public class CadTests
         Assert.Equal(["POINT", "LINE", "LWPOLYLINE", "CIRCLE", "ARC", "ELLIPSE", "LWPOLYLINE", "LWPOLYLINE", "LWPOLYLINE"], records);
         Assert.Contains((8, "Kontur"), pairs);
         Assert.Contains((51, "90.000000"), pairs);   // arc end angle in degrees
+
+        // An ellipse taller than wide has its major axis along Y and a ratio below 1.
+        DxfWriter.Write(path, [new CadEllipse(P(0, 0), 4, 10)]);
+        var tall = File.ReadAllLines(path).Chunk(2).Select(p => (int.Parse(p[0].Trim()), p[1].Trim())).ToList();
+        Assert.Contains((21, "10.000000"), tall);
+        Assert.Contains((40, "0.400000"), tall);
     }
 
     [Fact]

@@ -133,12 +133,16 @@ public static class DxfWriter
         var sin = Math.Sin(ellipse.Rotation);
         // Codes 11/21 hold the major-axis endpoint relative to the centre, not an absolute point.
         // Rotation is in radians, so RadiusX 10 at Rotation π/2 gives (0, 10).
-        var major = ellipse.RadiusX * cos;
-        var minor = ellipse.RadiusX * sin;
+        // When RadiusY is the longer radius, the major axis lies along the rotated Y direction.
+        var swap = ellipse.RadiusY > ellipse.RadiusX;
+        var major = swap ? -ellipse.RadiusY * sin : ellipse.RadiusX * cos;
+        var minor = swap ? ellipse.RadiusY * cos : ellipse.RadiusX * sin;
         sb.AppendLine($" 11\n{D(major)}\n 21\n{D(minor)}\n 31\n0.000000");
         // DXF stores the minor axis as a ratio of the major axis, so RadiusX 10 and RadiusY 4 give
         // 0.4. The 0.001 floor stops a zero RadiusX from dividing by zero.
-        var ratio = ellipse.RadiusY / Math.Max(ellipse.RadiusX, 0.001);
+        var ratio = swap
+            ? ellipse.RadiusX / ellipse.RadiusY
+            : ellipse.RadiusY / Math.Max(ellipse.RadiusX, 0.001);
         sb.AppendLine($" 40\n{D(ratio)}");
         // A start parameter of 0 and an end of 2π write a full ellipse rather than an elliptical
         // arc.
