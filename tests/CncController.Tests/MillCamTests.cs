@@ -255,6 +255,31 @@ public class MillCamTests
         }
     }
 
+    /// <summary>A flat 16 × 4 mm bar from Ø18 stock: its two flats lie 180° apart, and each
+    /// simultaneous face pass stays within the stock; every wrap stroke plunges at the A angle its
+    /// rapid reached, so A does not turn while the tool goes down.</summary>
+    [Fact]
+    public void RotarySimultaneousAndWrapPassesStayOnTheStock()
+    {
+        var stl = new StlModel();
+        var c = new (double Y, double Z)[] { (-8, -2), (8, -2), (8, 2), (-8, 2) };
+        for (int i = 0; i < 4; i++)
+        {
+            var (a, b) = (c[i], c[(i + 1) % 4]);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, a.Y, a.Z), new(20, b.Y, b.Z), default);
+            stl.AddTriangle(new(0, a.Y, a.Z), new(20, b.Y, b.Z), new(0, b.Y, b.Z), default);
+        }
+        stl.RecomputeBounds();
+        var op = new MillRotaryOperation { Stl = stl, StockRadius = 9, Tool = Tool6, Strategy = RotaryStrategy.Simultaneous };
+        Assert.All(MillRotaryToolpathGenerator.Generate(op), s => Assert.InRange(s.Y, -9, 9));
+
+        op.Strategy = RotaryStrategy.Wrap;
+        var segs = MillRotaryToolpathGenerator.Generate(op);
+        Assert.Contains(segs, s => s.ATarget == 360);
+        for (int i = 1; i < segs.Count; i++)
+            if (segs[i].MoveType == SegmentMoveType.Approach) Assert.Equal(segs[i - 1].ATarget, segs[i].ATarget);
+    }
+
     [Fact]
     public void RArcFormatWritesRadiusWithoutIJ()
     {

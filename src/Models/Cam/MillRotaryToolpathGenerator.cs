@@ -532,7 +532,8 @@ public static class MillRotaryToolpathGenerator
                     double faceR = FaceApothem(map, op, aFace, along, cutR, toolR);
                     double z = faceR + toolR;
                     // A lap félszélessége az apotéma és a lap szögtartománya alapján.
-                    double polarWidth = FaceHalfWidth(faceR, aSpan);
+                    double polarWidth = Math.Min(FaceHalfWidth(faceR, aSpan),
+                                                 Math.Sqrt(Math.Max(0, stockR * stockR - faceR * faceR)));
 
                     // Only the very first face of the whole operation gets a rapid and plunge; all
                     // later passes link by feed moves without retracting.
@@ -823,9 +824,9 @@ public static class MillRotaryToolpathGenerator
                 bool reverse = (si % 2) == 0;
                 double aStart = aPos;
                 double z0 = SampleProfileRadius(map, NormDeg(aStart), along, cutR, op.FinishAllowance, toolR);
-                // The rapid targets the wrapped angle while the plunge uses aStart unwrapped;
-                // these can differ by 360 when aPos is 360.
-                AddRapid(segs, along, 0, safeZ, aDeg: NormDeg(aStart));
+                // The rapid and the plunge both use aStart unwrapped, so the plunge adds no
+                // rotation.
+                AddRapid(segs, along, 0, safeZ, aDeg: aStart);
                 AddPlunge(segs, along, 0, z0, plunge, aStart);
 
                 for (int j = 1; j <= sides; j++)
