@@ -70,5 +70,11 @@ public class StlSlicerTests
         var loop = Assert.Single(StlContourExtractor.ExtractTopSilhouette(Step()));
         Assert.Equal((0.0, 20.0), (loop.Min(p => p.X), loop.Max(p => p.X)));
         Assert.Equal((0.0, 10.0), (loop.Min(p => p.Y), loop.Max(p => p.Y)));
+
+        // Two 2 × 2 blocks that touch only at one corner are two outlines, one around each.
+        var z = Enumerable.Range(0, 16).Select(k => (k / 4 < 2) == (k % 4 < 2) ? 1f : float.MinValue).ToArray();
+        var loops = StlContourExtractor.ExtractTopSilhouette(new StlHeightmap(0, 0, 1, 4, 4, z), 0);
+        Assert.Equal([(0.0, 2.0), (2.0, 4.0)], loops.Select(l => (l.Min(p => p.X), l.Max(p => p.X))).Order());
+        Assert.All(loops, l => Assert.Equal((l.Min(p => p.X), l.Max(p => p.X)), (l.Min(p => p.Y), l.Max(p => p.Y))));
     }
 }

@@ -56,6 +56,14 @@ namespace CncController.Models.Cam
             // Each `K(a,b)` packs the corner pair into the dictionary key.
             long K(int cx, int cy) => ((long)cx << 32) | (uint)cy;
 
+            // A corner touched by two diagonal cells has two outgoing edges; the second is kept here.
+            var edgeExtra = new Dictionary<long, (int c, int r)>();
+            void AddEdge(int sx, int sy, (int c, int r) end)
+            {
+                if (edgeStart.ContainsKey(K(sx, sy))) edgeExtra[K(sx, sy)] = end;
+                else edgeStart[K(sx, sy)] = end;
+            }
+
             // Each cell is compared with its right and lower neighbours only; the padding ring
             // means every occupied/background pair is still visited once.
             for (int r = 0; r < gh - 1; r++)
@@ -69,13 +77,13 @@ namespace CncController.Models.Cam
                     {
                         // Edge direction depends on which side is occupied, so every loop has a
                         // consistent winding with the part on one fixed side.
-                        if (a) edgeStart[K(c + 1, r)] = (c + 1, r + 1);
-                        else   edgeStart[K(c + 1, r + 1)] = (c + 1, r);
+                        if (a) AddEdge(c + 1, r, (c + 1, r + 1));
+                        else   AddEdge(c + 1, r + 1, (c + 1, r));
                     }
                     if (a != d)
                     {
-                        if (a) edgeStart[K(c + 1, r + 1)] = (c, r + 1);
-                        else   edgeStart[K(c, r + 1)]    = (c + 1, r + 1);
+                        if (a) AddEdge(c + 1, r + 1, (c, r + 1));
+                        else   AddEdge(c, r + 1, (c + 1, r + 1));
                     }
                 }
             }
@@ -94,14 +102,30 @@ namespace CncController.Models.Cam
                 int curC = sc, curR = sr;
 
                 // Hard magnitude guard stops runaway traversal on an unexpected topology.
-                int steps = edgeStart.Count + 4;
+                int steps = edgeStart.Count + edgeExtra.Count + 4;
                 while (steps-- > 0)
                 {
-                    // Each corner keys one outgoing edge, so a corner shared by two diagonal cells
-                    // keeps only the last edge written to it.
+                    // A corner shared by two diagonal cells has two outgoing edges; the trace turns
+                    // toward the occupied side so diagonal cells form separate loops.
                     if (!edgeStart.TryGetValue(K(curC, curR), out var next)) break;
-                    edgeStart.Remove(K(curC, curR));
-                    if (next.c == sc && next.r == sr) break; // closed the loop
+                    if (edgeExtra.TryGetValue(K(curC, curR), out var alt))
+                    {
+                        if (pathC.Count > 1)
+                        {
+                            var prev = pathC[pathC.Count - 2];
+                            int dx = curC - prev.c, dy = curR - prev.r;
+                            if (alt.c == curC - dy && alt.r == curR + dx) (next, alt) = (alt, next);
+                        }
+                        edgeStart[K(curC, curR)] = alt;
+                        edgeExtra.Remove(K(curC, curR));
+                    }
+                    else edgeStart.Remove(K(curC, curR));
+                    if (next.c == sc && next.r == sr)
+                    {
+                        int dx = sc - curC, dy = sr - curR;
+                        if (!(edgeStart.TryGetValue(K(sc, sr), out var rest) && rest.c == sc - dy && rest.r == sr + dx))
+                            break; // closed the loop
+                    }
                     pathC.Add(next);
                     curC = next.c; curR = next.r;
                 }
