@@ -73,9 +73,9 @@ namespace CncController.Models.Cam
             if (!(VBitAngle > 0))
                 return Radius;
             // The cone widens linearly with depth. For example, a 90° bit at 2 mm depth gives 2 ×
-            // tan 45° = 2 mm. Nothing caps the result at Radius, and a negative depth gives a
+            // tan 45° = 2 mm. The result is capped at Radius, and a negative depth gives a
             // negative value.
-            return depth * Math.Tan(VBitHalfAngleRad);
+            return Math.Min(depth * Math.Tan(VBitHalfAngleRad), Radius);
         }
 
         /// <summary>
