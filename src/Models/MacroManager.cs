@@ -57,8 +57,8 @@ public sealed class MacroManager
         string file = Path.Combine(MacroDir, "macros.json");
         try
         {
-            // An unreadable or malformed file lands in the empty catch and is then replaced by
-            // defaults, losing its contents.
+            // An unreadable or malformed file lands in the catch, which uses defaults in memory
+            // and leaves the file untouched.
             if (File.Exists(file))
             {
                 // A JSON null gives an empty list, and then the defaults are not restored.
@@ -67,7 +67,11 @@ public sealed class MacroManager
                 return;
             }
         }
-        catch { }
+        catch
+        {
+            Macros = CreateDefaults();
+            return;
+        }
 
         // Alapértelmezett makrók
         Macros = CreateDefaults();
