@@ -99,9 +99,9 @@ public sealed class PinConfig
     //   30..33 -> second output port's C pin (Pin1, Pin14, Pin16, Pin17)
 
     /// <summary>Spindle data-pin mask: 0 if the pin is a control pin.</summary>
-    [JsonIgnore] public byte SpindleMask  => IsControlPin(SpindlePin)  ? (byte)0 : (byte)(1 << SpindlePin);
+    [JsonIgnore] public byte SpindleMask  => IsControlPin(SpindlePin)  ? (byte)0 : (byte)(1 << PinBit(SpindlePin));
     /// <summary>Coolant data-pin mask: 0 if the pin is a control pin.</summary>
-    [JsonIgnore] public byte CoolantMask  => IsControlPin(CoolantPin) ? (byte)0 : (byte)(1 << CoolantPin);
+    [JsonIgnore] public byte CoolantMask  => IsControlPin(CoolantPin) ? (byte)0 : (byte)(1 << PinBit(CoolantPin));
     /// <summary>Spindle control-pin mask: 0 if the pin isn't a control pin.</summary>
     [JsonIgnore] public byte SpindleCtrlMask  => IsControlPin(SpindlePin)  ? (byte)(1 << PinBit(SpindlePin)) : (byte)0;
     /// <summary>Coolant control-pin mask: 0 if the pin isn't a control pin.</summary>
@@ -129,8 +129,8 @@ public sealed class PinConfig
     public int LookAheadSize { get; set; } = 200;
 
     /// <summary>
-    /// Encoded pin numbers: 6 is bit 6 of the primary data port. The data masks shift by the raw
-    /// encoded value, so 1 &lt;&lt; 6 = 0x40 here.
+    /// Encoded pin numbers: 6 is bit 6 of the primary data port. The data masks shift by the bit
+    /// index within the port, so 1 &lt;&lt; 6 = 0x40 here.
     /// </summary>
     public int SpindlePin { get; set; } = 6;      // D6 (Pin 8)
     /// <summary>
