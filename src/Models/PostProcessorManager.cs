@@ -107,6 +107,7 @@ public sealed class PostProcessorManager
     public void Load()
     {
         var file = Path.Combine(Dir, "postprocessor.json");
+        bool readFailed = false;
         try
         {
             if (File.Exists(file))
@@ -149,13 +150,14 @@ public sealed class PostProcessorManager
         catch
         {
             // hibás → alapértelmezettekkel feltölt
+            readFailed = true;
         }
         // Reached when the file is missing, unparsable, or any step threw. The built-in profiles
-        // replace the list and are written to disk.
+        // replace the list; they are written to disk only when no step threw.
         Profiles = BuiltinDefaults();
         ActiveName = Profiles[0].Name;
         EnsureAtLeastOne();
-        Save();
+        if (!readFailed) Save();
     }
 
     /// <summary>Removes the profile by name unless it is the last one.
