@@ -117,7 +117,7 @@ namespace CncController.Models
 
         /// <summary>
         /// A missing, unreadable or null-deserializing file falls back to the default table, which
-        /// is also written to disk.
+        /// is written to disk only when no file exists yet.
         /// </summary>
         public static ToolTable Load()
         {
@@ -152,7 +152,7 @@ namespace CncController.Models
             // T1..T10 üres helyőrzők.
             for (int n = 1; n <= 10; n++)
                 t.Entries.Add(new ToolTableEntry { Number = n, Description = $"Szerszám {n}" });
-            t.Save();
+            if (!File.Exists(FilePath)) t.Save();
             return t;
         }
     }

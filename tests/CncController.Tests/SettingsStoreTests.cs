@@ -71,6 +71,30 @@ public class SettingsStoreTests
         Assert.NotNull(again.GetMacro(600));
     }
 
+    /// <summary>A macro, post-processor or tool table file that does not parse gives the defaults
+    /// in memory and stays on disk as the user left it.</summary>
+    [Fact]
+    public void MalformedFilesGiveDefaultsAndAreNotOverwritten()
+    {
+        string Broken(params string[] path)
+        {
+            string file = Path.Combine([TestEnvironment.AppFolder, .. path]);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "{ \"broken\": ");
+            return file;
+        }
+        string macros = Broken("Macros", "macros.json"), post = Broken("PostProcessor", "postprocessor.json"), tools = Broken("tooltable.json");
+
+        var mm = new MacroManager();
+        mm.Load();
+        Assert.NotNull(mm.GetMacro(6));
+        var pm = new PostProcessorManager();
+        pm.Load();
+        Assert.Equal("Maro-alap", pm.Active.Name);
+        Assert.Equal(10, ToolTable.Load().Entries.Count);
+        Assert.All(new[] { macros, post, tools }, f => Assert.Equal("{ \"broken\": ", File.ReadAllText(f)));
+    }
+
     [Fact]
     public void QuickButtonsKeepTenSlotsPerMachineKind()
     {
