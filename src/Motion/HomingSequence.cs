@@ -25,6 +25,7 @@ public sealed class HomingSequence
     private readonly MasterStepGenerator _master;
     private readonly PinConfig _config;
     private volatile bool _aborted;
+    private string _skippedAxes = "";
     /// <summary>
     /// Volatile because Abort runs on another thread; it must see the generator of the move in
     /// progress to stop it immediately rather than after the segment ends.
@@ -61,6 +62,7 @@ public sealed class HomingSequence
         // Cleared at the start of every run, so an Abort issued before this call is forgotten;
         // only an Abort during the run takes effect.
         _aborted = false;
+        _skippedAxes = "";
         // HomingActive stays true for the whole sequence and the finally block clears it on every
         // exit path, including early returns and exceptions.
         _config.HomingActive = true;
@@ -80,6 +82,8 @@ public sealed class HomingSequence
 
         StatusChanged?.Invoke($"Home {axis}...");
         if (!HomeAxis(axis, homeBit, homeDir, ref posX, ref posY, ref posZ, ct))
+            return false;
+        if (_skippedAxes.IndexOf(axis) >= 0)
             return false;
 
         // Csak a most beállított tengely nullázódik —
@@ -102,6 +106,7 @@ public sealed class HomingSequence
                     bool skipY = false)
     {
         _aborted = false;
+        _skippedAxes = "";
         _config.HomingActive = true;
         try
         {
@@ -126,12 +131,12 @@ public sealed class HomingSequence
         }
 
         // Sikeres homing → origó beállítása erre a pozícióra
-        posX = 0.0;
-        // Axes whose switch was not found or not configured are still zeroed here, because
-        // HomeAxis returns true for NotFound.
-        posZ = 0.0;
+        if (_skippedAxes.IndexOf('X') < 0) posX = 0.0;
+        // Axes with no configured switch are still zeroed here; an axis whose switch was not
+        // found keeps its position.
+        if (_skippedAxes.IndexOf('Z') < 0) posZ = 0.0;
         // With skipY the Y coordinate keeps its tracked value and is not redefined as origin.
-        if (!skipY) posY = 0.0;
+        if (!skipY && _skippedAxes.IndexOf('Y') < 0) posY = 0.0;
         PositionChanged?.Invoke(posX, posY, posZ);
         StatusChanged?.Invoke("Home kész — G53 beállítva");
         return true;
@@ -161,8 +166,9 @@ public sealed class HomingSequence
             case AxisHomeResult.Success:  return true;
             case AxisHomeResult.NotFound:
                 StatusChanged?.Invoke($"⚠ Home {axis}: kapcsoló nem található — kihagyva");
-                // A missing switch does not stop the sequence; the axis keeps its current position
-                // and is zeroed afterwards as if homed.
+                // A missing switch does not stop the sequence; the axis is recorded as skipped and
+                // keeps its current position.
+                _skippedAxes += axis;
                 return true;  // a többi tengelynek fut tovább
             default:                       return false;
         }
@@ -296,8 +302,14 @@ public sealed class HomingSequence
         // step C released it before covering the full backoff.
         if (!Move(axis, dir, _config.HomeSlowRate, _config.HomeBackoff * 2.0,
                   homeBit, /*stopOnCondition=*/true,
-                 ref posX, ref posY, ref posZ, ct, out _))
+                 ref posX, ref posY, ref posZ, ct, out bool slowReached))
             return AxisHomeResult.Aborted;
+        if (!slowReached)
+        {
+            StatusChanged?.Invoke(
+                $"⚠ Home {axis}: lassú ráfutásnál a kapcsoló nem aktiválódott!");
+            return AxisHomeResult.Aborted;
+        }
 
         // (E) Lassú visszalépés, amíg a kapcsoló fel nem old — ez a home él.
         Thread.Sleep(50);

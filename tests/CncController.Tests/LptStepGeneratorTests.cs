@@ -255,9 +255,11 @@ public class LptStepGeneratorTests
         bool ok = false;
         await Task.Run(() => ok = homing.RunSingle('X', ref px, ref py, ref pz, CancellationToken.None)).WaitAsync(Timeout);
 
-        // Search −1 mm, back off +0.5 mm, search −1 mm again, then skipped and zeroed.
-        Assert.True(ok);
-        Assert.Equal(new[] { -1.0, -0.5, -1.5, 0.0 }, xs);
+        // Search −1 mm, back off +0.5 mm, search −1 mm again, then skipped: the axis keeps its
+        // position and is not reported homed.
+        Assert.False(ok);
+        Assert.Equal(new[] { -1.0, -0.5, -1.5 }, xs);
+        Assert.Equal(-1.5, px);
         Assert.Contains("⚠ Home X: kapcsoló nem található — kihagyva", status);
         Assert.Equal(-150, rig.Master.OutputSteps(0));
         Assert.False(cfg.HomingActive);
