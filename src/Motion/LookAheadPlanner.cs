@@ -201,7 +201,7 @@ public static class LookAheadPlanner
     /// Kanyar-junction sebessége path tolerance alapján:
     /// 
     ///   cosθ = dot(u, v)             (u = előző szegmens iránya, v = következő)
-    ///   R_junction = tolerance / (1 − cos(θ/2))
+    ///   R_junction = tolerance × cos(θ/2) / (1 − cos(θ/2))
     ///   v_centr ≤ sqrt(accel × R) — centripetális-gyorsulási korlát a sarkon
     /// 
     /// Közel egyenes folytatásnál a két szegmens MaxSpeed-jének minimuma,
@@ -228,14 +228,14 @@ public static class LookAheadPlanner
         if (sinHalfA < 1e-6) return Math.Min(current.MaxSpeed, next.MaxSpeed);
 
         // Junction sugár:
-        //   R_jump = tolerance / (1 − cos(θ/2))
+        //   R_jump = tolerance × cos(θ/2) / (1 − cos(θ/2))
         double cosHalfA = Math.Cos(theta);
         double denom = 1.0 - cosHalfA;
         if (denom < 1e-12) return Math.Min(current.MaxSpeed, next.MaxSpeed);
 
         // Wider turns give a smaller radius; with tolerance 0.01 mm and a 90° turn, cos(45°) ≈
-        // 0.707 gives R ≈ 0.034 mm and, at 500 mm/s², about 4.1 mm/s.
-        double jumpRadius = tolerance / denom;
+        // 0.707 gives R ≈ 0.024 mm and, at 500 mm/s², about 3.5 mm/s.
+        double jumpRadius = tolerance * cosHalfA / denom;
         double vCentr = Math.Sqrt(accel * jumpRadius);
         double vTarget = Math.Min(current.MaxSpeed, next.MaxSpeed);
         return Math.Min(vCentr, vTarget);

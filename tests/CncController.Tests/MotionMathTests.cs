@@ -27,6 +27,8 @@ public class MotionMathTests
         Assert.Equal(10.0, segs[0].MaxSpeed, 6);          // 600 mm/min
         Assert.Equal(10.0, segs[1].EntrySpeed, 6);        // straight on: no slowdown
         Assert.InRange(segs[2].EntrySpeed, 0.01, 9.99);   // 90° corner: slowed, not stopped
+        // The corner arc that stays within 0.05 mm of the corner has R = 0.05 cos 45° / (1 − cos 45°).
+        Assert.Equal(Math.Sqrt(500 * 0.05 * Math.Sqrt(0.5) / (1 - Math.Sqrt(0.5))), segs[2].EntrySpeed, 6);
         foreach (var s in segs) Assert.True(s.ExitSpeed <= s.MaxSpeed + 1e-9);
 
         var stop = Square();
