@@ -16,6 +16,7 @@ namespace CncController.Motion
         private readonly Stb4100Controller _stb;
         private readonly PinConfig _config;
         private volatile bool _aborted;
+        private string _skippedAxes = "";
 
         private const int PollIntervalMs = 5;
         private const int StopJogSettleMs = 200;
@@ -44,6 +45,7 @@ namespace CncController.Motion
         public bool RunSingle(char axis, ref double posX, ref double posY, ref double posZ, CancellationToken ct)
         {
             _aborted = false;
+            _skippedAxes = "";
             // HomingActive is set for the whole run and cleared in finally, so it never stays set
             // after a return or an exception.
             _config.HomingActive = true;
@@ -71,6 +73,10 @@ namespace CncController.Motion
                 {
                     return false;
                 }
+                if (_skippedAxes.IndexOf(axis) >= 0)
+                {
+                    return false;
+                }
                 switch (axis)
                 {
                     case 'X': posX = 0.0; break;
@@ -90,6 +96,7 @@ namespace CncController.Motion
         public bool Run(ref double posX, ref double posY, ref double posZ, CancellationToken ct, bool skipY = false)
         {
             _aborted = false;
+            _skippedAxes = "";
             _config.HomingActive = true;
             try
             {
@@ -106,8 +113,9 @@ namespace CncController.Motion
 
                 // Y keeps its tracked position when skipY is set, because that axis was never
                 // homed.
-                posX = 0.0; posZ = 0.0;
-                if (!skipY) posY = 0.0;
+                if (_skippedAxes.IndexOf('X') < 0) posX = 0.0;
+                if (_skippedAxes.IndexOf('Z') < 0) posZ = 0.0;
+                if (!skipY && _skippedAxes.IndexOf('Y') < 0) posY = 0.0;
                 PositionChanged?.Invoke(posX, posY, posZ);
                 StatusChanged?.Invoke("Home kész — G53 beállítva");
                 return true;
@@ -130,7 +138,8 @@ namespace CncController.Motion
                     // a szekvencia pedig továbbmegy.
                     StatusChanged?.Invoke($"⚠ Home {axis}: kapcsoló nem található — kihagyva");
                     // NotFound is reported as success so the sequence moves on to the next axis.
-                    // Run and RunSingle still zero this axis, even though no switch was found.
+                    // The axis is recorded as skipped so that Run and RunSingle do not zero it.
+                    _skippedAxes += axis;
                     return true;
                 default: return false;
             }
