@@ -72,9 +72,9 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             if (!_pinConfig.SpindlePwmEnabled) return false;
             // A negative SpindlePwmPin means no dedicated pin, so PWM falls back to SpindlePin.
             int pwmPin = _pinConfig.SpindlePwmPin >= 0 ? _pinConfig.SpindlePwmPin : _pinConfig.SpindlePin;
-            // PWM during stepping is allowed only when the pin passes PinConfig.IsControlPin. If
-            // it does not, StopPwmForStepping stops the carrier before stepping.
-            return PinConfig.IsControlPin(pwmPin);
+            // PWM during stepping is allowed only when PinConfig.IsControlPin rejects the pin. If
+            // it is a control pin, StopPwmForStepping stops the carrier before stepping.
+            return !PinConfig.IsControlPin(pwmPin);
         }
     }
 
