@@ -437,8 +437,8 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 IsRunning = false;
                 RestartPwmIfIdle();
                 RemainingTime = "00:00:00";
-                StatusText = "Kész";
-                Log("Program befejezve");
+                StatusText = success ? "Kész" : Loc.Get("Cs_Leallitva");
+                Log(success ? "Program befejezve" : "Program leállítva");
 
                 try { _masterGenerator?.NotifyRunFinished(); } catch { }
 

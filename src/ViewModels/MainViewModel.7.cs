@@ -493,8 +493,8 @@ namespace CncController.ViewModels
                     IsRunning = false;
                     RestartPwmIfIdle();
                     RemainingTime = "00:00:00";
-                    StatusText = "Kész";
-                    Log("Program befejezve");
+                    StatusText = success ? "Kész" : Loc.Get("Cs_Leallitva");
+                    Log(success ? "Program befejezve" : "Program leállítva");
                     try { _masterGenerator?.NotifyRunFinished(); } catch { }
                     CommandManager.InvalidateRequerySuggested();
                 });
@@ -578,6 +578,7 @@ namespace CncController.ViewModels
 
             _runThread = new Thread(() =>
             {
+                bool failed = false;
                 try
                 {
                     for (int i = 0; i < lines.Count; i++)
@@ -602,7 +603,7 @@ namespace CncController.ViewModels
                             });
                             // A failed send stops the stream only if an error reply was received;
                             // other failures go on to the next line.
-                            if (_grbl.ErrorReceived) break;
+                            if (_grbl.ErrorReceived) { failed = true; break; }
                         }
                         int idx = i;
                         _dispatcher.BeginInvoke(() =>
@@ -621,19 +622,27 @@ namespace CncController.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    _dispatcher.BeginInvoke(() => Log($"GRBL streaming hiba: {ex.Message}"));
+                    failed = true;
+                    _dispatcher.BeginInvoke(() => { Log($"GRBL streaming hiba: {ex.Message}"); StatusText = "Hiba"; });
                 }
                 finally
                 {
-                    // The finally block always resets the run state and sets progress to 100, even
-                    // after an error or a stop.
+                    // The finally block always resets the run state; after an error the error
+                    // status is kept, otherwise progress is set to 100.
                     _dispatcher.BeginInvoke(() =>
                     {
                         IsRunning = false;
                         IsPaused = false;
-                        ProgressPercent = 100;
-                        StatusText = ct.IsCancellationRequested ? Loc.Get("Cs_LeallitvaGRBL") : Loc.Get("Cs_KeszGRBL");
-                        Log(ct.IsCancellationRequested ? "GRBL program leállítva" : "GRBL program befejezve");
+                        if (failed && !ct.IsCancellationRequested)
+                        {
+                            Log("GRBL program hibával leállt");
+                        }
+                        else
+                        {
+                            ProgressPercent = 100;
+                            StatusText = ct.IsCancellationRequested ? Loc.Get("Cs_LeallitvaGRBL") : Loc.Get("Cs_KeszGRBL");
+                            Log(ct.IsCancellationRequested ? "GRBL program leállítva" : "GRBL program befejezve");
+                        }
                         CommandManager.InvalidateRequerySuggested();
                     });
                 }

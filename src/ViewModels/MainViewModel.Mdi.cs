@@ -594,7 +594,7 @@ namespace CncController.ViewModels
                         StopPolling();
                         IsRunning = false;
                         RestartPwmIfIdle();
-                        StatusText = Loc.Get("Cs_MDIKesz");
+                        StatusText = Loc.Get(success ? "Cs_MDIKesz" : "Cs_Leallitva");
                         CommandManager.InvalidateRequerySuggested();
                     }));
                 };
