@@ -36,7 +36,7 @@ public sealed partial class MainViewModel
         // GRBL mód: szoftveres feloldás Ctrl+X + $X + $# + G54 lánccal
         if (IsGrblMode && _grbl != null && _grbl.IsConnected)
         {
-            GrblEStopRelease();
+            if (!_grblResetting) GrblEStopRelease();
             return;
         }
 
