@@ -522,6 +522,7 @@ namespace CncController.ViewModels
                     OnPropertyChanged(nameof(ActiveLatheToolDef));
                     OnPropertyChanged(nameof(LatheMagazineTools));
                     OnPropertyChanged(nameof(ActiveToolDisplay));
+                    RefreshDro();
                     OnPropertyChanged(nameof(ActiveToolOffsetX));
                     OnPropertyChanged(nameof(ActiveToolOffsetY));
                     OnPropertyChanged(nameof(ActiveToolOffsetZ));
