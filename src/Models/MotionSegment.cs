@@ -34,7 +34,7 @@ public struct MotionSegment
     public bool IsArc { get; set; }
 
     /// <summary>
-    /// v2.5.23 (#393): Motion type tag. Determines which line template new-brain collision routes
+    /// v2.5.23: Motion type tag. Determines which line template new-brain collision routes
     /// through (Models/Simulation/CollisionLogger.BrainKindForMoveType). Default = Normal so
     /// regular G0/G1 runs route through the existing G0/G1 switch unchanged. Threading and
     /// CannedCycle values are set by the parser when tagging segments from G2.1/G2.2/G76/G70-76.

@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             ctx.LogAction = (msg) => _dispatcher.BeginInvoke(() => Log($"[M{mCode}] {msg}"));
             ctx.SetToolAction = (t) => { _dispatcher.BeginInvoke(() => { ActiveToolNumber = t; Log($"Szerszám: T{t}"); }); };
 
-            // Interactív szerszámcsere mód (Phase 4)
+            // Interactív szerszámcsere mód
             ApplyToolChangeMode(ctx, mCode);
 
             AttachGCodeFileAction(ctx);
@@ -630,7 +630,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
             ctx.LogAction = (msg) => _dispatcher.BeginInvoke(() => Log($"[M{mCode}] {msg}"));
             ctx.SetToolAction = (t) => _dispatcher.BeginInvoke(() => { ActiveToolNumber = t; Log($"Szerszám: T{t}"); });
 
-            // Interactív szerszámcsere mód (Phase 4) — M6 TC=1 esetén
+            // Interactív szerszámcsere mód — M6 TC=1 esetén
             ApplyToolChangeMode(ctx, mCode);
 
             AttachGCodeFileAction(ctx);
