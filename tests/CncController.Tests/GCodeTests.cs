@@ -98,6 +98,11 @@ public class GCodeTests
         var seg = Assert.Single(Models.Cam.StreamedToolpathLoader.Parse(path, 100, out int total, out _));
         Assert.Equal(1, total);
         Assert.Equal((10.0, 3.5, -7.5, 900.0, false), (seg.X, seg.Y, seg.Z, seg.FeedRate, seg.IsRapid));
+
+        // Two-digit motion codes: G00 is a rapid and G01 a feed move; G04 is no move.
+        File.WriteAllText(path, "G00 X1 Y2 Z3\nG04 P1\nG01X4F500\n");
+        var segs = Models.Cam.StreamedToolpathLoader.Parse(path, 100, out total, out _);
+        Assert.Equal([(1.0, true), (4.0, false)], segs.Select(s => (s.X, s.IsRapid)));
     }
 
     [Fact]

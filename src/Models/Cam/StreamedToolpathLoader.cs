@@ -59,9 +59,11 @@ namespace CncController.Models.Cam
                 if (gi < 0) continue;
 
                 bool isG0;
+                // A leading zero is skipped, so G00 and G01 read as G0 and G1.
+                if (raw.Length > gi + 2 && raw[gi + 1] == '0' && char.IsDigit(raw[gi + 2])) gi++;
                 if (raw.Length > gi + 1 && raw[gi + 1] == '0')
                 {
-                    // This rejects words like G00 or G01, so only a bare G0 or G1 is accepted,
+                    // This rejects longer words such as G02 or G04, so only G0 or G1 is accepted,
                     // also when a letter follows at once (G0X10).
                     if (raw.Length == gi + 2 || !char.IsDigit(raw[gi + 2]))
                         isG0 = true;
