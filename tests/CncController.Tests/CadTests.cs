@@ -42,16 +42,19 @@ public class CadTests
 
         int start = pairs.FindIndex(p => p is (2, "ENTITIES"));
         int end = pairs.FindIndex(start, p => p is (0, "ENDSEC"));
-        var records = pairs.Skip(start + 1).Take(end - start - 1).Where(p => p.Code == 0).Select(p => p.Value).ToList();
-        Assert.Equal(["POINT", "LINE", "LWPOLYLINE", "CIRCLE", "ARC", "ELLIPSE", "LWPOLYLINE", "LWPOLYLINE", "LWPOLYLINE"], records);
+        // The file says R12 (AC1009), so polylines, curves, text and the ellipse are R12
+        // POLYLINE/VERTEX/SEQEND runs.
+        var records = pairs.Skip(start + 1).Take(end - start - 1).Where(p => p.Code == 0 && p.Value != "VERTEX").Select(p => p.Value).ToList();
+        Assert.Equal(["POINT", "LINE", "POLYLINE", "SEQEND", "CIRCLE", "ARC", "POLYLINE", "SEQEND", "POLYLINE", "SEQEND", "POLYLINE", "SEQEND", "POLYLINE", "SEQEND"], records);
+        Assert.Contains((1, "AC1009"), pairs);
         Assert.Contains((8, "Kontur"), pairs);
         Assert.Contains((51, "90.000000"), pairs);   // arc end angle in degrees
 
-        // An ellipse taller than wide has its major axis along Y and a ratio below 1.
+        // An ellipse taller than wide reaches y = 10 and x = 4.
         DxfWriter.Write(path, [new CadEllipse(P(0, 0), 4, 10)]);
-        var tall = File.ReadAllLines(path).Chunk(2).Select(p => (int.Parse(p[0].Trim()), p[1].Trim())).ToList();
-        Assert.Contains((21, "10.000000"), tall);
-        Assert.Contains((40, "0.400000"), tall);
+        var tall = File.ReadAllLines(path).Chunk(2).Select(p => (Code: int.Parse(p[0].Trim()), Value: p[1].Trim())).ToList();
+        double Max(int code) => tall.Where(p => p.Code == code).Max(p => double.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal((4.0, 10.0), (Math.Round(Max(10), 1), Math.Round(Max(20), 1)));
     }
 
     [Fact]

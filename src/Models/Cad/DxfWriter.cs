@@ -97,14 +97,23 @@ public static class DxfWriter
     private static void WriteRectangle(StringBuilder sb, CadRectangle rect)
     {
         var (left, top, right, bottom) = rect.GetBounds();
-        EntityHeader(sb, "LWPOLYLINE", rect.Layer);
-        // Code 90 is the vertex count and must match the four vertices written below. Flag 70 = 1
-        // closes the outline.
-        sb.AppendLine(" 90\n     4\n 70\n     1");
-        sb.AppendLine($" 10\n{D(left)}\n 20\n{D(top)}");
-        sb.AppendLine($" 10\n{D(right)}\n 20\n{D(top)}");
-        sb.AppendLine($" 10\n{D(right)}\n 20\n{D(bottom)}");
-        sb.AppendLine($" 10\n{D(left)}\n 20\n{D(bottom)}");
+        WritePolyline(sb, rect.Layer, [new(left, top), new(right, top), new(right, bottom), new(left, bottom)], true);
+    }
+
+    /// <summary>
+    /// R12 has no LWPOLYLINE: a POLYLINE header (66 = vertices follow, flag 70 = 1 closes the
+    /// outline), one VERTEX per point and a SEQEND.
+    /// </summary>
+    private static void WritePolyline(StringBuilder sb, string layer, IEnumerable<CadPoint> points, bool closed)
+    {
+        EntityHeader(sb, "POLYLINE", layer);
+        sb.AppendLine($" 66\n     1\n 10\n0.000000\n 20\n0.000000\n 30\n0.000000\n 70\n     {(closed ? 1 : 0)}");
+        foreach (var p in points)
+        {
+            EntityHeader(sb, "VERTEX", layer);
+            sb.AppendLine($" 10\n{D(p.X)}\n 20\n{D(p.Y)}\n 30\n0.000000");
+        }
+        EntityHeader(sb, "SEQEND", layer);
     }
 
     private static void WriteCircle(StringBuilder sb, CadCircle circle)
@@ -127,39 +136,16 @@ public static class DxfWriter
 
     private static void WriteEllipse(StringBuilder sb, CadEllipse ellipse)
     {
-        EntityHeader(sb, "ELLIPSE", ellipse.Layer);
-        sb.AppendLine($" 10\n{D(ellipse.Center.X)}\n 20\n{D(ellipse.Center.Y)}\n 30\n0.000000");
-        var cos = Math.Cos(ellipse.Rotation);
-        var sin = Math.Sin(ellipse.Rotation);
-        // Codes 11/21 hold the major-axis endpoint relative to the centre, not an absolute point.
-        // Rotation is in radians, so RadiusX 10 at Rotation π/2 gives (0, 10).
-        // When RadiusY is the longer radius, the major axis lies along the rotated Y direction.
-        var swap = ellipse.RadiusY > ellipse.RadiusX;
-        var major = swap ? -ellipse.RadiusY * sin : ellipse.RadiusX * cos;
-        var minor = swap ? ellipse.RadiusY * cos : ellipse.RadiusX * sin;
-        sb.AppendLine($" 11\n{D(major)}\n 21\n{D(minor)}\n 31\n0.000000");
-        // DXF stores the minor axis as a ratio of the major axis, so RadiusX 10 and RadiusY 4 give
-        // 0.4. The 0.001 floor stops a zero RadiusX from dividing by zero.
-        var ratio = swap
-            ? ellipse.RadiusX / ellipse.RadiusY
-            : ellipse.RadiusY / Math.Max(ellipse.RadiusX, 0.001);
-        sb.AppendLine($" 40\n{D(ratio)}");
-        // A start parameter of 0 and an end of 2π write a full ellipse rather than an elliptical
-        // arc.
-        sb.AppendLine($" 41\n0.000000\n 42\n{D(Math.PI * 2)}");
+        // R12 has no ELLIPSE entity, so the outline is written as a closed polyline of its
+        // flattened points.
+        WritePolyline(sb, ellipse.Layer, CadBoolean2D.Flatten(ellipse)!, true);
     }
 
     private static void WritePolyline(StringBuilder sb, CadPolyline poly)
     {
         // Polylines with fewer than two points are skipped and produce no entity in the file.
         if (poly.Points.Count < 2) return;
-        EntityHeader(sb, "LWPOLYLINE", poly.Layer);
-        // The count comes from the same list that is enumerated below, so it always matches the
-        // number of vertices written.
-        sb.AppendLine($" 90\n     {poly.Points.Count}");
-        sb.AppendLine($" 70\n     {(poly.IsClosed ? 1 : 0)}");
-        foreach (var p in poly.Points)
-            sb.AppendLine($" 10\n{D(p.X)}\n 20\n{D(p.Y)}");
+        WritePolyline(sb, poly.Layer, poly.Points, poly.IsClosed);
     }
 
     private static void WriteCurve(StringBuilder sb, CadCurve curve)
@@ -167,11 +153,7 @@ public static class DxfWriter
         var pts = curve.GetInterpolatedPoints();
         // Curves that interpolate to fewer than two points are dropped, just like short polylines.
         if (pts.Count < 2) return;
-        EntityHeader(sb, "LWPOLYLINE", curve.Layer);
-        sb.AppendLine($" 90\n     {pts.Count}");
-        sb.AppendLine($" 70\n     {(curve.IsClosed ? 1 : 0)}");
-        foreach (var p in pts)
-            sb.AppendLine($" 10\n{D(p.X)}\n 20\n{D(p.Y)}");
+        WritePolyline(sb, curve.Layer, pts, curve.IsClosed);
     }
 
     private static void WriteText(StringBuilder sb, CadText text)
@@ -179,13 +161,9 @@ public static class DxfWriter
         foreach (var stroke in text.GetWorldStrokes())
         {
             if (stroke.Count < 2) continue;
-            EntityHeader(sb, "LWPOLYLINE", text.Layer);
-            sb.AppendLine($" 90\n     {stroke.Count}");
             // Outline-font strokes are flagged closed so each glyph contour joins back to its
             // start. Single-line strokes stay open.
-            sb.AppendLine($" 70\n     {(text.IsOutlineFont ? 1 : 0)}");
-            foreach (var p in stroke)
-                sb.AppendLine($" 10\n{D(p.X)}\n 20\n{D(p.Y)}");
+            WritePolyline(sb, text.Layer, stroke, text.IsOutlineFont);
         }
     }
 }
