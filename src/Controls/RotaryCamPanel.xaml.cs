@@ -404,12 +404,12 @@ namespace CncController.Controls
         private static double ParseD(string s, double fallback)
         {
             // Invariant culture is tried first so "0.3" always parses as 0.3. The current culture
-            // only serves as a fallback for a comma decimal such as "0,3". Under NumberStyles.Any
-            // a comma is a thousands separator in the invariant culture, so "0,3" parses there as
-            // 3 before the current culture is reached.
-            if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+            // only serves as a fallback for a comma decimal such as "0,3". NumberStyles.Float
+            // allows no thousands separator, so "0,3" fails in the invariant culture and reaches
+            // the current one.
+            if (double.TryParse(s, System.Globalization.NumberStyles.Float,
                 CultureInfo.InvariantCulture, out double v)) return v;
-            if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+            if (double.TryParse(s, System.Globalization.NumberStyles.Float,
                 CultureInfo.CurrentCulture, out v)) return v;
             return fallback;
         }
