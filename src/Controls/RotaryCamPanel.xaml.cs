@@ -362,14 +362,10 @@ namespace CncController.Controls
             if (op == null) return;
             try
             {
-                // Existing segments are reused without checking that they match the current
-                // parameters. Edits made after the last generation do not reach the G-code until
-                // the model is reloaded or cleared.
-                if (_segments == null)
-                {
-                    _segments = MillRotaryToolpathGenerator.Generate(op);
-                    _sim.LoadSegments(_segments, op);
-                }
+                // The toolpath is generated again from the current parameters, so edits made
+                // after the last generation reach the G-code.
+                _segments = MillRotaryToolpathGenerator.Generate(op);
+                _sim.LoadSegments(_segments, op);
                 string gcode = RotaryGCodeEmitter.Emit(op, _segments);
                 GCodeGenerated?.Invoke(gcode);
                 StatusInfo.Text = Localization.Loc.Get("Cs_GkodKibocsatva");
