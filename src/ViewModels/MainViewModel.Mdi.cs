@@ -608,14 +608,21 @@ namespace CncController.ViewModels
                 {
                     try
                     {
-                        // Motion waits until the spindle is ready; exceptions here are only
-                        // logged, so JobCompleted is the path that clears IsRunning.
+                        // Motion waits until the spindle is ready; an exception here ends the
+                        // MDI run the way JobCompleted does.
                         _stepGenerator.Dwell(SpindleWaitRemainingSec(), ct);
                         _stepGenerator.Execute(segments, ct);
                     }
                     catch (Exception ex)
                     {
-                        _dispatcher.BeginInvoke(new Action(() => Log("MDI hiba: " + ex.Message)));
+                        _dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            StopPolling();
+                            IsRunning = false;
+                            RestartPwmIfIdle();
+                            Log("MDI hiba: " + ex.Message);
+                            CommandManager.InvalidateRequerySuggested();
+                        }));
                     }
                 })
                 {

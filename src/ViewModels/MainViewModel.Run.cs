@@ -488,6 +488,7 @@ public sealed partial class MainViewModel : BaseViewModel, IDisposable
                 {
                     StopPolling();
                     IsRunning = false;
+                    RestartPwmIfIdle();
                     Log("Hiba: " + ex.Message);
                     StatusText = "Hiba";
                     CommandManager.InvalidateRequerySuggested();

@@ -529,6 +529,7 @@ namespace CncController.ViewModels
                     {
                         StopPolling();
                         IsRunning = false;
+                        RestartPwmIfIdle();
                         Log("Hiba: " + ex.Message);
                         StatusText = "Hiba";
                         CommandManager.InvalidateRequerySuggested();
