@@ -1092,7 +1092,12 @@ namespace CncController.ViewModels
                 if (mesa.IsConnected)
                 {
                     StopMesaInputLedTimer();
+                    _mesaPosTimer?.Stop();
                     mesa.Disconnect();
+                    IsMesaJogging = false;
+                    IsMesaMoving = false;
+                    // A reconnected card needs a new safe init before jog or move.
+                    _mesaInitDone = false;
                     IsMesaConnected = false;
                     MesaConnectionStatus = "● Nincs csatlakoztatva";
                     MesaIdromInfo = "";
