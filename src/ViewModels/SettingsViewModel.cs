@@ -2026,7 +2026,7 @@ namespace CncController.ViewModels
 
         /// <summary>
         /// Only the fields listed here reach the live configuration. Anything edited but not
-        /// copied, such as X/Y/Z backlash, is lost on save.
+        /// copied is lost on save.
         /// </summary>
         private void DoSave()
         {
@@ -2038,6 +2038,7 @@ namespace CncController.ViewModels
             _original.X.StepsPerMm = _editing.X.StepsPerMm;
             _original.X.MaxFeedRate = _editing.X.MaxFeedRate;
             _original.X.Accel = _editing.X.Accel;
+            _original.X.Backlash = _editing.X.Backlash;
 
             _original.Y.StepPin = _editing.Y.StepPin;
             _original.Y.DirPin = _editing.Y.DirPin;
@@ -2046,6 +2047,7 @@ namespace CncController.ViewModels
             _original.Y.StepsPerMm = _editing.Y.StepsPerMm;
             _original.Y.MaxFeedRate = _editing.Y.MaxFeedRate;
             _original.Y.Accel = _editing.Y.Accel;
+            _original.Y.Backlash = _editing.Y.Backlash;
 
             _original.Z.StepPin = _editing.Z.StepPin;
             _original.Z.DirPin = _editing.Z.DirPin;
@@ -2054,6 +2056,7 @@ namespace CncController.ViewModels
             _original.Z.StepsPerMm = _editing.Z.StepsPerMm;
             _original.Z.MaxFeedRate = _editing.Z.MaxFeedRate;
             _original.Z.Accel = _editing.Z.Accel;
+            _original.Z.Backlash = _editing.Z.Backlash;
 
             // A (forgó) tengely
             _original.AAxisEnabled = _editing.AAxisEnabled;
