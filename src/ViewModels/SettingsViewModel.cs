@@ -2088,7 +2088,7 @@ namespace CncController.ViewModels
             _original.AccelMmPerSec2 = DeriveAccelFromAxes();
             _original.AccelProfileType = _editing.AccelProfileType;
 
-            _original.RapidFeedRate = DeriveRapidFromAxisMax();
+            _original.RapidFeedRate = ClampFeedToStepLimit(MaxActiveStepsPerMm, DeriveRapidFromAxisMax());
             // The edited rapid is synced to the derived value so the open dialog shows what was
             // saved.
             if (Math.Abs(_editing.RapidFeedRate - _original.RapidFeedRate) > 1e-9)
