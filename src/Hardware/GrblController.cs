@@ -52,6 +52,10 @@ public sealed class GrblController : ICncHardware, IDisposable
     // ── 流控计数器 (GRBL_01_serial_framing.md §1.1) ──────────────────────────
     private volatile int _okCount;
     private volatile int _sentCount;
+    // Byte counts of the SendLineAsync lines still awaiting a reply, oldest first; GRBL's serial
+    // receive buffer holds RxBufferSize bytes.
+    private readonly Queue<int> _sentLengths = new();
+    private const int RxBufferSize = 128;
     private string _lastError = "";
     private volatile bool _errorReceived;
 
@@ -488,7 +492,17 @@ public sealed class GrblController : ICncHardware, IDisposable
         if (!_connected || _serial == null) return;
         lock (_sendLock)
         {
+            // Character counting: the line is written once the lines still awaiting a reply leave
+            // room for it (and its newline) in the receive buffer.
+            while (true)
+            {
+                if (!_connected) return;
+                while (_sentLengths.Count > Math.Max(0, _sentCount - _okCount)) _sentLengths.Dequeue();
+                if (_sentLengths.Count == 0 || _sentLengths.Sum() + line.Length + 1 <= RxBufferSize) break;
+                Thread.Sleep(1);
+            }
             _serial.WriteLine(line);
+            _sentLengths.Enqueue(line.Length + 1);
             Interlocked.Increment(ref _sentCount);
         }
     }
